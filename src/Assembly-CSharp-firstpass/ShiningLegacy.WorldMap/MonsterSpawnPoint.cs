@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace EVROLIN.WorldMap
+{
+    public class MonsterSpawnPoint : MonoBehaviour
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace CardEngine.CardCondition
+{
+    [Serializable]
+    public abstract class BaseCondition
+    {
+        
+    }
+}

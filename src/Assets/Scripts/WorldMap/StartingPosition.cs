@@ -1,0 +1,8 @@
+namespace EVROLIN.WorldMap
+{
+    using UnityEngine;
+
+    internal class StartingPosition : MonoBehaviour
+    {
+    }
+}

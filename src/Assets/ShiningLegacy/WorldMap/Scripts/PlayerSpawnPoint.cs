@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace EVROLIN.WorldMap
+{
+    [RequireComponent(typeof(Locus))]
+    public class PlayerSpawnPoint : MonoBehaviour
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+using CardEngine;
+using UnityEngine;
+using UnityEngine.Assertions;
+using Proxima;
+using EVROLIN;
+
+namespace GameplayAttributes
+{
+    [CreateAssetMenu(fileName = "ArrowDescriptor Attribute", menuName = "Shining Legacy/Gameplay Attributes/ArrowDescriptor Attribute")]
+    public class ArrowDescriptorAttribute : SOAttribute<ArrowDescriptor>
+    {
+    }
+}

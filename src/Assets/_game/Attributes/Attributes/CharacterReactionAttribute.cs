@@ -1,0 +1,14 @@
+using System;
+using CardEngine;
+using UnityEngine;
+using UnityEngine.Assertions;
+using Proxima;
+using EVROLIN;
+
+namespace GameplayAttributes
+{
+    [CreateAssetMenu(fileName = "Character Reaction Attribute", menuName = "Shining Legacy/Gameplay Attributes/Character Reaction Attribute")]
+    public class CharacterReactionAttribute : SOAttribute<CharacterReactionSO>
+    {
+    }
+}

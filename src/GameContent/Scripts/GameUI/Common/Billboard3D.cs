@@ -1,0 +1,28 @@
+using UnityEngine;
+
+namespace EVROLIN.GameUI
+{
+    public class Billboard3D : MonoBehaviour
+    {
+        [SerializeField]
+        private bool             pseudoBillboard;
+        private Camera           mainCamera;
+
+        private void Awake()
+        {
+            mainCamera = Camera.main;
+        }
+
+        private void LateUpdate()
+        {
+            Vector3 dirToCamera = transform.position - mainCamera.transform.position;
+            if (pseudoBillboard)
+            {
+                // Pseudo billboard will ensure the object will stay vertical
+                dirToCamera.y = 0;
+            }
+
+            transform.rotation = Quaternion.LookRotation(dirToCamera);
+        }
+    }
+}

@@ -1,0 +1,46 @@
+using System;
+using Cysharp.Threading.Tasks;
+using UnityEngine;
+using UnityEngine.Serialization;
+
+namespace CardEngine.CardEffect
+{
+	/// <summary>
+	/// LD : LGD_CardsEffect n°29
+	/// </summary>
+    [Serializable]
+    public class RequestPauseOnTargetNode : CardEffectBase, IMonsterEffect
+    {
+        [SerializeField] private bool waitForTargetOnNode = true;
+        
+        protected override bool DetectUsage()
+        {
+            return true;
+        }
+        
+        protected override async UniTask OnApplyEffect(CardEffectContext effectContext, PreviewContext previewContext, System.Threading.CancellationToken cancellationToken = default)
+        {
+            foreach (Target target in effectContext.targets.targets)
+            {
+                if (target.character == null)
+                    continue;
+
+                if (target.character.TryGetComponent(out EVROLIN.LocomotionComponent locomotion))
+                {
+                    if (locomotion.IsMoving())
+                        locomotion.RequestPauseOnCell(target.cell);
+                }
+            }
+
+            if (waitForTargetOnNode)
+            {
+                foreach (Target target in effectContext.targets.targets)
+                {
+                    if (target.character == null)
+                        continue;
+                    await UniTask.WaitWhile(() => target.character.NavigationAnchor.CurrentCell != target.cell, cancellationToken: cancellationToken);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,36 @@
+using Sirenix.OdinInspector;
+using UnityEngine;
+
+namespace GameplayAttributes
+{
+    [System.Serializable]
+    public class SOModifier<T> : Modifier where T : ScriptableObject
+    {
+        [SerializeField]
+        private T value;
+
+        public SOModifier(AttributeDescriptor attribute, T value = default, Target target = Target.CurrentValue, LifeSpan lifeSpanType = LifeSpan.Permanent, int lifeSpan = 1,
+            Category category = Category.Neutral) : base(attribute, target, lifeSpanType, lifeSpan, category)
+        {
+            this.value = value;
+        }
+
+        public override GenericValue ApplyModifier(GenericValue baseValue, GenericValue currentValue)
+        {
+            currentValue.SetValue(value);
+            return currentValue;
+        }
+
+        public override bool SupportExpression => false;
+
+        public override GenericValue GetGenericValue()
+        {
+            return GenericValue.Create(value);
+        }
+
+        public override void DebugDrawGUI()
+        {
+            GUILayout.Label($"Set to {value}");
+        }
+    }
+}

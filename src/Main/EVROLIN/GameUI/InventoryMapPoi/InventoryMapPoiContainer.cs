@@ -1,0 +1,12 @@
+using MPUIKit;
+using SL.Persistence;
+using UnityEngine;
+
+namespace EVROLIN.GameUI
+{
+	public class InventoryMapPoiContainer : MonoBehaviour
+	{
+		[PrefabWithComponentPicker]
+		public InventoryMapPoi poiPrefab;
+	}
+}

@@ -1,0 +1,6 @@
+namespace EVROLIN.Navigation
+{
+    public sealed class WaypointCoordinates : WorldMap.TypedCoordinateTag
+    {
+    }
+}

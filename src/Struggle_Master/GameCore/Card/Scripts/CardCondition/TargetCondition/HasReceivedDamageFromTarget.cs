@@ -1,0 +1,11 @@
+namespace CardEngine.CardCondition.TargetCondition
+{
+    [System.Serializable]
+    public class HasReceivedDamageFromTarget : BaseCondition, ITargetCondition
+    {
+        public bool IsFullfillForTarget(CardEngine.CardTarget.CardTargetContext targetContext, Target target)
+        {
+            return target != null && target.character != null && targetContext.CardUser.TryGetComponent(out EVROLIN.BaseLifeComponent baseLifeComponent) && baseLifeComponent.LastDamageDealers.Exists((damageDealer) => damageDealer.OriginalCharacter == target.character.OriginalCharacter);
+        }
+    }
+}
