@@ -1,4 +1,3 @@
-using AD;
 using DG.Tweening;
 using UnityEngine;
 

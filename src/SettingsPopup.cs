@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using GameUI;
 using TMPro;
+using UltimateClean;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;

@@ -4,14 +4,12 @@ using UnityEngine;
 using UnityEngine.Events;
 using GameplayAttributes;
 using EVROLIN;
-using SL.Analytics;
 using Battle;
 using EVROLIN.GameUI;
 using EVROLIN.GPE;
 using EVROLIN.Inventory;
 using EVROLIN.Navigation;
 using EVROLIN.Progression;
-using SL.Requirements;
 using EVROLIN.Save;
 
 #if UNITY_EDITOR

@@ -9,12 +9,9 @@ using Helpers;
 using EVROLIN.Navigation;
 using EVROLIN.DebugGUI;
 using Battle;
-using Unity.Mathematics;
 using Unity.Profiling;
-using Unity.Profiling.LowLevel;
-using Unity.Profiling.LowLevel.Unsafe;
 using EVROLIN;
-using Character = SL.Character;
+using Character = EVROLIN.Character;
 
 namespace Battle
 {

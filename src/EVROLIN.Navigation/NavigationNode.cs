@@ -280,7 +280,7 @@ namespace EVROLIN.Navigation
 				if (neighboor.IsValid())
 				{
 					var cell = parentGrid.grid.GetNode(neighboor);
-					if (cell != null && cell.IsInside(localPosition, parentGrid.grid.CellSize))
+					if (cell != null && cell.IsInside(localPosition, parentGrid.grid.CellSize, float.MaxValue))
 					{
 						return new NavigationNode(parentGrid, cell);
 					}

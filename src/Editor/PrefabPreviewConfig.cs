@@ -1,6 +1,7 @@
 using Animancer;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Events;
 
 namespace EVROLIN.GameUI
 {

@@ -1,4 +1,4 @@
-using SL.Battle;
+using Battle;
 using UnityEngine;
 using UnityEngine.Events;
 

@@ -8,7 +8,7 @@ public class CharacterUI : MonoBehaviour
     [SerializeField] private float uiOffset = 1f;
     [SerializeField] private bool updateHeightEachFrame;
 
-    [SerializeField] protected Character character;
+    [SerializeField] protected EVROLIN.Character character;
     [SerializeField] private bool testMode;
 
     private EVROLIN.CharacterBounds characterBounds;

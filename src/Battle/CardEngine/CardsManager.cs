@@ -134,7 +134,7 @@ namespace CardEngine
             ChangeActiveDiscardDescriptor(activeDiscardDescriptor);
         }
 
-        private void OnCharacterUnRegistered(Character character)
+        private void OnCharacterUnRegistered(EVROLIN.Character character)
         {
             if (character is Hero hero && hero.LifeComponent.IsDead() && hero.GetHeroType() != Hero.HeroType.Main)
             {
@@ -292,7 +292,7 @@ namespace CardEngine
             UpdateCardsDisplay();
         }
 
-        private void OnCharacterSelected(Character character)
+        private void OnCharacterSelected(EVROLIN.Character character)
         {
             UpdateCardsDisplay();
         }

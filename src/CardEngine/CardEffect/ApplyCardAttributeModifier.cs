@@ -10,7 +10,6 @@ using EVROLIN.GameUI;
 using EVROLIN.Navigation;
 using UnityEngine;
 using UnityEngine.UI;
-using EVROLIN.Navigation.Board;
 
 namespace CardEngine.CardEffect
 {

@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Battle;
-using Game.Utils;
 using Helpers;
-using Helpers.Collection;
+using static Helpers.Collection;
 using Helpers.Extensions;
 using EVROLIN.DebugGUI;
 using EVROLIN.Navigation;

@@ -8,7 +8,6 @@ using ExpressionEngine;
 using GameplayAttributes;
 using EVROLIN;
 using EVROLIN.Navigation;
-using SL.QuestSystem;
 using UnityEngine;
 using UnityEngine.Assertions;
 

@@ -13,7 +13,7 @@ namespace GameUI
 {
     public class CharacterInformation : MonoBehaviour, IAttributesProvider
     {
-        public Character CurrentCharacter => currentCharacter;
+        public EVROLIN.Character CurrentCharacter => currentCharacter;
 
         public IAttributesComponent AttributesComponent => currentCharacter.AttributesComponent;
 
@@ -62,7 +62,7 @@ namespace GameUI
         [SerializeField]
         private UnityEngine.UI.Button dismissButton;
 
-        private Character currentCharacter;
+        private EVROLIN.Character currentCharacter;
         private RenderTexture headShotTexture;
         private readonly List<GameObject> monsterActionDisplaysAndSeparators = new List<GameObject>();
         private TMPro.TextMeshProUGUI characterAggroTxt;
@@ -198,7 +198,7 @@ namespace GameUI
             }
         }
 
-        public void DisplayCharacterInformation(Character character, bool showPortrait = true, bool showArmorAndAggro = true, bool showLife = true,
+        public void DisplayCharacterInformation(EVROLIN.Character character, bool showPortrait = true, bool showArmorAndAggro = true, bool showLife = true,
             bool showStatsPanel = false, bool toggleStatsPanelButton = false, System.Action onRecruit = null, System.Action onDismiss = null)
         {
             MonsterActionDisplay AddMonsterActionDisplay()

@@ -1,4 +1,3 @@
-using AssetIcons;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -3,7 +3,6 @@ using UnityEngine;
 using EVROLIN.Navigation;
 using Battle;
 using CardEngine;
-using SL.Gamelogic;
 using EVROLIN.WorldMap;
 
 namespace EVROLIN.Camera {

@@ -39,7 +39,7 @@ public static class GitUtils
         }
         catch (System.Exception ex)
         {
-            Debug.LogError($"Failed to run git command: {arguments}. Exception: {ex.Message}");
+            UnityEngine.Debug.LogError($"Failed to run git command: {arguments}. Exception: {ex.Message}");
             return string.Empty;
         }
     }

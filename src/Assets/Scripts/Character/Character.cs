@@ -10,18 +10,15 @@ using CardEngine.CardEffect.Conditions;
 using CardEngine.CardEffect.Duration;
 using CardEngine.CardEffect.Triggers;
 using CardEngine.Debugging;
+using Dino.LocalizationKeyGenerator;
 using Cysharp.Threading.Tasks;
 using ExpressionEngine;
-using GameCommand;
 using GameplayAttributes;
-using Localization;
 using Sirenix.OdinInspector;
 
 using UnityEngine;
-using UnityEngine.Animations;
 using UnityEngine.Events;
 using UnityEngine.Localization;
-using UnityEngine.Localization.Metadata;
 
 using EVROLIN.DebugGUI;
 using EVROLIN.GameUI;
@@ -81,7 +78,7 @@ namespace EVROLIN
 		public LocomotionStyle       LocomotionStyle => locomotionComponent.CurrentLocomotionStyle;
 
 		[SerializeField]
-		protected Camera             headShotCamera;
+		protected UnityEngine.Camera             headShotCamera;
 		private bool                 isSelected;
 		private bool                 isTargeted;
 		protected NavigationGridComponentBase navigationGridComponent;

@@ -4,7 +4,7 @@ using GameplayAttributes;
 using EVROLIN.Navigation;
 using System;
 using System.Threading;
-using EVROLIN.Navigation.AStar;
+using static EVROLIN.Navigation.AStar;
 using System.Collections.Generic;
 using UnityEngine.Pool;
 using CardEngine;

@@ -1,7 +1,6 @@
 using EVROLIN.GameUI;
 using UnityEngine;
 using UnityEngine.UI;
-using Coffee.UIExtensions;
 using EVROLIN.WorldMap;
 
 namespace EVROLIN.DebugGUI

@@ -4,7 +4,6 @@ using Sirenix.OdinInspector;
 using UnityEngine;
 using UnityEngine.Pool;
 using EVROLIN.Navigation;
-using Ability;
 
 
 namespace EVROLIN.GameUI 

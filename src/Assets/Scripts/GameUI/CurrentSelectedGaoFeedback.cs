@@ -5,7 +5,6 @@ using UnityEngine.Events;
 using UnityEngine.Pool;
 using UnityEngine.UI;
 using EVROLIN.Navigation;
-using SL.Tooltip;
 
 
 namespace EVROLIN.GameUI

@@ -2,7 +2,6 @@ using System;
 using TMPro;
 using UnityEngine;
 using EVROLIN.Navigation;
-using SL.Utilities;
 
 
 namespace EVROLIN.GameUI 

@@ -1,4 +1,3 @@
-using AD;
 using CardEngine.CardCondition;
 using CardEngine.CardEffect;
 using System;

@@ -139,7 +139,7 @@ namespace EVROLIN
         #region Members
         private NavigationAnchorComponent anchorComponent;
         private CharacterController characterController;
-        private EVROLIN.Battle.BattleManager battleManager;
+        private Battle.BattleManager battleManager;
         private LegsAnimator legsAnimator;
         private CollisionFlags lastCollision;
         private Vector3 characterVerticalVelocity;
@@ -158,7 +158,7 @@ namespace EVROLIN
         {
             characterController = GetComponent<CharacterController>();
             anchorComponent = GetComponent<NavigationAnchorComponent>();
-            battleManager = GameManagers.GetManager<EVROLIN.Battle.BattleManager>();
+            battleManager = GameManagers.GetManager<Battle.BattleManager>();
             if (TryGetComponent(out slomoComponent)) { slomoId = slomoComponent.CreateSlomoId(AnimationFsm.MacroStateFlags.Death | AnimationFsm.MacroStateFlags.Hit); }
 
             if (animationMode == AnimationMode.Mecanism && animator != null)
@@ -585,7 +585,7 @@ namespace EVROLIN
                     if (distanceLeft > 0)
                     {
                         var characterComponent = GetComponent<Character>();
-                        var battleAttributes = GameManagers.GetManager<EVROLIN.Battle.BattleManager>().GetComponent<AttributesComponent>();
+                        var battleAttributes = GameManagers.GetManager<Battle.BattleManager>().GetComponent<AttributesComponent>();
                         if (TryGetComponent(out LifeComponent lifeComponent))
                         {
                             int damage = GlobalSettings.GameplaySettings.pushDamageExpression.Evaluate(new ExpressionEngine.ContextAllocator<PushExpressionContext>(() => new PushExpressionContext(battleAttributes)

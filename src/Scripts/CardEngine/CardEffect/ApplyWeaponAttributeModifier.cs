@@ -76,7 +76,7 @@ namespace CardEngine.CardEffect
 					effectRange.ComputeEffectRange(effectContext, target, effectedCells);
 					foreach (var node in effectedCells)
 					{
-						foreach (var character in node.FindAnchorsWithComponent<ICharacter>(character=>!character.LifeComponent.IsDead()))
+						foreach (var character in node.FindAnchorsWithComponent<EVROLIN.ICharacter>(character=>!character.LifeComponent.IsDead()))
 						{		
 							ApplyWeaponAttribute(effectContext, character, evaluatedModifier);
 						}
@@ -109,7 +109,7 @@ namespace CardEngine.CardEffect
 			}
 		}
 
-		private void ApplyWeaponAttribute(CardEffectContext effectContext, ICharacter targetCharacter, Modifier modifier)
+		private void ApplyWeaponAttribute(CardEffectContext effectContext, EVROLIN.ICharacter targetCharacter, Modifier modifier)
 		{
 			var debugSource = effectContext.CardDescriptor ? effectContext.CardDescriptor.name + " CardDescriptor" : null;
 

@@ -8,7 +8,6 @@ using EVROLIN;
 using EVROLIN.GameUI;
 using EVROLIN.Navigation;
 using UnityEngine;
-using UltEvents;
 using UnityEngine.Serialization;
 using Random = UnityEngine.Random;
 

@@ -5,7 +5,6 @@ using Cysharp.Threading.Tasks;
 using Helpers;
 using EVROLIN;
 using EVROLIN.GameUI;
-using UltEvents;
 using UnityEngine;
 using UnityEngine.Serialization;
 

@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using SL.Analytics;
 using UnityEngine;
 using EVROLIN.Save;
 using EVROLIN;

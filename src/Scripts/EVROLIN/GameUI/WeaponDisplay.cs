@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DG.Tweening;
-using Proxima;
-using SL.Battle;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -6,7 +6,6 @@ using UnityEngine;
 using Hero = global::Hero;
 using CharacterIconsManager = GameUI.CharacterIconsManager;
 using EVROLIN.Progression;
-using EVROLIN.WorldMap.Landmark;
 using System.Collections.Generic;
 using EVROLIN.Save;
 

@@ -6,8 +6,6 @@ using EVROLIN.Save;
 using System.Collections.Generic;
 using System;
 using Battle;
-using Battle.View;
-using MEC;
 
 namespace EVROLIN.GPE
 {

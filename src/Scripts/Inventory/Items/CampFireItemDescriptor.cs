@@ -4,7 +4,7 @@ using GameplayAttributes;
 using UnityEngine;
 using UnityEngine.Localization;
 using EVROLIN.Inventory.ItemEffect;
-using SL.Battle;
+using Battle;
 using EVROLIN.GameUI;
 using EVROLIN.Progression;
 using System;

@@ -3,7 +3,7 @@ using ExpressionEngine;
 using GameplayAttributes;
 using UnityEngine;
 using System.Collections.Generic;
-using SL.Battle;
+using Battle;
 
 namespace EVROLIN.Inventory
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using DigitalRuby.ThunderAndLightning;
-using SL.CellDestructible;
 using EVROLIN.Navigation;
 using Cysharp.Threading.Tasks;
 using UnityEngine.Pool;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Pool;
@@ -619,7 +618,7 @@ namespace EVROLIN.Navigation
             return NavigationNode.invalid;
         }
 
-        public NavigationNode FindNodeFromPosition(Vector3 pos, NavigationContext navigationContext)
+        public NavigationNode FindNodeFromPosition(Vector3 pos, NavigationContext navigationContext = null)
         {
             var node = navigationGrid.FindCellFromPosition(transform.InverseTransformPoint(pos), navigationContext.UseWaypoints());
             if (node == null)

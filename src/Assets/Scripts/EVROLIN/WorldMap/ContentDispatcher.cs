@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SL.SLMinimapKit;
 using UnityEngine;
 
 namespace EVROLIN.WorldMap

@@ -1,5 +1,4 @@
 using GameUI;
-using Progression.Systems;
 using EVROLIN;
 using EVROLIN.GameUI;
 using EVROLIN.Inventory;

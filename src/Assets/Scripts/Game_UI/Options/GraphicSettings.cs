@@ -6,10 +6,10 @@ using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.UI;
 using TMPro;
+using UltimateClean;
 using UnityEngine.Rendering;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Components;
-using UnityEngine.Localization.Metadata;
 
 namespace EVROLIN.GameUI
 {

@@ -1,5 +1,6 @@
 using Animancer;
 using UnityEngine;
+using UnityEngine.Events;
 
 namespace AnimationFsm
 {

@@ -2,7 +2,6 @@ using System;
 using CardEngine;
 using UnityEngine;
 using UnityEngine.Assertions;
-using Proxima;
 using EVROLIN;
 
 namespace GameplayAttributes

@@ -6,7 +6,7 @@ using UnityEngine;
 namespace GameplayAttributes
 {
     [CreateAssetMenu(fileName = "attribute", menuName = "Shining Legacy/Gameplay Attributes/Float Reflection Attribute")]
-    public class FloatReflectionAttribute : ValueAttribute<float>, IReflectionAttribute<float>
+    public class FloatReflectionAttribute : FloatAttribute, IReflectionAttribute<float>
     {
         [SerializeField] private ComponentField<int> componentField;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using CardEngine;
 using GameUI;
-using Localization;
 using EVROLIN.Progression;
 using EVROLIN.Save;
 using TMPro;

@@ -6,11 +6,11 @@ namespace EVROLIN.GameUI
     {
         [SerializeField]
         private bool             pseudoBillboard;
-        private Camera           mainCamera;
+        private UnityEngine.Camera           mainCamera;
 
         private void Awake()
         {
-            mainCamera = Camera.main;
+            mainCamera = UnityEngine.Camera.main;
         }
 
         private void LateUpdate()

@@ -1,4 +1,3 @@
-using MPUIKit;
 using EVROLIN.GPE;
 using UnityEngine;
 using UnityEngine.UI;

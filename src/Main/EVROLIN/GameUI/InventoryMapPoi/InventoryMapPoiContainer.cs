@@ -1,5 +1,3 @@
-using MPUIKit;
-using SL.Persistence;
 using UnityEngine;
 
 namespace EVROLIN.GameUI

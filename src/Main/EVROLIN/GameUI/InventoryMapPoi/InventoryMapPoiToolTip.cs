@@ -5,6 +5,7 @@ using EVROLIN.Camera;
 using EVROLIN.Progression;
 using EVROLIN.WorldMap;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Components;
 using UnityEngine.UI;

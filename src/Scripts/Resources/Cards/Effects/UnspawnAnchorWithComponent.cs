@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using DG.Tweening;
 using Helpers;
 using EVROLIN;
-using Unity.Mathematics;
 using UnityEngine;
 
 namespace CardEngine.CardEffect

@@ -6,7 +6,7 @@ using UnityEngine;
 namespace GameplayAttributes
 {
     [CreateAssetMenu(fileName = "attribute", menuName = "Shining Legacy/Gameplay Attributes/Int Reflection Attribute")]
-    public class IntReflectionAttribute : ValueAttribute<int>, IReflectionAttribute<int>
+    public class IntReflectionAttribute : IntAttribute, IReflectionAttribute<int>
     {
         [SerializeField] private ComponentField<int> componentField;
 

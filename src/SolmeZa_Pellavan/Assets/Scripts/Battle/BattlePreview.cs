@@ -4,7 +4,6 @@ using EVROLIN;
 using EVROLIN.Navigation;
 using EVROLIN.WorldMap;
 using System.Collections.Generic;
-using GameplayEffects;
 using UnityEngine;
 
 namespace Battle

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using CardEngine;
-using Framework.Core;
 using GameplayAttributes;
 using EVROLIN;
 using EVROLIN.Navigation;

@@ -2,8 +2,6 @@ using System.Threading;
 using Battle;
 using Cysharp.Threading.Tasks;
 using EVROLIN;
-using SL.DungeonGeneration;
-using SL.GAS;
 using EVROLIN.Navigation;
 using UnityEngine;
 using UnityEngine.Assertions;

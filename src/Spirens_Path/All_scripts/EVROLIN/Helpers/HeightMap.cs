@@ -4,7 +4,6 @@ using System;
 
 using System.Collections.Generic;
 
-using Proxima.HexagonalCoordinates;
 using Random = System.Random;
 using EVROLIN.WorldMap;
 using System.Linq;

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using CardEngine.Debugging;
 using ExpressionEngine;
-using HeroDeck;
 using EVROLIN;
 using EVROLIN.Navigation;
 using Battle;
-using SL.SearchService;
 using UnityEngine;
 using UnityEngine.Localization;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using HeroDeck;
 using EVROLIN;
 using ExpressionEngine;
 using GameplayAttributes;

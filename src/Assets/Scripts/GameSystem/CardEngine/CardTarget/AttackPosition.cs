@@ -1,13 +1,8 @@
 using System;
 using System.Collections.Generic;
-using CS.AssetManagement;
-using Dive.Battle;
 using ExpressionEngine;
 using EVROLIN;
-using SL.Attributes.Aggregated;
 using EVROLIN.Navigation;
-using SL.Content;
-using SL.Context;
 using EVROLIN.Save;
 #if UNITY_EDITOR
 using UnityEditor;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Battle;
-using Dive.Battle;
 using EVROLIN;
 using EVROLIN.Navigation;
 

@@ -1,4 +1,3 @@
-using Dive.Battle;
 using Helpers;
 using EVROLIN;
 using System;

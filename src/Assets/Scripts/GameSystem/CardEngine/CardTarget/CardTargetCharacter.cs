@@ -1,4 +1,3 @@
-using Dive.Battle;
 using EVROLIN;
 using System;
 using System.Collections.Generic;

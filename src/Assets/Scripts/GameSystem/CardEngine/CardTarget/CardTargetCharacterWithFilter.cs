@@ -3,7 +3,6 @@ using System.Linq;
 using ExpressionEngine;
 using Helpers;
 using EVROLIN;
-using SL.Context;
 #if UNITY_EDITOR
 using Sirenix.OdinInspector;
 #endif

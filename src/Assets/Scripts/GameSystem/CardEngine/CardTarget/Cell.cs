@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Dive.Battle;
-using Dive.Battle.CardEffectTargetSelection;
 using ExpressionEngine;
 using Helpers;
 using EVROLIN;
 using EVROLIN.Navigation;
-using SL.Context;
 using static CardEngine.CardEffect.CardTargetExpressionContext;
 using ValueExpression = ExpressionEngine.ValueExpression<CardEngine.CardEffect.CardTargetExpressionContext, int>;
 using UnityEngine;

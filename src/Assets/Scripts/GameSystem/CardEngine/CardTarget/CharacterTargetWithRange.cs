@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using Battle;
 using CardEngine.CardCondition;
-using Dive.Battle.CardEffectTargetSelection;
 using ExpressionEngine;
 using EVROLIN;
 using EVROLIN.Navigation;
-using SL.Context;
 #if UNITY_EDITOR
 using UnityEditor;
 #endif

@@ -2,13 +2,9 @@ using System;
 using System.Collections.Generic;
 using Battle;
 using CardEngine.CardEffect;
-using CS.AssetManagement;
-using Dive.Battle;
-using Dive.Battle.CardEffectTargetSelection;
 using ExpressionEngine;
 using EVROLIN;
 using EVROLIN.Navigation;
-using SL.Context;
 #if UNITY_EDITOR
 using UnityEditor;
 using Sirenix.OdinInspector;

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Battle;
-using Dive.Battle.CardEffectTargetSelection;
 using Helpers;
 using EVROLIN;
-using SL.Context;
 using UnityEngine;
 using UnityEngine.Localization;
 

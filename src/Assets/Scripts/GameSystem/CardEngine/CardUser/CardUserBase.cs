@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using EVROLIN;
 using UnityEngine;
-using ValueExpression = ExpressionEngine.ValueExpression<CardEngine.CardEffect.CardExpressionContext, int>;
+using ValueExpression = ExpressionEngine.ValueExpression<CardEngine.CardEffect.CardEffectExpressionContext, int>;
 
 namespace CardEngine.CardUser
 {

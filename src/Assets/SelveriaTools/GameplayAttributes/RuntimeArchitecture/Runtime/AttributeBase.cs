@@ -631,7 +631,7 @@ namespace GameplayAttributes
                     if (lifeSpanUpdate == LifeSpan.Turn)
                     {
                         // Decrease lifespan for turn duration modifiers.
-                        if (rtModifier.modifier.lifeSpanType == LifeSpan.Turn && attributeDescriptor.battlePhaseHookType == AttributeDescriptor.BattlePhaseHookType.BeginningOfBattlePhase && newPhase == rtModifier.referenceBattlePhase)
+                        if (rtModifier.modifier.lifeSpanType == LifeSpan.Turn && attributeDescriptor.battlePhaseHookType == AttributeDescriptor.BattlePhaseHookType.StartOfBattlePhase && newPhase == rtModifier.referenceBattlePhase)
                         {
                             if (rtModifier.delay == 0)
                             {

@@ -161,9 +161,9 @@ namespace GameplayAttributes
             GUILayout.Space(12);
             GUILayout.BeginVertical();
 
-            Helpers.LabelField("ModifierID", modifierRef);
-            Helpers.LabelField("Store in saveData", storeInSaveData);
-            Helpers.LabelField("ReferenceBattlePhase", $"{modifier.attribute.battlePhaseHookType}/{referenceBattlePhase}");
+            EVROLIN.DebugGUI.Helpers.LabelField("ModifierID", modifierRef);
+            EVROLIN.DebugGUI.Helpers.LabelField("Store in saveData", storeInSaveData);
+            EVROLIN.DebugGUI.Helpers.LabelField("ReferenceBattlePhase", $"{modifier.attribute.battlePhaseHookType}/{referenceBattlePhase}");
 
             if (previewModifier)
             {
@@ -172,7 +172,7 @@ namespace GameplayAttributes
 
             if (debugSource != null)
             {
-                Helpers.LabelField("Source", debugSource);
+                EVROLIN.DebugGUI.Helpers.LabelField("Source", debugSource);
             }
 
             modifier.DebugDrawGUI();

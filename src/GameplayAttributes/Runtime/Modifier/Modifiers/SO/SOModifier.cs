@@ -23,6 +23,10 @@ namespace GameplayAttributes
 
         public override bool SupportExpression => false;
 
+        protected override void ApplyExpression<TExpressionContext>(ExpressionEngine.BaseExpression expression, ExpressionEngine.ContextAllocator<TExpressionContext> contextAllocator) => throw new System.NotImplementedException();
+
+        public override GenericValue GetGenericValueFromExpression<TExpressionContext>(ExpressionEngine.BaseExpression expression, ExpressionEngine.ContextAllocator<TExpressionContext> contextAllocator) => throw new System.NotImplementedException();
+
         public override GenericValue GetGenericValue()
         {
             return GenericValue.Create(value);

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using AD.BasicToolkit;
 using CardEngine.CardEffect;
 using CardEngine.CardUser;
 using EVROLIN;

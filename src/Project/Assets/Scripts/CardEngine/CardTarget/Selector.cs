@@ -1,4 +1,3 @@
-using AD.BasicToolkit;
 using CardEngine.CardCondition;
 using EVROLIN;
 using System;

@@ -1,10 +1,8 @@
-using AD;
-using AD.BasicToolkit;
 using CardEngine.CardEffect;
 using ExpressionEngine;
 using EVROLIN;
 using EVROLIN.Navigation;
-using EVROLIN.Navigation.AStar;
+using static EVROLIN.Navigation.AStar;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Battle;
-using GridBrains.Grids;
 using EVROLIN;
 using EVROLIN.Navigation;
 using Sirenix.OdinInspector;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Cysharp.Threading.Tasks;
-using HeroDeck;
 using UnityEngine;
 using UnityEngine.Localization;
 

@@ -3,9 +3,7 @@ using System.Threading;
 using Cysharp.Threading.Tasks;
 using ExpressionEngine;
 using GameplayAttributes;
-using HeroDeck;
 using EVROLIN;
-using SL.Authoring.Data;
 using UnityEngine;
 
 namespace CardEngine.CardEffect

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using ExpressionEngine;
-using HeroDeck;
 using EVROLIN;
 using UnityEngine;
 

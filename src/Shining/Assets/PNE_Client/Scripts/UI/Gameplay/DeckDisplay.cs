@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using CardEngine;
-using MPUIKit;
 using EVROLIN.GameUI;
 using EVROLIN.Inventory;
 using EVROLIN.Progression;
-using SL.Utilities;
-using UI.TMP_Filter;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Localization;
@@ -14,7 +11,6 @@ using UnityEngine.Localization.Components;
 using UnityEngine.Localization.Settings;
 using UnityEngine.Localization.SmartFormat.PersistentVariables;
 using UnityEngine.UI;
-using Utilities;
 
 namespace GameUI
 {

@@ -1,0 +1,11 @@
+namespace GameplayAttributes
+{
+    // Where a clamp bound comes from.
+    public enum ClampInfoValueProvider
+    {
+        Value,
+        BaseValue,
+        OtherAttributeCurrentValue,
+        OtherAttributeBaseValue,
+    }
+}

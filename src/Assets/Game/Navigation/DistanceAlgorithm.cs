@@ -1,0 +1,8 @@
+namespace EVROLIN.Navigation
+{
+    public enum DistanceAlgorithm
+    {
+        ManhatanDistance,
+        ChessBoardDistance,
+    }
+}

@@ -1,0 +1,7 @@
+namespace CardEngine.CardCondition
+{
+    public interface IEffectCondition
+    {
+        bool IsFullfill(CardEffect.CardEffectContext effectContext);
+    }
+}

@@ -1,0 +1,7 @@
+namespace CardEngine.CardCondition
+{
+    public interface ITargetCondition
+    {
+        bool IsFullfillForTarget(CardTarget.CardTargetContext targetContext, Target target);
+    }
+}

@@ -1,0 +1,5 @@
+namespace EVROLIN {
+    public interface IDodgeComponent {
+        bool TryDodgeDamage(DamageContext damageContext);
+    }
+}

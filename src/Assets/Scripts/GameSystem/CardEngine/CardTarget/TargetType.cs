@@ -1,0 +1,10 @@
+namespace CardEngine.CardTarget
+{
+    public enum TargetType
+    {
+        NoTarget,
+        TargetSelection,
+        AllTargets,
+        MultiStep
+    }
+}

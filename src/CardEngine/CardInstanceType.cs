@@ -1,0 +1,10 @@
+namespace CardEngine
+{
+    public enum CardInstanceType
+    {
+        PermanentCard,
+        BattleCard,
+        TemporaryCard,
+        PreviewCard
+    }
+}

@@ -1,0 +1,11 @@
+namespace GameplayAttributes
+{
+    public enum ValueOperation
+    {
+        Add,
+        Substract,
+        Set,
+        SetToBaseValue,
+        AddPercentageOfBaseValue,
+    }
+}

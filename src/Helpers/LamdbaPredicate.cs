@@ -1,0 +1,22 @@
+using System;
+
+namespace Helpers
+{
+    // IPredicate wrapping a delegate.
+    public class LamdbaPredicate<T> : IPredicate<T>
+    {
+        public Predicate<T> predicate;
+
+        public LamdbaPredicate() => predicate = null;
+
+        public LamdbaPredicate(Predicate<T> predicate)
+        {
+            this.predicate = predicate;
+        }
+
+        public bool Invoke(T item)
+        {
+            return predicate.Invoke(item);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace CardEngine
+{
+    public enum CardCategory
+    {
+        Auto,
+        HeroCard,
+        CommandCard,
+        MantraCard
+    }
+}

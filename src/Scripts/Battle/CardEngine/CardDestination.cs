@@ -1,0 +1,10 @@
+namespace CardEngine
+{
+    public enum CardDestination
+    {
+        Invalid,
+        Deck,
+        Hand,
+        Discard
+    }
+}

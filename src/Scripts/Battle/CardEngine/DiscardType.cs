@@ -1,0 +1,10 @@
+namespace CardEngine
+{
+    public enum DiscardType
+    {
+        Discard,
+        ActiveDiscard,
+        PassiveDiscard,
+        Played
+    }
+}

@@ -1,0 +1,9 @@
+namespace GameplayAttributes
+{
+    public enum BitfieldOperation
+    {
+        Add,
+        Set,
+        Remove,
+    }
+}

@@ -1,0 +1,11 @@
+namespace GameplayAttributes
+{
+    public enum MultiSOOperation
+    {
+        Add,
+        AddIfNotExists,
+        Set,
+        Remove,
+        RemoveAll,
+    }
+}
