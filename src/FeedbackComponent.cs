@@ -7,7 +7,6 @@ using EVROLIN.DebugGUI;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Rendering;
-using static SerializableGuid;
 
 /// <summary>
 /// Container of Conditional feedbacks on a character. Shows those screen feedbacks based on Gameplay Attributes of that character

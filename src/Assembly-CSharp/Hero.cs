@@ -566,7 +566,7 @@ public class Hero : Character, ISerializationCallbackReceiver
                     progressionManager.TryAddToUnlockedStartingWeapon(weaponHolder.weapon);
                 }
 
-                var analytics = GameManagers.TryGetManager<AnalyticsManager>();
+                var analytics = GameManagers.TryGetManager<EVROLIN.Analytics.AnalyticsManager>();
                 analytics?.RecordTeamUpdate();
 
                 onWeaponChanged.Invoke();
@@ -889,7 +889,7 @@ public class Hero : Character, ISerializationCallbackReceiver
         }
         else if (battleManager.IsInPhase(TurnPhase.HeroesTurn) && reachableFloodFill != null && reachableFloodFill.Contains(selectedCell))
         {
-            pathFromStartingCell = navigationGridComponent.FindPath(originCell, selectedCell, NavigationContext.WalkableFlags, reachableFloodFill, fullSearch : true);
+            pathFromStartingCell = navigationGridComponent.FindPath(originCell, selectedCell, NavigationContext.WalkableFlags, reachableFloodFill, ignoreBlockingAnchors: true);
             MoveTo(selectedCell, null, reachableFloodFill, false);
 
             if (pathFromStartingCell != null && !IsMobile())

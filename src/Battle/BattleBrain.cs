@@ -561,13 +561,13 @@ namespace Battle
                 if (node.IsValid())
                 {
                     ICharacter character = node.FindFirstAnchorsWithComponent<ICharacter>(
-                        predicate: character => !character.LifeComponent.IsDead());
+                        filter: character => !character.LifeComponent.IsDead());
                 
                     if (character != null)
                     {
                         if (character.MatchFilter(
-                                characterFilter: CharacterFilter.Hero,
-                                policy: MatchingPolicy.Any)&&
+                                filter: CharacterFilter.Hero,
+                                matchingPolicy: MatchingPolicy.Any)&&
                             !character.LifeComponent.IsDead() &&
                             character.IsTargetable())
                         {
@@ -623,14 +623,14 @@ namespace Battle
                             !monster.LifeComponent.IsDead())
                     {
                             List<NavigationNode> path = originalNavigationGridComponent.FindPathWithPredicate(
-                            from: monster.NavigationAnchor.CurrentCell,
-                                predicate: IsNextToAnyHero,
-                                flags: monster.NavigationContext.WalkableFlags, 
-                                byPassableFlags:null,
-                                isWorldPosition: -1,
-                                ignoreList: null,
-                                ignorePathList: null,
-                                autoLeapCliff: false);
+                            startCell: monster.NavigationAnchor.CurrentCell,
+                                destinationReachPredicate: IsNextToAnyHero,
+                                allowedCellFlags: monster.NavigationContext.WalkableFlags, 
+                                heurisiticDestination:null,
+                                maxDist: -1,
+                                anchorsToIgnore: null,
+                                searchSpace: null,
+                                ignoreBlockingAnchors: false);
 
                             float distance = path != null ? path.Count : float.MaxValue;
                             monstersWithDistances.Add((monster, distance));
@@ -676,7 +676,7 @@ namespace Battle
                 {
                     if (step.action != null)
                     {
-                        cost += step.action.GetTargetType() == CardTarget.TargetType.TargetSelection
+                        cost += step.action.GetTargetType() == CardEngine.CardTarget.TargetType.TargetSelection
                             ? step.targets.Count
                             : 1;
                     }
@@ -734,7 +734,7 @@ namespace Battle
                 List<PreviewCharacter> monstersTargettable = new List<PreviewCharacter>();
 
                 // Finding target for each monster
-                var targetContext = CardTarget.CardTargetContext.CreateMonsterContext(monster, action.CardUser, battleManager.PreviewBattleManager);
+                var targetContext = CardEngine.CardTarget.CardTargetContext.CreateMonsterContext(monster, action.CardUser, battleManager.PreviewBattleManager);
 
                 foreach (PreviewCharacter hero in allCharacters)
                 {
@@ -752,7 +752,7 @@ namespace Battle
                     }
                 }
 
-                CardTarget.CardTargetContext.ReleaseContext(targetContext);
+                CardEngine.CardTarget.CardTargetContext.ReleaseContext(targetContext);
                 bool skipFirstTarget = true;
                 if (heroesTargettable.Count > 0)
                 {
@@ -779,7 +779,7 @@ namespace Battle
 
                 if (monstersTargettable.Count > 0)
                 {
-                    if (action.GetTargetType() == CardTarget.TargetType.AllTargets)
+                    if (action.GetTargetType() == CardEngine.CardTarget.TargetType.AllTargets)
                     {
                         skipFirstTarget = false;
                         

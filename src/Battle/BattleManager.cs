@@ -299,7 +299,7 @@ namespace Battle
 
         public override void AddMovementPoints(int amount)
         {
-            GameplayAttributes.Modifier.Category category = amount > 0 ? GameplayAttributes.Modifier.Category.Buff : GameplayAttributes.Modifier.Category.DeBuff;
+            GameplayAttributes.Modifier.Category category = amount > 0 ? GameplayAttributes.Modifier.Category.Buff : GameplayAttributes.Modifier.Category.Debuff;
             GameplayAttributes.IntModifier itemModifier = new GameplayAttributes.IntModifier(GlobalSettings.GameplayAttributes.movementPoints,
                                         amount, GameplayAttributes.ValueOperation.Add, GameplayAttributes.Modifier.Target.CurrentValue, LifeSpan.NumberOfTurns, 1, category);
             battleAttributes.AddModifier(itemModifier);
@@ -741,7 +741,7 @@ namespace Battle
 
         public void DrawDebugGUI()
         {
-            Helpers.LabelField("Battle Status", battleStatus);
+            EVROLIN.DebugGUI.Helpers.LabelField("Battle Status", battleStatus);
             if (IsInBattle())
             {
                 toolbarSelection = GUILayout.Toolbar(toolbarSelection, toolbarStrings);
@@ -750,14 +750,14 @@ namespace Battle
                     if (currentEncounter != null)
                     {
                         GUILayout.Label("Encounter:");
-                        Helpers.BeginIndent(18f);
+                        EVROLIN.DebugGUI.Helpers.BeginIndent(18f);
                         debugDrawEncounter = GUILayout.Toggle(debugDrawEncounter, "Debug Draw");
                         currentEncounter?.DrawDebugGUI();
-                        Helpers.EndIndent();
+                        EVROLIN.DebugGUI.Helpers.EndIndent();
                     }
 
-                    Helpers.LabelField("Turn", currentTurn);
-                    Helpers.LabelField("Current Phase", CurrentBattleTask);
+                    EVROLIN.DebugGUI.Helpers.LabelField("Turn", currentTurn);
+                    EVROLIN.DebugGUI.Helpers.LabelField("Current Phase", CurrentBattleTask);
                 }
                 else if (toolbarSelection == 1)
                 {

@@ -11,7 +11,6 @@ using CardEngine.CardEffect.Triggers;
 using CardEngine.CardTarget;
 using DamageNumbersPro;
 using GameplayAttributes;
-using CardEngine.CardEffect.MonsterAbility;
 using CardEngine.Debugging;
 using Pool = UnityEngine.Pool;
 using EVROLIN.DebugGUI;
@@ -454,7 +453,7 @@ namespace CardEngine
                     cardLogic.CardInstance,
                     battleManager,
                     cardLogic, cardUser, targets,
-                    CardDescriptor.CardUser);
+                    CardDescriptor.CardUser, false);
                 var cardEffectDebugContext = cardEffectDebugger?.CreateRootDebugContext();
                 cardEffectDebugContext?.SetCardUser(cardUser);
                 cardEffectDebugContext?.SetCardDescriptor(CardDescriptor);
@@ -520,7 +519,7 @@ namespace CardEngine
             {
                 var triggerData = triggeredEffect.CreateEmptyTriggerData();
                 var preparContext =
-                    CardEffectContext.CreateCardTriggeredEffectContext(this, triggerData, null, battleManager, true);
+                    CardEffectContext.CreateCardTriggeredEffectContext(this, triggerData, null, battleManager, true, false);
                 preparContext.SetDebugContext(context.DebugContext);
                 foreach (var playEffect in triggeredEffect.effects)
                 {

@@ -331,7 +331,7 @@ namespace EVROLIN.Navigation
 		}
 		public readonly float ComputeManhatanDistanceFromOtherCell(
 			GridNode cell,
-			DistanceUnit unit,
+			DistanceUnit unit = DistanceUnit.Cells,
 			bool goingDownHillIsFree = false)
 		{
 			return parentGrid.grid.ComputeManhatanDistance(this.gridNode, cell, unit, goingDownHillIsFree);

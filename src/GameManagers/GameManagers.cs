@@ -1,3 +1,5 @@
+// Callers in other namespaces (GameUI, CardEngine, ...) name GameManagers without importing EVROLIN.
+global using GameManagers = EVROLIN.GameManagers;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

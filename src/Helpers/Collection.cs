@@ -12,7 +12,7 @@ namespace Helpers
         }
 
         // Every ordering of the items (Heap's algorithm).
-        public static IEnumerable<List<T>> Permutate<T>(IList<T> items)
+        public static IEnumerable<List<T>> Permutate<T>(this IList<T> items)
         {
             var current = new List<T>(items);
             var counters = new int[current.Count];

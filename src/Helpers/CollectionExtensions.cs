@@ -17,5 +17,7 @@ namespace Helpers
             }
             return withBrackets ? $"[{builder}]" : builder.ToString();
         }
+
+        public static void Shuffle<T>(this IList<T> list, System.Random random = null) => Collection.Shuffle(list, random);
     }
 }

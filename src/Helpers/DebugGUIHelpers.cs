@@ -6,8 +6,13 @@ namespace EVROLIN.DebugGUI
     // Small GUILayout building blocks used by the debug GUI windows.
     public static class Helpers
     {
-        public static void LabelField(string label, object value)
+        public static void LabelField<T>(string label, T value)
         {
+            if (value is IEnumerable<string> values && value is not string)
+            {
+                LabelField(label, values);
+                return;
+            }
             GUILayout.BeginHorizontal();
             GUILayout.Label($"{label}:");
             GUILayout.FlexibleSpace();

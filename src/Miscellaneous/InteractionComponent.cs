@@ -241,8 +241,8 @@ namespace EVROLIN.GPE
 
                             if (pathEntry.character.TryGetComponent<LocomotionComponent>(out LocomotionComponent locoComp))
                             {
-                                locoComp.FollowPath(pathEntry.path, skipAnimation: false,
-                                    onComplete: () => { OnDestinationReach(pathEntry.character.gameObject); });
+                                locoComp.FollowPath(pathEntry.path, forceRun: false,
+                                    onDestinationReached: () => { OnDestinationReach(pathEntry.character.gameObject); });
                             }
 
                             charaIndex++;

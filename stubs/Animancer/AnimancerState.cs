@@ -111,7 +111,7 @@ namespace Animancer
         void Apply(AnimancerState state);
     }
 
-    /// <summary>Common fields of the transitions; length stands in for the clip's length (default 1 s).</summary>
+    /// <summary>Common fields of the transitions; length is the state's length when no clip gives one (default 1 s).</summary>
     [Serializable]
     public abstract class Transition<TState> : ITransition where TState : AnimancerState
     {
@@ -145,7 +145,8 @@ namespace Animancer
 
         public AnimationClip Clip { get => clip; set => clip = value; }
 
-        public override AnimancerState CreateState() => new AnimancerState(Length);
+        /// <summary>A state as long as the clip, or as the transition's length without a clip.</summary>
+        public override AnimancerState CreateState() => new AnimancerState(clip != null ? clip.length : Length);
     }
 
     [Serializable]

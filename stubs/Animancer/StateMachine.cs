@@ -25,8 +25,15 @@ namespace Animancer.FSM
             currentState?.OnEnterState();
         }
 
-        public bool CanSetState(TState state) =>
-            (currentState == null || currentState.CanExitState) && (state == null || state.CanEnterState);
+        public bool CanSetState(TState state)
+        {
+            var (previous, next) = StateChange<TState>.Begin(currentState, state);
+            try
+            {
+                return (currentState == null || currentState.CanExitState) && (state == null || state.CanEnterState);
+            }
+            finally { StateChange<TState>.End(previous, next); }
+        }
 
         /// <summary>Enters the state if it is not current already and both states allow it.</summary>
         public bool TrySetState(TState state) => currentState == state || TryResetState(state);
@@ -41,9 +48,35 @@ namespace Animancer.FSM
 
         public void ForceSetState(TState state)
         {
-            currentState?.OnExitState();
-            currentState = state;
-            state?.OnEnterState();
+            var (previous, next) = StateChange<TState>.Begin(currentState, state);
+            try
+            {
+                currentState?.OnExitState();
+                currentState = state;
+                state?.OnEnterState();
+            }
+            finally { StateChange<TState>.End(previous, next); }
+        }
+    }
+
+    /// <summary>The change being checked or made by a state machine (null outside of one); nested changes restore the outer one.</summary>
+    public static class StateChange<TState> where TState : class, IState
+    {
+        public static TState PreviousState { get; private set; }
+        public static TState NextState { get; private set; }
+
+        internal static (TState, TState) Begin(TState previous, TState next)
+        {
+            var outer = (PreviousState, NextState);
+            PreviousState = previous;
+            NextState = next;
+            return outer;
+        }
+
+        internal static void End(TState previous, TState next)
+        {
+            PreviousState = previous;
+            NextState = next;
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for Damage Numbers Pro (DamageNumbersPro): a popup number; Spawn clones the prefab at a position and keeps its number and texts.
+// Stand-in for Damage Numbers Pro (DamageNumbersPro): a popup number; Spawn clones the prefab at a position, keeps its number and texts, and the clone is destroyed after its lifetime.
 using UnityEngine;
 
 namespace DamageNumbersPro
@@ -11,10 +11,13 @@ namespace DamageNumbersPro
         public string leftText = "";
         public bool enableRightText;
         public string rightText = "";
+        [SerializeField] private float lifetime = 2f;
 
         public DamageNumber Spawn(Vector3 newPosition)
         {
-            return Instantiate(this, newPosition, Quaternion.identity);
+            var spawned = Instantiate(this, newPosition, Quaternion.identity);
+            Destroy(spawned.gameObject, lifetime);
+            return spawned;
         }
 
         public DamageNumber Spawn(Vector3 newPosition, float newNumber)

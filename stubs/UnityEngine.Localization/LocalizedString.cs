@@ -174,8 +174,6 @@ namespace UnityEngine.Localization
 
         object IVariable.GetSourceValue() => GetLocalizedString();
 
-        public override string ToString() => GetLocalizedString();
-
         // Persistent variables: the dictionary of named values that smart placeholders resolve against.
         VariableNameValuePair Find(string key) => m_LocalVariables.Find(p => p.name == key);
 

@@ -34,7 +34,6 @@ namespace UnityEngine.Localization.SmartFormat.PersistentVariables
         }
 
         public object GetSourceValue() => m_Value;
-        public override string ToString() => m_Value?.ToString();
     }
 
     [Serializable] public class IntVariable : Variable<int> { }

@@ -49,7 +49,7 @@ namespace UnityEngine
             set => aspectOverride = value;
         }
 
-        // Half extents of the view at distance 1 (perspective) or absolute (orthographic).
+        // Half extents of the view at that distance (perspective) or at any distance (orthographic).
         Vector2 HalfExtents(float distance)
         {
             float halfHeight = orthographic ? orthographicSize : distance * Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);

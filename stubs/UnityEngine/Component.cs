@@ -19,8 +19,10 @@ namespace UnityEngine
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public bool TryGetComponent(Type type, out Component component) => gameObject.TryGetComponent(type, out component);
-        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
     }
 
@@ -48,6 +50,13 @@ namespace UnityEngine
     {
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
         internal readonly List<PlayerLoopRunner.Invocation> invocations = new List<PlayerLoopRunner.Invocation>();
+        private System.Threading.CancellationTokenSource destroyTokenSource;
+
+        /// <summary>Cancelled when the behaviour is destroyed.</summary>
+        public System.Threading.CancellationToken destroyCancellationToken => (destroyTokenSource ??= new System.Threading.CancellationTokenSource()).Token;
+        public bool didAwake => awoken;
+        public bool didStart => started;
+        internal void CancelDestroyToken() => destroyTokenSource?.Cancel();
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {

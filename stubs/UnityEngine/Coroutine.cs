@@ -143,5 +143,11 @@ namespace UnityEngine
     {
         public Object[] Result { get; }
         internal AsyncInstantiateOperation(Object[] result) => Result = result;
+
+        /// <summary>The instances are made at once here: cancelling destroys them.</summary>
+        public void Cancel()
+        {
+            foreach (var o in Result) Object.Destroy(o);
+        }
     }
 }

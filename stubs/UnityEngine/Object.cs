@@ -18,6 +18,7 @@ namespace UnityEngine
         public virtual string name { get => objectName ?? ""; set => objectName = value; }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => instanceId != 0 ? instanceId : instanceId = System.Threading.Interlocked.Decrement(ref nextId);
+        public int GetEntityId() => GetInstanceID();
         public override int GetHashCode() => GetInstanceID();
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override string ToString() => $"{name} ({GetType().FullName})";

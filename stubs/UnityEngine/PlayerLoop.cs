@@ -25,7 +25,7 @@ namespace UnityEngine
             internal Invocation(string method, float time, float repeat) { this.method = method; this.time = time; this.repeat = repeat; }
         }
 
-        /// <summary>Runs one frame: Start of new behaviours, Update, OnUpdate, Invoke, coroutines, LateUpdate, OnLateUpdate, onBeforeRender, end-of-frame coroutines, destroys.</summary>
+        /// <summary>Runs one frame: Start of new behaviours, Update, OnUpdate, Invoke, coroutines, LateUpdate, OnLateUpdate, onBeforeRender, OnGUI (GUI.Record holds what it drew), end-of-frame coroutines, destroys.</summary>
         public static void RunFrame()
         {
             Time.Advance();
@@ -49,6 +49,8 @@ namespace UnityEngine
             Call(snapshot, "LateUpdate");
             RaiseLateUpdate();
             Application.RaiseBeforeRender();
+            GUI.ClearRecord();
+            Call(snapshot, "OnGUI");
             foreach (var c in coroutines.ToArray())
                 if (!c.finished && c.wait is WaitForEndOfFrame) c.Step();
             coroutines.RemoveAll(c => c.finished);
@@ -214,6 +216,7 @@ namespace UnityEngine
 
         private static void CallOnDestroy(Component c)
         {
+            (c as MonoBehaviour)?.CancelDestroyToken();
             if (c is not Behaviour b || !b.awoken || b.destroyed) return;
             var m = Messages.FindNoArg(b.GetType(), "OnDestroy");
             if (m != null) Messages.Call(b, m);

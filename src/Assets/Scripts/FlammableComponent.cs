@@ -78,7 +78,7 @@ namespace EVROLIN
             if (TryGetComponent(out NavigationAnchorComponentBase navigationAnchor))
             {
                 GameManagers.GetManager<DamagePropagationManager>().PropagateDamage(
-                    new CardEngine.Target(navigationAnchor.CurrentCell), new DamageContext(0, null, null, DamageType.Fire)).Forget();
+                    new CardEngine.Target(navigationAnchor.CurrentCell), new DamageContext(0, null, null, DamageType.Fire), null, null).Forget();
             }
         }
 

@@ -12,8 +12,8 @@ namespace EVROLIN
 
         public void DrawDebugGUI()
         {
-            Helpers.LabelField("Life", $"{Life}/{MaxLife}");
-            Helpers.LabelField("Armor", Armor);
+            DebugGUI.Helpers.LabelField("Life", $"{Life}/{MaxLife}");
+            DebugGUI.Helpers.LabelField("Armor", Armor);
             if (GUILayout.Button("Heal"))
             {
                 Heal();

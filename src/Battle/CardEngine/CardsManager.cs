@@ -351,7 +351,7 @@ namespace CardEngine
                     case CardDestination.Hand:
                         if (IsHandFull()) 
                         { 
-                            newCardStack.Add(cardObject, discardPile, moveAnimation, 0, epsilon: 1f); 
+                            newCardStack.Add(cardObject, discardPile, moveAnimation, 0, delay: 1f); 
                         } 
                         else 
                         {

@@ -69,7 +69,7 @@ namespace CardEngine.CardEffect
         protected override async UniTask OnApplyEffect(CardEffectContext effectContext, PreviewContext previewContext,
             System.Threading.CancellationToken cancellationToken)
         {
-            effectRange.PrepareSmartStringArgs(effectContext);
+            effectRange.PrepareSmartStringArgs(effectContext, previewContext);
             
             using (ListPool<Target>.Get(out List<Target> targetsInRange))
             {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
 using ExpressionEngine;
-using Helpers.NotNullable;
 using CardEngine.Debugging;
 using EVROLIN;
 using EVROLIN.GameUI;

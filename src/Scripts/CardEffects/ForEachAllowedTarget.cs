@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Cysharp.Threading.Tasks;
 using ExpressionEngine;
-using Helpers.NotNullable;
 using CardEngine.Debugging;
 using EVROLIN;
 using UnityEngine;
@@ -49,7 +48,7 @@ namespace CardEngine.CardEffect
         {
             if (!effectApplied || !context.HasTargets())
             {
-                context.AddAdditionalExpressionVariables<ICharacter>(CurrentCharacterVariableName);
+                context.AddAdditionalExpressionVariables<ICharacter>(CurrentCharacterVariableName, null);
                 foreach (CardEffectBase cardEffect in this.effects)
                 {
                     cardEffect.OnPrepareSmartString(context, previewContext, effectApplied);

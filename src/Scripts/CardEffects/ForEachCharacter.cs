@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
 using ExpressionEngine;
-using Helpers.NotNullable;
 using CardEngine.Debugging;
 using EVROLIN;
 using UnityEngine;
@@ -58,7 +57,7 @@ namespace CardEngine.CardEffect
         {
             if (!effectApplied)
             {
-                context.AddAdditionalExpressionVariables<ICharacter>(CurrentCharacterVariableName);
+                context.AddAdditionalExpressionVariables<ICharacter>(CurrentCharacterVariableName, null);
                 foreach (CardEffectBase cardEffect in this.effects)
                 {
                     cardEffect.OnPrepareSmartString(context, previewContext, effectApplied);

@@ -1,7 +1,6 @@
 using System;
 using Cysharp.Threading.Tasks;
 using ExpressionEngine;
-using Helpers.NotNullable;
 using CardEngine.Debugging;
 using EVROLIN;
 using UnityEngine;
@@ -35,7 +34,7 @@ namespace CardEngine.CardEffect
             }
             else if (previewContext != null)
             {
-                effectContext.AddAdditionalExpressionVariables<ICharacter>(CurrentCharacterVariableName);
+                effectContext.AddAdditionalExpressionVariables<ICharacter>(CurrentCharacterVariableName, null);
                 CardEffectContext singleTargetEffectContext = effectContext.CloneWithSingleTarget(null);
                 foreach (CardEffectBase cardEffect in this.effects)
                 {
@@ -49,7 +48,7 @@ namespace CardEngine.CardEffect
         {
             if (!effectApplied || !context.HasTargets())
             {
-                context.AddAdditionalExpressionVariables<ICharacter>(CurrentCharacterVariableName);
+                context.AddAdditionalExpressionVariables<ICharacter>(CurrentCharacterVariableName, null);
                 foreach (CardEffectBase cardEffect in this.effects)
                 {
                     cardEffect.OnPrepareSmartString(context, previewContext, effectApplied);

@@ -198,6 +198,7 @@ public class PreviewCharacter : MonoBehaviour, ICharacter, IAttributesProvider, 
     public IWeapon RightHandWeapon => rightHandWeapon;
 
     public CardEffectDebugger CardEffectDebugger => null;
+    public AnimationFsm.AnimationStateMachineControllerBase FsmController => null;
 
     public bool MatchFilter(CharacterFilter filter, MatchingPolicy matchingPolicy = MatchingPolicy.Any)
     {
@@ -303,6 +304,10 @@ public class PreviewCharacter : MonoBehaviour, ICharacter, IAttributesProvider, 
             var attributesComponent = rightHandWeapon.AttributesComponent as PreviewAttributesComponent;
             attributesComponent?.ClearPreviewModifiers();
         }
+    }
+
+    public void OnTargetedByCard(CardLogic card)
+    {
     }
 
     public void OnPositionChangedByCard()

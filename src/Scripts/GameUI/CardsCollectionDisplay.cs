@@ -34,7 +34,7 @@ namespace GameUI
         [SerializeField] private Toggle hammerCardsFilterToggle;
 
         private GameObject cardInstanceRoot;
-        private GlobalSaveData globalSaveData;
+        private EVROLIN.Save.GlobalSaveData globalSaveData;
         private LocalizeStringEvent commandCardsHeaderText;
         private LocalizeStringEvent mantraCardsHeaderText;
         private LocalizeStringEvent heroCardsHeaderText;
@@ -56,7 +56,7 @@ namespace GameUI
         void Start()
         {
             if (ES3.KeyExists("GlobalSaveData"))
-                globalSaveData = ES3.Load<GlobalSaveData>("GlobalSaveData");
+                globalSaveData = ES3.Load<EVROLIN.Save.GlobalSaveData>("GlobalSaveData");
             undiscoveredCardsFilterToggle.isOn = false;
             undiscoveredCardsFilterToggle.gameObject.SetActive(EVROLIN.Save.SaveDataSingleton<EVROLIN.Save.GameSettings>
                 .ActiveSave.cheats.cheatsActive);

@@ -155,7 +155,7 @@ namespace EVROLIN.Camera {
 		}
 
 		private void OnEnterCardTarget(CardLogic cardLogic) {
-			if (cardLogic.CardDescriptor.CardTarget.GetTargetType() == CardTarget.TargetType.TargetSelection && cardLogic.CardDescriptor.CardTarget.IsAllBoardTarget() && cameraModeAllBardCardTarget) {
+			if (cardLogic.CardDescriptor.CardTarget.GetTargetType() == CardEngine.CardTarget.TargetType.TargetSelection && cardLogic.CardDescriptor.CardTarget.IsAllBoardTarget() && cameraModeAllBardCardTarget) {
 				cardTargetCameraModeId = PushCameraMode(cameraModeAllBardCardTarget);
 			} else {
 				cardTargetCameraModeId = PushCameraMode(cameraModeCardTarget);
@@ -222,11 +222,11 @@ namespace EVROLIN.Camera {
 		}
 
 		public void DrawDebugGUI() {
-			Helpers.LabelField(cameraModeGroup, cameraController.GetCurrentCameraMode() ? cameraController.GetCurrentCameraMode().name : null);
+			DebugGUI.Helpers.LabelField(cameraModeGroup, cameraController.GetCurrentCameraMode() ? cameraController.GetCurrentCameraMode().name : null);
 			GUILayout.Label("Camera Mode Stack");
 			for (int i = cameraModeStack.Count - 1; i >= 0; i--) {
 				GUILayout.BeginHorizontal();
-				Helpers.BulletPoint(cameraModeStack[i].cameraMode.name);
+				DebugGUI.Helpers.BulletPoint(cameraModeStack[i].cameraMode.name);
 				if (GUILayout.Button("Remove", GUILayout.Width(100))) {
 					RemoveCameraMode(cameraModeStack[i].id);
 				}

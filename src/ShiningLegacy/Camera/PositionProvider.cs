@@ -163,7 +163,7 @@ namespace EVROLIN.Camera {
 				if (battleManager.CardsManager.CardBeingDragged != null) {
 					if (battleManager.CardsManager.CardBeingDragged.ComputeDragYOffset() > float.Epsilon) {
 						CardInstance card = battleManager.CardsManager.CardBeingDragged.CardInstance;
-						if (card.CardDescriptor.CardTarget.GetTargetType() == CardTarget.TargetType.TargetSelection) {
+						if (card.CardDescriptor.CardTarget.GetTargetType() == CardEngine.CardTarget.TargetType.TargetSelection) {
 							CharactersManager charactersManager = GameManagers.GetManager<CharactersManager>();
 							Hero hero = charactersManager.GetCurrentSelection() as Hero;
 							if (hero != null) {

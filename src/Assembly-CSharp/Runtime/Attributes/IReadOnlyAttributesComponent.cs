@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Events;
 
 namespace GameplayAttributes
 {
@@ -25,5 +26,9 @@ namespace GameplayAttributes
         string GetCurrentValueAsString(AttributeDescriptor attribute);
 
         ModifierReference FindModifierReference(ModifierID modifierID);
+
+        // Components whose values never change (previews) raise no change: they keep these empty defaults.
+        void AddCurrentValueChangedListener(AttributeDescriptor attribute, UnityAction<AttributeDescriptor> listener) { }
+        void RemoveCurrentValueChangedListener(AttributeDescriptor attribute, UnityAction<AttributeDescriptor> listener) { }
     }
 }

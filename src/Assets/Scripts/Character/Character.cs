@@ -6,8 +6,6 @@ using System.Linq;
 using Battle;
 using CardEngine;
 using CardEngine.CardEffect;
-using CardEngine.CardEffect.Conditions;
-using CardEngine.CardEffect.Duration;
 using CardEngine.CardEffect.Triggers;
 using CardEngine.Debugging;
 using Dino.LocalizationKeyGenerator;
@@ -25,7 +23,6 @@ using EVROLIN.GameUI;
 using EVROLIN.Navigation;
 using EVROLIN.WorldMap;
 using AnimationFsm;
-using Attribute = GameplayAttributes.Attribute;
 using System.Security;
 using System.Threading;
 using UnityEngine.SceneManagement;
@@ -473,7 +470,7 @@ namespace EVROLIN
 			if (locomotionComponent) {
 
 				if (locomotionComponent.CurrentLocomotionStyle == LocomotionStyle.Teleport) {
-					var closestCell = this.FindClosestUnblockedNeighboor (destinationAnchor.CurrentCell);
+					var closestCell = ((ICharacter) this).FindClosestUnblockedNeighboor (destinationAnchor.CurrentCell);
 
 					var path1 = new List<NavigationNode> { navigationAnchor.CurrentCell, destinationAnchor.CurrentCell };
 					var direction = (destinationAnchor.CurrentCell.GetPosition () - path1[^1].GetPosition ());
@@ -537,7 +534,7 @@ namespace EVROLIN
 						           bleedingValue,
 						           null,
 						           null,
-						           DamageType.Bleeding), bleedingValue, isDeath: LifeComponent.IsDead ());
+						           DamageType.Bleeding), bleedingValue, isLethal: LifeComponent.IsDead ());
 				await battleManager.ApplyTriggeredEffects (triggerData, cancellationToken: cancellationToken);
 				TriggerPool.Release (triggerData);
 				
@@ -607,6 +604,7 @@ namespace EVROLIN
 
 		public virtual IWeapon LeftHandWeapon => null;
 		public virtual IWeapon RightHandWeapon => null;
+		public virtual List<MonsterCardDescriptor> GetActionList () => new List<MonsterCardDescriptor> ();
 
 		#endregion
 
@@ -692,12 +690,12 @@ namespace EVROLIN
 		public virtual void DrawDebugGUI ()
 		{
 			GUILayout.Label ("Animation: ");
-			Helpers.BeginIndent ();
-			Helpers.LabelField ("Macro State", $"{fsmController.GetCurrentMacroState ()}");
-			Helpers.LabelField ("State", fsmController.StateMachine.CurrentState);
-			Helpers.LabelField ("Is Jumping", $"{fsmController.IsInJumpingState ()}");
-			Helpers.LabelField ("Is Playing Action", $"{fsmController.IsPlayingAction ()}");
-			Helpers.EndIndent ();
+			DebugGUI.Helpers.BeginIndent ();
+			DebugGUI.Helpers.LabelField ("Macro State", $"{fsmController.GetCurrentMacroState ()}");
+			DebugGUI.Helpers.LabelField ("State", fsmController.StateMachine.CurrentState);
+			DebugGUI.Helpers.LabelField ("Is Jumping", $"{fsmController.IsInJumpingState ()}");
+			DebugGUI.Helpers.LabelField ("Is Playing Action", $"{fsmController.IsPlayingAction ()}");
+			DebugGUI.Helpers.EndIndent ();
 		}
 
 		#endregion

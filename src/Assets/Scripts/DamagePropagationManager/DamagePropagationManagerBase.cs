@@ -167,7 +167,7 @@ namespace EVROLIN
         {
             bool ignitedSomething = false;
 
-            using (var pool = CollectionPool<List<FlammableComponentBase>, Battle.FlammableComponentBase>.Get(out List<FlammableComponentBase> flammables))
+            using (var pool = CollectionPool<List<FlammableComponentBase>, FlammableComponentBase>.Get(out List<FlammableComponentBase> flammables))
             {
                 navigationNode.FindAnchorsWithComponent(flammables);
 
@@ -332,7 +332,7 @@ namespace EVROLIN
                             {
                                 if (node.IsValid())
                                 {
-                                    var flammables = node.FindAnchorsWithComponent<Battle.FlammableComponentBase>();
+                                    var flammables = node.FindAnchorsWithComponent<FlammableComponentBase>();
                                     foreach (var flammable in flammables)
                                     {
                                         if (flammable != null && flammable.IsIdle)
@@ -355,7 +355,7 @@ namespace EVROLIN
                                 currentNode.GetUnderlyingCells(currentUnderlying);
                                 foreach (var node in currentUnderlying)
                                 {
-                                    var flammables = node.FindAnchorsWithComponent<Battle.FlammableComponentBase>();
+                                    var flammables = node.FindAnchorsWithComponent<FlammableComponentBase>();
                                     foreach (var flammable in flammables)
                                     {
                                         if (flammable != null)
@@ -395,7 +395,7 @@ namespace EVROLIN
                                         {
                                             if (node.IsValid())
                                             {
-                                                var flammables = node.FindAnchorsWithComponent<Battle.FlammableComponentBase>();
+                                                var flammables = node.FindAnchorsWithComponent<FlammableComponentBase>();
                                                 foreach (var flammable in flammables)
                                                 {
                                                     if (flammable != null && flammable.IsIdle)

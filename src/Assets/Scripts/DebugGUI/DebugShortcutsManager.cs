@@ -10,7 +10,6 @@ using EVROLIN.Progression;
 using EVROLIN.Save;
 using EVROLIN.WorldMap;
 
-using Utils = SL.Utilities.Utils;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.EventSystems;

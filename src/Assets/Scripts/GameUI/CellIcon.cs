@@ -22,7 +22,7 @@ namespace EVROLIN.GameUI
 
         public bool MatchHandConstraint(HeroWeapon weapon)
         {
-            return weapon.hand == HeroWeapon.Hand.Default  || // Unspecified.
+            return weapon.hand == HeroWeapon.Hand.Any  || // Unspecified.
                    hand == weapon.hand;
         }
 

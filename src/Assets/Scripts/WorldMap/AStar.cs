@@ -153,6 +153,11 @@ namespace EVROLIN.Navigation
             }
         }
 
+        public void IgnoreAnchors(IList<NavigationAnchorComponentBase> anchors)
+        {
+            anchorsToIgnore.AddToCompositeList(anchors);
+        }
+
         public void IgnoreStartNodeBlockingAnchors(GridNodeID startingNodeId)
         {
             blockingAnchorsOnStartingNode.Clear();

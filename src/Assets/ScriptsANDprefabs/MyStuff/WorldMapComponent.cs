@@ -1245,7 +1245,7 @@ namespace EVROLIN.WorldMap
                 Sector defaultSector = GetSector(defaultSectorCoordinates);
                 foreach (var type in landmarkTypes)
                 {
-                    if (type.noLandmarkOnFirstSector && type.spawnPolicy == LandmarkSpawnPolicy.AllPossible)
+                    if (type.noLandmarkOnFirstSector && type.spawnPolicy == LandmarkType.SpawnPolicy.Auto)
                     {
                         defaultSector.SetDistanceFromLandmark(type, 0);
                     }

@@ -66,7 +66,7 @@ namespace GameUI
 
             if (newDisplay.Owner != null)
             {
-                this.inventoryManager.RemoveWeapon(weapon);
+                this.inventoryManager.RemoveWeapon(weapon, false);
                 newDisplay.Owner.EquipWeapon(weapon.hand, weapon, Hero.UnequipPolicy.ReturnToInventory, false);
             }
         }

@@ -107,7 +107,7 @@ namespace GameUI
         private void OnWeaponChangeDisplay(HeroWeapon weapon, EVROLIN.GameUI.WeaponDisplay previousDisplay, EVROLIN.GameUI.WeaponDisplay newDisplay)
         {
             if (weapon.Owner != null)
-                weapon.HeroOwner.UnEquipWeapon(weapon, newDisplay.Owner ? Hero.UnequipPolicy.ReturnToInventory : Hero.UnequipPolicy.DestroyToken);
+                weapon.HeroOwner.UnEquipWeapon(weapon, newDisplay.Owner ? Hero.UnequipPolicy.ReturnToInventory : Hero.UnequipPolicy.KeepAlive);
 
             if (newDisplay.Owner != null)
             {

@@ -402,7 +402,7 @@ namespace EVROLIN
                 if (TryGetComponent(out Character character))
                 {
                     if (character.LifeComponent.IsDead())
-                    { character.ActivateColliders(enable: true); }
+                    { character.ActivateColliders(activate: true); }
                     pushContext = CreatePushContext(pusher, character, pushForce, amountOfCells, true);
                     onStartMoving.Invoke(gameObject);
                 }
@@ -610,7 +610,7 @@ namespace EVROLIN
                     // ReSharper disable once Unity.NoNullPropagation
                     if (TryGetComponent(out Character character) && character.LifeComponent.IsDead())
                     {
-                        character.ActivateColliders(enable: false);
+                        character.ActivateColliders(activate: false);
                     }
                     onStopMoving.Invoke(gameObject);
                     pushContext = null;
@@ -1028,15 +1028,15 @@ namespace EVROLIN
             debugDraw = GUILayout.Toggle(debugDraw, "Debug Draw");
             debugDrawGrounded = GUILayout.Toggle(debugDrawGrounded, "Debug Draw Grounded");
             var speedFactor = !float.IsNaN(lastSpeedFactor) ? lastSpeedFactor.ToString("F2") : "N/A";
-            Helpers.LabelField("Speed Factor", speedFactor);
-            Helpers.LabelField("Is Jumping", isJumping);
-            Helpers.LabelField("Is Moving", IsMoving());
-            Helpers.BeginIndent(18);
-            Helpers.LabelField("Is Following Path", IsFollowingPath());
-            Helpers.LabelField("Is Being Pushed", IsBeingPushed());
-            Helpers.LabelField("Is Teleporting", IsTeleporting());
-            Helpers.LabelField("Snaping Destination", snapingDestination.IsValid() ? snapingDestination.ToString() : "N/A");
-            Helpers.EndIndent();
+            DebugGUI.Helpers.LabelField("Speed Factor", speedFactor);
+            DebugGUI.Helpers.LabelField("Is Jumping", isJumping);
+            DebugGUI.Helpers.LabelField("Is Moving", IsMoving());
+            DebugGUI.Helpers.BeginIndent(18);
+            DebugGUI.Helpers.LabelField("Is Following Path", IsFollowingPath());
+            DebugGUI.Helpers.LabelField("Is Being Pushed", IsBeingPushed());
+            DebugGUI.Helpers.LabelField("Is Teleporting", IsTeleporting());
+            DebugGUI.Helpers.LabelField("Snaping Destination", snapingDestination.IsValid() ? snapingDestination.ToString() : "N/A");
+            DebugGUI.Helpers.EndIndent();
         }
 
         public void RequestPauseOnCell(NavigationNode navigationNode)

@@ -80,7 +80,7 @@ namespace CardEngine
                 }
                 else
                 {
-                    if (cardUser is BattleManager)
+                    if (cardUser is CardUser.BattleManager)
                     {
                         return CardCategory.CommandCard;
                     }

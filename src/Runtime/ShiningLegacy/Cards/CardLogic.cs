@@ -191,7 +191,7 @@ namespace CardEngine
 
             if (shouldHighLight && !cardDisplay.IsPlayingEffect())
             {
-                cardDisplay.SetHighlightState(HasPotentialTargets() ? CardDisplay.HighLightState.Playable : CardDisplay.HighLightState.NoPotentialTargets);
+                cardDisplay.SetHighlightState(HasPotentialTargets() ? CardDisplay.HighLightState.Glowing : CardDisplay.HighLightState.Highlighted);
             }
             else
             {

@@ -143,7 +143,7 @@ namespace CardEngine.CardEffect
             if (effectContext.Weapon != null && effectContext.Weapon.AttributesComponent != null && (applyWeaponDamage == WeaponDamageType.WeaponDamage ||
                                                                       applyWeaponDamage == WeaponDamageType.MagicDamage))
             {
-                return ((IReadOnlyAttributesComponent)effectContext.Weapon.AttributesComponent).GetCurrentValue(EVROLIN.GlobalSettings.GameplayAttributes.weaponDamageType);
+                return ((IReadOnlyAttributesComponent)effectContext.Weapon.AttributesComponent).GetCurrentValue(GlobalSettings.GameplayAttributes.weaponDamageType);
             }
 
             return DamageType.None;
@@ -174,7 +174,7 @@ namespace CardEngine.CardEffect
                     damageType |= DamageType.Weapon;
                     if( bowDamage)
                     {
-                        var loadedArrow = ((IReadOnlyAttributesComponent)effectContext.Weapon.AttributesComponent).GetCurrentValue(EVROLIN.GlobalSettings.GameplayAttributes.loadedArrow);
+                        var loadedArrow = ((IReadOnlyAttributesComponent)effectContext.Weapon.AttributesComponent).GetCurrentValue(GlobalSettings.GameplayAttributes.loadedArrow);
                         if( loadedArrow != null)
                         {
                             damageType |= loadedArrow.AdditionalDamageType;
@@ -390,7 +390,7 @@ namespace CardEngine.CardEffect
                 {
                     try
                     {
-                        newDamage = modifier.Apply(newDamage, effectContext, previewContext);
+                        newDamage = (int)modifier.Apply(newDamage, effectContext, previewContext, null);
                     }
                     catch (CardEffectContext.BlackBoardValueNotFoundException exBlackboard)
                     {
@@ -413,7 +413,7 @@ namespace CardEngine.CardEffect
             {
                 foreach (var modifier in targetDamageModifiers)
                 {
-                    newDamage = modifier.Apply(newDamage, effectContext, previewContext, target);
+                    newDamage = (int)modifier.Apply(newDamage, effectContext, previewContext, target);
                 }
             }
 
@@ -435,7 +435,7 @@ namespace CardEngine.CardEffect
             {
                 foreach (var modifier in postTargetDamageModifiers)
                 {
-                    newDamage = modifier.Apply(newDamage, effectContext, previewContext);
+                    newDamage = (int)modifier.Apply(newDamage, effectContext, previewContext, null);
                 }
             }
             return newDamage;
@@ -456,11 +456,11 @@ namespace CardEngine.CardEffect
 
         protected override void OnCollectHelpData(HelpDataCollection helpDatas)
         {
-            EVROLIN.GlobalSettings.HelpSettings.CollectDamageTypeHelpData(additionalDamageType, helpDatas);
+            GlobalSettings.HelpSettings.CollectDamageTypeHelpData(additionalDamageType, helpDatas);
             if (applyWeaponDamage == WeaponDamageType.WeaponDamage)
-                helpDatas.Add(EVROLIN.GlobalSettings.HelpSettings.weaponDamage);
+                helpDatas.Add(GlobalSettings.HelpSettings.weaponDamage);
             if (applyWeaponDamage == WeaponDamageType.MagicDamage)
-                helpDatas.Add(EVROLIN.GlobalSettings.HelpSettings.weaponMagicDamage);
+                helpDatas.Add(GlobalSettings.HelpSettings.weaponMagicDamage);
         }
     }
 }

@@ -111,7 +111,7 @@ public class DecksManager : MonoBehaviour, IDrawDebugGUI, ISaveInterface<DecksMa
         var cardInstanceId = CardInstanceId.Generate();
         var result = AddCardToDeck(deckID, card, cardType, cardInstanceId);
         if (result != null && cardType == CardInstanceType.PermanentCard)
-            GameManagers.TryGetManager<AnalyticsManager>()?.RecordCardAdded(result);
+            GameManagers.TryGetManager<EVROLIN.Analytics.AnalyticsManager>()?.RecordCardAdded(result);
         return result;
     }
     
@@ -203,7 +203,7 @@ public class DecksManager : MonoBehaviour, IDrawDebugGUI, ISaveInterface<DecksMa
         if (allCards.ContainsKey(cardInstanceId)) {
             var card = allCards[cardInstanceId];
             if (card.Type == CardInstanceType.PermanentCard)
-                GameManagers.TryGetManager<AnalyticsManager>()?.RecordCardRemoved(card);
+                GameManagers.TryGetManager<EVROLIN.Analytics.AnalyticsManager>()?.RecordCardRemoved(card);
             decks[card.DeckId].Remove(allCards[cardInstanceId]);
             if (decks[card.DeckId].Count == 0)
                 decks.Remove(card.DeckId);

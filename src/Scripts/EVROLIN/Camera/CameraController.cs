@@ -293,17 +293,17 @@ public class CameraController : MonoBehaviour
   public void DrawDebugGUI()
   {
     drawDebug = GUILayout.Toggle(drawDebug, "Draw Debug");
-    Helpers.LabelField("nearClipPlane", Camera.nearClipPlane);
-    Helpers.LabelField("farClipPlane", Camera.farClipPlane);
-    Helpers.LabelField("IsMoving", currentCameraContext != null && currentCameraContext.isMoving);
-    Helpers.LabelField("IsRotating", currentCameraContext != null && currentCameraContext.isRotating);
+    DebugGUI.Helpers.LabelField("nearClipPlane", Camera.nearClipPlane);
+    DebugGUI.Helpers.LabelField("farClipPlane", Camera.farClipPlane);
+    DebugGUI.Helpers.LabelField("IsMoving", currentCameraContext != null && currentCameraContext.isMoving);
+    DebugGUI.Helpers.LabelField("IsRotating", currentCameraContext != null && currentCameraContext.isRotating);
     if (currentCameraContext != null)
     {
-      Helpers.LabelField("UserRotation", currentCameraContext.targetUserRotation);
+      DebugGUI.Helpers.LabelField("UserRotation", currentCameraContext.targetUserRotation);
     }
     if (currentTransition != null)
     {
-      Helpers.LabelField("Camera Transition",
+      DebugGUI.Helpers.LabelField("Camera Transition",
                          new List<string>
                          {
                            currentTransition.from ? currentTransition.from.name : "null",

@@ -4,7 +4,6 @@ using GameUI;
 using EVROLIN.WorldMap;
 using UnityEngine;
 using Hero = global::Hero;
-using CharacterIconsManager = GameUI.CharacterIconsManager;
 using EVROLIN.Progression;
 using System.Collections.Generic;
 using EVROLIN.Save;

@@ -31,7 +31,7 @@ namespace EVROLIN.GPE
         private GameObject campFireOwner;
         private readonly List<Hero> campingHeroes = new List<Hero>();
         private WorldMapComponent worldMap;
-        private ProgressionManager progressionManager;
+        private Progression.ProgressionManager progressionManager;
         private CampFirePopup campFirePopupInstance;
         private bool showRecruitHeroPopup = false;
         private bool hasUseSomeHours = false;
@@ -42,7 +42,7 @@ namespace EVROLIN.GPE
             this.interactionComponent = GetComponent<InteractionComponent>();
             this.interactionComponent.onStartInteraction.AddListener(OnStartInteraction);
 
-            this.progressionManager = GameManagers.GetManager<ProgressionManager>();
+            this.progressionManager = GameManagers.GetManager<Progression.ProgressionManager>();
         }
 
 
@@ -98,7 +98,7 @@ namespace EVROLIN.GPE
         {
             if (this.interactionComponent)
             {
-                this.interactionComponent.CancelInteraction();
+                this.interactionComponent.CancelInteraction(null);
             }
             if (hasUseSomeHours == true)
             {

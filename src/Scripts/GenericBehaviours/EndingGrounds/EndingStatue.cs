@@ -36,7 +36,7 @@ namespace EVROLIN.GPE
             var popup = Popup.CreateAndOpen(this.statuePopupPrefab, new StatuePopup.Parameters());
             popup.onCloseOrCancel.AddListener(canceled =>
             {
-                interactionComponent.CancelInteraction();
+                interactionComponent.CancelInteraction(null);
             });
         }
     }

@@ -89,7 +89,7 @@ namespace EVROLIN
         public int ApplyDamage(DamageContext context)
         {
             int realDamage = context.damageValue;
-            if (attributesComponent!=null && attributesComponent.TryGetCurrentValue(GlobalSettings.GameplayAttributes.blockDamage, out bool blockDamage) && blockDamage)
+            if (attributesComponent!=null && attributesComponent.TryGetCurrentValue(GlobalSettings.GameplayAttributes.blockDamage, false))
             {
                 return 0;
             }

@@ -64,7 +64,7 @@ namespace EVROLIN
                         currentTimestamp = evt.Timestamp;
                     }
 
-                    if (evt.Type == PropagationEventType.Ignite)
+                    if (evt.Type == PropagationEventType.FireIgnite)
                     {
                         if (IgniteFlammablesOnCell(evt.TargetNode, effectContext))
                         {

@@ -133,9 +133,11 @@ namespace EVROLIN.Navigation
             int maxDist = -1,
             bool ignoreBlockingAnchors = false,
             List<NavigationAnchorComponentBase> anchorsToIgnore = null,
-            List<NavigationNode> searchSpace = null)
+            List<NavigationNode> searchSpace = null,
+            List<NavigationAnchorComponentBase> agents = null)
         {
             aStar.Initialize(allowedCellFlags, searchSpace, anchorsToIgnore, ignoreBlockingAnchors);
+            aStar.IgnoreAnchors(agents);
 
             aStar.IgnoreStartNodeBlockingAnchors(startCell.GridNodeID);
             if (aStar.IsPartOfTheSearchSpace(startCell))
@@ -205,7 +207,9 @@ namespace EVROLIN.Navigation
             List<NavigationNode> searchSpace = null,
             List<NavigationAnchorComponentBase> anchorsToIgnore = null,
             bool ignoreBlockingAnchors = false,
-            int maxDist = -1)
+            int maxDist = -1,
+            List<NavigationAnchorComponentBase> agents = null,
+            bool partialPathUntilDestination = false)
         {
             if (startCell == endCell)
             {
@@ -214,8 +218,16 @@ namespace EVROLIN.Navigation
                 return path;
             }
             aStar.Initialize(allowedCellFlags, searchSpace, anchorsToIgnore, ignoreBlockingAnchors);
+            aStar.IgnoreAnchors(agents);
 
             aStar.IgnoreStartNodeBlockingAnchors(startCell.GridNodeID);
+            if (partialPathUntilDestination)
+            {
+                // the destination may be occupied: the path reaches it, the caller trims the occupied end
+                var destinationAnchors = new List<NavigationAnchorComponentBase>();
+                endCell.CollectBlockingAnchors(destinationAnchors);
+                aStar.IgnoreAnchors(destinationAnchors);
+            }
 
             if (aStar.IsPartOfTheSearchSpace(startCell) && aStar.IsPartOfTheSearchSpace(endCell))
             {
@@ -634,7 +646,7 @@ namespace EVROLIN.Navigation
             return new NavigationNode(rtGrid, node);
         }
 
-        public NavigationNode FindClosestNodeFromPosition(Vector3 pos, NavigationContext navigationContext, bool excludeBlockingAnchors)
+        public NavigationNode FindClosestNodeFromPosition(Vector3 pos, NavigationContext navigationContext, bool excludeBlockingAnchors = true)
         {
             var node = navigationGrid.FindClosestNodeFromPosition(
                 transform.InverseTransformPoint(pos), 

@@ -9,7 +9,7 @@ namespace EVROLIN.WorldMap
         public bool MatchConstraints(WorldMapComponent worldMap, TypedCoordinates<TileCoordinates> candidateCoordinates)
         {
             var weapon = GetComponent<HeroWeapon>();
-            if (weapon.WeaponTier == WeaponTier.NONE)
+            if (weapon.WeaponTier == Progression.ProgressionTier.None)
                 return dispatchWeaponWithNoTier;
             
             var chestTier = worldMap.GetProgressionTier(candidateCoordinates);

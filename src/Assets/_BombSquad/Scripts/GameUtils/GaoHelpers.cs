@@ -14,7 +14,7 @@ namespace EVROLIN
                 Object.Destroy(gao);
         }
 
-        public static void DestroyGao(Component component, bool immediate = false)
+        public static void DestroyGao(this Component component, bool immediate = false)
         {
             if (component != null)
                 DestroyGao(component.gameObject, immediate);
@@ -30,9 +30,22 @@ namespace EVROLIN
             return gao;
         }
 
-        public static T InstantiateGaoFromPool<T>(T prefab) where T : Component
+        /// <summary>Instantiates the prefab inactive under the parent; the caller activates it once set up.</summary>
+        public static T InstantiateDisabled<T>(this T prefab, Transform parent) where T : Component
         {
-            return GameManagers.GetManager<PrefabPools>().GetFromPool(prefab);
+            bool wasActive = prefab.gameObject.activeSelf;
+            prefab.gameObject.SetActive(false);
+            var instance = Object.Instantiate(prefab, parent);
+            prefab.gameObject.SetActive(wasActive);
+            return instance;
+        }
+
+        public static T InstantiateGaoFromPool<T>(this T prefab, Transform parent = null) where T : Component
+        {
+            var instance = GameManagers.GetManager<PrefabPools>().GetFromPool(prefab);
+            if (instance != null && parent != null)
+                instance.transform.SetParent(parent, false);
+            return instance;
         }
 
         public static Transform FindNearestCommonParent(Transform a, Transform b)

@@ -264,8 +264,8 @@ public class PrefabPools : MonoBehaviour, IPrefabPools, IDrawDebugGUI
     {
         int numberOfActivePools = 0;
         int totalGaoInPools = 0;
-        Helpers.LabelField<int>("Active Pool Count", numberOfActivePools);
-        Helpers.LabelField<int>("Total Gao in pools", totalGaoInPools);
+        EVROLIN.DebugGUI.Helpers.LabelField<int>("Active Pool Count", numberOfActivePools);
+        EVROLIN.DebugGUI.Helpers.LabelField<int>("Total Gao in pools", totalGaoInPools);
         DisplayDeadPools();
         if (GUILayout.Button("Release all pools"))
         {
@@ -332,7 +332,7 @@ public class PrefabPools : MonoBehaviour, IPrefabPools, IDrawDebugGUI
         if (deadPools.Count > 0)
         {
             GUILayout.Label("Dead pools");
-            Helpers.BeginIndent();
+            EVROLIN.DebugGUI.Helpers.BeginIndent();
             var displayCount = Mathf.Min(10, deadPools.Count);
             for (int i = 0; i < displayCount; i++)
             {
@@ -340,10 +340,10 @@ public class PrefabPools : MonoBehaviour, IPrefabPools, IDrawDebugGUI
                 var key = pool.Key.name ?? "[Unnamed Pool]";
                 string durationLabel = pool.Value.LastAccessSince > 59f ? $"{(pool.Value.LastAccessSince / 60f):F0}min" : $"{pool.Value.LastAccessSince:F0}s";
                 
-                Helpers.LabelField<string>($"{key} ({pool.Value.pool.CountInactive} gaos)", durationLabel ?? "");
+                EVROLIN.DebugGUI.Helpers.LabelField<string>($"{key} ({pool.Value.pool.CountInactive} gaos)", durationLabel ?? "");
             }
 
-            Helpers.EndIndent();
+            EVROLIN.DebugGUI.Helpers.EndIndent();
             if (GUILayout.Button("Release dead pools"))
             {
                 for (int i = 0; i < displayCount; i++)

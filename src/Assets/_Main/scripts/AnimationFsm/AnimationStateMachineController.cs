@@ -69,7 +69,7 @@ namespace AnimationFsm
                 instantiatedTransitionLibrary = Instantiate(transitionLibrary);
             }
 
-            Character character = gameObject.GetComponentInParent<Character>();
+            EVROLIN.Character character = gameObject.GetComponentInParent<EVROLIN.Character>();
             if (character != null)
             {
                 characterGao = character.gameObject;

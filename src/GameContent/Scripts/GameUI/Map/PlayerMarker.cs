@@ -109,7 +109,7 @@ namespace EVROLIN.GameUI
             // If this destination was marked and represontative of a long distance destination; cancel it
             if (charactersManager.IsLongDistanceDestination(markerData))
             {
-                charactersManager.CancelLongDistanceMove(reverse: true);
+                charactersManager.CancelLongDistanceMove(regroupOnLeader: true);
             }
             else
             {

@@ -893,7 +893,7 @@ namespace GameplayAttributes
 			}
 			debugDrawPreviewModifiers = GUILayout.Toggle(debugDrawPreviewModifiers, "Show Preview Modifiers");
 			
-			if (TryGetComponent(out Character character) && character.MentalRepresentation != null)
+			if (TryGetComponent(out EVROLIN.Character character) && character.MentalRepresentation != null)
 			{
 				if (character.MentalRepresentation.TryGetComponent(out PreviewAttributesComponent previewAttributesComponent))
 				{

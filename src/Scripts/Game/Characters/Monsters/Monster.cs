@@ -325,7 +325,7 @@ public class Monster : Character
             cellID => battleManager.BattleSector.IsInNavigationSector(cellID), 
             NavigationContext.WalkableFlags,
             MovementRangeLeft,
-            outSpecialAnchors: ignoreAnchors);
+            anchorsToIgnore: ignoreAnchors);
     }
     
     private void OnExitTargetMode(CardEngine.CardLogic cardLogic)
@@ -368,12 +368,12 @@ public class Monster : Character
                     tileStyle = FloodFillTile.TileStyle.Red
                 });
             }
-            battleManager.AreaFeedback.FeedbackArea(turnFloodFill, subAreas: subAreas);
+            battleManager.AreaFeedback.FeedbackArea(turnFloodFill, subAreaWithStyle: subAreas);
             battleManager.AreaFeedback.AddEffectPreview(effectPreview);
         }
         else
         {
-            battleManager.AreaFeedback.FeedbackArea(turnFloodFill, subAreas: subAreas);
+            battleManager.AreaFeedback.FeedbackArea(turnFloodFill, subAreaWithStyle: subAreas);
         }
         
     }
@@ -416,7 +416,7 @@ public class Monster : Character
     public override bool MatchFilter(CharacterFilter filter, MatchingPolicy matchingPolicy = MatchingPolicy.Any)
     {
         var flags = characterFlags;
-        if (attributesComponent.GetCurrentValue(GameplayAttributes.fakeHero))
+        if (attributesComponent.GetCurrentValue(GlobalSettings.GameplayAttributes.fakeHero))
         {
             flags |= CharacterFilter.Hero;
         }
@@ -459,11 +459,11 @@ public class Monster : Character
                 var rotation = target - nodeToRotate.GetPosition();
                 rotation.y = 0;
                 rotation.Normalize();
-                locomotionComponent.FollowPath(pathToTarget, rotation: Quaternion.LookRotation(rotation), stepTime: stepSpeed);
+                locomotionComponent.FollowPath(pathToTarget, rotation: Quaternion.LookRotation(rotation), delay: stepSpeed);
             }
             else
             {
-                locomotionComponent.FollowPath(pathToTarget, stepTime: stepSpeed);
+                locomotionComponent.FollowPath(pathToTarget, delay: stepSpeed);
             }
             
             var lastCell = pathToTarget[^1];
@@ -514,7 +514,7 @@ public class Monster : Character
 
     public override void DrawDebugGUI()
     {
-        Helpers.LabelField("PlayTurnState", $"{PlayTurnState}");
+        EVROLIN.DebugGUI.Helpers.LabelField("PlayTurnState", $"{PlayTurnState}");
         base.DrawDebugGUI();
     }
     

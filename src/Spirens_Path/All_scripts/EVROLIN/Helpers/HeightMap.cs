@@ -59,7 +59,7 @@ namespace EVROLIN.WorldMap {
             foreach (var cell in this) {
                 if (cell.landmark != null &&
                     cell.landmark.prefab != null &&
-                    cell.landmark.prefab.TryGetComponent<POI.POILandmark>(out var landmark) &&
+                    cell.landmark.prefab.TryGetComponent<Landmark>(out var landmark) &&
                     landmark.LandmarkTypes.Contains(landmarkType)) {
                     yield return cell;
                 }

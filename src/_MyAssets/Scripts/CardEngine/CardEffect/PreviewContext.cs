@@ -23,7 +23,7 @@ namespace CardEngine.CardEffect
         public List<List<NavigationNode>> paths;
     }
 
-    public class PreviewContext
+    public partial class PreviewContext
     {
         private readonly bool previewEffect;
         public bool prepareSmartStringArgs;

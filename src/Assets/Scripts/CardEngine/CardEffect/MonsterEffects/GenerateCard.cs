@@ -191,16 +191,16 @@ namespace CardEngine.CardEffect
 
                     if (weaponFilterUsage == WeaponFilterUsage.CardUserFilter)
                     {
-                        CardEngine.HeroWeapon.CategoryFlags filter = (CardEngine.HeroWeapon.CategoryFlags?)card.CardUser?.GetWeaponFilter() ?? CardEngine.HeroWeapon.CategoryFlags.None;
-                        if (filter != CardEngine.HeroWeapon.CategoryFlags.None && !effectContext.CardUser.HasAnyWeaponOf(filter))
+                        HeroWeapon.CategoryFlags filter = (HeroWeapon.CategoryFlags?)card.CardUser?.GetWeaponFilter() ?? HeroWeapon.CategoryFlags.None;
+                        if (filter != HeroWeapon.CategoryFlags.None && !effectContext.CardUser.HasAnyWeaponOf(filter))
                         {
                             return false;
                         }
                     }
                     else if (weaponFilterUsage == WeaponFilterUsage.AnyHeroFilter)
                     {
-                        CardEngine.HeroWeapon.CategoryFlags filter = (CardEngine.HeroWeapon.CategoryFlags?)card.CardUser?.GetWeaponFilter() ?? CardEngine.HeroWeapon.CategoryFlags.None;
-                        if (filter != CardEngine.HeroWeapon.CategoryFlags.None)
+                        HeroWeapon.CategoryFlags filter = (HeroWeapon.CategoryFlags?)card.CardUser?.GetWeaponFilter() ?? HeroWeapon.CategoryFlags.None;
+                        if (filter != HeroWeapon.CategoryFlags.None)
                         {
                             bool valid = false;
                             foreach (var hero in effectContext.BattleManager.BattleHeroes)

@@ -9,9 +9,6 @@ using UnityEditor;
 #endif
 using UnityEngine;
 using UnityEngine.Localization;
-using static CardEngine.CardEffect.CardBaseTargetContext<CardEngine.CardEffect.CardTargetExpressionContext>;
-using static CardEngine.CardEffect.CardBaseTargetContext<CardEngine.CardEffect.CardTargetExpressionContext>.Filter;
-using static EVROLIN.Attribute<CardEngine.CardEffect.CardTargetExpressionContext>;
 using static CardEngine.CardEffect.CardTargetExpressionContext;
 using CardEngine.CardCondition;
 using CardEngine.CardEffect;
@@ -55,7 +52,7 @@ namespace CardEngine.CardTarget
                         }
                     }
                     return null;
-                }, casterPositionOverride:potentialCell.cell);
+                }, originCell:potentialCell.cell);
                 if (targetList.targets.Count > 0)
                 {
                     result.targetArea.Add(potentialCell.cell);

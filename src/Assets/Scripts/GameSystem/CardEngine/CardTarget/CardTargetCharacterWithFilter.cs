@@ -6,9 +6,6 @@ using EVROLIN;
 #if UNITY_EDITOR
 using Sirenix.OdinInspector;
 #endif
-using static CardEngine.CardEffect.CardBaseTargetContext<CardEngine.CardEffect.CardTargetExpressionContext>;
-using static CardEngine.CardEffect.CardBaseTargetContext<CardEngine.CardEffect.CardTargetExpressionContext>.Filter;
-using static EVROLIN.Attribute<CardEngine.CardEffect.CardTargetExpressionContext>;
 using static CardEngine.CardEffect.CardTargetExpressionContext;
 using ValueExpression = ExpressionEngine.ValueExpression<CardEngine.CardEffect.CardTargetExpressionContext, int>;
 using CardEngine.CardEffect;
@@ -26,7 +23,7 @@ namespace CardEngine.CardTarget
 #if UNITY_EDITOR
         [ToggleLeft]
 #endif
-        [SerializeField] private MatchingPolicy matchingPolicy = MatchingPolicy.MatchAny;
+        [SerializeField] private MatchingPolicy matchingPolicy = MatchingPolicy.Any;
 
         private bool ValidateCharacterFilter(CharacterFilter characterFilter, ref string errorMessage)
         {

@@ -10,8 +10,6 @@ using UnityEditor;
 #endif
 using UnityEngine;
 
-using static CardEngine.CardEffect.CardBaseTargetContext<CardEngine.CardEffect.CardTargetExpressionContext>;
-using static CardEngine.CardEffect.CardBaseTargetContext<CardEngine.CardEffect.CardTargetExpressionContext>.Filter;
 
 namespace CardEngine.CardTarget
 {

@@ -154,7 +154,7 @@ namespace CardEngine.CardTarget
             }
             else if (rangeType != RangeType.AllBoard) // can't preview range in this case
             {
-                args[descriptionToken] = $"{rangeExpression.Evaluate(new ContextAllocator<CardTargetExpressionContext>(() => new CardTargetExpressionContext(context)))}";
+                args[descriptionToken] = $"{rangeExpression.Evaluate(new ContextAllocator<CardTargetExpressionContext>(() => new CardTargetExpressionContext(context, Target.nullTarget)))}";
             }
         }
 

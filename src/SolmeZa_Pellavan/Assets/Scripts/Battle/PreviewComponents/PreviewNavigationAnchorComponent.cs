@@ -40,7 +40,7 @@ namespace Battle
 
             if (!staticAnchor)
             {
-                UpdateAnchor(refreshRenderers: true);
+                UpdateAnchor(isTeleporting: true);
             }
         }
 

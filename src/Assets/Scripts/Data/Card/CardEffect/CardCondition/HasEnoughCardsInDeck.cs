@@ -37,12 +37,12 @@ namespace CardEngine.CardCondition
             int cardCount = 0;
             if(countCardInDeck)
             {
-                cardCount += battleManager.CardsManagerBase.CountCardsInDeck(deckId: deckId);
+                cardCount += battleManager.CardsManagerBase.CountCardsInDeck(deckID: deckId);
             }
 
             if (countCardInDiscard)
             {
-                cardCount += battleManager.CardsManagerBase.CountCardsInDiscard(deckId: deckId);
+                cardCount += battleManager.CardsManagerBase.CountCardsInDiscard(deckID: deckId);
             }
 
             return cardCount >= numberOfCopies;

@@ -85,6 +85,7 @@ namespace EVROLIN
         int MoveToNavigationAnchor(NavigationAnchorComponentBase destinationAnchor, out NavigationNode closestNode, List<NavigationNode> searchSpace = null, bool forceRun = false);
         #endregion
         
+        void OnTargetedByCard(CardEngine.CardLogic card);
         void OnPositionChangedByCard();
         
         AnimationFsm.AnimationStateMachineControllerBase FsmController { get; }

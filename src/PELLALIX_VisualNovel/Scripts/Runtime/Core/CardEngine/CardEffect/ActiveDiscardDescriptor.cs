@@ -40,9 +40,9 @@ namespace CardEngine
                 target.targets.Add(new Target(hero.MentalRepresentation));
             }
 
-            var effectContext = CardEffectContext.CreateActiveDiscardContext(battlePreview, target, isPreviewMode: true);
+            var effectContext = CardEffectContext.CreateActiveDiscardContext(battlePreview, target, immediate: true);
 
-            var previewContext = new PreviewContext(doPreview: true, shouldInvalidate: false, null, args, localizedString);
+            var previewContext = new PreviewContext(true, false, null, args, localizedString);
 
             PrepareSmartStringArgs(effectContext, previewContext);
             CardEffectContext.ReleaseContext(effectContext);
@@ -64,7 +64,7 @@ namespace CardEngine
                 target.targets.Add(new Target(hero));
             }
 
-            var effectContext = CardEffectContext.CreateActiveDiscardContext(battleManager, cardLogic, target);
+            var effectContext = CardEffectContext.CreateActiveDiscardContext(battleManager, cardLogic, target, false);
 
             foreach (var effect in activeDiscardEffects)
             {

@@ -30,7 +30,7 @@ namespace CardEngine.CardEffect
                     foreach (Target target in effectContext.targets.targets)
                     {
                         Vector3 origin = effectContext.DamagePropagationManager.GetElectricityOrigin(target);
-                        int rangeWithConductorModifier = DamagePropagationManagerBase.ApplyConductorModifier(target.character, smartStringRange);
+                        int rangeWithConductorModifier = EVROLIN.DamagePropagationManagerBase.ApplyConductorModifier(target.character, smartStringRange);
                         if (rangeWithConductorModifier > biggestSmartStringRange)
                         {
                             biggestSmartStringRange = rangeWithConductorModifier;

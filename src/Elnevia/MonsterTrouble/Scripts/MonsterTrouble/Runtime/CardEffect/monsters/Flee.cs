@@ -31,7 +31,7 @@ namespace CardEngine.CardEffect
             {
                 foreach (NavigationNode fleeTarget in fleeTargets)
                 {
-                    int distanceToDest = navigationGridComponent.ComputeManhatanDistance(fleeTarget, cell, DistanceUnit.Cells);
+                    int distanceToDest = Mathf.RoundToInt(navigationGridComponent.ComputeManhatanDistance(fleeTarget, cell, DistanceUnit.Cells));
 
                     if (distanceToDest <= fleeDistance)
                     {

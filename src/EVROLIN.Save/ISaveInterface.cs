@@ -1,0 +1,9 @@
+namespace EVROLIN.Save
+{
+    /// <summary>A part of the game that writes its state to a save data and restores it from one.</summary>
+    public interface ISaveInterface<T>
+    {
+        void WriteToSaveData(T saveData);
+        void InitializeFromSaveData(T saveData);
+    }
+}

@@ -1,0 +1,9 @@
+using EVROLIN.GameUI;
+
+namespace GameUI
+{
+    public interface IHelpDataProvider
+    {
+        void CollectHelpData(HelpDataCollection helpDatas);
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace GameUI
+{
+    [Serializable]
+    public class PopupParameters
+    {
+    }
+}

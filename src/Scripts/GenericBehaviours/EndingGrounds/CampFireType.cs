@@ -1,0 +1,8 @@
+namespace EVROLIN.GPE
+{
+    public enum CampFireType
+    {
+        Default,
+        CampingHeroes,
+    }
+}
