@@ -1,10 +1,11 @@
 namespace CardEngine
 {
+    [System.Flags]
     public enum CardInstanceType
     {
-        PermanentCard,
-        BattleCard,
-        TemporaryCard,
-        PreviewCard
+        PermanentCard = 1,
+        BattleCard = 2,
+        TemporaryCard = 4,
+        PreviewCard = 8
     }
 }

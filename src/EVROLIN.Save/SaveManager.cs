@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using CardEngine;
 using EVROLIN.Inventory;
 using EVROLIN.Progression;
@@ -60,7 +61,16 @@ namespace EVROLIN.Save
             GameManagers.TryGetManager<InventoryManager>()?.InitializeFromSaveData(save.inventoryManagerData);
             GameManagers.TryGetManager<HeroTrackingManager>()?.InitializeFromSaveData(save.heroTrackingManagerData);
             GameManagers.TryGetManager<IntelsManager>()?.InitializeFromSaveData(save.intelsManagerData);
-            GameManagers.TryGetManager<PlayerMarkersManager>()?.InitializeFromSaveData(save.playerMarkersManagerData);
+            var markers = GameManagers.TryGetManager<PlayerMarkersManager>();
+            if (markers != null)
+            {
+                // Markers are added to the current ones: drop those set since the save.
+                foreach (var marker in markers.Markers.ToArray())
+                {
+                    markers.RemoveMarker(marker);
+                }
+                markers.InitializeFromSaveData(save.playerMarkersManagerData);
+            }
             Debug.Log($"Run reloaded from {SaveSystemManager.FilePath}");
         }
     }

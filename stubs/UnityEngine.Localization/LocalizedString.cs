@@ -1,6 +1,6 @@
 // Stand-in for the Unity Localization package: LocalizedString, table references, locales and string tables.
 // String tables are data: Resources/Localization/<TableName>.json next to the program (AppContext.BaseDirectory),
-// or Resources/Localization/<localeCode>/<TableName>.json for a locale of its own; each file is one flat JSON object
+// and Resources/Localization/<localeCode>/<TableName>.json for a locale of its own (its entries override the root table, the "en" fallback); each file is one flat JSON object
 //   { "KEY": "text with {smart} {0} arguments", ... }
 // An entry is formatted with SmartFormat: named placeholders from the string's persistent variables, then its arguments.
 // A missing table or entry yields the key itself.
@@ -63,11 +63,11 @@ namespace UnityEngine.Localization.Tables
             string cacheKey = localeCode + "/" + tableName;
             if (s_Loaded.TryGetValue(cacheKey, out var table)) return table;
             string root = Path.Combine(AppContext.BaseDirectory, "Resources", "Localization");
-            string path = Path.Combine(root, localeCode ?? "", tableName + ".json");
-            if (!File.Exists(path)) path = Path.Combine(root, tableName + ".json");
-            if (File.Exists(path))
+            // The root table is the fallback ("en"); a locale's own table overrides its entries.
+            foreach (var path in new[] { Path.Combine(root, tableName + ".json"), Path.Combine(root, localeCode ?? "", tableName + ".json") })
             {
-                table = new StringTable { TableCollectionName = tableName };
+                if (!File.Exists(path)) continue;
+                table ??= new StringTable { TableCollectionName = tableName };
                 foreach (var property in JObject.Parse(File.ReadAllText(path)).Properties())
                     table.entries[property.Name] = property.Value.ToString();
             }
@@ -211,7 +211,8 @@ namespace UnityEngine.Localization
 
         public void Add(string key, IVariable value)
         {
-            if (Find(key) != null) throw new ArgumentException($"A variable named {key} already exists.");
+            // src/ adds the same variable again each time it shows a text (CharacterInformation's "name"): the new value replaces it
+            if (Find(key) != null) { this[key] = value; return; }
             m_LocalVariables.Add(new VariableNameValuePair { name = key, variable = value });
             Watch(value, true);
             RefreshString();
@@ -359,7 +360,7 @@ namespace UnityEngine.Localization.Settings
         }
     }
 
-    /// <summary>The locales found in Resources/Localization (one sub-folder each, else one "en"), the selected one and the string database.</summary>
+    /// <summary>The locales: "en" (the tables at the root of Resources/Localization) and one per sub-folder there; the selected one and the string database.</summary>
     public static class LocalizationSettings
     {
         static LocalesProvider s_Locales;
@@ -376,12 +377,12 @@ namespace UnityEngine.Localization.Settings
                 if (s_Locales == null)
                 {
                     s_Locales = new LocalesProvider();
+                    s_Locales.Locales.Add(Locale.CreateLocale("en"));
                     string root = Path.Combine(AppContext.BaseDirectory, "Resources", "Localization");
                     if (Directory.Exists(root))
                         foreach (var dir in Directory.GetDirectories(root))
-                            s_Locales.Locales.Add(Locale.CreateLocale(Path.GetFileName(dir)));
-                    if (s_Locales.Locales.Count == 0)
-                        s_Locales.Locales.Add(Locale.CreateLocale("en"));
+                            if (Path.GetFileName(dir) != "en")
+                                s_Locales.Locales.Add(Locale.CreateLocale(Path.GetFileName(dir)));
                 }
                 return s_Locales;
             }

@@ -106,8 +106,9 @@ namespace UnityEngine
                     yield return go;
         }
 
+        // The object's own components are found even when it is inactive (BattleUI.Setup reads one on an object its Awake deactivated).
         public T GetComponentInChildren<T>(bool includeInactive = false)
-            => (T)(object)SelfAndDescendants(includeInactive).Select(g => g.GetComponent(typeof(T))).FirstOrDefault(c => c != null);
+            => (T)(object)(GetComponent(typeof(T)) ?? SelfAndDescendants(includeInactive).Select(g => g.GetComponent(typeof(T))).FirstOrDefault(c => c != null));
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => SelfAndDescendants(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
 
         public T GetComponentInParent<T>(bool includeInactive = false)

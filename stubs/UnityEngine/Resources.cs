@@ -46,7 +46,12 @@ namespace UnityEngine
 
         public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
 
-        internal static void ClearCache() => cache.Clear();
+        // Forgotten assets count as destroyed, so that what still holds one (a static settings instance) loads it again.
+        internal static void ClearCache()
+        {
+            foreach (var asset in cache.Values) asset.destroyed = true;
+            cache.Clear();
+        }
 
         private static TextAsset LoadText(string path)
         {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using EVROLIN.Save;
 using UnityEngine;
 using Xunit;
 
@@ -17,6 +18,11 @@ namespace Game.Tests
         {
             Environment.SetEnvironmentVariable("GAME_PERSISTENT_DATA_PATH", saveFolder);
             PlayerLoopRunner.Reset();
+            // A new program reads its saves from the (empty) save folder.
+            RunSaveData.Load();
+            GlobalSaveData.Load();
+            IslandSaveData.Load();
+            GameSettings.Load();
         }
 
         public virtual void Dispose()

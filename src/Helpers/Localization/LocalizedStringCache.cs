@@ -20,6 +20,9 @@ namespace Helpers.Localization
 
         private void OnStringChanged(string newValue)
         {
+            // the first call, on subscription, brings the value already read: no change
+            if (newValue == value)
+                return;
             value = newValue;
             onContentChange?.Invoke();
         }

@@ -126,6 +126,7 @@ namespace EVROLIN.Progression
                 onPierSelected = (popup, pier) =>
                 {
                     mainHero.transform.position = FindStartingPosition(pier);
+                    mainHero.GetComponent<Navigation.NavigationAnchorComponent>().Teleport();
                     popup.Close();
                     EndOnboarding();
                 },

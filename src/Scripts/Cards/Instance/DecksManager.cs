@@ -133,7 +133,7 @@ public class DecksManager : MonoBehaviour, IDrawDebugGUI, ISaveInterface<DecksMa
     }
 
     public static CardInstance CreateCardInstance(Transform parent) {
-        var gao = GameManagers.GetManager<PrefabPools>().GetFromPool(GlobalSettings.CardEngine.cardInstancePrefab);
+        var gao = GameManagers.GetManager<PrefabPools>().GetFromPool(GlobalSettings.CardEngine.cardInstancePrefab, true);
         gao.transform.SetParent(parent);
         if (gao.TryGetComponent<CardInstance>(out var cardPersistentData)) {
             return cardPersistentData;
