@@ -18,6 +18,8 @@ namespace Game.Tests
         {
             Environment.SetEnvironmentVariable("GAME_PERSISTENT_DATA_PATH", saveFolder);
             PlayerLoopRunner.Reset();
+            // The same island each run: the map's seed comes from Unity's random numbers.
+            UnityEngine.Random.InitState(1);
             // A new program reads its saves from the (empty) save folder.
             RunSaveData.Load();
             GlobalSaveData.Load();
