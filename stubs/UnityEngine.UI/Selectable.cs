@@ -4,9 +4,12 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public class Selectable : MonoBehaviour
+    public class Selectable : MonoBehaviour, IPointerDownHandler
     {
         [SerializeField] private bool m_Interactable = true;
+
+        // As in Unity, a control takes the press itself (a pointer-down handler above it does not get it).
+        public void OnPointerDown(PointerEventData eventData) { }
 
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
 

@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.Linq;
 using Battle;
 using EVROLIN;
+using EVROLIN.Navigation;
 using EVROLIN.Save;
 using EVROLIN.WorldMap;
 using UnityEngine;
@@ -14,8 +16,8 @@ namespace Game.Tests
     {
         private const string BattleUIPath = "Scene/SceneCanvas/BattleUI(Clone)";
 
-        /// <summary>Boot, set sail, then the party walks into a fresh sector that must hold an encounter (the forced-encounter count
-        /// of the run is reached): the world map's locus update starts the battle there. Returns once the deployment is prepared.</summary>
+        /// <summary>Boot, set sail, then the party arrives on the land of a fresh sector that must hold an encounter (the forced-encounter
+        /// count of the run is reached): the world map's locus update starts the battle there. Returns once the deployment is prepared.</summary>
         private static BattleManager EnterEncounter()
         {
             Boot(3);
@@ -23,16 +25,37 @@ namespace Game.Tests
             PlayerLoopRunner.RunFrames(30);
             var hero = GameManagers.GetManager<CharactersManager>().GetMainHero();
             Assert.NotNull(hero);
+            // The first sector of the island open to battles: a shore whose water holds the monsters.
             var sector = Object.FindObjectsOfType<Sector>().First(s => s.ValidForBattle && !s.IsCleared() && s.gameObject.activeInHierarchy);
+            var grid = GameManagers.WorldMap.GetComponent<NavigationGridComponentBase>();
+            var land = new List<NavigationNode>();
+            foreach (var node in grid.NavigationGrid)
+            {
+                var cell = new NavigationNode(grid.RtGrid, node);
+                if (sector.IsInNavigationSector(cell.GridNodeID) && !cell.IsWaypoint() && !cell.HasFlag(CellFlags.ShallowWater))
+                    land.Add(cell);
+            }
 
-            // The step into the sector: no encounter roll until the hero stands on its new cell.
+            // The water between the party and that shore is undiscovered: the party lands there, no encounter roll until it stands on its cell.
             SaveDataSingleton<GameSettings>.ActiveSave.cheats.disableAllEncounters = true;
-            hero.transform.position = sector.GetSectorCenter();
+            hero.transform.position = land.OrderBy(c => (c.GetPosition() - sector.GetSectorCenter()).sqrMagnitude).First().GetPosition();
             PlayerLoopRunner.RunFrames(1);
             SaveDataSingleton<GameSettings>.ActiveSave.cheats.disableAllEncounters = false;
             SaveDataSingleton<RunSaveData>.ActiveSave.numberOfSectorClearedSinceLastBattle = 3;
             var battleManager = GameManagers.GetManager<BattleManager>();
             RunUntil(() => battleManager.DeployArea != null || battleManager.IsBattleEnded());
+            return battleManager;
+        }
+
+        /// <summary>Enter the encounter, wait for its monsters and a valid deployment, then the end-turn button ("Start battle") starts
+        /// the first turn; returns in the heroes' turn.</summary>
+        private static BattleManager StartBattle()
+        {
+            var battleManager = EnterEncounter();
+            RunUntil(() => battleManager.DeployementValid);
+            Assert.True(InputStandIn.Click(Player.Program.Find(BattleUIPath + "/EndTurnButton")));
+            RunUntil(() => battleManager.IsInPhase(TurnPhase.HeroesTurn));
+            Assert.Equal(TurnPhase.HeroesTurn, battleManager.CurrentTurnPhase);
             return battleManager;
         }
 
@@ -43,7 +66,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void EnteringAFreshSectorStartsItsEncounterAndOpensTheBattleUI()
+        public void EnteringAFreshSectorStartsItsEncounterAndSpawnsItsMonstersOutsideTheDeployArea()
         {
             var battleManager = EnterEncounter();
 
@@ -52,13 +75,51 @@ namespace Game.Tests
             Assert.NotNull(battleManager.CardsManager);
             Assert.NotEmpty(battleManager.DeployArea);
             Assert.Contains(GameManagers.GetManager<CharactersManager>().GetMainHero().NavigationAnchor.CurrentCell, battleManager.DeployArea);
+
+            RunUntil(() => battleManager.DeployementValid);
+            var monsters = battleManager.BattleMonsters.Cast<Monster>().ToList();
+            Assert.NotEmpty(monsters);
+            Assert.All(monsters, m => Assert.DoesNotContain(m.NavigationAnchor.CurrentCell, battleManager.DeployArea));
         }
 
         [Fact]
-        public void ABattleWithoutLivingMonstersIsWonAndItsLootClosesIt()
+        public void OneTurnRunsItsPhasesInOrderBleedsTheHeroAndLetsTheMonsterPlayItsPlan()
         {
-            var battleManager = EnterEncounter();
-            battleManager.KillAllMonsters();
+            var battleManager = StartBattle();
+            Assert.Equal(7, battleManager.CardsManager.GetCardsInHand().Count);
+            var hero = GameManagers.GetManager<CharactersManager>().GetMainHero();
+            var monster = battleManager.BattleMonsters.Cast<Monster>().Single();
+            var monsterCell = monster.NavigationAnchor.CurrentCell;
+            int lifeBefore = hero.LifeComponent.Life, lifeAfterBleeding = 0;
+            var phases = new List<TurnPhase>();
+            battleManager.onChangeBattlePhase.AddListener((from, to) =>
+            {
+                phases.Add(to);
+                if (to == TurnPhase.FinalizeHeroesTurn)
+                    lifeAfterBleeding = hero.LifeComponent.Life;
+            });
+
+            // Bleeding as a card's modifier sets it; the hand ends the turn.
+            hero.AttributesComponent.AddModifier(new GameplayAttributes.IntModifier(GlobalSettings.GameplayAttributes.bleeding, 2,
+                GameplayAttributes.ValueOperation.Add, GameplayAttributes.Modifier.Target.CurrentValue, GameplayAttributes.LifeSpan.NumberOfTurns, 1, GameplayAttributes.Modifier.Category.Debuff));
+            Assert.True(InputStandIn.Click(Player.Program.Find(BattleUIPath + "/EndTurnButton")));
+            RunUntil(() => phases.LastOrDefault() == TurnPhase.HeroesTurn, 1200);
+
+            Assert.Equal(new[] { TurnPhase.ApplyHeroBleeding, TurnPhase.FinalizeHeroesTurn, TurnPhase.MonstersTurn, TurnPhase.ApplyMonsterBleeding,
+                TurnPhase.FinalizeMonsterTurn, TurnPhase.EndTurn, TurnPhase.BeginTurn, TurnPhase.DrawHand, TurnPhase.HeroesTurn }, phases);
+            Assert.Equal(lifeBefore - 2, lifeAfterBleeding);
+            // BattleBrain's plan: the salamander spits at the hero from the water.
+            Assert.Equal(monsterCell, monster.NavigationAnchor.CurrentCell);
+            Assert.True(hero.LifeComponent.Life < lifeAfterBleeding);
+        }
+
+        [Fact]
+        public void ABattleIsWonWhenItsMonstersDieAndItsLootClosesIt()
+        {
+            var battleManager = StartBattle();
+            var hero = GameManagers.GetManager<CharactersManager>().GetMainHero();
+            foreach (var monster in battleManager.BattleMonsters.Cast<Monster>().ToList())
+                monster.LifeComponent.ApplyDamage(new DamageContext(monster.LifeComponent.Life + monster.LifeComponent.Armor, hero));
             PlayerLoopRunner.RunFrames(3);
 
             Assert.Equal(BattleManager.BattleStatus.Won, battleManager.battleStatus);
@@ -77,7 +138,7 @@ namespace Game.Tests
         [Fact]
         public void ABattleIsLostWhenTheMainHeroDiesAndItsEndEndsTheRun()
         {
-            var battleManager = EnterEncounter();
+            var battleManager = StartBattle();
             GameManagers.GetManager<CharactersManager>().GetMainHero().LifeComponent.Kill();
             PlayerLoopRunner.RunFrames(3);
 

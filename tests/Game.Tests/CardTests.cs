@@ -1,5 +1,9 @@
 using System.Linq;
+using Battle;
 using CardEngine;
+using Cysharp.Threading.Tasks;
+using EVROLIN.Save;
+using EVROLIN.WorldMap;
 using EVROLIN;
 using EVROLIN.GameUI;
 using GameUI;
@@ -77,6 +81,197 @@ namespace Game.Tests
             var reloaded = decksManager.CollectCardInstance(otherDeck);
             Assert.Equal(3, reloaded.Count);
             Assert.Equal(new[] { 0, 0, 1 }, reloaded.Select(c => c.GetUpgradeLevel()).OrderBy(l => l).ToArray());
+        }
+
+        // ---- job 6: playing cards in a battle, through the hand's press, drag and release on the card ----
+
+        /// <summary>Boot, a new run, the party walks into a fresh sector (its encounter starts), the battle started from the end-turn button: the first heroes' turn.</summary>
+        private static BattleManager EnterHeroesTurn()
+        {
+            Boot(3);
+            InputStandIn.Click(Player.Program.Find("Scene/SceneCanvas/NewRunPopup(Clone)/StartButton"));
+            PlayerLoopRunner.RunFrames(30);
+            var hero = GameManagers.GetManager<CharactersManager>().GetMainHero();
+            var sector = Object.FindObjectsOfType<Sector>().First(s => s.ValidForBattle && !s.IsCleared() && s.gameObject.activeInHierarchy);
+            SaveDataSingleton<GameSettings>.ActiveSave.cheats.disableAllEncounters = true;
+            hero.transform.position = sector.GetSectorCenter();
+            PlayerLoopRunner.RunFrames(1);
+            SaveDataSingleton<GameSettings>.ActiveSave.cheats.disableAllEncounters = false;
+            SaveDataSingleton<RunSaveData>.ActiveSave.numberOfSectorClearedSinceLastBattle = 3;
+            var battleManager = GameManagers.GetManager<BattleManager>();
+            RunUntil(() => battleManager.DeployementValid);
+            Assert.True(InputStandIn.Click(Player.Program.Find("Scene/SceneCanvas/BattleUI(Clone)/EndTurnButton"))); // "start battle"
+            RunUntil(() => battleManager.IsInPhase(TurnPhase.HeroesTurn) && !battleManager.CardsManager.IsTweening());
+            Assert.True(battleManager.IsInPhase(TurnPhase.HeroesTurn));
+            return battleManager;
+        }
+
+        private static void RunUntil(System.Func<bool> condition, int maxFrames = 600)
+        {
+            for (int i = 0; i < maxFrames && !condition(); i++)
+                PlayerLoopRunner.RunFrame();
+        }
+
+        private static Hero MainHero => GameManagers.GetManager<CharactersManager>().GetMainHero();
+
+        /// <summary>The card shuffled into the hero's deck, then drawn by the game's draw.</summary>
+        private static CardLogic Draw(CardsManager cardsManager, string cardName)
+        {
+            var descriptor = Resources.Load<CardDescriptor>("Cards/" + cardName);
+            cardsManager.AddCard(MainHero.DeckID, descriptor, CardDestination.Deck);
+            var draw = cardsManager.DrawCards(1, drawSpecificCard: descriptor);
+            RunUntil(() => draw.Status != UniTaskStatus.Pending && !cardsManager.IsTweening());
+            return cardsManager.GetCardsInHand().Last(c => c.CardDescriptor == descriptor);
+        }
+
+        /// <summary>Press on a visible part of the card (cards of the hand overlap) and drag it to a point of the screen, without releasing.</summary>
+        private static void DragCard(CardLogic card, Vector2 to)
+        {
+            Vector2 from = default;
+            var collider = card.GetComponent<Collider>();
+            for (float x = -0.9f; x <= 0.9f; x += 0.1f)
+            {
+                from = Camera.main.WorldToScreenPoint(card.transform.TransformPoint(new Vector3(x, 0, 0)));
+                if (Physics.Raycast(Camera.main.ScreenPointToRay(from), out var hit) && hit.collider == collider)
+                    break;
+            }
+            InputStandIn.SendAction("Select", from);
+            PlayerLoopRunner.RunFrame();
+            InputStandIn.SendAction("Select", Vector2.Lerp(from, to, 0.5f));
+            PlayerLoopRunner.RunFrame();
+            // the card leaves the hand (target mode), then the cursor rests on the target
+            for (int i = 0; i < 2; i++)
+            {
+                InputStandIn.SendAction("Select", to);
+                PlayerLoopRunner.RunFrame();
+            }
+        }
+
+        private static void Release(CardsManager cardsManager)
+        {
+            InputStandIn.SendAction("Select", null);
+            PlayerLoopRunner.RunFrame();
+            RunUntil(() => !cardsManager.IsBusy() && !cardsManager.IsTweening());
+        }
+
+        private static void Play(CardsManager cardsManager, CardLogic card, Vector3 worldTarget)
+        {
+            DragCard(card, Camera.main.WorldToScreenPoint(worldTarget));
+            Release(cardsManager);
+        }
+
+        private static Vector3 AboveHand => Camera.main.ScreenToWorldPoint(new Vector3(Screen.width / 2f, Screen.height * 0.6f, 10f));
+
+        private static int Life(EVROLIN.Character character) => character.LifeComponent.Life;
+
+        [Fact]
+        public void ACardDraggedOntoAMonsterPreviewsItsDamageThenDealsItThroughItsModifiers()
+        {
+            var cardsManager = EnterHeroesTurn().CardsManager;
+            var monster = GameManagers.GetManager<CharactersManager>().Monsters.First();
+            monster.LifeComponent.AddToBaseValue(20);
+            monster.LifeComponent.Heal();
+            var blink = Draw(cardsManager, "Blink");
+            var powerStrike = Draw(cardsManager, "PowerStrike");
+
+            // Blink (teleport onto a chosen cell): next to the monster
+            var cell = monster.NavigationAnchor.CurrentCell;
+            var besideMonster = Enumerable.Range(0, cell.GetNeighboorsCount()).Select(cell.GetNeighboor)
+                .OrderBy(n => Vector3.Distance(n.GetPosition(), MainHero.transform.position)).First();
+            Play(cardsManager, blink, besideMonster.GetPosition());
+            Assert.Equal(besideMonster, MainHero.NavigationAnchor.CurrentCell);
+            Assert.Contains(blink, cardsManager.GetCardsInDiscardPile());
+
+            // Power Strike aimed at the monster: the card shows what the battle preview computes, (3 + weapon 3) x 2
+            int lifeBefore = Life(monster);
+            DragCard(powerStrike, Camera.main.WorldToScreenPoint(monster.transform.position));
+            Assert.True(cardsManager.HasEnoughTarget(powerStrike));
+            Assert.Equal("Deal <color=red>12</color> damage, doubled from above.", powerStrike.CardDisplay.transform.Find("Summary").GetComponent<TextMeshProUGUI>().text);
+            Release(cardsManager);
+            Assert.Equal(lifeBefore - 12, Life(monster));
+            Assert.Contains(powerStrike, cardsManager.GetCardsInDiscardPile());
+        }
+
+        [Fact]
+        public void ACardIsRefusedWhileItsUserConditionFailsAndItsUpgradeAddsADraw()
+        {
+            var cardsManager = EnterHeroesTurn().CardsManager;
+            var hero = MainHero;
+            var bandage = Draw(cardsManager, "Bandage");
+            int handCount = cardsManager.GetCardsInHand().Count;
+
+            // Bandage is for a hurt hero only: at full life, released above the hand, it stays there
+            Play(cardsManager, bandage, AboveHand);
+            Assert.Contains(bandage, cardsManager.GetCardsInHand());
+            Assert.Equal(hero.LifeComponent.MaxLife, Life(hero));
+
+            // hurt, with the card upgraded: it heals 3 and its upgraded-only effect draws a card
+            hero.LifeComponent.ApplyDamage(new EVROLIN.DamageContext(5));
+            int hurtLife = Life(hero);
+            bandage.CardInstance.UpgradeCard();
+            Play(cardsManager, bandage, AboveHand);
+            Assert.Equal(hurtLife + 3, Life(hero));
+            Assert.Contains(bandage, cardsManager.GetCardsInDiscardPile());
+            Assert.Equal(handCount, cardsManager.GetCardsInHand().Count); // -1 played, +1 drawn
+        }
+
+        [Fact]
+        public void DiscardAndExhaustTakeCardsOutOfTheHand()
+        {
+            var cardsManager = EnterHeroesTurn().CardsManager;
+            var purge = Draw(cardsManager, "Purge");
+            var sacrifice = Draw(cardsManager, "Sacrifice");
+            var strike = Resources.Load<CardDescriptor>("Cards/Strike");
+            var hand = cardsManager.GetCardsInHand().ToList();
+            Assert.Contains(hand, c => c.CardDescriptor == strike);
+            int discarded = cardsManager.GetCardsInDiscardPile().Count;
+
+            // Purge (an exhaust card): one random card of the hand goes to the discard pile, Purge itself is exhausted
+            Play(cardsManager, purge, AboveHand);
+            Assert.Equal(hand.Count - 2, cardsManager.GetCardsInHand().Count);
+            Assert.Equal(discarded + 1, cardsManager.GetCardsInDiscardPile().Count);
+            Assert.True(purge == null || purge.Exhausted);
+
+            // Sacrifice (ephemeral): exhausts a Strike of the hand, then itself instead of being discarded
+            int strikes = cardsManager.GetCardsInHand().Count(c => c.CardDescriptor == strike);
+            int cards = cardsManager.GetCardsInHand().Concat(cardsManager.GetCardsInDeck()).Concat(cardsManager.GetCardsInDiscardPile()).Count(c => !c.Exhausted);
+            Play(cardsManager, sacrifice, AboveHand);
+            PlayerLoopRunner.RunFrames(2);
+            Assert.Equal(strikes - 1, cardsManager.GetCardsInHand().Count(c => c.CardDescriptor == strike && !c.Exhausted));
+            Assert.Equal(cards - 2, cardsManager.GetCardsInHand().Concat(cardsManager.GetCardsInDeck()).Concat(cardsManager.GetCardsInDiscardPile()).Count(c => !c.Exhausted));
+        }
+
+        [Fact]
+        public void CardsGenerateUpgradeArmorAndElectrocute()
+        {
+            var battleManager = EnterHeroesTurn();
+            var cardsManager = battleManager.CardsManager;
+            var hero = MainHero;
+            var monster = GameManagers.GetManager<CharactersManager>().Monsters.First();
+
+            // Conjure: a new Strike in the hand
+            var conjure = Draw(cardsManager, "Conjure");
+            int strikes = cardsManager.GetCardsInHand().Count(c => c.CardDescriptor.name == "Strike");
+            Play(cardsManager, conjure, AboveHand);
+            RunUntil(() => cardsManager.GetCardsInHand().Count(c => c.CardDescriptor.name == "Strike") > strikes);
+            Assert.Equal(strikes + 1, cardsManager.GetCardsInHand().Count(c => c.CardDescriptor.name == "Strike"));
+
+            // Whetstone: another card of the hand upgraded
+            var whetstone = Draw(cardsManager, "Whetstone");
+            Play(cardsManager, whetstone, AboveHand);
+            Assert.Contains(cardsManager.GetCardsInHand(), c => c.CardInstance.GetUpgradeLevel() == 1);
+
+            // Block: armor on its user
+            var block = Draw(cardsManager, "Block");
+            int armor = hero.AttributesComponent.GetCurrentValue(GlobalSettings.GameplayAttributes.armor);
+            Play(cardsManager, block, AboveHand);
+            Assert.Equal(armor + 3, hero.AttributesComponent.GetCurrentValue(GlobalSettings.GameplayAttributes.armor));
+
+            // Lightning on the monster's cell: electrocuted for 2 (no magic damage on the warrior's weapon)
+            var lightning = Draw(cardsManager, "Lightning");
+            int life = Life(monster);
+            Play(cardsManager, lightning, monster.NavigationAnchor.CurrentCell.GetPosition());
+            Assert.Equal(life - 2, Life(monster));
         }
     }
 }

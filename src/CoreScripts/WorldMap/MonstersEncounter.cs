@@ -244,7 +244,7 @@ namespace EVROLIN.WorldMap
                     continue;
                 var direction = (GetClosestHero(pendingMonsterCopy.cell.GetPosition()).transform.position - pendingMonsterCopy.cell.GetPosition()).normalized;
                 var rotation = Quaternion.LookRotation(new Vector3(direction.x, 0, direction.z));
-                var monster   = pools.GetFromPool(pendingMonsterCopy.monsterPrefab).GetComponent<Monster>();
+                var monster   = pools.GetFromPool(pendingMonsterCopy.monsterPrefab, true).GetComponent<Monster>();
                 monster.transform.parent = GameManagers.WorldMap.transform;
                 monster.transform.SetPositionAndRotation(pendingMonsterCopy.cell.GetPosition(), rotation);
                 spawnedMonsters.Add(monster);

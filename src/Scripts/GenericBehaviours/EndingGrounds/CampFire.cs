@@ -61,7 +61,7 @@ namespace EVROLIN.GPE
                 Hero hero = this.worldMap.GetDispatchedData<Hero>(contentDispatchTarget);
 
 
-                this.campFireOwner = GameManagers.GetManager<PrefabPools>().GetFromPool(hero.gameObject);
+                this.campFireOwner = GameManagers.GetManager<PrefabPools>().GetFromPool(hero.gameObject, true);
                 this.campFireOwner.transform.parent = worldMap.transform;
                 this.campFireOwner.transform.SetPositionAndRotation(this.wanderingHeroesSpawnPoint.transform.position, this.wanderingHeroesSpawnPoint.transform.rotation);
 

@@ -1,0 +1,88 @@
+using System.Linq;
+using CardEngine;
+using EVROLIN;
+using EVROLIN.Inventory;
+using EVROLIN.Save;
+using GameUI;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+using static Player.Program;
+
+namespace Game.Tests
+{
+    /// <summary>The HUD's toolbar and the screens its buttons open: heroes, backpack, decks, collection, settings.</summary>
+    public class HudTests : GameTest
+    {
+        private const string Canvas = "Scene/SceneCanvas/";
+        private const string Inventory = Canvas + "InventoryPopup(Clone)/Tabs/";
+
+        public HudTests()
+        {
+            // the saves are static: read them back from this test's empty save folder
+            SaveDataSingleton<RunSaveData>.Load();
+            SaveDataSingleton<GlobalSaveData>.Load();
+        }
+
+        private static string Text(string path) => Find(path).GetComponent<TMP_Text>().text;
+
+        private static void Click(string path)
+        {
+            Assert.True(InputStandIn.Click(Find(path)), path);
+            PlayerLoopRunner.RunFrames(2);
+        }
+
+        private static string[] CardNames(string path) =>
+            Find(path).GetComponentsInChildren<CardDisplay>().Select(d => d.transform.Find("Name").GetComponent<TMP_Text>().text).ToArray();
+
+        [Fact]
+        public void BackpackShowsAPickedUpItemAndItsDetails()
+        {
+            Boot(3);
+            GameManagers.GetManager<InventoryManager>().AddItem(Resources.Load<ItemDescriptor>("Items/HealingHerbs"), 2);
+            Click(Canvas + "GameToolbar/InventoryButton");
+
+            var item = Inventory + "Backpack/Content/Items/InventoryItemDisplay(Clone)";
+            Assert.Equal("Healing herbs", Text(item + "/Name"));
+            Assert.Equal("2", Text(item + "/Quantity"));
+            Click(item);
+            var details = Canvas + "ItemDetailsPopup(Clone)/";
+            Assert.Equal("Healing herbs", Text(details + "Name"));
+            Assert.Equal("2", Text(details + "Quantity/Text"));
+        }
+
+        [Fact]
+        public void HeroesShowThePartyAndAHerosDetails()
+        {
+            Boot(3);
+            var hero = GameManagers.GetManager<CharactersManager>().GetMainHero();
+            Click(Canvas + "GameToolbar/HeroesButton");
+
+            var entry = Inventory + "Heroes/Content/Viewport/HeroDisplay(Clone)";
+            var heroName = hero.GetCharacterName().GetLocalizedString();
+            Assert.Equal(heroName, Text(entry + "/CharacterInformation/Name"));
+            Click(entry + "/DetailsButton");
+            Assert.Equal(heroName, Text(Canvas + "HeroDetailsPopup(Clone)/CharacterInformation/Name"));
+        }
+
+        [Fact]
+        public void DecksShowTheDeckCards()
+        {
+            Boot(3);
+            Click(Canvas + "NewRunPopup(Clone)/StartButton");
+            var deck = GameManagers.GetManager<DecksManager>().CollectCardInstance(GameManagers.GetManager<CharactersManager>().GetMainHero().DeckID)
+                .Select(card => card.CardDescriptor.CardName.GetLocalizedString());
+            Click(Canvas + "GameToolbar/DecksButton");
+            Assert.Equal(deck.OrderBy(n => n), CardNames(Inventory + "Decks/Content/Viewport").OrderBy(n => n));
+        }
+
+        [Fact]
+        public void SettingsButtonOpensTheSettings()
+        {
+            Boot(3);
+            Click(Canvas + "GameToolbar/SettingsButton");
+            Assert.Equal("Settings", Text(Canvas + "SettingsPopup(Clone)/Title"));
+        }
+    }
+}

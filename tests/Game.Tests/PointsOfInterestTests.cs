@@ -1,0 +1,307 @@
+using System.Linq;
+using EVROLIN;
+using EVROLIN.GPE;
+using EVROLIN.Inventory;
+using EVROLIN.Progression;
+using EVROLIN.Save;
+using EVROLIN.WorldMap;
+using GameUI;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Game.Tests
+{
+    /// <summary>Points of interest, items and progression, driven as the hand and the world map drive them.</summary>
+    public class PointsOfInterestTests : GameTest
+    {
+        public PointsOfInterestTests()
+        {
+            // the saves are static: read them back from this test's empty save folder
+            SaveDataSingleton<RunSaveData>.Load();
+            SaveDataSingleton<GlobalSaveData>.Load();
+        }
+
+        /// <summary>The island's landmarks of that type, else one set on a free land tile as the landmark placement does.</summary>
+        private static System.Collections.Generic.List<HeightMap.Cell> Landmarks(string landmarkType)
+        {
+            var worldMap = GameManagers.WorldMapComponent;
+            var cells = worldMap.HeightMap.Landmarks(Resources.Load<LandmarkType>("WorldMap/LandmarkTypes/" + landmarkType)).ToList();
+            if (cells.Count == 0)
+            {
+                foreach (var free in worldMap.HeightMap)
+                    if (cells.Count == 0 && free.sector != null && !free.isSea && !free.IsFlooded && !free.takenByLandmark && Inside(free))
+                        cells.Add(free);
+                cells[0].landmark = new HeightMap.Cell.Landmark { prefab = Resources.Load<POI>("WorldMap/POIs/" + landmarkType) };
+            }
+            return cells;
+        }
+
+        /// <summary>Far enough from its sector's border for a POI's tiles.</summary>
+        private static bool Inside(HeightMap.Cell cell)
+        {
+            int size = (int)cell.sector.SectorSize, x = cell.xCoordinate % size, z = cell.zCoordinate % size;
+            return x > 1 && z > 1 && x < size - 2 && z < size - 2;
+        }
+
+        /// <summary>The POI of a landmark, placed where the world map places it, as a loaded sector spawns it.</summary>
+        private static GameObject SpawnPoi(HeightMap.Cell cell)
+        {
+            var worldMap = GameManagers.WorldMapComponent;
+            var prefab = cell.landmark.prefab;
+            var position = worldMap.transform.TransformPoint(prefab.ComputePoiGaoPosition(cell, prefab.gameObject));
+            var poi = Object.Instantiate(prefab.gameObject, position, Quaternion.identity, worldMap.transform);
+            PlayerLoopRunner.RunFrames(1);
+            return poi;
+        }
+
+        private static GameObject SpawnPoi(string landmarkType) => SpawnPoi(Landmarks(landmarkType)[0]);
+
+        /// <summary>What InteractionComponent does once the heroes it sent stand at its anchors.</summary>
+        private static void Interact(GameObject poi)
+        {
+            var hero = GameManagers.GetManager<CharactersManager>().GetMainHero();
+            poi.GetComponentInChildren<InteractionComponent>().onStartInteraction.Invoke(hero.gameObject);
+            PlayerLoopRunner.RunFrames(1);
+        }
+
+        private static GameObject Popup(string name) => Player.Program.Find("Scene/SceneCanvas/" + name + "(Clone)");
+
+        private static void Click(string path)
+        {
+            Assert.True(InputStandIn.Click(Player.Program.Find("Scene/SceneCanvas/" + path)), path);
+            PlayerLoopRunner.RunFrames(1);
+        }
+
+        [Fact]
+        public void ChestOpensIntoTheLootPopupAndEveryLootTakenClosesItForGood()
+        {
+            Boot(3);
+            var inventory = GameManagers.GetManager<InventoryManager>();
+            var chest = SpawnPoi("Chest");
+            Interact(chest);
+
+            var popup = Popup("LootPopup");
+            var shown = popup.GetComponentsInChildren<InventoryItemDisplay>().Where(d => !(d.Item is CardItemDescriptor)).ToList();
+            Assert.NotEmpty(popup.GetComponentsInChildren<InventoryItemDisplay>());
+            foreach (var display in shown)
+            {
+                var (item, quantity) = (display.Item, display.Quantity);
+                Assert.True(InputStandIn.Click(display.transform.Find("ActionButton").gameObject));
+                if (!item.Ephemeral)
+                    Assert.Equal(quantity, inventory.GetItemQuantity(item));
+            }
+            if (Popup("LootPopup") != null)
+                Click("LootPopup(Clone)/CancelButton"); // card scrolls left: closing gives them up
+            PlayerLoopRunner.RunFrames(1);
+            Assert.Null(Popup("LootPopup"));
+            var coordinates = GameManagers.WorldMapComponent.ConvertToTileCoordinates(chest.transform.GetChild(0).position);
+            Assert.Contains(coordinates, SaveDataSingleton<RunSaveData>.ActiveSave.openChests);
+            Assert.False(chest.GetComponentInChildren<InteractionComponent>().enabled);
+        }
+
+        [Fact]
+        public void BattleLootHerbsHealAHeroAtTheCampFireAndRestEndsTheDay()
+        {
+            Boot(3);
+            var inventory = GameManagers.GetManager<InventoryManager>();
+            var progression = GameManagers.GetManager<ProgressionManager>();
+            var herbs = Resources.Load<ItemDescriptor>("Items/HealingHerbs");
+            foreach (var loot in progression.BattleLootTable.GenerateLoot(inventory, new System.Random(3)))
+                inventory.AddItem(loot.item, loot.quantity);
+            Assert.Equal(1, inventory.GetItemQuantity(herbs));
+
+            var hero = GameManagers.GetManager<CharactersManager>().GetMainHero();
+            var life = hero.LifeComponent;
+            life.ApplyDamage(new EVROLIN.DamageContext(10));
+            int hurt = life.Life;
+            int days = SaveDataSingleton<RunSaveData>.ActiveSave.numberOfDaysSpentOnTheIsland;
+
+            Interact(SpawnPoi("CampFire"));
+            Assert.Equal("8", Player.Program.Find("Scene/SceneCanvas/CampFirePopup(Clone)/HoursLeft").GetComponent<TMPro.TMP_Text>().text);
+            var herbsDisplay = Popup("CampFirePopup").GetComponentsInChildren<InventoryItemDisplay>().Single(d => d.Item == herbs);
+            Assert.True(InputStandIn.Click(herbsDisplay.transform.Find("ActionButton").gameObject));
+            PlayerLoopRunner.RunFrames(2);
+            Assert.Equal(hurt + 5, life.Life);
+            Assert.Equal(0, inventory.GetItemQuantity(herbs));
+            Assert.Equal("6", Player.Program.Find("Scene/SceneCanvas/CampFirePopup(Clone)/HoursLeft").GetComponent<TMPro.TMP_Text>().text);
+
+            Click("CampFirePopup(Clone)/RestButton");
+            Assert.Null(Popup("CampFirePopup"));
+            Assert.Equal(days + 1, SaveDataSingleton<RunSaveData>.ActiveSave.numberOfDaysSpentOnTheIsland);
+            Assert.NotNull(Popup("DaysOnTheIslandPopup"));
+        }
+            [Fact]
+        public void LitCrystalsLetTheStatueEndTheGame()
+        {
+            Boot(3);
+            var progression = GameManagers.GetManager<ProgressionManager>();
+            var statue = SpawnPoi("EndingStatue");
+            Interact(statue);
+            Assert.False(Player.Program.Find("Scene/SceneCanvas/StatuePopup(Clone)/EndGameButton")?.activeSelf ?? false);
+            Click("StatuePopup(Clone)/CancelButton");
+            Assert.False(statue.GetComponentInChildren<InteractionComponent>().IsInteracting());
+
+            foreach (var cell in Landmarks("ActivationCrystal"))
+            {
+                var crystal = SpawnPoi(cell);
+                Interact(crystal);
+                PlayerLoopRunner.RunFrames(250); // the crystal rises, then turns to the statue
+                var at = GameManagers.WorldMapComponent.ConvertToTileCoordinates(crystal.transform.GetChild(0).position);
+                Assert.True(progression.IsCrystalActivated(at), $"{at} / {string.Join(",", progression.RunSaveData.activatedCrystals.Select(c => c.coordinates))}");
+                crystal.SetActive(false);
+                crystal.SetActive(true); // streamed in again: an activated crystal offers no interaction
+                Assert.False(crystal.GetComponentInChildren<InteractionComponent>().enabled);
+            }
+            Assert.True(progression.AreAllCrystalsActivated());
+
+            Interact(statue);
+            Click("StatuePopup(Clone)/EndGameButton");
+            Assert.Null(Popup("StatuePopup"));
+            Assert.NotNull(Popup("EndGamePopup"));
+        }
+
+        [Fact]
+        public void PortalsTeleportThePartyToTheMarkedPortal()
+        {
+            Boot(3);
+            var worldMap = GameManagers.WorldMapComponent;
+            var cells = Landmarks("Portal");
+            var here = SpawnPoi(cells[0]);
+            Interact(here);
+            Assert.False(Player.Program.Find("Scene/SceneCanvas/TeleportationPortalPopup(Clone)/MapDisplay")?.activeSelf ?? false);
+            Click("TeleportationPortalPopup(Clone)/CancelButton");
+
+            // a second portal, known from a visit before: the player marks it on the popup's map
+            var otherCell = cells.Count > 1 ? cells[1] : null;
+            if (otherCell == null)
+            {
+                foreach (var free in worldMap.HeightMap)
+                    if (otherCell == null && free.sector != null && free.sector != cells[0].sector && !free.isSea && !free.IsFlooded && !free.takenByLandmark && Inside(free))
+                        otherCell = free;
+                otherCell.landmark = new HeightMap.Cell.Landmark { prefab = cells[0].landmark.prefab };
+            }
+            var target = worldMap.BuildPoiContentReference(otherCell, otherCell.landmark.prefab.GetComponentInChildren<TeleportationPortal>());
+            SaveDataSingleton<RunSaveData>.ActiveSave.portalsCoordinates.Add(target.Coordinates);
+            worldMap.GetSector(target.Coordinates).SetDiscovered();
+
+            Interact(here);
+            var icon = Popup("TeleportationPortalPopup").GetComponentsInChildren<EVROLIN.GameUI.InventoryMapPoi>().Single(i => i.MarkerData.coordinates == target.Coordinates);
+            Assert.True(InputStandIn.Click(icon.gameObject));
+            PlayerLoopRunner.RunFrames(1);
+            Click("TeleportationPortalPopup(Clone)/TeleportButton");
+            PlayerLoopRunner.RunFrames(120);
+            Assert.Null(Popup("TeleportationPortalPopup"));
+            var hero = GameManagers.GetManager<CharactersManager>().GetMainHero();
+            Assert.Equal(worldMap.GetSector(target.Coordinates), worldMap.GetSector(hero.transform.position));
+        }
+
+        [Fact]
+        public void AWanderingHeroRecruitedJoinsTheParty()
+        {
+            Boot(3);
+            // Recruiting saves the party: the run has started and the main hero stands on the map.
+            Click("NewRunPopup(Clone)/StartButton");
+            var characters = GameManagers.GetManager<CharactersManager>();
+            var wanderer = GameManagers.GetManager<PrefabPools>().GetFromPool(Resources.Load<GameObject>("Heroes/Mage"), true).GetComponent<Hero>();
+            // on a cell beside the main hero, as a camp fire spawns its camping hero on the map
+            var mainHero = characters.GetMainHero();
+            var grid = GameManagers.WorldMap.GetComponent<EVROLIN.Navigation.NavigationGridComponentBase>();
+            wanderer.transform.parent = GameManagers.WorldMap.transform;
+            wanderer.transform.position = grid.FloodFill(mainHero.NavigationAnchor.CurrentCell, EVROLIN.Navigation.CellFlags.None, 1).Last().GetPosition();
+            wanderer.SetHeroType(Hero.HeroType.CampingHero);
+            wanderer.GenerateDeckID();
+            wanderer.gameObject.SetActive(true);
+            Assert.DoesNotContain(wanderer, characters.Heroes);
+
+            GameUI.Popup.CreateAndOpen(Resources.Load<RecruitHeroPopup>("Popups/RecruitHeroPopup"),
+                new RecruitHeroPopupParameters { wanderingHero = wanderer, autoRecruitHeroOnAccept = true });
+            PlayerLoopRunner.RunFrames(1);
+            Click("RecruitHeroPopup(Clone)/AcceptButton");
+            Assert.Null(Popup("RecruitHeroPopup"));
+            Assert.Contains(wanderer, characters.Heroes);
+            Assert.Equal(Hero.HeroType.Teammate, wanderer.GetHeroType());
+            Assert.True(GameManagers.GetManager<CardEngine.DecksManager>().CountCardInstance(wanderer.DeckID) > 0);
+        }
+
+        [Fact]
+        public void AMapRevealsAPointOfInterestThatTheMapDisplayDraws()
+        {
+            Boot(3);
+            GameManagers.GetManager<InventoryManager>().AddItem(Resources.Load<ItemDescriptor>("Items/Map"), 1);
+            var intel = Assert.Single(GameManagers.GetManager<IntelsManager>().Intels);
+            Assert.False(SaveDataSingleton<RunSaveData>.ActiveSave.IsSectorCharted(GameManagers.WorldMapComponent.GetSector(intel.intelCoordinates)));
+
+            // the portal popup's map (two portals known) draws it
+            SaveDataSingleton<RunSaveData>.ActiveSave.portalsCoordinates.Add(new TypedCoordinates<TileCoordinates>(0, 0));
+            Interact(SpawnPoi("Portal"));
+            PlayerLoopRunner.RunFrames(1);
+            Assert.Contains(Popup("TeleportationPortalPopup").GetComponentsInChildren<EVROLIN.GameUI.InventoryMapPoi>(), icon => icon.MarkerData.coordinates == intel.intelCoordinates);
+        }
+
+        [Fact]
+        public void AWanderingHeroWaitingAtACampFireIsRecruitedThere()
+        {
+            UnityEngine.Random.InitState(2); // an island with a camp fire where a hero waits
+            Boot(3);
+            var worldMap = GameManagers.WorldMapComponent;
+            var cell = Landmarks("CampFire").First(c => c.landmark.prefab.GetComponentInChildren<CampFire>().CampFireType == CampFireType.CampingHeroes);
+            var at = worldMap.BuildPoiContentReference(cell, cell.landmark.prefab.GetComponentInChildren<CampFire>()).Coordinates;
+            bool arrived = false;
+            worldMap.TeleportAllHeroesToCoordinates(at, () => arrived = true);
+            for (int i = 0; i < 300 && (!arrived || worldMap.IsStreaming); i++)
+                PlayerLoopRunner.RunFrames(1);
+
+            // the sector streamed in spawned the camp fire and the hero dispatched to it
+            var campFire = worldMap.GetComponentsInChildren<CampFire>().Single(c => worldMap.ConvertToTileCoordinates(c.transform.position) == at);
+            var wanderer = worldMap.GetComponentsInChildren<Hero>().Single(h => h.GetHeroType() == Hero.HeroType.CampingHero);
+            Interact(campFire.gameObject);
+            Click("RecruitHeroPopup(Clone)/AcceptButton");
+            Assert.Contains(wanderer, GameManagers.GetManager<CharactersManager>().Heroes);
+            Assert.Equal(Hero.HeroType.Teammate, wanderer.GetHeroType());
+            Assert.Contains(at, SaveDataSingleton<RunSaveData>.ActiveSave.recruitedCampFires);
+            Assert.NotNull(Popup("CampFirePopup")); // then the camp fire itself
+        }
+
+        [Fact]
+        public void MarkersAndIntelsAreKeptWithTheRun()
+        {
+            Boot(3);
+            var worldMap = GameManagers.WorldMapComponent;
+            var cell = worldMap.HeightMap.Landmarks().First(c => !SaveDataSingleton<RunSaveData>.ActiveSave.IsSectorCharted(c.sector));
+            var content = worldMap.BuildPoiContentReference(cell, cell.landmark.prefab.gameObject);
+            Assert.True(GameManagers.GetManager<IntelsManager>().AddIntel(content));
+            Assert.False(GameManagers.GetManager<IntelsManager>().AddIntel(content)); // already known
+            GameManagers.GetManager<PlayerMarkersManager>().SetCustomMarker(content.Coordinates);
+            SaveDataSingleton<RunSaveData>.ForceSave();
+
+            PlayerLoopRunner.Reset();
+            SaveDataSingleton<RunSaveData>.Load();
+            Boot(3);
+            Assert.Equal(content.Coordinates, Assert.Single(GameManagers.GetManager<IntelsManager>().Intels).intelCoordinates);
+            var marker = Assert.Single(GameManagers.GetManager<PlayerMarkersManager>().Markers);
+            Assert.True(marker.isCustomMarker);
+            Assert.Equal(content.Coordinates, marker.coordinates);
+        }
+
+        [Fact]
+        public void ProgressionTiersGrowWithTheSectorsDistanceFromTheShore()
+        {
+            Boot(1);
+            var worldMap = GameManagers.WorldMapComponent;
+            var sectors = worldMap.EnumerateSectors().ToList();
+            int farthest = sectors.Max(sector => sector.GetDistanceFromShore());
+            Assert.True(farthest > 0);
+            ProgressionTier TierOf(Sector sector) => worldMap.GetProgressionTier(worldMap.ConvertToTileCoordinates(sector.GetSectorCenter()));
+            // the farthest land is the last tier, the shore the first; farther never gives a lower tier
+            Assert.Equal(ProgressionTier.Tier3, TierOf(sectors.First(sector => !sector.Flooded && sector.GetDistanceFromShore() == farthest)));
+            foreach (var sector in sectors.Where(sector => sector.Flooded || sector.GetDistanceFromShore() == 0))
+                Assert.Equal(ProgressionTier.Tier1, TierOf(sector));
+            var land = sectors.Where(sector => !sector.Flooded).OrderBy(sector => sector.GetDistanceFromShore()).ToList();
+            for (int i = 1; i < land.Count; i++)
+                Assert.True(TierOf(land[i]) >= TierOf(land[i - 1]));
+            Assert.Equal(ProgressionTier.None, worldMap.GetProgressionTier(new TypedCoordinates<TileCoordinates>(-100, -100)));
+        }
+    }
+}

@@ -1,0 +1,216 @@
+using System.Linq;
+using CardEngine;
+using EVROLIN;
+using EVROLIN.GameUI;
+using EVROLIN.Inventory;
+using EVROLIN.Progression;
+using EVROLIN.Save;
+using EVROLIN.WorldMap;
+using GameUI;
+using TMPro;
+using UltimateClean;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.Localization.Settings;
+using Xunit;
+using static Player.Program;
+
+namespace Game.Tests
+{
+    /// <summary>Heroes and weapons popups, the run and the settings saved and loaded, the locale, the help notifications.</summary>
+    public class UiAndSaveTests : GameTest
+    {
+        private const string Canvas = "Scene/SceneCanvas/";
+
+        public UiAndSaveTests()
+        {
+            // The active saves are static and outlive the engine reset: read them again from this test's empty save folder.
+            RunSaveData.Load();
+            GlobalSaveData.Load();
+            IslandSaveData.Load();
+            GameSettings.Load();
+            LocalizationSettings.SelectedLocale = LocalizationSettings.AvailableLocales.GetLocale("en");
+        }
+
+        public override void Dispose()
+        {
+            LocalizationSettings.SelectedLocale = LocalizationSettings.AvailableLocales.GetLocale("en");
+            base.Dispose();
+        }
+
+        private static string Text(string path) => Find(path).GetComponent<TMP_Text>().text;
+
+        private static void Click(string path)
+        {
+            Assert.True(InputStandIn.Click(Find(path)), path);
+            PlayerLoopRunner.RunFrames(1);
+        }
+
+        [Fact]
+        public void HeroChooserOpensTheHeroDetailsOfAHeroAndReturnsTheChosenOne()
+        {
+            Boot(3);
+            var hero = GameManagers.GetManager<CharactersManager>().Heroes[0];
+            Hero chosen = null;
+            Popup.CreateAndOpen(Resources.Load<HeroChooserPopup>("Popups/HeroChooserPopup"),
+                new HeroChooserPopup.Parameters { heroes = new System.Collections.Generic.List<Hero> { hero }, onHeroSelected = selected => chosen = selected });
+            PlayerLoopRunner.RunFrames(1);
+
+            var entry = Canvas + "HeroChooserPopup(Clone)/Layout/HeroChooserEntry(Clone)";
+            var heroName = hero.GetCharacterName().GetLocalizedString();
+            Assert.Equal(heroName, Text(entry + "/CharacterInformation/Name"));
+
+            // The entry's details button opens the details of its own hero; closing it calls back as cancelled.
+            Click(entry + "/DetailsButton");
+            var details = Find(Canvas + "HeroDetailsPopup(Clone)");
+            Assert.Same(hero, details.GetComponent<HeroDetailsPopup>().GetComponentInChildren<CharacterInformation>().CurrentCharacter);
+            Assert.Equal(heroName, Text(Canvas + "HeroDetailsPopup(Clone)/CharacterInformation/Name"));
+            bool? cancelled = null;
+            details.GetComponent<HeroDetailsPopup>().onCloseOrCancel.AddListener(c => cancelled = c);
+            Click(Canvas + "HeroDetailsPopup(Clone)/CloseButton");
+            Assert.Null(Find(Canvas + "HeroDetailsPopup(Clone)"));
+            Assert.True(cancelled);
+
+            Click(entry + "/CharacterInformation");
+            Assert.Same(hero, chosen);
+        }
+
+        [Fact]
+        public void WeaponFromTheChestDraggedOntoAHandIsEquippedAndTheReplacedOneTaken()
+        {
+            Boot(3);
+            var hero = GameManagers.GetManager<CharactersManager>().Heroes[0];
+            var inventory = GameManagers.GetManager<InventoryManager>();
+            var previous = hero.RightHandWeapon as HeroWeapon;
+            var weapon = GaoHelpers.InstantiateGaoFromPool(Resources.Load<HeroWeapon>("Weapons/Sword"));
+            Popup.CreateAndOpen(Resources.Load<WeaponChestPopup>("Popups/WeaponChestPopup"), new WeaponChestPopup.Parameters { instantiatedWeapon = weapon });
+            PlayerLoopRunner.RunFrames(1);
+
+            var popup = Canvas + "WeaponChestPopup(Clone)/";
+            Click(popup + "Buttons/EquipButton");
+            PlayerLoopRunner.RunFrames(1);
+            Assert.True(InputStandIn.Drag(Find(popup + "ChestContent/WeaponDisplay(Clone)/Content"), Find(popup + "Heroes/HeroWithWeapon(Clone)/RightHand")));
+            PlayerLoopRunner.RunFrames(1);
+            Assert.Same(weapon, hero.RightHandWeapon);
+            Assert.Same(weapon, Find(popup + "Heroes/HeroWithWeapon(Clone)/RightHand").GetComponent<WeaponDisplay>().HeroWeapon);
+
+            // The chest display takes no weapon back: what the hand held went to the inventory, the chest is empty and closing ends the popup.
+            Assert.NotNull(previous);
+            Assert.Contains(previous, inventory.Weapons);
+            Assert.Null(Find(popup + "ChestContent/WeaponDisplay(Clone)").GetComponent<WeaponDisplay>().HeroWeapon);
+            Click(popup + "CloseButton");
+            Assert.Null(Find(Canvas + "WeaponChestPopup(Clone)"));
+        }
+
+        [Fact]
+        public void RunSavedIsLoadedBackWithItsDeckInventoryMarkersAndIntels()
+        {
+            Boot(3);
+            var decks = GameManagers.GetManager<DecksManager>();
+            var inventory = GameManagers.GetManager<InventoryManager>();
+            var markers = GameManagers.GetManager<PlayerMarkersManager>();
+            var intels = GameManagers.GetManager<IntelsManager>();
+            var worldMap = GameManagers.WorldMapComponent;
+            var hero = GameManagers.GetManager<CharactersManager>().Heroes[0];
+
+            decks.AddCardToDeck(hero.DeckID, Resources.Load<CardDescriptor>("Cards/PowerStrike"));
+            inventory.AddItem(Resources.Load<ItemDescriptor>("Items/HealingHerbs"), 2);
+            var unchartedSector = worldMap.EnumerateSectors().First(sector => !sector.IsCharted());
+            var intelCoordinates = worldMap.ConvertToTileCoordinates(unchartedSector.GetSectorCenter());
+            Assert.True(intels.AddIntel(intelCoordinates));
+            markers.SetCustomMarker(new TypedCoordinates<TileCoordinates>(3, 4));
+            SaveDataSingleton<RunSaveData>.ForceSave();
+
+            string Cards() => string.Join(",", decks.AllCards().Select(card => $"{card.CardDescriptor.name}@{card.DeckId}").OrderBy(c => c));
+            var savedCards = Cards();
+            var savedItems = string.Join(",", inventory.Items.Select(item => $"{item.item.name}x{item.quantity}"));
+
+            // The run goes on after the save, then the last save is reloaded.
+            decks.AddCardToDeck(hero.DeckID, Resources.Load<CardDescriptor>("Cards/Strike"));
+            inventory.ClearInventory();
+            markers.SetCustomMarker(new TypedCoordinates<TileCoordinates>(7, 7));
+            intels.Intels.Clear();
+            SaveManager.ReloadLastSave();
+
+            Assert.Equal(savedCards, Cards());
+            Assert.Equal(savedItems, string.Join(",", inventory.Items.Select(item => $"{item.item.name}x{item.quantity}")));
+            Assert.Equal(new[] { new TypedCoordinates<TileCoordinates>(3, 4) }, markers.Markers.Select(marker => marker.coordinates));
+            Assert.Equal(new[] { intelCoordinates }, intels.Intels.Select(intel => intel.intelCoordinates));
+        }
+
+        [Fact]
+        public void SettingsChangedInTheSettingsPopupAreSavedAndLoadedBack()
+        {
+            Boot(3);
+            Popup.CreateAndOpen(Resources.Load<SettingsPopup>("Popups/SettingsPopup"));
+            PlayerLoopRunner.RunFrames(1);
+            var popup = Canvas + "SettingsPopup(Clone)/";
+
+            Find(popup + "Mail/Input").GetComponent<TMP_InputField>().onEndEdit.Invoke("player@example.com");
+            var quality = Find(popup + "Graphics/Quality/Dropdown").GetComponent<TMP_Dropdown>();
+            Assert.Equal(QualitySettings.names, quality.options.Select(option => option.text));
+            var previousQuality = QualitySettings.GetQualityLevel();
+            try
+            {
+                quality.value = 1;
+                Click(popup + "CloseButton");
+                SaveSystemManager.SaveGameSettings();
+
+                // A new session reads the settings file.
+                GameSettings.ActiveSave.userMail = null;
+                QualitySettings.SetQualityLevel(previousQuality);
+                var loaded = SaveSystemManager.LoadGameSettings();
+                Assert.Same(loaded, GameSettings.ActiveSave);
+                Assert.Equal("player@example.com", loaded.userMail);
+                Assert.Equal(1, loaded.qualityLevel);
+
+                // And the next settings popup shows them.
+                Popup.CreateAndOpen(Resources.Load<SettingsPopup>("Popups/SettingsPopup"));
+                PlayerLoopRunner.RunFrames(1);
+                Assert.Equal("player@example.com", Find(popup + "Mail/Input").GetComponent<TMP_InputField>().text);
+            }
+            finally
+            {
+                QualitySettings.SetQualityLevel(previousQuality);
+            }
+        }
+
+        [Fact]
+        public void LocaleSelectedInTheSettingsChangesTheShownTexts()
+        {
+            Boot(3);
+            Popup.CreateAndOpen(Resources.Load<SettingsPopup>("Popups/SettingsPopup"));
+            PlayerLoopRunner.RunFrames(1);
+            var popup = Canvas + "SettingsPopup(Clone)/";
+            Assert.Equal("Settings", Text(popup + "Title"));
+
+            var dropdown = Find(popup + "Language/Dropdown").GetComponent<TMP_Dropdown>();
+            Assert.Equal(new[] { "en", "fr" }, dropdown.options.Select(option => option.text));
+            dropdown.value = 1;
+            Assert.Equal("fr", LocalizationSettings.SelectedLocale.Identifier.Code);
+            Assert.Equal("Paramètres", Text(popup + "Title"));
+            // An entry that the locale doesn't translate falls back to the root table.
+            Assert.Equal("Choose a hero", new UnityEngine.Localization.LocalizedString("UI", "HERO_CHOOSER_TITLE").GetLocalizedString());
+        }
+
+        [Fact]
+        public void HelpNotificationIsShownUntilTheTrackedActionIsDone()
+        {
+            Boot(3);
+            var notifications = GameManagers.GetManager<NotificationManager>();
+            var shown = 0;
+            for (int frame = 0; frame < 5 * 60 && shown == 0; frame++, PlayerLoopRunner.RunFrame())
+                if (notifications.Current != null) shown++;
+            Assert.Equal("HELP_ACTIVE_DISCARD", notifications.Current?.message.TableEntryReference.Key);
+            Assert.Equal("Active discard", Text("Scene/Managers/NotificationManager/Panel/Title"));
+
+            // Once the active discard is used, the help is disabled for good (kept in the player prefs).
+            GameManagers.GetManager<TrackingManager>().IncrementTrackingValue(TrackingManager.TrackingKeys.ActiveDiscardUsage, 1);
+            for (int frame = 0; frame < 8 * 60; frame++, PlayerLoopRunner.RunFrame())
+                Assert.True(notifications.Current == null || frame < 4 * 60);
+            Object.Destroy(Find("Scene/Managers/HelpManager"));
+            PlayerLoopRunner.RunFrames(1);
+            Assert.Equal(1, PlayerPrefs.GetInt("ActiveDiscardHelpNotification"));
+        }
+    }
+}
