@@ -85,8 +85,9 @@ namespace Game.Tests
 
         // ---- job 6: playing cards in a battle, through the hand's press, drag and release on the card ----
 
-        /// <summary>Boot, a new run, the party walks into a fresh sector (its encounter starts), the battle started from the end-turn button: the first heroes' turn.</summary>
-        private static BattleManager EnterHeroesTurn()
+        /// <summary>Boot, a new run, the party walks into a fresh sector (its encounter starts), the battle started from the end-turn button: the first heroes' turn.
+        /// onLand: the party enters on the sector's land cell nearest its center (else at the center, in the shore's water).</summary>
+        private static BattleManager EnterHeroesTurn(bool onLand = false)
         {
             Boot(3);
             InputStandIn.Click(Player.Program.Find("Scene/SceneCanvas/NewRunPopup(Clone)/StartButton"));
@@ -95,6 +96,18 @@ namespace Game.Tests
             var sector = Object.FindObjectsOfType<Sector>().First(s => s.ValidForBattle && !s.IsCleared() && s.gameObject.activeInHierarchy);
             SaveDataSingleton<GameSettings>.ActiveSave.cheats.disableAllEncounters = true;
             hero.transform.position = sector.GetSectorCenter();
+            if (onLand)
+            {
+                var grid = GameManagers.WorldMap.GetComponent<EVROLIN.Navigation.NavigationGridComponentBase>();
+                var land = new System.Collections.Generic.List<EVROLIN.Navigation.NavigationNode>();
+                foreach (var node in grid.NavigationGrid)
+                {
+                    var cell = new EVROLIN.Navigation.NavigationNode(grid.RtGrid, node);
+                    if (sector.IsInNavigationSector(cell.GridNodeID) && !cell.IsWaypoint() && !cell.HasFlag(EVROLIN.Navigation.CellFlags.ShallowWater))
+                        land.Add(cell);
+                }
+                hero.transform.position = land.OrderBy(c => (c.GetPosition() - sector.GetSectorCenter()).sqrMagnitude).First().GetPosition();
+            }
             PlayerLoopRunner.RunFrames(1);
             SaveDataSingleton<GameSettings>.ActiveSave.cheats.disableAllEncounters = false;
             SaveDataSingleton<RunSaveData>.ActiveSave.numberOfSectorClearedSinceLastBattle = 3;
@@ -272,6 +285,94 @@ namespace Game.Tests
             int life = Life(monster);
             Play(cardsManager, lightning, monster.NavigationAnchor.CurrentCell.GetPosition());
             Assert.Equal(life - 2, Life(monster));
+        }
+    
+        private static EVROLIN.Navigation.NavigationNode Cell(EVROLIN.Character character) => character.NavigationAnchor.CurrentCell;
+
+        private static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0, v.z);
+
+        private static int Armor(EVROLIN.Character character) => character.AttributesComponent.GetCurrentValue(GlobalSettings.GameplayAttributes.armor);
+
+        [Fact]
+        public void ShieldBashPushesTheMonsterAwayAndDashWalksTheHeroAroundTheWater()
+        {
+            var cardsManager = EnterHeroesTurn(onLand: true).CardsManager;
+            var hero = MainHero;
+            var monster = GameManagers.GetManager<CharactersManager>().Monsters.First();
+            var shieldBash = Draw(cardsManager, "ShieldBash");
+            var dash = Draw(cardsManager, "Dash");
+
+            // the monster stands in the water beside the hero: Shield Bash pushes it 2 cells further along the line hero -> monster
+            var heroCell = Cell(hero);
+            monster.GetComponent<LocomotionComponent>().Teleport(heroCell.GetPosition() + Vector3.left * 2);
+            var origin = Cell(monster);
+            Play(cardsManager, shieldBash, monster.transform.position);
+            Assert.Equal(Flat(origin.GetPosition() + (origin.GetPosition() - heroCell.GetPosition()) * 2), Flat(Cell(monster).GetPosition()));
+
+            // Dash: the hero walks to a cell 2 steps away, around the water cell between (not walkable for it)
+            var destination = heroCell.GetPosition() + new Vector3(-2, 0, 2);
+            Play(cardsManager, dash, destination);
+            Assert.Equal(Flat(destination), Flat(Cell(hero).GetPosition()));
+        }
+
+        [Fact]
+        public void FireSpreadsAlongSproutedVegetationAndRetaliateArmorsTheHeroItBurns()
+        {
+            var cardsManager = EnterHeroesTurn().CardsManager;
+            var hero = MainHero;
+            var monster = GameManagers.GetManager<CharactersManager>().Monsters.First();
+            monster.LifeComponent.AddToBaseValue(20);
+            monster.LifeComponent.Heal();
+
+            // Sprout, three times: vegetation under the hero, then beside vegetation twice, up to the monster's cell
+            var heroCell = Cell(hero);
+            var monsterCell = Cell(monster);
+            var between = Enumerable.Range(0, heroCell.GetNeighboorsCount()).Select(heroCell.GetNeighboor).First(n => n.IsNeighboor(monsterCell.GridNodeID));
+            var cells = new[] { heroCell, between, monsterCell };
+            foreach (var cell in cells)
+            {
+                Play(cardsManager, Draw(cardsManager, "Sprout"), cell.GetPosition());
+                Assert.True(cell.HasFlag(EVROLIN.Navigation.CellFlags.Vegetation));
+            }
+            var trees = cells.Select(c => c.FindFirstAnchorsWithComponent<FlammableComponent>()).ToList();
+
+            // Firebolt on the monster (2, doubled by its vulnerability): its cell takes fire, which burns it and spreads cell by cell to the hero's.
+            // Each Retaliate of the hand gives 1 armor to the hero the fire hits, none to the monster.
+            Draw(cardsManager, "Retaliate");
+            var firebolt = Draw(cardsManager, "Firebolt");
+            int retaliates = cardsManager.GetCardsInHand().Count(c => c.CardDescriptor.name == "Retaliate");
+            int heroLife = Life(hero), monsterLife = Life(monster), heroArmor = Armor(hero), monsterArmor = Armor(monster);
+            Play(cardsManager, firebolt, monster.transform.position);
+            Assert.All(trees, tree => Assert.False(tree.IsIdle));
+            Assert.Equal(monsterLife - 4 - 4, Life(monster));
+            Assert.Equal(heroLife - 4, Life(hero));
+            Assert.Equal(heroArmor + retaliates, Armor(hero));
+            Assert.Equal(monsterArmor, Armor(monster));
+        }
+
+        [Fact]
+        public void RageRaisesTheWeaponDamageAndAnArrowFliesToTheMonster()
+        {
+            var cardsManager = EnterHeroesTurn().CardsManager;
+            var hero = MainHero;
+            var monster = GameManagers.GetManager<CharactersManager>().Monsters.First();
+            monster.LifeComponent.AddToBaseValue(20);
+            monster.LifeComponent.Heal();
+            var rage = Draw(cardsManager, "Rage");
+            var arrow = Draw(cardsManager, "Arrow");
+
+            // Rage: +1 damage on the weapon the hero attacks with
+            var weapon = ((EVROLIN.ICharacter)hero).GetAttackWeapon(HeroWeapon.CategoryFlags.AllAttackWeapons);
+            int weaponDamage = weapon.GetDamage();
+            Play(cardsManager, rage, AboveHand);
+            Assert.Equal(weaponDamage + 1, weapon.GetDamage());
+
+            // Arrow (the monster is in line with the hero): a projectile flies to it and hits for 2, doubled by the monster's vulnerability
+            int life = Life(monster);
+            Play(cardsManager, arrow, monster.transform.position);
+            Assert.Equal(life - 4, Life(monster));
+            Assert.Empty(Object.FindObjectsOfType<Projectile>());
+            Assert.Contains(arrow, cardsManager.GetCardsInDiscardPile());
         }
     }
 }

@@ -78,6 +78,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void CollectionShowsTheWeaponCardsDiscoveredInEarlierRuns()
+        {
+            // an earlier run showed Shield bash (a shield card): the global save keeps it discovered
+            SaveDataSingleton<GlobalSaveData>.CreateNew().AddToDiscoveredCards(Resources.Load<CardDescriptor>("Cards/ShieldBash"));
+            SaveDataSingleton<GlobalSaveData>.ForceSave();
+            Boot(3);
+            Click(Canvas + "GameToolbar/InventoryButton");
+            Click(Inventory + "Collection/Header");
+            PlayerLoopRunner.RunFrames(3); // the collection adds a few cards a frame
+
+            Assert.Equal(new[] { "Shield bash" }, CardNames(Inventory + "Collection/Content/Layout/HeroCards"));
+            Assert.Equal("Hero cards 1/1", Text(Inventory + "Collection/Content/Layout/HeroHeader/Text"));
+        }
+
+        [Fact]
         public void SettingsButtonOpensTheSettings()
         {
             Boot(3);

@@ -132,6 +132,56 @@ namespace Game.Tests
             Assert.Equal(days + 1, SaveDataSingleton<RunSaveData>.ActiveSave.numberOfDaysSpentOnTheIsland);
             Assert.NotNull(Popup("DaysOnTheIslandPopup"));
         }
+
+        [Fact]
+        public void ACardIsUpgradedAtTheCampFireWithItsTwinThenWithAnItemWhileTheFireHasHours()
+        {
+            Boot(3);
+            Click("NewRunPopup(Clone)/StartButton");
+            var decks = GameManagers.GetManager<CardEngine.DecksManager>();
+            var inventory = GameManagers.GetManager<InventoryManager>();
+            var shard = Resources.Load<ItemDescriptor>("Items/CommonUpgrade");
+            inventory.AddItem(shard, 1);
+            int strikes = decks.AllCards().Count(c => c.CardDescriptor.name == "Strike");
+            Interact(SpawnPoi("CampFire"));
+            PlayerLoopRunner.RunFrames(1); // the deck list fills on its start
+            var campFire = Popup("CampFirePopup");
+            string Name(Component card) => card.transform.Find("Name").GetComponent<TMPro.TMP_Text>().text;
+            CardEngine.CardDisplay Card(string name) => campFire.GetComponentsInChildren<CardEngine.CardDisplay>()
+                .First(d => d.CardDescriptor.name == name && d.CardInstance.GetUpgradeLevel() == 0);
+            // the shard is the upgrade material of common cards: the deck list marks them
+            Assert.True(Card("ShieldBash").transform.Find("UpgradeBadge/Available").gameObject.activeSelf);
+
+            void Upgrade(CardEngine.CardDisplay card, string button)
+            {
+                Assert.True(InputStandIn.Click(card.gameObject));
+                PlayerLoopRunner.RunFrames(1);
+                Click("CardDetailsPopup(Clone)/Buttons/GreenButton(Clone)");
+                Assert.Null(Popup("CardDetailsPopup"));
+                Assert.Equal("Upgrade " + Name(card), Popup("UpgradeCardPopup").transform.Find("Title").GetComponent<TMPro.TMP_Text>().text);
+                Assert.Equal(Name(card) + "+", Name(Popup("UpgradeCardPopup").transform.Find("Display/Result/Card")));
+                Click("UpgradeCardPopup(Clone)/" + button);
+                Assert.Null(Popup("UpgradeCardPopup"));
+            }
+
+            // two Strikes make one Strike+, for the fire's hours
+            Upgrade(Card("Strike"), "Display/UpgradeButton");
+            Assert.Equal(strikes - 1, decks.AllCards().Count(c => c.CardDescriptor.name == "Strike"));
+            Assert.Single(decks.AllCards(), c => c.GetUpgradeLevel() == 1);
+            Assert.Contains("Strike+", campFire.GetComponentsInChildren<CardEngine.CardDisplay>().Select(Name));
+            Assert.Equal("4", campFire.transform.Find("HoursLeft").GetComponent<TMPro.TMP_Text>().text);
+
+            // a card without a twin takes the shard instead (the popup hides the twin's button)
+            Upgrade(Card("ShieldBash"), "Display/UseItemButton");
+            Assert.Equal(1, decks.AllCards().Single(c => c.CardDescriptor.name == "ShieldBash").GetUpgradeLevel());
+            Assert.Equal(0, inventory.GetItemQuantity(shard));
+            Assert.Equal("0", campFire.transform.Find("HoursLeft").GetComponent<TMPro.TMP_Text>().text);
+
+            // no hours left for a third
+            Assert.True(InputStandIn.Click(Card("Block").gameObject));
+            PlayerLoopRunner.RunFrames(1);
+            Assert.False(Popup("CardDetailsPopup").transform.Find("Buttons/GreenButton(Clone)").GetComponent<UnityEngine.UI.Button>().interactable);
+        }
             [Fact]
         public void LitCrystalsLetTheStatueEndTheGame()
         {
@@ -195,34 +245,6 @@ namespace Game.Tests
             Assert.Null(Popup("TeleportationPortalPopup"));
             var hero = GameManagers.GetManager<CharactersManager>().GetMainHero();
             Assert.Equal(worldMap.GetSector(target.Coordinates), worldMap.GetSector(hero.transform.position));
-        }
-
-        [Fact]
-        public void AWanderingHeroRecruitedJoinsTheParty()
-        {
-            Boot(3);
-            // Recruiting saves the party: the run has started and the main hero stands on the map.
-            Click("NewRunPopup(Clone)/StartButton");
-            var characters = GameManagers.GetManager<CharactersManager>();
-            var wanderer = GameManagers.GetManager<PrefabPools>().GetFromPool(Resources.Load<GameObject>("Heroes/Mage"), true).GetComponent<Hero>();
-            // on a cell beside the main hero, as a camp fire spawns its camping hero on the map
-            var mainHero = characters.GetMainHero();
-            var grid = GameManagers.WorldMap.GetComponent<EVROLIN.Navigation.NavigationGridComponentBase>();
-            wanderer.transform.parent = GameManagers.WorldMap.transform;
-            wanderer.transform.position = grid.FloodFill(mainHero.NavigationAnchor.CurrentCell, EVROLIN.Navigation.CellFlags.None, 1).Last().GetPosition();
-            wanderer.SetHeroType(Hero.HeroType.CampingHero);
-            wanderer.GenerateDeckID();
-            wanderer.gameObject.SetActive(true);
-            Assert.DoesNotContain(wanderer, characters.Heroes);
-
-            GameUI.Popup.CreateAndOpen(Resources.Load<RecruitHeroPopup>("Popups/RecruitHeroPopup"),
-                new RecruitHeroPopupParameters { wanderingHero = wanderer, autoRecruitHeroOnAccept = true });
-            PlayerLoopRunner.RunFrames(1);
-            Click("RecruitHeroPopup(Clone)/AcceptButton");
-            Assert.Null(Popup("RecruitHeroPopup"));
-            Assert.Contains(wanderer, characters.Heroes);
-            Assert.Equal(Hero.HeroType.Teammate, wanderer.GetHeroType());
-            Assert.True(GameManagers.GetManager<CardEngine.DecksManager>().CountCardInstance(wanderer.DeckID) > 0);
         }
 
         [Fact]

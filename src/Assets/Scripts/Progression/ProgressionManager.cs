@@ -125,10 +125,12 @@ namespace EVROLIN.Progression
                 defaultSelection = startingPositions.Count > 0 ? startingPositions[0] : null,
                 onPierSelected = (popup, pier) =>
                 {
-                    mainHero.transform.position = FindStartingPosition(pier);
-                    mainHero.GetComponent<Navigation.NavigationAnchorComponent>().Teleport();
-                    popup.Close();
-                    EndOnboarding();
+                    // The world map's teleport waits for the pier's sector to load.
+                    worldMap.TeleportAllHeroesToCoordinates(worldMap.ConvertToTileCoordinates(FindStartingPosition(pier)), () =>
+                    {
+                        popup.Close();
+                        EndOnboarding();
+                    });
                 },
             });
         }
