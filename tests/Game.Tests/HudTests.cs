@@ -99,5 +99,23 @@ namespace Game.Tests
             Click(Canvas + "GameToolbar/SettingsButton");
             Assert.Equal("Settings", Text(Canvas + "SettingsPopup(Clone)/Title"));
         }
+
+        [Fact]
+        public void ACardsDetailsShowTheHelpOfItsEffectsAndAttributes()
+        {
+            Boot(3);
+            Click(Canvas + "NewRunPopup(Clone)/StartButton");
+            Click(Canvas + "GameToolbar/DecksButton");
+            var block = Find(Inventory + "Decks/Content/Viewport").GetComponentsInChildren<CardDisplay>()
+                .First(d => d.transform.Find("Name").GetComponent<TMP_Text>().text == "Block");
+            Assert.True(InputStandIn.Click(block.gameObject));
+            PlayerLoopRunner.RunFrames(2);
+
+            // Block's AddArmor names the weapon's protection and the armor attribute
+            var help = Find(Canvas + "CardDetailsPopup(Clone)/HelpPanel");
+            Assert.True(help.activeInHierarchy);
+            Assert.Equal(new[] { "Armor given by the weapon.", "Armor absorbs damage before life." },
+                help.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray());
+        }
     }
 }
