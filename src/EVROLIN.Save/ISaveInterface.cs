@@ -1,9 +1,8 @@
 namespace EVROLIN.Save
 {
-    /// <summary>A part of the game that writes its state to a save data and restores it from one.</summary>
+    /// <summary>A part of the game that writes its state to a save data.</summary>
     public interface ISaveInterface<T>
     {
         void WriteToSaveData(T saveData);
-        void InitializeFromSaveData(T saveData);
     }
 }

@@ -24,7 +24,6 @@ namespace ExpressionEngine
     // A variable added to a context under a name (e.g. "Self", "TriggerData").
     public interface IAdditionalVariableInfo
     {
-        Type GetVariableType();
         object GetVariableValue();
     }
 
@@ -35,22 +34,18 @@ namespace ExpressionEngine
 
     public interface IAdditionalVariablesCollector
     {
-        void CollectAdditionalVariables(Dictionary<string, IAdditionalVariableInfo> additionalVariables);
     }
 
-    // Declares a variable by its type; holds its value when one is given.
+    // A declared variable (its callers name its type); holds its value when one is given.
     public class AdditionalVariablesHolder : IAdditionalVariableInfo
     {
-        private readonly Type type;
         private readonly IAdditionalVariableInfo variable;
 
         public AdditionalVariablesHolder(Type type, IAdditionalVariableInfo variable = null)
         {
-            this.type = type;
             this.variable = variable;
         }
 
-        public Type GetVariableType() => type;
         public object GetVariableValue() => variable?.GetVariableValue();
     }
 

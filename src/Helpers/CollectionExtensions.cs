@@ -18,6 +18,6 @@ namespace Helpers
             return withBrackets ? $"[{builder}]" : builder.ToString();
         }
 
-        public static void Shuffle<T>(this IList<T> list, System.Random random = null) => Collection.Shuffle(list, random);
+        public static void Shuffle<T>(this IList<T> list, System.Random random = null) => Random.Shuffle(list, random);
     }
 }

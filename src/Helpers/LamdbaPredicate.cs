@@ -7,13 +7,6 @@ namespace Helpers
     {
         public Predicate<T> predicate;
 
-        public LamdbaPredicate() => predicate = null;
-
-        public LamdbaPredicate(Predicate<T> predicate)
-        {
-            this.predicate = predicate;
-        }
-
         public bool Invoke(T item)
         {
             return predicate.Invoke(item);

@@ -12,7 +12,6 @@ namespace EVROLIN.GPE
     {
         ICharacter Character { get; }
         UserState UserState { get; }
-        InteractionComponent CurrentInteraction { get; }
         bool CanUseInteraction(InteractionComponent interactionComponent);
         void CancelInteraction();
         void SetUserState(InteractionComponent interaction, UserState newState);

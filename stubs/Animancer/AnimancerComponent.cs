@@ -43,12 +43,6 @@ namespace Animancer
             return state;
         }
 
-        public void Stop()
-        {
-            current?.Stop();
-            current = null;
-        }
-
         internal bool IsCurrent(AnimancerState state) => current == state;
 
         private void Register()

@@ -20,8 +20,6 @@ namespace Animancer
 
         public bool IsPlaying { get; set; }
 
-        public float Weight => IsPlaying ? 1f : 0f;
-
         public bool IsCurrent => Component != null && Component.IsCurrent(this);
 
         public AnimancerEvent.Sequence Events { get; set; } = new AnimancerEvent.Sequence();
@@ -118,8 +116,6 @@ namespace Animancer
         [SerializeField] private float speed = 1f;
         [SerializeField] private float length = 1f;
         private AnimancerEvent.Sequence events;
-
-        public float Speed { get => speed; set => speed = value; }
 
         public float Length { get => length; set => length = value; }
 

@@ -158,8 +158,6 @@ namespace DG.Tweening
         public static void Kill(this Tween t, bool complete = false) => t?.Kill(complete);
         public static bool IsActive(this Tween t) => t != null && t.active;
         public static bool IsComplete(this Tween t) => t != null && t.active && t.complete;
-        public static bool IsPlaying(this Tween t) => t != null && t.active && t.playing && !t.complete;
-        public static T Play<T>(this T t) where T : Tween { if (t.active) t.playing = true; return t; }
         public static void SmoothRewind(this Tween t) => t.SmoothRewind();
 
         /// <summary>For coroutines: waits while the tween is alive and not complete.</summary>

@@ -12,7 +12,6 @@ namespace Sirenix.OdinInspector
     {
         public string Condition;
         public object Value;
-        public ShowIfAttribute(string condition) { Condition = condition; }
         public ShowIfAttribute(string condition, object optionalValue) { Condition = condition; Value = optionalValue; }
     }
 
@@ -49,11 +48,4 @@ namespace Sirenix.OdinInspector
 
     [AttributeUsage(AttributeTargets.All)]
     public class ToggleLeftAttribute : Attribute { }
-
-    [AttributeUsage(AttributeTargets.All)]
-    public class ValidateInputAttribute : Attribute
-    {
-        public string Condition;
-        public ValidateInputAttribute(string condition) { Condition = condition; }
-    }
 }

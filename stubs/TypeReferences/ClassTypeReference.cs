@@ -12,17 +12,9 @@ namespace TypeReferences
     {
         [SerializeField] private string typeName;
 
-        public ClassTypeReference() { }
-
-        public ClassTypeReference(Type type) { Type = type; }
-
         /// <summary>The type named; searched in every loaded assembly.</summary>
-        public Type Type
-        {
-            get => string.IsNullOrEmpty(typeName) ? null :
-                Type.GetType(typeName) ?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(typeName)).FirstOrDefault(t => t != null);
-            set => typeName = value?.FullName;
-        }
+        public Type Type => string.IsNullOrEmpty(typeName) ? null :
+            Type.GetType(typeName) ?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(typeName)).FirstOrDefault(t => t != null);
     }
 
     /// <summary>Restricts a ClassTypeReference field to the classes that extend a base type.</summary>

@@ -5,16 +5,24 @@ using UnityEngine;
 
 namespace Cysharp.Threading.Tasks
 {
-    internal interface IStateMachineBox
-    {
-        Action MoveNextAction { get; }
-    }
-
-    internal sealed class StateMachineBox<TStateMachine, T> : UniTaskPromise<T>, IStateMachineBox where TStateMachine : IAsyncStateMachine
+    /// <summary>The promise of a method that awaited: it holds the state machine, which each completed await moves on.</summary>
+    internal sealed class StateMachineBox<TStateMachine, T> : UniTaskPromise<T> where TStateMachine : IAsyncStateMachine
     {
         public TStateMachine StateMachine;
-        public Action MoveNextAction { get; }
+        public readonly Action MoveNextAction;
         public StateMachineBox() { MoveNextAction = () => StateMachine.MoveNext(); }
+
+        /// <summary>For both builders: the first pending await boxes the state machine as the promise (set before the copy, so the copy's builder sees it).</summary>
+        public static void Await<TAwaiter>(ref UniTaskPromise<T> promise, ref TAwaiter awaiter, ref TStateMachine stateMachine) where TAwaiter : INotifyCompletion
+        {
+            if (promise == null)
+            {
+                var box = new StateMachineBox<TStateMachine, T>();
+                promise = box;
+                box.StateMachine = stateMachine;
+            }
+            awaiter.OnCompleted(((StateMachineBox<TStateMachine, T>)promise).MoveNextAction);
+        }
     }
 
     public struct AsyncUniTaskMethodBuilder
@@ -39,15 +47,7 @@ namespace Cysharp.Threading.Tasks
 
         public void AwaitOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
             where TAwaiter : INotifyCompletion where TStateMachine : IAsyncStateMachine
-        {
-            if (promise == null)
-            {
-                var box = new StateMachineBox<TStateMachine, AsyncUnit>();
-                promise = box;
-                box.StateMachine = stateMachine;
-            }
-            awaiter.OnCompleted(((IStateMachineBox)promise).MoveNextAction);
-        }
+            => StateMachineBox<TStateMachine, AsyncUnit>.Await(ref promise, ref awaiter, ref stateMachine);
 
         public void AwaitUnsafeOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
             where TAwaiter : ICriticalNotifyCompletion where TStateMachine : IAsyncStateMachine => AwaitOnCompleted(ref awaiter, ref stateMachine);
@@ -80,15 +80,7 @@ namespace Cysharp.Threading.Tasks
 
         public void AwaitOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
             where TAwaiter : INotifyCompletion where TStateMachine : IAsyncStateMachine
-        {
-            if (promise == null)
-            {
-                var box = new StateMachineBox<TStateMachine, T>();
-                promise = box;
-                box.StateMachine = stateMachine;
-            }
-            awaiter.OnCompleted(((IStateMachineBox)promise).MoveNextAction);
-        }
+            => StateMachineBox<TStateMachine, T>.Await(ref promise, ref awaiter, ref stateMachine);
 
         public void AwaitUnsafeOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
             where TAwaiter : ICriticalNotifyCompletion where TStateMachine : IAsyncStateMachine => AwaitOnCompleted(ref awaiter, ref stateMachine);

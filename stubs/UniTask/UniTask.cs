@@ -139,8 +139,6 @@ namespace Cysharp.Threading.Tasks
 
         public static UniTask Yield(CancellationToken cancellationToken = default) => RunEachFrame(() => true, cancellationToken);
 
-        public static UniTask Yield(PlayerLoopTiming timing, CancellationToken cancellationToken = default) => Yield(cancellationToken);
-
         public static UniTask WaitForEndOfFrame(CancellationToken cancellationToken = default)
         {
             if (cancellationToken.IsCancellationRequested) return Canceled();
@@ -164,9 +162,6 @@ namespace Cysharp.Threading.Tasks
                 return elapsed >= seconds;
             }, cancellationToken);
         }
-
-        public static UniTask Delay(int millisecondsDelay, bool ignoreTimeScale = false, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update, CancellationToken cancellationToken = default) =>
-            Delay(TimeSpan.FromMilliseconds(millisecondsDelay), ignoreTimeScale, delayTiming, cancellationToken);
 
         public static UniTask WaitForSeconds(float duration, bool ignoreTimeScale = false, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update, CancellationToken cancellationToken = default) =>
             Delay(TimeSpan.FromSeconds(duration), ignoreTimeScale, delayTiming, cancellationToken);
@@ -192,8 +187,6 @@ namespace Cysharp.Threading.Tasks
 
         public Awaiter GetAwaiter() => new Awaiter(this);
 
-        public static implicit operator UniTask(UniTask<T> task) => new UniTask(task.promise);
-
         public readonly struct Awaiter : ICriticalNotifyCompletion
         {
             private readonly UniTask<T> task;
@@ -203,8 +196,6 @@ namespace Cysharp.Threading.Tasks
             public void OnCompleted(Action continuation) => task.promise.OnCompleted(continuation);
             public void UnsafeOnCompleted(Action continuation) => task.promise.OnCompleted(continuation);
         }
-
-        public void Forget() => ((UniTask)this).Forget();
     }
 
     [AsyncMethodBuilder(typeof(AsyncUniTaskVoidMethodBuilder))]

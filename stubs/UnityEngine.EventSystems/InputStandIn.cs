@@ -167,14 +167,14 @@ namespace UnityEngine.EventSystems
 
         private static void Tap(ButtonControl control)
         {
-            control.Press(true);
+            control.Press();
             controlsInUse.Add(control);
         }
 
         private static void EndFrame()
         {
-            foreach (var control in controlsInUse.ToArray())
-                if (!control.EndFrame()) controlsInUse.Remove(control);
+            foreach (var control in controlsInUse) control.EndFrame();
+            controlsInUse.Clear();
             if (releaseSelectAfterFrame)
             {
                 releaseSelectAfterFrame = false;

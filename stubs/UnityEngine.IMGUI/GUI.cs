@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUIContent, Event): a recorder.
 // Each call that shows text appends a line to GUI.Record (the host prints and clears it). Buttons, toggles and
 // toolbars act only when the host asked for a click on their label (GUI.Click): a button then returns true once,
-// a toggle flips, a toolbar selects that entry. No layout is computed: rects are empty. GUI.RunOnGUI() runs a GUI pass.
+// a toggle flips, a toolbar selects that entry. No layout is computed: rects are empty. Each frame's OnGUI pass starts a new record.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -81,23 +81,6 @@ namespace UnityEngine
 
         /// <summary>Asks for a click on the button, toggle or toolbar entry with this label; used by the next such call.</summary>
         public static void Click(string label) => s_Clicks.Add(label);
-
-        /// <summary>For the host: clears the record, calls OnGUI on every active, enabled MonoBehaviour (as a frame's GUI pass) and returns what they showed.</summary>
-        public static IReadOnlyList<string> RunOnGUI()
-        {
-            s_Record.Clear();
-            foreach (var go in GameObject.all.ToArray())
-            {
-                if (!go.activeInHierarchy) continue;
-                foreach (var component in go.components.ToArray())
-                {
-                    if (component is not MonoBehaviour mb || !mb.isActiveAndEnabled) continue;
-                    var onGUI = Messages.FindNoArg(mb.GetType(), "OnGUI");
-                    if (onGUI != null) Messages.Call(mb, onGUI);
-                }
-            }
-            return s_Record;
-        }
 
         internal static void Show(string line) => s_Record.Add(line);
 

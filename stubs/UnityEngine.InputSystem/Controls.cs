@@ -3,38 +3,13 @@ namespace UnityEngine.InputSystem.Controls
 {
     public class ButtonControl
     {
-        private bool pressedThisFrame, releasedThisFrame, releaseAtEndOfFrame;
-
         public bool isPressed { get; private set; }
-        public bool wasPressedThisFrame => pressedThisFrame;
-        public bool wasReleasedThisFrame => releasedThisFrame;
+        public bool wasPressedThisFrame { get; private set; }
 
-        /// <summary>Goes down now; with <paramref name="tap"/> it goes up again at the end of the next frame.</summary>
-        internal void Press(bool tap)
-        {
-            isPressed = true;
-            pressedThisFrame = true;
-            releaseAtEndOfFrame = tap;
-        }
+        /// <summary>A tap: down now, up again at the end of the next frame (EndFrame, called after LateUpdate).</summary>
+        internal void Press() => isPressed = wasPressedThisFrame = true;
 
-        internal void Release()
-        {
-            isPressed = false;
-            releasedThisFrame = true;
-        }
-
-        /// <summary>Called after LateUpdate; returns true while the control still has frame state to clear.</summary>
-        internal bool EndFrame()
-        {
-            pressedThisFrame = false;
-            releasedThisFrame = false;
-            if (releaseAtEndOfFrame)
-            {
-                releaseAtEndOfFrame = false;
-                Release();
-            }
-            return releasedThisFrame;
-        }
+        internal void EndFrame() => isPressed = wasPressedThisFrame = false;
     }
 
     public class KeyControl : ButtonControl

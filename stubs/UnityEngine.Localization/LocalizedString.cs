@@ -22,7 +22,7 @@ namespace UnityEngine.Localization.Tables
     [Serializable]
     public struct TableReference
     {
-        public enum Type { Empty, Guid, Name }
+        public enum Type { Empty, Name }
 
         [SerializeField] private string m_TableCollectionName;
 
@@ -36,18 +36,15 @@ namespace UnityEngine.Localization.Tables
     [Serializable]
     public struct TableEntryReference
     {
-        public enum Type { Empty, Name, Id }
+        public enum Type { Empty, Name }
 
         [SerializeField] private string m_Key;
-        [SerializeField] private long m_KeyId;
 
         public string Key => m_Key;
-        public long KeyId => m_KeyId;
-        public Type ReferenceType => !string.IsNullOrEmpty(m_Key) ? Type.Name : m_KeyId != 0 ? Type.Id : Type.Empty;
+        public Type ReferenceType => string.IsNullOrEmpty(m_Key) ? Type.Empty : Type.Name;
 
         public static implicit operator TableEntryReference(string key) => new TableEntryReference { m_Key = key };
-        public static implicit operator TableEntryReference(long id) => new TableEntryReference { m_KeyId = id };
-        public override string ToString() => ReferenceType == Type.Id ? m_KeyId.ToString() : m_Key;
+        public override string ToString() => m_Key;
     }
 
     /// <summary>A string table read from its JSON file.</summary>
@@ -163,8 +160,6 @@ namespace UnityEngine.Localization
         }
 
         public string GetLocalizedString() => GetLocalizedString(Arguments);
-
-        public string GetLocalizedString(params object[] arguments) => GetLocalizedString((IList<object>)arguments);
 
         public string GetLocalizedString(IList<object> arguments)
         {
@@ -332,9 +327,6 @@ namespace UnityEngine.Localization.Settings
                 return true;
             }
         }
-
-        public string GetLocalizedString(TableReference table, TableEntryReference entry, params object[] arguments)
-            => GetLocalizedString(table, entry, arguments, null);
 
         public string GetLocalizedString(TableReference table, TableEntryReference entry, IList<object> arguments, IDictionary<string, IVariable> variables)
         {

@@ -16,7 +16,6 @@ namespace UnityEngine
 
         public float height { get => m_Height; set => m_Height = value; }
         public float radius { get => m_Radius; set => m_Radius = value; }
-        public Vector3 center { get => m_Center; set => m_Center = value; }
         public float stepOffset { get => m_StepOffset; set => m_StepOffset = value; }
 
         public bool isGrounded { get; private set; }

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's physics queries: rays are cast against the active colliders of the scene
-// (box, sphere, capsule as its box, mesh collider as its mesh's or renderer's box), with layer masks and max distance.
+// (boxes and character controllers), with layer masks and max distance.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -11,8 +11,6 @@ namespace UnityEngine
     {
         [SerializeField] private int m_Bits;
 
-        public int value { get => m_Bits; set => m_Bits = value; }
-
         public static implicit operator int(LayerMask mask) => mask.m_Bits;
         public static implicit operator LayerMask(int bits) => new LayerMask { m_Bits = bits };
     }
@@ -23,7 +21,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics

@@ -82,7 +82,5 @@ namespace UnityEngine
             return new Ray(origin, direction);
         }
 
-        public Ray ViewportPointToRay(Vector3 position)
-            => ScreenPointToRay(new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z));
     }
 }

@@ -17,8 +17,6 @@ namespace UnityEngine
 
             public MinMaxCurve(float constant) { m_ConstantMin = m_ConstantMax = constant; }
             public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
-
-            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
         /// <summary>A view on the system's main settings, as in Unity.</summary>

@@ -35,13 +35,10 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        [SerializeField] private bool m_Enabled = true;
         [SerializeField] private List<Material> m_Materials = new List<Material>();
         [SerializeField] private Bounds m_LocalBounds = new Bounds(Vector3.zero, Vector3.one);
         [System.NonSerialized] private bool materialsInstanced;
         [System.NonSerialized] private MaterialPropertyBlock propertyBlock;
-
-        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
 
         /// <summary>The mesh-space box: the mesh's bounds if the object has one, else the serialized local bounds.</summary>
         public virtual Bounds localBounds
@@ -79,7 +76,7 @@ namespace UnityEngine
                 {
                     if (m_Materials.Count == 0) m_Materials.Add(null);
                     for (int i = 0; i < m_Materials.Count; i++)
-                        m_Materials[i] = m_Materials[i] != null ? new Material(m_Materials[i]) : new Material((Shader)null);
+                        m_Materials[i] = m_Materials[i] != null ? new Material(m_Materials[i]) : new Material();
                     materialsInstanced = true;
                 }
                 return m_Materials.ToArray();

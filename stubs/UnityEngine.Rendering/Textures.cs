@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's textures and sprites: sizes, settings and (for Texture2D) pixels kept in memory.
+// Stand-in for UnityEngine's textures and sprites: sizes, settings and (for Texture2D) pixels kept in memory; a sprite is named only.
 namespace UnityEngine
 {
     public enum FilterMode { Point, Bilinear, Trilinear }
@@ -35,13 +35,6 @@ namespace UnityEngine
             Pixels[y * width + x] = color;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            x = Mathf.Clamp(x, 0, width - 1);
-            y = Mathf.Clamp(y, 0, height - 1);
-            return Pixels[y * width + x];
-        }
-
         /// <summary>Uploads to the GPU in Unity; the stand-in keeps the pixels in memory.</summary>
         public void Apply() { }
     }
@@ -66,22 +59,11 @@ namespace UnityEngine
             m_Format = format;
         }
 
-        public int depth { get => m_Depth; set => m_Depth = value; }
-        public RenderTextureFormat format { get => m_Format; set => m_Format = value; }
         public int antiAliasing { get => m_AntiAliasing; set => m_AntiAliasing = value; }
         /// <summary>No GPU memory to allocate or free.</summary>
         public bool Create() => true;
         public void Release() { }
     }
 
-    public class Sprite : Object
-    {
-        [SerializeField] private Texture2D m_Texture;
-        [SerializeField] private Rect m_Rect;
-        [SerializeField] private Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
-
-        public Texture2D texture => m_Texture;
-        public Rect rect => m_Rect;
-        public Vector2 pivot => m_Pivot;
-    }
+    public class Sprite : Object { }
 }

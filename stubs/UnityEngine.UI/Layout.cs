@@ -1,4 +1,4 @@
-// Stand-in for Unity's UI module (UnityEngine.UI): layout components and LayoutRebuilder, which places the children of horizontal / vertical layout groups one after the other.
+// Stand-in for Unity's UI module (UnityEngine.UI): layout components and LayoutRebuilder, which places the children of horizontal layout groups one after the other.
 namespace UnityEngine.UI
 {
     public class LayoutElement : MonoBehaviour
@@ -12,23 +12,11 @@ namespace UnityEngine.UI
         public float preferredHeight { get => m_PreferredHeight; set => m_PreferredHeight = value; }
     }
 
-    public abstract class LayoutGroup : MonoBehaviour
-    {
-    }
-
-    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    public class HorizontalLayoutGroup : MonoBehaviour
     {
         [SerializeField] private float m_Spacing;
 
         public float spacing { get => m_Spacing; set => m_Spacing = value; }
-    }
-
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
-    {
-    }
-
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
-    {
     }
 
     public static class LayoutRebuilder
@@ -40,9 +28,8 @@ namespace UnityEngine.UI
             foreach (Transform child in layoutRoot)
                 if (child is RectTransform rectChild && child.gameObject.activeSelf) ForceRebuildLayoutImmediate(rectChild);
 
-            var group = layoutRoot.GetComponent<HorizontalOrVerticalLayoutGroup>();
+            var group = layoutRoot.GetComponent<HorizontalLayoutGroup>();
             if (group == null || !group.enabled) return;
-            bool horizontal = group is HorizontalLayoutGroup;
             float cursor = 0f;
             foreach (Transform child in layoutRoot)
             {
@@ -52,12 +39,12 @@ namespace UnityEngine.UI
 
                 var size = item.rect.size;
                 if (element != null && element.preferredHeight >= 0f) size.y = element.preferredHeight;
-                // Children are driven from the top-left corner of the group, left to right or top to bottom.
+                // Children are driven from the top-left corner of the group, left to right.
                 item.anchorMin = item.anchorMax = new Vector2(0f, 1f);
                 item.sizeDelta = size;
                 var pivotOffset = new Vector2(size.x * item.pivot.x, -size.y * (1f - item.pivot.y));
-                item.anchoredPosition = horizontal ? new Vector2(cursor, 0f) + pivotOffset : new Vector2(0f, -cursor) + pivotOffset;
-                cursor += (horizontal ? size.x : size.y) + group.spacing;
+                item.anchoredPosition = new Vector2(cursor, 0f) + pivotOffset;
+                cursor += size.x + group.spacing;
             }
         }
 

@@ -15,7 +15,6 @@ namespace UnityEngine
         public bool CompareTag(string t) => gameObject.CompareTag(t);
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public bool TryGetComponent(Type type, out Component component) => gameObject.TryGetComponent(type, out component);
@@ -88,7 +87,6 @@ namespace UnityEngine
             Awaken(so);
             return so;
         }
-        public static ScriptableObject CreateInstance(string className) => CreateInstance(Cloner.FindType(className));
 
         /// <summary>Constructs without Awake/OnEnable (the loader and Instantiate fill fields first).</summary>
         internal static ScriptableObject Create(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);

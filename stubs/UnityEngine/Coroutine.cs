@@ -108,21 +108,11 @@ namespace UnityEngine
         public override bool keepWaiting => !predicate();
     }
 
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) => this.predicate = predicate;
-        public override bool keepWaiting => predicate();
-    }
-
     /// <summary>Completes on the next frame; completed handlers added after that are called at once.</summary>
     public class AsyncOperation : YieldInstruction
     {
         private Action<AsyncOperation> onCompleted;
         public bool isDone { get; private set; }
-        public float progress => isDone ? 1f : 0f;
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed
         {
             add { if (isDone) value?.Invoke(this); else onCompleted += value; }

@@ -7,7 +7,6 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public sealed class GameObject : Object
     {
@@ -19,10 +18,6 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, false) { }
-        public GameObject(string name, params Type[] components) : this(name, false)
-        {
-            foreach (var type in components) AddComponent(type);
-        }
         internal GameObject(string name, bool template)
         {
             this.name = name;
@@ -34,7 +29,6 @@ namespace UnityEngine
         }
 
         public Transform transform => transformComponent;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;
@@ -62,7 +56,7 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                foreach (var t in new[] { req.m_Type0, req.m_Type1 })
                     if (t != null && GetComponent(t) == null) AddComponent(t);
             var c = CreateComponent(type);
             if (c is not Transform) Cloner.FillDefaults(c, 0);
@@ -122,33 +116,6 @@ namespace UnityEngine
                 }
             return default;
         }
-
-        /// <summary>An active scene object by name, or by a path "A/B/C" from a root.</summary>
-        public static GameObject Find(string name)
-        {
-            if (name.Contains('/'))
-            {
-                var parts = name.Trim('/').Split('/', 2);
-                foreach (var root in SceneManager.GetActiveScene().GetRootGameObjects())
-                    if (root.name == parts[0] && root.activeInHierarchy)
-                    {
-                        var t = root.transform.Find(parts[1]);
-                        if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-                    }
-                return null;
-            }
-            return all.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
-        }
-
-        // Messages: methods found by name on every MonoBehaviour of this object (one optional argument)
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            bool received = false;
-            foreach (var mb in Live.OfType<MonoBehaviour>().ToArray())
-                received |= Messages.Send(mb, methodName, value);
-            if (!received && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError($"SendMessage {methodName} has no receiver!");
-        }
     }
 
     /// <summary>Finds and calls methods by name (private ones of base classes too), as Unity's messages do; cached per type.</summary>
@@ -183,16 +150,6 @@ namespace UnityEngine
                     noArgCache[(type, name)] = m = Find(type, name).FirstOrDefault(x => x.GetParameters().Length == 0);
                 return m;
             }
-        }
-
-        internal static bool Send(object target, string name, object value)
-        {
-            var methods = Find(target.GetType(), name);
-            var m = methods.FirstOrDefault(x => x.GetParameters().Length == 1 && (value == null ? !x.GetParameters()[0].ParameterType.IsValueType : x.GetParameters()[0].ParameterType.IsInstanceOfType(value)))
-                    ?? methods.FirstOrDefault(x => x.GetParameters().Length == 0);
-            if (m == null) return false;
-            Call(target, m, m.GetParameters().Length == 1 ? new[] { value } : null);
-            return true;
         }
 
         internal static object Call(object target, MethodInfo m, object[] args = null)

@@ -5,12 +5,6 @@ namespace UnityEngine
 {
     public static class Random
     {
-        [Serializable]
-        public struct State
-        {
-            public int s0, s1, s2, s3;
-        }
-
         private static uint s0, s1, s2, s3;
 
         static Random() => InitState(Environment.TickCount);
@@ -22,12 +16,6 @@ namespace UnityEngine
             s1 = s0 * 1812433253u + 1u;
             s2 = s1 * 1812433253u + 1u;
             s3 = s2 * 1812433253u + 1u;
-        }
-
-        public static State state
-        {
-            get => new State { s0 = (int)s0, s1 = (int)s1, s2 = (int)s2, s3 = (int)s3 };
-            set { s0 = (uint)value.s0; s1 = (uint)value.s1; s2 = (uint)value.s2; s3 = (uint)value.s3; }
         }
 
         private static uint Next()

@@ -20,7 +20,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -34,7 +33,6 @@ namespace UnityEngine
         private static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
 
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type type)
         {
             var asset = type == typeof(TextAsset) ? LoadText(path) : LoadAsset(path);
@@ -128,7 +126,6 @@ namespace UnityEngine
         public TextAsset() : this("") { }
         public TextAsset(string text) => this.text = text;
         public string text { get; }
-        public byte[] bytes => Encoding.UTF8.GetBytes(text);
         public override string ToString() => text;
     }
 

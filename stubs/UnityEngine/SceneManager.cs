@@ -12,14 +12,11 @@ namespace UnityEngine.SceneManagement
         public GameObject[] GetRootGameObjects() => valid ? SceneManager.roots.Where(g => !g.destroyed).ToArray() : new GameObject[0];
     }
 
-    public enum LoadSceneMode { Single, Additive }
-
     public static class SceneManager
     {
         internal static readonly List<GameObject> roots = new List<GameObject>();
         public static Scene GetActiveScene() => new Scene { valid = true };
         /// <summary>Scenes are not written: logs only.</summary>
-        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Debug.Log($"SceneManager.LoadScene({sceneName}) ignored: scenes are built in code");
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => Debug.Log($"SceneManager.LoadScene({sceneBuildIndex}) ignored: scenes are built in code");
+        public static void LoadScene(string sceneName) => Debug.Log($"SceneManager.LoadScene({sceneName}) ignored: scenes are built in code");
     }
 }

@@ -16,65 +16,16 @@ namespace Game.Tests
     {
         private const string BattleUIPath = "Scene/SceneCanvas/BattleUI(Clone)";
 
-        /// <summary>Boot, set sail, then the party arrives on the land of a fresh sector that must hold an encounter (the forced-encounter
-        /// count of the run is reached): the world map's locus update starts the battle there. Returns once the deployment is prepared.</summary>
-        private static BattleManager EnterEncounter()
-        {
-            Boot(3);
-            InputStandIn.Click(Player.Program.Find("Scene/SceneCanvas/NewRunPopup(Clone)/StartButton"));
-            PlayerLoopRunner.RunFrames(30);
-            var hero = GameManagers.GetManager<CharactersManager>().GetMainHero();
-            Assert.NotNull(hero);
-            // The first sector of the island open to battles: a shore whose water holds the monsters.
-            var sector = Object.FindObjectsOfType<Sector>().First(s => s.ValidForBattle && !s.IsCleared() && s.gameObject.activeInHierarchy);
-            var grid = GameManagers.WorldMap.GetComponent<NavigationGridComponentBase>();
-            var land = new List<NavigationNode>();
-            foreach (var node in grid.NavigationGrid)
-            {
-                var cell = new NavigationNode(grid.RtGrid, node);
-                if (sector.IsInNavigationSector(cell.GridNodeID) && !cell.IsWaypoint() && !cell.HasFlag(CellFlags.ShallowWater))
-                    land.Add(cell);
-            }
-
-            // The water between the party and that shore is undiscovered: the party lands there, no encounter roll until it stands on its cell.
-            SaveDataSingleton<GameSettings>.ActiveSave.cheats.disableAllEncounters = true;
-            hero.transform.position = land.OrderBy(c => (c.GetPosition() - sector.GetSectorCenter()).sqrMagnitude).First().GetPosition();
-            PlayerLoopRunner.RunFrames(1);
-            SaveDataSingleton<GameSettings>.ActiveSave.cheats.disableAllEncounters = false;
-            SaveDataSingleton<RunSaveData>.ActiveSave.numberOfSectorClearedSinceLastBattle = 3;
-            var battleManager = GameManagers.GetManager<BattleManager>();
-            RunUntil(() => battleManager.DeployArea != null || battleManager.IsBattleEnded());
-            return battleManager;
-        }
-
-        /// <summary>Enter the encounter, wait for its monsters and a valid deployment, then the end-turn button ("Start battle") starts
-        /// the first turn; returns in the heroes' turn.</summary>
-        private static BattleManager StartBattle()
-        {
-            var battleManager = EnterEncounter();
-            RunUntil(() => battleManager.DeployementValid);
-            Assert.True(InputStandIn.Click(Player.Program.Find(BattleUIPath + "/EndTurnButton")));
-            RunUntil(() => battleManager.IsInPhase(TurnPhase.HeroesTurn));
-            Assert.Equal(TurnPhase.HeroesTurn, battleManager.CurrentTurnPhase);
-            return battleManager;
-        }
-
-        private static void RunUntil(System.Func<bool> condition, int maxFrames = 300)
-        {
-            for (int i = 0; i < maxFrames && !condition(); i++)
-                PlayerLoopRunner.RunFrame();
-        }
-
         [Fact]
         public void EnteringAFreshSectorStartsItsEncounterAndSpawnsItsMonstersOutsideTheDeployArea()
         {
-            var battleManager = EnterEncounter();
+            var battleManager = EnterEncounter(onLand: true);
 
             Assert.True(battleManager.IsInBattle());
             Assert.NotNull(Player.Program.Find(BattleUIPath + "/EndTurnButton"));
             Assert.NotNull(battleManager.CardsManager);
             Assert.NotEmpty(battleManager.DeployArea);
-            Assert.Contains(GameManagers.GetManager<CharactersManager>().GetMainHero().NavigationAnchor.CurrentCell, battleManager.DeployArea);
+            Assert.Contains(MainHero.NavigationAnchor.CurrentCell, battleManager.DeployArea);
 
             RunUntil(() => battleManager.DeployementValid);
             var monsters = battleManager.BattleMonsters.Cast<Monster>().ToList();
@@ -85,9 +36,9 @@ namespace Game.Tests
         [Fact]
         public void OneTurnRunsItsPhasesInOrderBleedsTheHeroAndLetsTheMonsterPlayItsPlan()
         {
-            var battleManager = StartBattle();
+            var battleManager = StartBattle(onLand: true);
             Assert.Equal(7, battleManager.CardsManager.GetCardsInHand().Count);
-            var hero = GameManagers.GetManager<CharactersManager>().GetMainHero();
+            var hero = MainHero;
             var monster = battleManager.BattleMonsters.Cast<Monster>().Single();
             var monsterCell = monster.NavigationAnchor.CurrentCell;
             int lifeBefore = hero.LifeComponent.Life, lifeAfterBleeding = 0;
@@ -116,8 +67,8 @@ namespace Game.Tests
         [Fact]
         public void ABattleIsWonWhenItsMonstersDieAndItsLootClosesIt()
         {
-            var battleManager = StartBattle();
-            var hero = GameManagers.GetManager<CharactersManager>().GetMainHero();
+            var battleManager = StartBattle(onLand: true);
+            var hero = MainHero;
             foreach (var monster in battleManager.BattleMonsters.Cast<Monster>().ToList())
                 monster.LifeComponent.ApplyDamage(new DamageContext(monster.LifeComponent.Life + monster.LifeComponent.Armor, hero));
             PlayerLoopRunner.RunFrames(3);
@@ -138,8 +89,8 @@ namespace Game.Tests
         [Fact]
         public void ABattleIsLostWhenTheMainHeroDiesAndItsEndEndsTheRun()
         {
-            var battleManager = StartBattle();
-            GameManagers.GetManager<CharactersManager>().GetMainHero().LifeComponent.Kill();
+            var battleManager = StartBattle(onLand: true);
+            MainHero.LifeComponent.Kill();
             PlayerLoopRunner.RunFrames(3);
 
             Assert.Equal(BattleManager.BattleStatus.Lost, battleManager.battleStatus);

@@ -39,7 +39,7 @@ namespace Game.Tests
             Boot(10);
             var hero = GameManagers.GetManager<CharactersManager>().GetMainHero();
             Assert.Equal(hero.GetCharacterName().GetLocalizedString(),
-                Player.Program.Find("Scene/SceneCanvas/NewRunPopup(Clone)/HeroDisplay/CharacterInformation/Name").GetComponent<TMP_Text>().text);
+                Text("Scene/SceneCanvas/NewRunPopup(Clone)/HeroDisplay/CharacterInformation/Name"));
             Assert.NotNull(hero.RightHandWeapon);
             Assert.NotNull(hero.LeftHandWeapon);
             // The Warrior's signature cards: 4 + 3 + 1 + 1 + 1 + 1.

@@ -17,9 +17,6 @@ namespace Game.Tests
     /// <summary>Cards and decks (jobs 6 and 10), driven as the hand and the popups drive them.</summary>
     public class CardTests : GameTest
     {
-        private static string[] CardNames(Transform root) =>
-            root.GetComponentsInChildren<CardDisplay>().Select(d => d.transform.Find("Name").GetComponent<TextMeshProUGUI>().text).ToArray();
-
         [Fact]
         public void CardDetailsPreviewShowsTheCardAtEachUpgradeLevel()
         {
@@ -85,48 +82,6 @@ namespace Game.Tests
 
         // ---- job 6: playing cards in a battle, through the hand's press, drag and release on the card ----
 
-        /// <summary>Boot, a new run, the party walks into a fresh sector (its encounter starts), the battle started from the end-turn button: the first heroes' turn.
-        /// onLand: the party enters on the sector's land cell nearest its center (else at the center, in the shore's water).</summary>
-        private static BattleManager EnterHeroesTurn(bool onLand = false)
-        {
-            Boot(3);
-            InputStandIn.Click(Player.Program.Find("Scene/SceneCanvas/NewRunPopup(Clone)/StartButton"));
-            PlayerLoopRunner.RunFrames(30);
-            var hero = GameManagers.GetManager<CharactersManager>().GetMainHero();
-            var sector = Object.FindObjectsOfType<Sector>().First(s => s.ValidForBattle && !s.IsCleared() && s.gameObject.activeInHierarchy);
-            SaveDataSingleton<GameSettings>.ActiveSave.cheats.disableAllEncounters = true;
-            hero.transform.position = sector.GetSectorCenter();
-            if (onLand)
-            {
-                var grid = GameManagers.WorldMap.GetComponent<EVROLIN.Navigation.NavigationGridComponentBase>();
-                var land = new System.Collections.Generic.List<EVROLIN.Navigation.NavigationNode>();
-                foreach (var node in grid.NavigationGrid)
-                {
-                    var cell = new EVROLIN.Navigation.NavigationNode(grid.RtGrid, node);
-                    if (sector.IsInNavigationSector(cell.GridNodeID) && !cell.IsWaypoint() && !cell.HasFlag(EVROLIN.Navigation.CellFlags.ShallowWater))
-                        land.Add(cell);
-                }
-                hero.transform.position = land.OrderBy(c => (c.GetPosition() - sector.GetSectorCenter()).sqrMagnitude).First().GetPosition();
-            }
-            PlayerLoopRunner.RunFrames(1);
-            SaveDataSingleton<GameSettings>.ActiveSave.cheats.disableAllEncounters = false;
-            SaveDataSingleton<RunSaveData>.ActiveSave.numberOfSectorClearedSinceLastBattle = 3;
-            var battleManager = GameManagers.GetManager<BattleManager>();
-            RunUntil(() => battleManager.DeployementValid);
-            Assert.True(InputStandIn.Click(Player.Program.Find("Scene/SceneCanvas/BattleUI(Clone)/EndTurnButton"))); // "start battle"
-            RunUntil(() => battleManager.IsInPhase(TurnPhase.HeroesTurn) && !battleManager.CardsManager.IsTweening());
-            Assert.True(battleManager.IsInPhase(TurnPhase.HeroesTurn));
-            return battleManager;
-        }
-
-        private static void RunUntil(System.Func<bool> condition, int maxFrames = 600)
-        {
-            for (int i = 0; i < maxFrames && !condition(); i++)
-                PlayerLoopRunner.RunFrame();
-        }
-
-        private static Hero MainHero => GameManagers.GetManager<CharactersManager>().GetMainHero();
-
         /// <summary>The card shuffled into the hero's deck, then drawn by the game's draw.</summary>
         private static CardLogic Draw(CardsManager cardsManager, string cardName)
         {
@@ -180,7 +135,7 @@ namespace Game.Tests
         [Fact]
         public void ACardDraggedOntoAMonsterPreviewsItsDamageThenDealsItThroughItsModifiers()
         {
-            var cardsManager = EnterHeroesTurn().CardsManager;
+            var cardsManager = StartBattle().CardsManager;
             var monster = GameManagers.GetManager<CharactersManager>().Monsters.First();
             monster.LifeComponent.AddToBaseValue(20);
             monster.LifeComponent.Heal();
@@ -208,7 +163,7 @@ namespace Game.Tests
         [Fact]
         public void ACardIsRefusedWhileItsUserConditionFailsAndItsUpgradeAddsADraw()
         {
-            var cardsManager = EnterHeroesTurn().CardsManager;
+            var cardsManager = StartBattle().CardsManager;
             var hero = MainHero;
             var bandage = Draw(cardsManager, "Bandage");
             int handCount = cardsManager.GetCardsInHand().Count;
@@ -231,7 +186,7 @@ namespace Game.Tests
         [Fact]
         public void DiscardAndExhaustTakeCardsOutOfTheHand()
         {
-            var cardsManager = EnterHeroesTurn().CardsManager;
+            var cardsManager = StartBattle().CardsManager;
             var purge = Draw(cardsManager, "Purge");
             var sacrifice = Draw(cardsManager, "Sacrifice");
             var strike = Resources.Load<CardDescriptor>("Cards/Strike");
@@ -257,7 +212,7 @@ namespace Game.Tests
         [Fact]
         public void CardsGenerateUpgradeArmorAndElectrocute()
         {
-            var battleManager = EnterHeroesTurn();
+            var battleManager = StartBattle();
             var cardsManager = battleManager.CardsManager;
             var hero = MainHero;
             var monster = GameManagers.GetManager<CharactersManager>().Monsters.First();
@@ -296,7 +251,7 @@ namespace Game.Tests
         [Fact]
         public void ShieldBashPushesTheMonsterAwayAndDashWalksTheHeroAroundTheWater()
         {
-            var cardsManager = EnterHeroesTurn(onLand: true).CardsManager;
+            var cardsManager = StartBattle(onLand: true).CardsManager;
             var hero = MainHero;
             var monster = GameManagers.GetManager<CharactersManager>().Monsters.First();
             var shieldBash = Draw(cardsManager, "ShieldBash");
@@ -318,7 +273,7 @@ namespace Game.Tests
         [Fact]
         public void FireSpreadsAlongSproutedVegetationAndRetaliateArmorsTheHeroItBurns()
         {
-            var cardsManager = EnterHeroesTurn().CardsManager;
+            var cardsManager = StartBattle().CardsManager;
             var hero = MainHero;
             var monster = GameManagers.GetManager<CharactersManager>().Monsters.First();
             monster.LifeComponent.AddToBaseValue(20);
@@ -353,7 +308,7 @@ namespace Game.Tests
         [Fact]
         public void RageRaisesTheWeaponDamageAndAnArrowFliesToTheMonster()
         {
-            var cardsManager = EnterHeroesTurn().CardsManager;
+            var cardsManager = StartBattle().CardsManager;
             var hero = MainHero;
             var monster = GameManagers.GetManager<CharactersManager>().Monsters.First();
             monster.LifeComponent.AddToBaseValue(20);

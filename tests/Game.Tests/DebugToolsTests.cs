@@ -37,7 +37,7 @@ namespace Game.Tests
             Assert.Contains("Label: [Error] debug tools test error", log);
 
             // The toolbar's error counter shows the same count.
-            Assert.StartsWith(errors + " error", Player.Program.Find("Scene/SceneCanvas/DebugToolbar/ErrorCount").GetComponent<TMPro.TMP_Text>().text);
+            Assert.StartsWith(errors + " error", Text("Scene/SceneCanvas/DebugToolbar/ErrorCount"));
         }
 
         [Fact]

@@ -1,7 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using Battle;
+using EVROLIN;
+using EVROLIN.Navigation;
 using EVROLIN.Save;
+using EVROLIN.WorldMap;
+using CardEngine;
+using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
 // The engine stand-in and the game keep static state (the scene, the managers, the settings): one test at a time.
@@ -39,6 +48,76 @@ namespace Game.Tests
         {
             Player.Program.Boot();
             PlayerLoopRunner.RunFrames(frames);
+        }
+
+        // ---- helpers shared by the test classes ----
+
+        protected static Hero MainHero => GameManagers.GetManager<CharactersManager>().GetMainHero();
+
+        protected static void RunUntil(Func<bool> condition, int maxFrames = 600)
+        {
+            for (int i = 0; i < maxFrames && !condition(); i++)
+                PlayerLoopRunner.RunFrame();
+        }
+
+        /// <summary>Clicks the object at that hierarchy path (it must take the click), then runs frames.</summary>
+        protected static void Click(string path, int frames = 1)
+        {
+            Assert.True(InputStandIn.Click(Player.Program.Find(path)), path);
+            PlayerLoopRunner.RunFrames(frames);
+        }
+
+        protected static string Text(string path) => Player.Program.Find(path).GetComponent<TMP_Text>().text;
+
+        protected static string[] CardNames(Transform root) =>
+            root.GetComponentsInChildren<CardDisplay>().Select(d => d.transform.Find("Name").GetComponent<TMP_Text>().text).ToArray();
+
+        /// <summary>Boot, a new run, then the party enters a fresh sector that must hold an encounter (the forced-encounter count of the run
+        /// is reached): the world map's locus update starts the battle there. onLand: on the sector's land cell nearest its center, else at
+        /// its center (in the shore's water). Returns once the deployment is prepared.</summary>
+        protected static BattleManager EnterEncounter(bool onLand)
+        {
+            Boot(3);
+            Click("Scene/SceneCanvas/NewRunPopup(Clone)/StartButton", 30);
+            var hero = MainHero;
+            Assert.NotNull(hero);
+            // The first sector of the island open to battles: a shore whose water holds the monsters.
+            var sector = UnityEngine.Object.FindObjectsOfType<Sector>().First(s => s.ValidForBattle && !s.IsCleared() && s.gameObject.activeInHierarchy);
+            var position = sector.GetSectorCenter();
+            if (onLand)
+            {
+                var grid = GameManagers.WorldMap.GetComponent<NavigationGridComponentBase>();
+                var land = new List<NavigationNode>();
+                foreach (var node in grid.NavigationGrid)
+                {
+                    var cell = new NavigationNode(grid.RtGrid, node);
+                    if (sector.IsInNavigationSector(cell.GridNodeID) && !cell.IsWaypoint() && !cell.HasFlag(CellFlags.ShallowWater))
+                        land.Add(cell);
+                }
+                position = land.OrderBy(c => (c.GetPosition() - sector.GetSectorCenter()).sqrMagnitude).First().GetPosition();
+            }
+
+            // The water between the party and that sector is undiscovered: the party lands there, no encounter roll until it stands on its cell.
+            SaveDataSingleton<GameSettings>.ActiveSave.cheats.disableAllEncounters = true;
+            hero.transform.position = position;
+            PlayerLoopRunner.RunFrames(1);
+            SaveDataSingleton<GameSettings>.ActiveSave.cheats.disableAllEncounters = false;
+            SaveDataSingleton<RunSaveData>.ActiveSave.numberOfSectorClearedSinceLastBattle = 3;
+            var battleManager = GameManagers.GetManager<BattleManager>();
+            RunUntil(() => battleManager.DeployArea != null || battleManager.IsBattleEnded());
+            return battleManager;
+        }
+
+        /// <summary>Enter the encounter, wait for its monsters and a valid deployment, then the end-turn button ("Start battle") starts
+        /// the first turn; returns in the heroes' turn, its hand drawn.</summary>
+        protected static BattleManager StartBattle(bool onLand = false)
+        {
+            var battleManager = EnterEncounter(onLand);
+            RunUntil(() => battleManager.DeployementValid);
+            Assert.True(InputStandIn.Click(Player.Program.Find("Scene/SceneCanvas/BattleUI(Clone)/EndTurnButton")));
+            RunUntil(() => battleManager.IsInPhase(TurnPhase.HeroesTurn) && !battleManager.CardsManager.IsTweening());
+            Assert.Equal(TurnPhase.HeroesTurn, battleManager.CurrentTurnPhase);
+            return battleManager;
         }
     }
 }

@@ -25,28 +25,17 @@ namespace Game.Tests
             SaveDataSingleton<GlobalSaveData>.Load();
         }
 
-        private static string Text(string path) => Find(path).GetComponent<TMP_Text>().text;
-
-        private static void Click(string path)
-        {
-            Assert.True(InputStandIn.Click(Find(path)), path);
-            PlayerLoopRunner.RunFrames(2);
-        }
-
-        private static string[] CardNames(string path) =>
-            Find(path).GetComponentsInChildren<CardDisplay>().Select(d => d.transform.Find("Name").GetComponent<TMP_Text>().text).ToArray();
-
         [Fact]
         public void BackpackShowsAPickedUpItemAndItsDetails()
         {
             Boot(3);
             GameManagers.GetManager<InventoryManager>().AddItem(Resources.Load<ItemDescriptor>("Items/HealingHerbs"), 2);
-            Click(Canvas + "GameToolbar/InventoryButton");
+            Click(Canvas + "GameToolbar/InventoryButton", 2);
 
             var item = Inventory + "Backpack/Content/Items/InventoryItemDisplay(Clone)";
             Assert.Equal("Healing herbs", Text(item + "/Name"));
             Assert.Equal("2", Text(item + "/Quantity"));
-            Click(item);
+            Click(item, 2);
             var details = Canvas + "ItemDetailsPopup(Clone)/";
             Assert.Equal("Healing herbs", Text(details + "Name"));
             Assert.Equal("2", Text(details + "Quantity/Text"));
@@ -56,13 +45,13 @@ namespace Game.Tests
         public void HeroesShowThePartyAndAHerosDetails()
         {
             Boot(3);
-            var hero = GameManagers.GetManager<CharactersManager>().GetMainHero();
-            Click(Canvas + "GameToolbar/HeroesButton");
+            var hero = MainHero;
+            Click(Canvas + "GameToolbar/HeroesButton", 2);
 
             var entry = Inventory + "Heroes/Content/Viewport/HeroDisplay(Clone)";
             var heroName = hero.GetCharacterName().GetLocalizedString();
             Assert.Equal(heroName, Text(entry + "/CharacterInformation/Name"));
-            Click(entry + "/DetailsButton");
+            Click(entry + "/DetailsButton", 2);
             Assert.Equal(heroName, Text(Canvas + "HeroDetailsPopup(Clone)/CharacterInformation/Name"));
         }
 
@@ -70,11 +59,11 @@ namespace Game.Tests
         public void DecksShowTheDeckCards()
         {
             Boot(3);
-            Click(Canvas + "NewRunPopup(Clone)/StartButton");
-            var deck = GameManagers.GetManager<DecksManager>().CollectCardInstance(GameManagers.GetManager<CharactersManager>().GetMainHero().DeckID)
+            Click(Canvas + "NewRunPopup(Clone)/StartButton", 2);
+            var deck = GameManagers.GetManager<DecksManager>().CollectCardInstance(MainHero.DeckID)
                 .Select(card => card.CardDescriptor.CardName.GetLocalizedString());
-            Click(Canvas + "GameToolbar/DecksButton");
-            Assert.Equal(deck.OrderBy(n => n), CardNames(Inventory + "Decks/Content/Viewport").OrderBy(n => n));
+            Click(Canvas + "GameToolbar/DecksButton", 2);
+            Assert.Equal(deck.OrderBy(n => n), CardNames(Find(Inventory + "Decks/Content/Viewport").transform).OrderBy(n => n));
         }
 
         [Fact]
@@ -84,11 +73,11 @@ namespace Game.Tests
             SaveDataSingleton<GlobalSaveData>.CreateNew().AddToDiscoveredCards(Resources.Load<CardDescriptor>("Cards/ShieldBash"));
             SaveDataSingleton<GlobalSaveData>.ForceSave();
             Boot(3);
-            Click(Canvas + "GameToolbar/InventoryButton");
-            Click(Inventory + "Collection/Header");
+            Click(Canvas + "GameToolbar/InventoryButton", 2);
+            Click(Inventory + "Collection/Header", 2);
             PlayerLoopRunner.RunFrames(3); // the collection adds a few cards a frame
 
-            Assert.Equal(new[] { "Shield bash" }, CardNames(Inventory + "Collection/Content/Layout/HeroCards"));
+            Assert.Equal(new[] { "Shield bash" }, CardNames(Find(Inventory + "Collection/Content/Layout/HeroCards").transform));
             Assert.Equal("Hero cards 1/1", Text(Inventory + "Collection/Content/Layout/HeroHeader/Text"));
         }
 
@@ -96,7 +85,7 @@ namespace Game.Tests
         public void SettingsButtonOpensTheSettings()
         {
             Boot(3);
-            Click(Canvas + "GameToolbar/SettingsButton");
+            Click(Canvas + "GameToolbar/SettingsButton", 2);
             Assert.Equal("Settings", Text(Canvas + "SettingsPopup(Clone)/Title"));
         }
 
@@ -104,8 +93,8 @@ namespace Game.Tests
         public void ACardsDetailsShowTheHelpOfItsEffectsAndAttributes()
         {
             Boot(3);
-            Click(Canvas + "NewRunPopup(Clone)/StartButton");
-            Click(Canvas + "GameToolbar/DecksButton");
+            Click(Canvas + "NewRunPopup(Clone)/StartButton", 2);
+            Click(Canvas + "GameToolbar/DecksButton", 2);
             var block = Find(Inventory + "Decks/Content/Viewport").GetComponentsInChildren<CardDisplay>()
                 .First(d => d.transform.Find("Name").GetComponent<TMP_Text>().text == "Block");
             Assert.True(InputStandIn.Click(block.gameObject));

@@ -16,6 +16,8 @@ namespace Game.Tests
     /// <summary>Points of interest, items and progression, driven as the hand and the world map drive them.</summary>
     public class PointsOfInterestTests : GameTest
     {
+        private const string Canvas = "Scene/SceneCanvas/";
+
         public PointsOfInterestTests()
         {
             // the saves are static: read them back from this test's empty save folder
@@ -61,18 +63,12 @@ namespace Game.Tests
         /// <summary>What InteractionComponent does once the heroes it sent stand at its anchors.</summary>
         private static void Interact(GameObject poi)
         {
-            var hero = GameManagers.GetManager<CharactersManager>().GetMainHero();
+            var hero = MainHero;
             poi.GetComponentInChildren<InteractionComponent>().onStartInteraction.Invoke(hero.gameObject);
             PlayerLoopRunner.RunFrames(1);
         }
 
-        private static GameObject Popup(string name) => Player.Program.Find("Scene/SceneCanvas/" + name + "(Clone)");
-
-        private static void Click(string path)
-        {
-            Assert.True(InputStandIn.Click(Player.Program.Find("Scene/SceneCanvas/" + path)), path);
-            PlayerLoopRunner.RunFrames(1);
-        }
+        private static GameObject Popup(string name) => Player.Program.Find(Canvas + name + "(Clone)");
 
         [Fact]
         public void ChestOpensIntoTheLootPopupAndEveryLootTakenClosesItForGood()
@@ -93,7 +89,7 @@ namespace Game.Tests
                     Assert.Equal(quantity, inventory.GetItemQuantity(item));
             }
             if (Popup("LootPopup") != null)
-                Click("LootPopup(Clone)/CancelButton"); // card scrolls left: closing gives them up
+                Click(Canvas + "LootPopup(Clone)/CancelButton"); // card scrolls left: closing gives them up
             PlayerLoopRunner.RunFrames(1);
             Assert.Null(Popup("LootPopup"));
             var coordinates = GameManagers.WorldMapComponent.ConvertToTileCoordinates(chest.transform.GetChild(0).position);
@@ -112,22 +108,22 @@ namespace Game.Tests
                 inventory.AddItem(loot.item, loot.quantity);
             Assert.Equal(1, inventory.GetItemQuantity(herbs));
 
-            var hero = GameManagers.GetManager<CharactersManager>().GetMainHero();
+            var hero = MainHero;
             var life = hero.LifeComponent;
             life.ApplyDamage(new EVROLIN.DamageContext(10));
             int hurt = life.Life;
             int days = SaveDataSingleton<RunSaveData>.ActiveSave.numberOfDaysSpentOnTheIsland;
 
             Interact(SpawnPoi("CampFire"));
-            Assert.Equal("8", Player.Program.Find("Scene/SceneCanvas/CampFirePopup(Clone)/HoursLeft").GetComponent<TMPro.TMP_Text>().text);
+            Assert.Equal("8", Text(Canvas + "CampFirePopup(Clone)/HoursLeft"));
             var herbsDisplay = Popup("CampFirePopup").GetComponentsInChildren<InventoryItemDisplay>().Single(d => d.Item == herbs);
             Assert.True(InputStandIn.Click(herbsDisplay.transform.Find("ActionButton").gameObject));
             PlayerLoopRunner.RunFrames(2);
             Assert.Equal(hurt + 5, life.Life);
             Assert.Equal(0, inventory.GetItemQuantity(herbs));
-            Assert.Equal("6", Player.Program.Find("Scene/SceneCanvas/CampFirePopup(Clone)/HoursLeft").GetComponent<TMPro.TMP_Text>().text);
+            Assert.Equal("6", Text(Canvas + "CampFirePopup(Clone)/HoursLeft"));
 
-            Click("CampFirePopup(Clone)/RestButton");
+            Click(Canvas + "CampFirePopup(Clone)/RestButton");
             Assert.Null(Popup("CampFirePopup"));
             Assert.Equal(days + 1, SaveDataSingleton<RunSaveData>.ActiveSave.numberOfDaysSpentOnTheIsland);
             Assert.NotNull(Popup("DaysOnTheIslandPopup"));
@@ -137,7 +133,7 @@ namespace Game.Tests
         public void ACardIsUpgradedAtTheCampFireWithItsTwinThenWithAnItemWhileTheFireHasHours()
         {
             Boot(3);
-            Click("NewRunPopup(Clone)/StartButton");
+            Click(Canvas + "NewRunPopup(Clone)/StartButton");
             var decks = GameManagers.GetManager<CardEngine.DecksManager>();
             var inventory = GameManagers.GetManager<InventoryManager>();
             var shard = Resources.Load<ItemDescriptor>("Items/CommonUpgrade");
@@ -156,11 +152,11 @@ namespace Game.Tests
             {
                 Assert.True(InputStandIn.Click(card.gameObject));
                 PlayerLoopRunner.RunFrames(1);
-                Click("CardDetailsPopup(Clone)/Buttons/GreenButton(Clone)");
+                Click(Canvas + "CardDetailsPopup(Clone)/Buttons/GreenButton(Clone)");
                 Assert.Null(Popup("CardDetailsPopup"));
                 Assert.Equal("Upgrade " + Name(card), Popup("UpgradeCardPopup").transform.Find("Title").GetComponent<TMPro.TMP_Text>().text);
                 Assert.Equal(Name(card) + "+", Name(Popup("UpgradeCardPopup").transform.Find("Display/Result/Card")));
-                Click("UpgradeCardPopup(Clone)/" + button);
+                Click(Canvas + "UpgradeCardPopup(Clone)/" + button);
                 Assert.Null(Popup("UpgradeCardPopup"));
             }
 
@@ -190,7 +186,7 @@ namespace Game.Tests
             var statue = SpawnPoi("EndingStatue");
             Interact(statue);
             Assert.False(Player.Program.Find("Scene/SceneCanvas/StatuePopup(Clone)/EndGameButton")?.activeSelf ?? false);
-            Click("StatuePopup(Clone)/CancelButton");
+            Click(Canvas + "StatuePopup(Clone)/CancelButton");
             Assert.False(statue.GetComponentInChildren<InteractionComponent>().IsInteracting());
 
             foreach (var cell in Landmarks("ActivationCrystal"))
@@ -207,7 +203,7 @@ namespace Game.Tests
             Assert.True(progression.AreAllCrystalsActivated());
 
             Interact(statue);
-            Click("StatuePopup(Clone)/EndGameButton");
+            Click(Canvas + "StatuePopup(Clone)/EndGameButton");
             Assert.Null(Popup("StatuePopup"));
             Assert.NotNull(Popup("EndGamePopup"));
         }
@@ -221,7 +217,7 @@ namespace Game.Tests
             var here = SpawnPoi(cells[0]);
             Interact(here);
             Assert.False(Player.Program.Find("Scene/SceneCanvas/TeleportationPortalPopup(Clone)/MapDisplay")?.activeSelf ?? false);
-            Click("TeleportationPortalPopup(Clone)/CancelButton");
+            Click(Canvas + "TeleportationPortalPopup(Clone)/CancelButton");
 
             // a second portal, known from a visit before: the player marks it on the popup's map
             var otherCell = cells.Count > 1 ? cells[1] : null;
@@ -240,10 +236,10 @@ namespace Game.Tests
             var icon = Popup("TeleportationPortalPopup").GetComponentsInChildren<EVROLIN.GameUI.InventoryMapPoi>().Single(i => i.MarkerData.coordinates == target.Coordinates);
             Assert.True(InputStandIn.Click(icon.gameObject));
             PlayerLoopRunner.RunFrames(1);
-            Click("TeleportationPortalPopup(Clone)/TeleportButton");
+            Click(Canvas + "TeleportationPortalPopup(Clone)/TeleportButton");
             PlayerLoopRunner.RunFrames(120);
             Assert.Null(Popup("TeleportationPortalPopup"));
-            var hero = GameManagers.GetManager<CharactersManager>().GetMainHero();
+            var hero = MainHero;
             Assert.Equal(worldMap.GetSector(target.Coordinates), worldMap.GetSector(hero.transform.position));
         }
 
@@ -279,7 +275,7 @@ namespace Game.Tests
             var campFire = worldMap.GetComponentsInChildren<CampFire>().Single(c => worldMap.ConvertToTileCoordinates(c.transform.position) == at);
             var wanderer = worldMap.GetComponentsInChildren<Hero>().Single(h => h.GetHeroType() == Hero.HeroType.CampingHero);
             Interact(campFire.gameObject);
-            Click("RecruitHeroPopup(Clone)/AcceptButton");
+            Click(Canvas + "RecruitHeroPopup(Clone)/AcceptButton");
             Assert.Contains(wanderer, GameManagers.GetManager<CharactersManager>().Heroes);
             Assert.Equal(Hero.HeroType.Teammate, wanderer.GetHeroType());
             Assert.Contains(at, SaveDataSingleton<RunSaveData>.ActiveSave.recruitedCampFires);

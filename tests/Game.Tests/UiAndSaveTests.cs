@@ -38,14 +38,6 @@ namespace Game.Tests
             base.Dispose();
         }
 
-        private static string Text(string path) => Find(path).GetComponent<TMP_Text>().text;
-
-        private static void Click(string path)
-        {
-            Assert.True(InputStandIn.Click(Find(path)), path);
-            PlayerLoopRunner.RunFrames(1);
-        }
-
         [Fact]
         public void HeroChooserOpensTheHeroDetailsOfAHeroAndReturnsTheChosenOne()
         {

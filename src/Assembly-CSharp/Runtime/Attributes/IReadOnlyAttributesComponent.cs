@@ -19,8 +19,6 @@ namespace GameplayAttributes
         bool TryGetCurrentValue(BoolAttribute attribute, bool defaultValue);
         T TryGetCurrentValue<T>(ValueAttribute<T> attribute, T defaultValue) where T : IEquatable<T>;
 
-        bool GetBaseValue(BoolAttribute attribute);
-        bool TryGetBaseValue(BoolAttribute attribute, bool defaultValue);
         T GetBaseValue<T>(ValueAttribute<T> attribute) where T : IEquatable<T>;
 
         string GetCurrentValueAsString(AttributeDescriptor attribute);

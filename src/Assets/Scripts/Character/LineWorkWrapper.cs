@@ -5,18 +5,9 @@ namespace EVROLIN
 	/// <summary>Outline (line work) state of a character or an object: selected and seen through obstacles.</summary>
 	public class LineWorkWrapper : MonoBehaviour
 	{
-		private Renderer[] renderers = new Renderer[0];
+		private Renderer[] renderers;
 		private bool isSelected;
 		private bool isSeeThrough;
-
-		public bool IsSelected => isSelected;
-		public bool IsSeeThrough => isSeeThrough;
-		public Renderer[] Renderers => renderers;
-
-		private void Awake ()
-		{
-			UpdateRenderers ();
-		}
 
 		public void UpdateRenderers ()
 		{

@@ -30,7 +30,6 @@ namespace GameUI
         private float shownTime;
 
         public Notification Current { get; private set; }
-        public int PendingCount => pendingNotifications.Count;
 
         private void Awake()
         {

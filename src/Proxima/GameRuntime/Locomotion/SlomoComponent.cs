@@ -25,7 +25,6 @@ namespace EVROLIN
         private AnimationStateMachineControllerBase fsmController;
         private float timeScale = 1f;
 
-        public float TimeScale => timeScale;
         public float LocalDeltaTime => Time.deltaTime * timeScale;
 
         private void Awake()
