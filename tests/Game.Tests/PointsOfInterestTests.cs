@@ -98,6 +98,29 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ACardScrollFromTheChestLetsTheHeroPickACardIntoItsDeck()
+        {
+            Boot(3);
+            Click(Canvas + "NewRunPopup(Clone)/StartButton");
+            var decks = GameManagers.GetManager<CardEngine.DecksManager>();
+            int cardsBefore = decks.CountCardInstance(MainHero.DeckID);
+            Interact(SpawnPoi("Chest"));
+
+            var scroll = Popup("LootPopup").GetComponentsInChildren<InventoryItemDisplay>().First(d => d.Item is CardItemDescriptor);
+            Assert.True(InputStandIn.Click(scroll.transform.Find("ActionButton").gameObject));
+            PlayerLoopRunner.RunFrames(1);
+            var proposed = Popup("CardsPickerPopup").GetComponentsInChildren<CardEngine.CardDisplay>();
+            Assert.Equal(3, proposed.Length);
+            Assert.True(InputStandIn.Click(proposed[0].gameObject));
+            PlayerLoopRunner.RunFrames(1);
+            Click(Canvas + "CardDetailsPopup(Clone)/Buttons/AddToDeckButton(Clone)");
+
+            Assert.Null(Popup("CardsPickerPopup"));
+            Assert.Null(Popup("CardDetailsPopup"));
+            Assert.Equal(cardsBefore + 1, decks.CountCardInstance(MainHero.DeckID));
+        }
+
+        [Fact]
         public void BattleLootHerbsHealAHeroAtTheCampFireAndRestEndsTheDay()
         {
             Boot(3);
