@@ -70,13 +70,26 @@ namespace Game.Tests
 
         private static GameObject Popup(string name) => Player.Program.Find(Canvas + name + "(Clone)");
 
+        /// <summary>Opens the chest; its loot is drawn at random, so the cheats' regenerate button draws it again until it holds what the test needs.</summary>
+        private static GameObject OpenChest(GameObject chest, System.Func<InventoryItemDisplay[], bool> holds)
+        {
+            GameSettings.ActiveSave.cheats.cheatsActive = true;
+            Interact(chest);
+            for (int i = 0; i < 100 && !holds(Popup("LootPopup").GetComponentsInChildren<InventoryItemDisplay>()); i++)
+            {
+                Click(Canvas + "LootPopup(Clone)/RegenerateButton");
+                PlayerLoopRunner.RunFrames(1);
+            }
+            return Popup("LootPopup");
+        }
+
         [Fact]
         public void ChestOpensIntoTheLootPopupAndEveryLootTakenClosesItForGood()
         {
             Boot(3);
             var inventory = GameManagers.GetManager<InventoryManager>();
             var chest = SpawnPoi("Chest");
-            Interact(chest);
+            OpenChest(chest, displays => displays.Length > 0);
 
             var popup = Popup("LootPopup");
             var shown = popup.GetComponentsInChildren<InventoryItemDisplay>().Where(d => !(d.Item is CardItemDescriptor)).ToList();
@@ -104,7 +117,7 @@ namespace Game.Tests
             Click(Canvas + "NewRunPopup(Clone)/StartButton");
             var decks = GameManagers.GetManager<CardEngine.DecksManager>();
             int cardsBefore = decks.CountCardInstance(MainHero.DeckID);
-            Interact(SpawnPoi("Chest"));
+            OpenChest(SpawnPoi("Chest"), displays => displays.Any(d => d.Item is CardItemDescriptor));
 
             var scroll = Popup("LootPopup").GetComponentsInChildren<InventoryItemDisplay>().First(d => d.Item is CardItemDescriptor);
             Assert.True(InputStandIn.Click(scroll.transform.Find("ActionButton").gameObject));
