@@ -13,7 +13,7 @@ namespace Player
     /// <summary>
     /// The host's part: creates the boot object with the game's start class, runs frames and does what a hand on mouse
     /// and keyboard would, from typed commands (standard input, or the file named as the first argument):
-    /// frames N | click PATH (or the label of a debug GUI control) | key NAME | select X Y | drag FROM TO | tree | quit
+    /// frames N | click PATH (or the label of a debug GUI control) | key NAME | select X Y | drag FROM TO | drag X1 Y1 X2 Y2 | tree | quit
     /// </summary>
     public static class Program
     {
@@ -70,6 +70,10 @@ namespace Player
                         InputStandIn.Select(new Vector2(xy[0], xy[1]));
                         PlayerLoopRunner.RunFrame();
                         break;
+                    case "drag" when argument.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length == 4:
+                        var points = argument.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(float.Parse).ToArray();
+                        DragOnScreen(new Vector2(points[0], points[1]), new Vector2(points[2], points[3]));
+                        break;
                     case "drag":
                         var paths = argument.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
                         Report(output, line, paths.Length == 2 && InputStandIn.Drag(Find(paths[0]), Find(paths[1])));
@@ -84,6 +88,21 @@ namespace Player
                 }
             }
             return 0;
+        }
+
+        /// <summary>The Select action held from one screen point to another: pressed at the first, moved there across frames, released.</summary>
+        private static void DragOnScreen(Vector2 from, Vector2 to)
+        {
+            const int steps = 5;
+            for (int i = 0; i <= steps + 1; i++)
+            {
+                var position = Vector2.Lerp(from, to, Math.Min(i, steps) / (float)steps);
+                InputStandIn.SetPointer(position);
+                InputStandIn.SendAction("Select", position);
+                PlayerLoopRunner.RunFrame();
+            }
+            InputStandIn.SendAction("Select", null);
+            PlayerLoopRunner.RunFrame();
         }
 
         private static void Report(TextWriter output, string line, bool done)
@@ -107,7 +126,7 @@ namespace Player
             return current;
         }
 
-        /// <summary>The active hierarchy, one object a line, with the texts that its UI shows.</summary>
+        /// <summary>The active hierarchy, one object a line, with the screen point of its collider's centre and the texts that its UI shows.</summary>
         public static string Tree()
         {
             var builder = new StringBuilder();
@@ -123,6 +142,10 @@ namespace Player
             if (!transform.gameObject.activeSelf)
                 return;
             builder.Append(' ', depth * 2).Append(transform.name);
+            var collider = transform.GetComponent<Collider>();
+            var onScreen = collider != null && Camera.main != null ? Camera.main.WorldToScreenPoint(collider.bounds.center) : Vector3.zero;
+            if (onScreen.z > 0)
+                builder.Append($" @({onScreen.x:0},{onScreen.y:0})");
             var text = transform.GetComponent<TMP_Text>();
             if (text != null && !string.IsNullOrEmpty(text.text))
                 builder.Append(" \"").Append(text.text.Replace("\n", "\\n")).Append('"');
