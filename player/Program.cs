@@ -13,7 +13,7 @@ namespace Player
     /// <summary>
     /// The host's part: creates the boot object with the game's start class, runs frames and does what a hand on mouse
     /// and keyboard would, from typed commands (standard input, or the file named as the first argument):
-    /// frames N | click PATH (or the label of a debug GUI control) | key NAME | select X Y | drag FROM TO | tree | quit
+    /// frames N | click PATH (or the label of a debug GUI control) | key NAME | select X Y | drag FROM TO | type PATH TEXT | tree | quit
     /// </summary>
     public static class Program
     {
@@ -73,6 +73,11 @@ namespace Player
                     case "drag":
                         var paths = argument.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
                         Report(output, line, paths.Length == 2 && InputStandIn.Drag(Find(paths[0]), Find(paths[1])));
+                        PlayerLoopRunner.RunFrame();
+                        break;
+                    case "type":
+                        var typed = argument.Split(' ', 2);
+                        Report(output, line, InputStandIn.Type(Find(typed[0]), typed.Length > 1 ? typed[1] : ""));
                         PlayerLoopRunner.RunFrame();
                         break;
                     case "tree":

@@ -4,6 +4,7 @@
 //   Click(GameObject)            pointer down / up / click on the object, as the EventSystem does for a click on it: the handlers of the
 //                                nearest object up the hierarchy that implements each interface (Button and Toggle react when active and interactable).
 //   Drag(GameObject, GameObject) pointer down on the first, begin drag / drag on its drag handler, pointer up, drop on the second, end drag.
+//   Type(GameObject, string)     clicks the TMP_InputField (it takes the selection), sets its text and ends the edit (onEndEdit).
 //   PressKey(string)             the key ("X", "1", "F1", "Escape"...) reports wasPressedThisFrame / isPressed during the next frame only.
 //   SetPointer(Vector2)          moves the pointer (Pointer.current.position), in screen pixels.
 //   Select(Vector2)              pointer there, pressed during the next frame; sends OnSelect(InputValue(position)) now and
@@ -14,6 +15,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using TMPro;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.UI;
@@ -78,6 +80,16 @@ namespace UnityEngine.EventSystems
             Execute<IPointerUpHandler>(data.pointerPress, h => h.OnPointerUp(data));
             if (clickHandler != null && clickHandler == data.pointerPress)
                 Execute<IPointerClickHandler>(clickHandler, h => h.OnPointerClick(data));
+            return true;
+        }
+
+        /// <summary>Returns false when the object is missing or inactive, or has no TMP_InputField.</summary>
+        public static bool Type(GameObject target, string text)
+        {
+            var field = target != null ? target.GetComponent<TMP_InputField>() : null;
+            if (field == null || !Click(target)) return false;
+            field.text = text;
+            field.onEndEdit.Invoke(field.text);
             return true;
         }
 

@@ -82,14 +82,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void SettingsButtonOpensTheSettings()
-        {
-            Boot(3);
-            Click(Canvas + "GameToolbar/SettingsButton", 2);
-            Assert.Equal("Settings", Text(Canvas + "SettingsPopup(Clone)/Title"));
-        }
-
-        [Fact]
         public void ACardsDetailsShowTheHelpOfItsEffectsAndAttributes()
         {
             Boot(3);

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using CardEngine;
 using EVROLIN;
@@ -134,17 +135,15 @@ namespace Game.Tests
         public void SettingsChangedInTheSettingsPopupAreSavedAndLoadedBack()
         {
             Boot(3);
-            Popup.CreateAndOpen(Resources.Load<SettingsPopup>("Popups/SettingsPopup"));
-            PlayerLoopRunner.RunFrames(1);
             var popup = Canvas + "SettingsPopup(Clone)/";
-
-            Find(popup + "Mail/Input").GetComponent<TMP_InputField>().onEndEdit.Invoke("player@example.com");
-            var quality = Find(popup + "Graphics/Quality/Dropdown").GetComponent<TMP_Dropdown>();
-            Assert.Equal(QualitySettings.names, quality.options.Select(option => option.text));
+            var output = new StringWriter();
+            Run(new StringReader($"click {Canvas}GameToolbar/SettingsButton\nframes 1\ntype {popup}Mail/Input player@example.com\nclick {popup}Graphics/Quality/Dropdown\n"), output);
+            Assert.Equal("", output.ToString());
+            Assert.Equal(QualitySettings.names, Find(popup + "Graphics/Quality/Dropdown/List").GetComponentsInChildren<TMP_Text>().Select(item => item.text));
             var previousQuality = QualitySettings.GetQualityLevel();
             try
             {
-                quality.value = 1;
+                Click(popup + "Graphics/Quality/Dropdown/List/Item 1");
                 Click(popup + "CloseButton");
                 SaveSystemManager.SaveGameSettings();
 
@@ -157,8 +156,7 @@ namespace Game.Tests
                 Assert.Equal(1, loaded.qualityLevel);
 
                 // And the next settings popup shows them.
-                Popup.CreateAndOpen(Resources.Load<SettingsPopup>("Popups/SettingsPopup"));
-                PlayerLoopRunner.RunFrames(1);
+                Click(Canvas + "GameToolbar/SettingsButton", 2);
                 Assert.Equal("player@example.com", Find(popup + "Mail/Input").GetComponent<TMP_InputField>().text);
             }
             finally
@@ -171,14 +169,14 @@ namespace Game.Tests
         public void LocaleSelectedInTheSettingsChangesTheShownTexts()
         {
             Boot(3);
-            Popup.CreateAndOpen(Resources.Load<SettingsPopup>("Popups/SettingsPopup"));
-            PlayerLoopRunner.RunFrames(1);
+            Click(Canvas + "GameToolbar/SettingsButton", 2);
             var popup = Canvas + "SettingsPopup(Clone)/";
             Assert.Equal("Settings", Text(popup + "Title"));
 
-            var dropdown = Find(popup + "Language/Dropdown").GetComponent<TMP_Dropdown>();
-            Assert.Equal(new[] { "en", "fr" }, dropdown.options.Select(option => option.text));
-            dropdown.value = 1;
+            Click(popup + "Language/Dropdown");
+            Assert.Equal("fr", Text(popup + "Language/Dropdown/List/Item 1"));
+            Click(popup + "Language/Dropdown/List/Item 1");
+            Assert.Null(Find(popup + "Language/Dropdown/List"));
             Assert.Equal("fr", LocalizationSettings.SelectedLocale.Identifier.Code);
             Assert.Equal("Paramètres", Text(popup + "Title"));
             // An entry that the locale doesn't translate falls back to the root table.
