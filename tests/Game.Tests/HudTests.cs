@@ -51,6 +51,7 @@ namespace Game.Tests
             var entry = Inventory + "Heroes/Content/Viewport/HeroDisplay(Clone)";
             var heroName = hero.GetCharacterName().GetLocalizedString();
             Assert.Equal(heroName, Text(entry + "/CharacterInformation/Name"));
+            Assert.Equal("Sword", Text(entry + "/RightHand/Content/Name"));
             Click(entry + "/DetailsButton", 2);
             Assert.Equal(heroName, Text(Canvas + "HeroDetailsPopup(Clone)/CharacterInformation/Name"));
         }
@@ -99,6 +100,9 @@ namespace Game.Tests
                 .First(d => d.transform.Find("Name").GetComponent<TMP_Text>().text == "Block");
             Assert.True(InputStandIn.Click(block.gameObject));
             PlayerLoopRunner.RunFrames(2);
+            // the card's own cost; out of a battle (no card user) its text names what the armor adds up from
+            Assert.Equal("1", Text(Canvas + "CardDetailsPopup(Clone)/Card/Cost"));
+            Assert.Equal("Gain 3 + weapon armor.", Text(Canvas + "CardDetailsPopup(Clone)/Card/Summary"));
 
             // Block's AddArmor names the weapon's protection and the armor attribute
             var help = Find(Canvas + "CardDetailsPopup(Clone)/HelpPanel");
