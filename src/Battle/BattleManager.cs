@@ -536,7 +536,7 @@ namespace Battle
                 cellID =>
                 {
                     return battleSector == null || battleSector.IsInNavigationSector(cellID);
-                }, charactersManager.GetMainHero().NavigationContext.WalkableFlags);
+                }, charactersManager.GetMainHero().NavigationContext.WalkableFlags, charactersManager.GetMainHero().MovementRangeLeft);
             currentEncounter.ComputeMonsterDeployment(deployArea);
             areaFeedback.FeedbackArea(deployArea, deployArea, null, FloodFillTile.TileStyle.Blue, true);
             deployementValid = CheckIfDeployementIsValid();
@@ -657,6 +657,7 @@ namespace Battle
                 {
                     progressionManager.RunSaveData.numberOfBattleWon++;
                     progressionManager.RunSaveData.numberOfBattleWonToday++;
+                    battleSector.SetCleared(true);
                     onBattleWin.Invoke();
                 }
                 else

@@ -16,6 +16,90 @@ namespace Game.Tests
     {
         private const string BattleUIPath = "Scene/SceneCanvas/BattleUI(Clone)";
 
+        /// <summary>The player's walk: selects (as `select X Y` does) the nearest tile, on the party's paths, of a sector not yet visited that
+        /// the camera sees, then runs frames until the party stops or a battle starts. Returns the sector the hero reached.</summary>
+        private static Sector WalkToNextSector(HashSet<Sector> visited)
+        {
+            var hero = MainHero;
+            var grid = GameManagers.WorldMap.GetComponent<NavigationGridComponentBase>();
+            var worldMap = GameManagers.WorldMapComponent;
+            visited.Add(worldMap.GetSector(hero.transform.position));
+            foreach (var cell in grid.FloodFill(hero.NavigationAnchor.CurrentCell, hero.NavigationContext.WalkableFlags | CellFlags.Undiscovered))
+            {
+                var screen = Camera.main.WorldToScreenPoint(cell.GetPosition());
+                if (cell.IsWaypoint() || visited.Contains(worldMap.GetSector(cell.GetPosition()))
+                    || !Physics.Raycast(Camera.main.ScreenPointToRay(screen), out var hit, 500f, 1 << 11)
+                    || grid.FindNodeFromPosition(hit.point + Vector3.down * 0.01f).GridNodeID != cell.GridNodeID)
+                    continue;
+                InputStandIn.Select(new Vector2(screen.x, screen.y));
+                PlayerLoopRunner.RunFrame();
+                var battleManager = GameManagers.GetManager<BattleManager>();
+                RunUntil(() => !hero.GetComponent<LocomotionComponent>().IsMoving() || battleManager.IsInBattle(), 1200);
+                return worldMap.GetSector(hero.transform.position);
+            }
+            return null;
+        }
+
+        /// <summary>The walk from sector to sector until an encounter starts; its "Start battle" button then starts the first turn.</summary>
+        private static BattleManager WalkIntoEncounter(HashSet<Sector> visited)
+        {
+            var battleManager = GameManagers.GetManager<BattleManager>();
+            while (!battleManager.IsInBattle())
+                Assert.NotNull(WalkToNextSector(visited));
+            RunUntil(() => battleManager.DeployementValid);
+            Assert.True(InputStandIn.Click(Player.Program.Find(BattleUIPath + "/EndTurnButton")));
+            RunUntil(() => battleManager.IsInPhase(TurnPhase.HeroesTurn));
+            return battleManager;
+        }
+
+        [Fact]
+        public void WalkingIntoALandEncounterSpawnsMonstersOnItsLand()
+        {
+            Boot(3);
+            Click("Scene/SceneCanvas/NewRunPopup(Clone)/StartButton", 30);
+            var battleManager = WalkIntoEncounter(new HashSet<Sector>());
+
+            Assert.False(MainHero.NavigationAnchor.CurrentCell.HasFlag(CellFlags.ShallowWater));
+            var monsters = battleManager.BattleMonsters.Cast<Monster>().ToList();
+            Assert.NotEmpty(monsters);
+            Assert.InRange(monsters.Sum(m => m.Challenge), 1, 3);  // the encounter's challenge range at the run's start
+            Assert.Contains(monsters, m => !m.NavigationAnchor.CurrentCell.HasFlag(CellFlags.ShallowWater));
+        }
+
+        [Fact]
+        public void AWonBattleClearsItsSectorAndTheNextEncounterComesAfterTheEmptySectors()
+        {
+            Boot(3);
+            Click("Scene/SceneCanvas/NewRunPopup(Clone)/StartButton", 30);
+            var visited = new HashSet<Sector>();
+            var battleManager = WalkIntoEncounter(visited);
+            var battleSector = battleManager.BattleSector;
+            foreach (var monster in battleManager.BattleMonsters.Cast<Monster>().ToList())
+                monster.LifeComponent.ApplyDamage(new DamageContext(monster.LifeComponent.Life + monster.LifeComponent.Armor, MainHero));
+            PlayerLoopRunner.RunFrames(3);
+            Assert.True(InputStandIn.Click(Object.FindObjectsOfType<GameUI.LootPopup>().Single().transform.Find("CancelButton").gameObject));
+            PlayerLoopRunner.RunFrames(2);
+
+            var run = SaveDataSingleton<RunSaveData>.ActiveSave;
+            Assert.Contains(battleSector.SectorId, run.clearedSectors);
+            Assert.Equal(0, run.numberOfSectorClearedSinceLastBattle);
+
+            // The walk goes on: the sectors open to battles pass empty (at least 1, at most 3 by the world map's data) before the next one.
+            var emptySectors = 0;
+            while (!battleManager.IsInBattle())
+            {
+                var sector = WalkToNextSector(visited);
+                Assert.NotNull(sector);
+                if (sector.ValidForBattle && !battleManager.IsInBattle())
+                {
+                    Assert.True(sector.IsCleared());
+                    emptySectors++;
+                }
+            }
+            Assert.InRange(emptySectors, 1, 3);
+            Assert.NotEqual(battleSector, battleManager.BattleSector);
+        }
+
         [Fact]
         public void EnteringAFreshSectorStartsItsEncounterAndSpawnsItsMonstersOutsideTheDeployArea()
         {

@@ -264,6 +264,7 @@ namespace EVROLIN.WorldMap
             RemoveNavigationGrid();
             
             generationComplete = false;
+            activeGenerationCoroutine = null;
         }
 
         #endregion
