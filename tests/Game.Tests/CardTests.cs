@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using Battle;
 using CardEngine;
 using Cysharp.Threading.Tasks;
@@ -158,6 +159,42 @@ namespace Game.Tests
             Release(cardsManager);
             Assert.Equal(lifeBefore - 12, Life(monster));
             Assert.Contains(powerStrike, cardsManager.GetCardsInDiscardPile());
+        }
+
+        // ---- the same from the player's commands: screen points read from `tree`, cards dragged with `drag X1 Y1 X2 Y2` ----
+
+        private static void Run(string commands) => Player.Program.Run(new System.IO.StringReader(commands), System.IO.TextWriter.Null);
+
+        private static string ShownAt(string name) =>
+            Regex.Match(Player.Program.Tree(), Regex.Escape(name) + @" @\((\d+),(\d+)\)").Result("$1 $2");
+
+        /// <summary>Where `tree` shows the card of the hand whose name text follows it.</summary>
+        private static string CardShownAt(string cardName) =>
+            Regex.Match(Player.Program.Tree(), @"CardInstance\(Clone\) @\((\d+),(\d+)\)\n(?:(?!.*CardInstance).*\n)*?\s*Name """ + cardName + "\"").Result("$1 $2");
+
+        [Fact]
+        public void CardsDraggedFromThePlayerTakeTheHeroBesideTheMonsterAndHitItThenTheMonsterActs()
+        {
+            var battleManager = StartBattle();
+            var cardsManager = battleManager.CardsManager;
+            var monster = GameManagers.GetManager<CharactersManager>().Monsters.First();
+            Draw(cardsManager, "Blink");
+            var cell = monster.NavigationAnchor.CurrentCell;
+            var besideMonster = Enumerable.Range(0, cell.GetNeighboorsCount()).Select(cell.GetNeighboor)
+                .OrderBy(n => Vector3.Distance(n.GetPosition(), MainHero.transform.position)).First();
+            var beside = Camera.main.WorldToScreenPoint(besideMonster.GetPosition());
+
+            // the hand's cards overlap: Blink, the last one, lies under its neighbour, which a select lifts (inspects), uncovering Blink
+            Run($"select {CardShownAt("Blink")}\nframes 30\n");
+            Run($"drag {CardShownAt("Blink")} {beside.x:0} {beside.y:0}\nframes 60\n");
+            Assert.Equal(besideMonster, MainHero.NavigationAnchor.CurrentCell);
+            int monsterLife = Life(monster), heroLife = Life(MainHero);
+            Run($"drag {CardShownAt("Strike")} {ShownAt("Salamander(Clone)")}\nframes 60\n");
+            Assert.True(Life(monster) < monsterLife);
+
+            Run("click Scene/SceneCanvas/BattleUI(Clone)/EndTurnButton\nframes 600\n");
+            Assert.Equal(TurnPhase.HeroesTurn, battleManager.CurrentTurnPhase);
+            Assert.True(Life(MainHero) < heroLife);
         }
 
         [Fact]
