@@ -98,6 +98,8 @@ namespace Game.Tests
             }
             Assert.InRange(emptySectors, 1, 3);
             Assert.NotEqual(battleSector, battleManager.BattleSector);
+            RunUntil(() => battleManager.BattleMonsters.Any());
+            Assert.NotEmpty(battleManager.BattleMonsters);
         }
 
         [Fact]

@@ -297,6 +297,14 @@ namespace EVROLIN.GameUI
             charactersManager.onCharacterSelected.RemoveListener(OnCharacterSelected);
             charactersManager.onCharacterUnSelected.RemoveListener(OnCharacterUnselected);
 
+            battleManager.RemoveOnPhaseStartListener(TurnPhase.HeroesTurn, OnBeginHeroPhase);
+            battleManager.RemoveOnPhaseEndListener(TurnPhase.HeroesTurn, OnEndHeroPhase);
+            battleManager.onBattleWin.RemoveListener(OnBattleWin);
+            battleManager.onBattleLost.RemoveListener(OnBattleLost);
+            battleManager.onBattleEnd.RemoveListener(OnBattleEnd);
+            battleManager.onDeployementValid.RemoveListener(OnDeployementValid);
+            battleManager.onDeployementInvalid.RemoveListener(OnDeployementInvalid);
+
             endButtonAlphaTweenFadeIn?.Kill(); endButtonAlphaTweenFadeIn = null;
             endButtonAlphaTweenFadeOut?.Kill(); endButtonAlphaTweenFadeOut = null;
 
