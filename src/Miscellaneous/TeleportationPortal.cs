@@ -32,13 +32,17 @@ namespace EVROLIN.GPE
             {
                 SaveDataSingleton<RunSaveData>.ActiveSave.portalsCoordinates.Add(portalCoordinates);
 
-                TeleportationPortalPopup.CreateAndOpen(
+                var popup = TeleportationPortalPopup.CreateAndOpen(
                     teleportationPortalPopup,
                     new TeleportationPortalPopup.Parameters()
                     {
                         currentPortalCoordinates = portalCoordinates,
                     }
                 );
+                popup.onCloseOrCancel.AddListener(canceled =>
+                {
+                    interactionComponent.CancelInteraction(null);
+                });
             }
         }
     }

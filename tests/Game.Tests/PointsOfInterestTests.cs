@@ -9,7 +9,6 @@ using GameUI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
-using Object = UnityEngine.Object;
 
 namespace Game.Tests
 {
@@ -47,24 +46,30 @@ namespace Game.Tests
             return x > 1 && z > 1 && x < size - 2 && z < size - 2;
         }
 
-        /// <summary>The POI of a landmark, placed where the world map places it, as a loaded sector spawns it.</summary>
+        /// <summary>The POI of a landmark, as its sector spawns it once the sectors around the party are streamed in.</summary>
         private static GameObject SpawnPoi(HeightMap.Cell cell)
         {
             var worldMap = GameManagers.WorldMapComponent;
-            var prefab = cell.landmark.prefab;
-            var position = worldMap.transform.TransformPoint(prefab.ComputePoiGaoPosition(cell, prefab.gameObject));
-            var poi = Object.Instantiate(prefab.gameObject, position, Quaternion.identity, worldMap.transform);
-            PlayerLoopRunner.RunFrames(1);
-            return poi;
+            RunUntil(() => !worldMap.IsStreaming);
+            var at = worldMap.BuildPoiContentReference(cell, cell.landmark.prefab.gameObject).Coordinates;
+            return worldMap.GetComponentsInChildren<POI>().Single(p => worldMap.ConvertToTileCoordinates(p.transform.position) == at).gameObject;
         }
 
         private static GameObject SpawnPoi(string landmarkType) => SpawnPoi(Landmarks(landmarkType)[0]);
 
-        /// <summary>What InteractionComponent does once the heroes it sent stand at its anchors.</summary>
+        /// <summary>The player turns the camera until the POI is in front of it, selects its screen point (as `select X Y` does), then the
+        /// heroes it sends walk to its anchors.</summary>
         private static void Interact(GameObject poi)
         {
-            var hero = MainHero;
-            poi.GetComponentInChildren<InteractionComponent>().onStartInteraction.Invoke(hero.gameObject);
+            var interaction = poi.GetComponentInChildren<InteractionComponent>();
+            var center = interaction.GetComponent<Collider>().bounds.center;
+            for (int turns = 0; turns < 4 && Camera.main.WorldToScreenPoint(center).z < 0; turns++)
+            {
+                InputStandIn.SendAction("CameraRotateLeft", null);
+                PlayerLoopRunner.RunFrames(60);
+            }
+            InputStandIn.Select(Camera.main.WorldToScreenPoint(center));
+            RunUntil(interaction.IsInteracting);
             PlayerLoopRunner.RunFrames(1);
         }
 
