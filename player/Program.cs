@@ -70,8 +70,8 @@ namespace Player
                         InputStandIn.Select(new Vector2(xy[0], xy[1]));
                         PlayerLoopRunner.RunFrame();
                         break;
-                    case "drag" when argument.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length == 4:
-                        var points = argument.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(float.Parse).ToArray();
+                    case "drag" when argument.Split(' ', StringSplitOptions.RemoveEmptyEntries) is { Length: 4 } numbers && numbers.All(n => float.TryParse(n, out _)):
+                        var points = numbers.Select(float.Parse).ToArray();
                         DragOnScreen(new Vector2(points[0], points[1]), new Vector2(points[2], points[3]));
                         break;
                     case "drag":
