@@ -184,8 +184,6 @@ namespace Game.Tests
                 .OrderBy(n => Vector3.Distance(n.GetPosition(), MainHero.transform.position)).First();
             var beside = Camera.main.WorldToScreenPoint(besideMonster.GetPosition());
 
-            // the hand's cards overlap: Blink, the last one, lies under its neighbour, which a select lifts (inspects), uncovering Blink
-            Run($"select {CardShownAt("Blink")}\nframes 30\n");
             Run($"drag {CardShownAt("Blink")} {beside.x:0} {beside.y:0}\nframes 60\n");
             Assert.Equal(besideMonster, MainHero.NavigationAnchor.CurrentCell);
             int monsterLife = Life(monster), heroLife = Life(MainHero);
