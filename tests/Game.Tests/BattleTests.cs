@@ -46,10 +46,7 @@ namespace Game.Tests
             var battleManager = GameManagers.GetManager<BattleManager>();
             while (!battleManager.IsInBattle())
                 Assert.NotNull(WalkToNextSector(visited));
-            RunUntil(() => battleManager.DeployementValid);
-            Assert.True(InputStandIn.Click(Player.Program.Find(BattleUIPath + "/EndTurnButton")));
-            RunUntil(() => battleManager.IsInPhase(TurnPhase.HeroesTurn));
-            return battleManager;
+            return BeginFirstTurn(battleManager);
         }
 
         [Fact]

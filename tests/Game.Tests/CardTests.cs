@@ -129,6 +129,14 @@ namespace Game.Tests
             Release(cardsManager);
         }
 
+        /// <summary>The cell beside the character that is nearest to the main hero.</summary>
+        private static EVROLIN.Navigation.NavigationNode NearestCellBeside(EVROLIN.Character character)
+        {
+            var cell = character.NavigationAnchor.CurrentCell;
+            return Enumerable.Range(0, cell.GetNeighboorsCount()).Select(cell.GetNeighboor)
+                .OrderBy(n => Vector3.Distance(n.GetPosition(), MainHero.transform.position)).First();
+        }
+
         private static Vector3 AboveHand => Camera.main.ScreenToWorldPoint(new Vector3(Screen.width / 2f, Screen.height * 0.6f, 10f));
 
         private static int Life(EVROLIN.Character character) => character.LifeComponent.Life;
@@ -144,9 +152,7 @@ namespace Game.Tests
             var powerStrike = Draw(cardsManager, "PowerStrike");
 
             // Blink (teleport onto a chosen cell): next to the monster
-            var cell = monster.NavigationAnchor.CurrentCell;
-            var besideMonster = Enumerable.Range(0, cell.GetNeighboorsCount()).Select(cell.GetNeighboor)
-                .OrderBy(n => Vector3.Distance(n.GetPosition(), MainHero.transform.position)).First();
+            var besideMonster = NearestCellBeside(monster);
             Play(cardsManager, blink, besideMonster.GetPosition());
             Assert.Equal(besideMonster, MainHero.NavigationAnchor.CurrentCell);
             Assert.Contains(blink, cardsManager.GetCardsInDiscardPile());
@@ -179,9 +185,7 @@ namespace Game.Tests
             var cardsManager = battleManager.CardsManager;
             var monster = GameManagers.GetManager<CharactersManager>().Monsters.First();
             Draw(cardsManager, "Blink");
-            var cell = monster.NavigationAnchor.CurrentCell;
-            var besideMonster = Enumerable.Range(0, cell.GetNeighboorsCount()).Select(cell.GetNeighboor)
-                .OrderBy(n => Vector3.Distance(n.GetPosition(), MainHero.transform.position)).First();
+            var besideMonster = NearestCellBeside(monster);
             var beside = Camera.main.WorldToScreenPoint(besideMonster.GetPosition());
 
             Run($"drag {CardShownAt("Blink")} {beside.x:0} {beside.y:0}\nframes 60\n");

@@ -108,11 +108,16 @@ namespace Game.Tests
             return battleManager;
         }
 
-        /// <summary>Enter the encounter, wait for its monsters and a valid deployment, then the end-turn button ("Start battle") starts
-        /// the first turn; returns in the heroes' turn, its hand drawn.</summary>
+        /// <summary>Enter the encounter, then its first turn.</summary>
         protected static BattleManager StartBattle(bool onLand = false)
         {
-            var battleManager = EnterEncounter(onLand);
+            return BeginFirstTurn(EnterEncounter(onLand));
+        }
+
+        /// <summary>Once the deployment is valid, the end-turn button ("Start battle") starts the first turn; returns in the heroes' turn,
+        /// its hand drawn.</summary>
+        protected static BattleManager BeginFirstTurn(BattleManager battleManager)
+        {
             RunUntil(() => battleManager.DeployementValid);
             Assert.True(InputStandIn.Click(Player.Program.Find("Scene/SceneCanvas/BattleUI(Clone)/EndTurnButton")));
             RunUntil(() => battleManager.IsInPhase(TurnPhase.HeroesTurn) && !battleManager.CardsManager.IsTweening());
