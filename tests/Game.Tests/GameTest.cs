@@ -11,6 +11,7 @@ using CardEngine;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.Localization.Settings;
 using Xunit;
 
 // The engine stand-in and the game keep static state (the scene, the managers, the settings): one test at a time.
@@ -34,6 +35,7 @@ namespace Game.Tests
             GlobalSaveData.Load();
             IslandSaveData.Load();
             GameSettings.Load();
+            LocalizationSettings.SelectedLocale = LocalizationSettings.AvailableLocales.GetLocale("en");
         }
 
         public virtual void Dispose()

@@ -167,7 +167,13 @@ namespace Game.Tests
             Click(Canvas + "CampFirePopup(Clone)/RestButton");
             Assert.Null(Popup("CampFirePopup"));
             Assert.Equal(days + 1, SaveDataSingleton<RunSaveData>.ActiveSave.numberOfDaysSpentOnTheIsland);
-            Assert.NotNull(Popup("DaysOnTheIslandPopup"));
+            // the popup counts the day that begins, in the language the settings select
+            var shown = Canvas + "DaysOnTheIslandPopup(Clone)/Days";
+            Assert.Equal($"{days + 2} days on the island", Text(shown));
+            Click(Canvas + "GameToolbar/SettingsButton", 2);
+            Click(Canvas + "SettingsPopup(Clone)/Language/Dropdown");
+            Click(Canvas + "SettingsPopup(Clone)/Language/Dropdown/List/Item 1");
+            Assert.Equal($"{days + 2} jours sur l'île", Text(shown));
         }
 
         [Fact]

@@ -30,13 +30,6 @@ namespace Game.Tests
             GlobalSaveData.Load();
             IslandSaveData.Load();
             GameSettings.Load();
-            LocalizationSettings.SelectedLocale = LocalizationSettings.AvailableLocales.GetLocale("en");
-        }
-
-        public override void Dispose()
-        {
-            LocalizationSettings.SelectedLocale = LocalizationSettings.AvailableLocales.GetLocale("en");
-            base.Dispose();
         }
 
         [Fact]
