@@ -65,6 +65,8 @@ namespace Game.Tests
                 .Select(card => card.CardDescriptor.CardName.GetLocalizedString());
             Click(Canvas + "GameToolbar/DecksButton", 2);
             Assert.Equal(deck.OrderBy(n => n), CardNames(Find(Inventory + "Decks/Content/Viewport").transform).OrderBy(n => n));
+            // hero cards: neither the command nor the mantra label
+            Assert.DoesNotMatch("(Command|Mantra)CardText", Tree());
         }
 
         [Fact]
