@@ -61,6 +61,7 @@ namespace GameUI
 
             mailInputField.text = SaveDataSingleton<GameSettings>.ActiveSave.userMail;
             mailInputField.onEndEdit.AddListener((mail) => { SaveDataSingleton<GameSettings>.ActiveSave.userMail = mail; });
+            onCloseOrCancel.AddListener(_ => SaveSystemManager.SaveGameSettings());
         }
 
         private void Update()

@@ -138,15 +138,12 @@ namespace Game.Tests
             {
                 Click(popup + "Graphics/Quality/Dropdown/List/Item 1");
                 Click(popup + "CloseButton");
-                SaveSystemManager.SaveGameSettings();
 
-                // A new session reads the settings file.
-                GameSettings.ActiveSave.userMail = null;
+                // A restart on the same save folder reads the settings that the closed popup saved.
                 QualitySettings.SetQualityLevel(previousQuality);
-                var loaded = SaveSystemManager.LoadGameSettings();
-                Assert.Same(loaded, GameSettings.ActiveSave);
-                Assert.Equal("player@example.com", loaded.userMail);
-                Assert.Equal(1, loaded.qualityLevel);
+                PlayerLoopRunner.Reset();
+                Boot(3);
+                Assert.Equal(1, GameSettings.ActiveSave.qualityLevel);
 
                 // And the next settings popup shows them.
                 Click(Canvas + "GameToolbar/SettingsButton", 2);
