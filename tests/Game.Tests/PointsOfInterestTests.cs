@@ -345,6 +345,33 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheMapTabShowsThePoisAndTheirTooltipsAndKeepsAMarkerPutOnItsBackground()
+        {
+            Boot(3);
+            Click(Canvas + "NewRunPopup(Clone)/StartButton", 30);
+            const string map = Canvas + "InventoryPopup(Clone)/Tabs/Map/Content/MapDisplay/Content";
+            Click(Canvas + "GameToolbar/MapButton", 2);
+            Assert.NotNull(Player.Program.Find(map + "/Pois/Hero"));
+            Assert.NotNull(Player.Program.Find(map + "/Pois/Pier(Clone)"));
+
+            // a click on the background puts the player's marker at that point, a click on the statue opens its tooltip
+            Click(map, 2);
+            Assert.NotNull(Player.Program.Find(map + "/Pois/CustomMarker(Clone)"));
+            Click(map + "/Pois/EndingStatue(Clone)", 2);
+            Assert.Equal("Mark", Text(map + "/Pois/EndingStatue(Clone)/TooltipAnchor/ToolTip(Clone)/MarkButton/Text"));
+            Click(Canvas + "InventoryPopup(Clone)/CloseButton");
+
+            // the run is saved with the next chest opened; a restart shows the marker again
+            Interact(SpawnPoi("Chest"));
+            Click(Canvas + "LootPopup(Clone)/CancelButton");
+            PlayerLoopRunner.Reset();
+            SaveDataSingleton<RunSaveData>.Load();
+            Boot(3);
+            Click(Canvas + "GameToolbar/MapButton", 2);
+            Assert.NotNull(Player.Program.Find(map + "/Pois/CustomMarker(Clone)"));
+        }
+
+        [Fact]
         public void ProgressionTiersGrowWithTheSectorsDistanceFromTheShore()
         {
             Boot(1);
