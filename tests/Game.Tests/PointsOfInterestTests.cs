@@ -91,6 +91,7 @@ namespace Game.Tests
         [Fact]
         public void ChestOpensIntoTheLootPopupAndEveryLootTakenClosesItForGood()
         {
+            UnityEngine.Random.InitState(7); // an island with a chest near the party
             Boot(3);
             var inventory = GameManagers.GetManager<InventoryManager>();
             var chest = SpawnPoi("Chest");
@@ -118,6 +119,7 @@ namespace Game.Tests
         [Fact]
         public void ACardScrollFromTheChestLetsTheHeroPickACardIntoItsDeck()
         {
+            UnityEngine.Random.InitState(7); // an island with a chest near the party
             Boot(3);
             Click(Canvas + "NewRunPopup(Clone)/StartButton");
             var decks = GameManagers.GetManager<CardEngine.DecksManager>();
@@ -222,6 +224,7 @@ namespace Game.Tests
             [Fact]
         public void LitCrystalsLetTheStatueEndTheGame()
         {
+            UnityEngine.Random.InitState(7); // an island with a crystal and the statue
             Boot(3);
             var progression = GameManagers.GetManager<ProgressionManager>();
             var statue = SpawnPoi("EndingStatue");
@@ -302,7 +305,7 @@ namespace Game.Tests
         [Fact]
         public void AWanderingHeroWaitingAtACampFireIsRecruitedThere()
         {
-            UnityEngine.Random.InitState(2); // an island with a camp fire where a hero waits
+            UnityEngine.Random.InitState(7); // an island with a camp fire where a hero waits
             Boot(3);
             var worldMap = GameManagers.WorldMapComponent;
             var cell = Landmarks("CampFire").First(c => c.landmark.prefab.GetComponentInChildren<CampFire>().CampFireType == CampFireType.CampingHeroes);
