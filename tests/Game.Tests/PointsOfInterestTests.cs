@@ -141,6 +141,40 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void WeaponChestsGiveTheirWeaponToTheBackpackOrAHeroHandAndStayOpenAfterARestart()
+        {
+            UnityEngine.Random.InitState(26); // an island with two weapon chests
+            Boot(3);
+            Click(Canvas + "NewRunPopup(Clone)/StartButton");
+            var cells = Landmarks("WeaponChest");
+            var popup = Canvas + "WeaponChestPopup(Clone)/";
+            string[] Names(string path) => Player.Program.Find(path).GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.name == "Name").Select(t => t.text).ToArray();
+            Interact(SpawnPoi(cells[0]));
+            var taken = Assert.Single(Names(popup + "ChestContent"));
+            Click(popup + "Buttons/TakeButton");
+            Assert.Null(Popup("WeaponChestPopup"));
+
+            // the other chest's weapon dragged onto the hero's right hand, whose weapon goes to the backpack
+            Interact(SpawnPoi(cells[1]));
+            var equipped = Assert.Single(Names(popup + "ChestContent"));
+            Click(popup + "Buttons/EquipButton");
+            Assert.True(InputStandIn.Drag(Player.Program.Find(popup + "ChestContent/WeaponDisplay(Clone)/Content"), Player.Program.Find(popup + "Heroes/HeroWithWeapon(Clone)/RightHand")));
+            Click(popup + "CloseButton");
+            Assert.Null(Popup("WeaponChestPopup"));
+            Click(Canvas + "GameToolbar/HeroesButton", 2);
+            var hero = Canvas + "InventoryPopup(Clone)/Tabs/Heroes/Content/Viewport/HeroDisplay(Clone)/";
+            Assert.Equal(equipped, Assert.Single(Names(hero + "RightHand")));
+            Assert.Equal(new[] { "Sword", taken }.OrderBy(n => n), Names(hero + "BackPack/Weapons").OrderBy(n => n));
+
+            // a new program on the same save folder: both chests stay open
+            PlayerLoopRunner.Reset();
+            SaveDataSingleton<RunSaveData>.Load();
+            Boot(3);
+            foreach (var cell in cells)
+                Assert.False(SpawnPoi(cell).GetComponentInChildren<InteractionComponent>().enabled);
+        }
+
+        [Fact]
         public void BattleLootHerbsHealAHeroAtTheCampFireAndRestEndsTheDay()
         {
             Boot(3);

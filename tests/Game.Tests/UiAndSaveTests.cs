@@ -69,33 +69,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void WeaponFromTheChestDraggedOntoAHandIsEquippedAndTheReplacedOneTaken()
-        {
-            Boot(3);
-            var hero = GameManagers.GetManager<CharactersManager>().Heroes[0];
-            var inventory = GameManagers.GetManager<InventoryManager>();
-            var previous = hero.RightHandWeapon as HeroWeapon;
-            var weapon = GaoHelpers.InstantiateGaoFromPool(Resources.Load<HeroWeapon>("Weapons/Sword"));
-            Popup.CreateAndOpen(Resources.Load<WeaponChestPopup>("Popups/WeaponChestPopup"), new WeaponChestPopup.Parameters { instantiatedWeapon = weapon });
-            PlayerLoopRunner.RunFrames(1);
-
-            var popup = Canvas + "WeaponChestPopup(Clone)/";
-            Click(popup + "Buttons/EquipButton");
-            PlayerLoopRunner.RunFrames(1);
-            Assert.True(InputStandIn.Drag(Find(popup + "ChestContent/WeaponDisplay(Clone)/Content"), Find(popup + "Heroes/HeroWithWeapon(Clone)/RightHand")));
-            PlayerLoopRunner.RunFrames(1);
-            Assert.Same(weapon, hero.RightHandWeapon);
-            Assert.Same(weapon, Find(popup + "Heroes/HeroWithWeapon(Clone)/RightHand").GetComponent<WeaponDisplay>().HeroWeapon);
-
-            // The chest display takes no weapon back: what the hand held went to the inventory, the chest is empty and closing ends the popup.
-            Assert.NotNull(previous);
-            Assert.Contains(previous, inventory.Weapons);
-            Assert.Null(Find(popup + "ChestContent/WeaponDisplay(Clone)").GetComponent<WeaponDisplay>().HeroWeapon);
-            Click(popup + "CloseButton");
-            Assert.Null(Find(Canvas + "WeaponChestPopup(Clone)"));
-        }
-
-        [Fact]
         public void RunSavedIsLoadedBackWithItsDeckInventoryMarkersAndIntels()
         {
             Boot(3);
