@@ -91,6 +91,7 @@ namespace Game.Tests
         [Fact]
         public void ChestOpensIntoTheLootPopupAndEveryLootTakenClosesItForGood()
         {
+            UnityEngine.Random.InitState(7); // an island with a chest near the party
             Boot(3);
             var inventory = GameManagers.GetManager<InventoryManager>();
             var chest = SpawnPoi("Chest");
@@ -118,6 +119,7 @@ namespace Game.Tests
         [Fact]
         public void ACardScrollFromTheChestLetsTheHeroPickACardIntoItsDeck()
         {
+            UnityEngine.Random.InitState(7); // an island with a chest near the party
             Boot(3);
             Click(Canvas + "NewRunPopup(Clone)/StartButton");
             var decks = GameManagers.GetManager<CardEngine.DecksManager>();
@@ -136,6 +138,40 @@ namespace Game.Tests
             Assert.Null(Popup("CardsPickerPopup"));
             Assert.Null(Popup("CardDetailsPopup"));
             Assert.Equal(cardsBefore + 1, decks.CountCardInstance(MainHero.DeckID));
+        }
+
+        [Fact]
+        public void WeaponChestsGiveTheirWeaponToTheBackpackOrAHeroHandAndStayOpenAfterARestart()
+        {
+            UnityEngine.Random.InitState(26); // an island with two weapon chests
+            Boot(3);
+            Click(Canvas + "NewRunPopup(Clone)/StartButton");
+            var cells = Landmarks("WeaponChest");
+            var popup = Canvas + "WeaponChestPopup(Clone)/";
+            string[] Names(string path) => Player.Program.Find(path).GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.name == "Name").Select(t => t.text).ToArray();
+            Interact(SpawnPoi(cells[0]));
+            var taken = Assert.Single(Names(popup + "ChestContent"));
+            Click(popup + "Buttons/TakeButton");
+            Assert.Null(Popup("WeaponChestPopup"));
+
+            // the other chest's weapon dragged onto the hero's right hand, whose weapon goes to the backpack
+            Interact(SpawnPoi(cells[1]));
+            var equipped = Assert.Single(Names(popup + "ChestContent"));
+            Click(popup + "Buttons/EquipButton");
+            Assert.True(InputStandIn.Drag(Player.Program.Find(popup + "ChestContent/WeaponDisplay(Clone)/Content"), Player.Program.Find(popup + "Heroes/HeroWithWeapon(Clone)/RightHand")));
+            Click(popup + "CloseButton");
+            Assert.Null(Popup("WeaponChestPopup"));
+            Click(Canvas + "GameToolbar/HeroesButton", 2);
+            var hero = Canvas + "InventoryPopup(Clone)/Tabs/Heroes/Content/Viewport/HeroDisplay(Clone)/";
+            Assert.Equal(equipped, Assert.Single(Names(hero + "RightHand")));
+            Assert.Equal(new[] { "Sword", taken }.OrderBy(n => n), Names(hero + "BackPack/Weapons").OrderBy(n => n));
+
+            // a new program on the same save folder: both chests stay open
+            PlayerLoopRunner.Reset();
+            SaveDataSingleton<RunSaveData>.Load();
+            Boot(3);
+            foreach (var cell in cells)
+                Assert.False(SpawnPoi(cell).GetComponentInChildren<InteractionComponent>().enabled);
         }
 
         [Fact]
@@ -228,6 +264,7 @@ namespace Game.Tests
             [Fact]
         public void LitCrystalsLetTheStatueEndTheGame()
         {
+            UnityEngine.Random.InitState(7); // an island with a crystal and the statue
             Boot(3);
             var progression = GameManagers.GetManager<ProgressionManager>();
             var statue = SpawnPoi("EndingStatue");
@@ -308,7 +345,7 @@ namespace Game.Tests
         [Fact]
         public void AWanderingHeroWaitingAtACampFireIsRecruitedThere()
         {
-            UnityEngine.Random.InitState(2); // an island with a camp fire where a hero waits
+            UnityEngine.Random.InitState(7); // an island with a camp fire where a hero waits
             Boot(3);
             var worldMap = GameManagers.WorldMapComponent;
             var cell = Landmarks("CampFire").First(c => c.landmark.prefab.GetComponentInChildren<CampFire>().CampFireType == CampFireType.CampingHeroes);
