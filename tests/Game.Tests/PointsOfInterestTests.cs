@@ -390,12 +390,18 @@ namespace Game.Tests
         [Fact]
         public void TheMapTabShowsThePoisAndTheirTooltipsAndKeepsAMarkerPutOnItsBackground()
         {
+            UnityEngine.Random.InitState(25); // an island whose first charted sectors hold a chest, a weapon chest and the statue
             Boot(3);
             Click(Canvas + "NewRunPopup(Clone)/StartButton", 30);
             const string map = Canvas + "InventoryPopup(Clone)/Tabs/Map/Content/MapDisplay/Content";
             Click(Canvas + "GameToolbar/MapButton", 2);
             Assert.NotNull(Player.Program.Find(map + "/Pois/Hero"));
             Assert.NotNull(Player.Program.Find(map + "/Pois/Pier(Clone)"));
+
+            // the weapon chest's tooltip shows its weapon; its Mark button closes it
+            Click(map + "/Pois/WeaponChest(Clone)", 2);
+            Assert.Contains(Text(map + "/Pois/WeaponChest(Clone)/TooltipAnchor/WeaponChestToolTip(Clone)/WeaponDisplay/Content/Name"), new[] { "Sword", "Shield", "Staff", "Bow" });
+            Click(map + "/Pois/WeaponChest(Clone)/TooltipAnchor/WeaponChestToolTip(Clone)/MarkButton", 2);
 
             // a click on the background puts the player's marker at that point, a click on the statue opens its tooltip
             Click(map, 2);
