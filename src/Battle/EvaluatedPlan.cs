@@ -170,11 +170,12 @@ namespace Battle
 
             if (!step.canPlayAction)
             {
+                step.Action = null;
                 step.pathToTarget = PathTowardClosestTarget(navigationGrid, monster, start, walkableFlags, movementRange,
                     anchorsToIgnore, planStep.targets);
             }
 
-            monster.TeleportToCell(step.pathToTarget[step.pathToTarget.Count - 1]);
+            Move(step);
             if (step.canPlayAction)
             {
                 action.ApplyEffectsImmediate(monster, ToTargetList(step.targets), battleManager, true);
@@ -239,9 +240,9 @@ namespace Battle
                     targetCell, -1, anchorsToIgnore);
             }
 
-            if (path == null || path.Count == 0)
+            if (path == null || path.Count < 2)
             {
-                return new List<NavigationNode> { start };
+                return null;
             }
 
             if (path.Count > movementRange + 1)

@@ -100,6 +100,32 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void WalkedIntoWolvesComeNearerOrBiteTheHeroAtEachEndTurnWithoutAnError()
+        {
+            UnityEngine.Random.InitState(17);  // the island whose first encounter on the walk is two wolves
+            Boot(3);
+            Click("Scene/SceneCanvas/NewRunPopup(Clone)/StartButton", 30);
+            var battleManager = WalkIntoEncounter(new HashSet<Sector>());
+            var wolves = battleManager.BattleMonsters.Cast<Monster>().ToList();
+            Assert.Equal(new[] { "Wolf(Clone)", "Wolf(Clone)" }, wolves.Select(w => w.name));
+            var hero = MainHero;
+            var logManager = GameManagers.GetManager<GameUI.LogManager>();
+            int errors = logManager.ErrorCount;
+            float Nearest() => wolves.Min(w => Vector3.Distance(w.transform.position, hero.transform.position));
+
+            // The first turn the wolves charge toward the hero, the next they bite it.
+            for (int turn = 0; turn < 2; turn++)
+            {
+                float distance = Nearest();
+                int life = hero.LifeComponent.Life;
+                Click(BattleUIPath + "/EndTurnButton", 600);
+                Assert.Equal(TurnPhase.HeroesTurn, battleManager.CurrentTurnPhase);
+                Assert.True(Nearest() < distance || hero.LifeComponent.Life < life);
+            }
+            Assert.Equal(errors, logManager.ErrorCount);
+        }
+
+        [Fact]
         public void EnteringAFreshSectorStartsItsEncounterAndSpawnsItsMonstersOutsideTheDeployArea()
         {
             var battleManager = EnterEncounter(onLand: true);
