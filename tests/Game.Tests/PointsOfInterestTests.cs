@@ -17,13 +17,6 @@ namespace Game.Tests
     {
         private const string Canvas = "Scene/SceneCanvas/";
 
-        public PointsOfInterestTests()
-        {
-            // the saves are static: read them back from this test's empty save folder
-            SaveDataSingleton<RunSaveData>.Load();
-            SaveDataSingleton<GlobalSaveData>.Load();
-        }
-
         /// <summary>The island's landmarks of that type, else one set on a free land tile as the landmark placement does.</summary>
         private static System.Collections.Generic.List<HeightMap.Cell> Landmarks(string landmarkType)
         {

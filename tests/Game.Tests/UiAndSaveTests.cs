@@ -23,15 +23,6 @@ namespace Game.Tests
     {
         private const string Canvas = "Scene/SceneCanvas/";
 
-        public UiAndSaveTests()
-        {
-            // The active saves are static and outlive the engine reset: read them again from this test's empty save folder.
-            RunSaveData.Load();
-            GlobalSaveData.Load();
-            IslandSaveData.Load();
-            GameSettings.Load();
-        }
-
         [Fact]
         public void HeroChooserOpensTheHeroDetailsOfAHeroAndReturnsTheChosenOne()
         {
