@@ -141,6 +141,10 @@ namespace Game.Tests
 
         private static int Life(EVROLIN.Character character) => character.LifeComponent.Life;
 
+        /// <summary>The weapon in the main hero's right hand, its sword to the backpack: the cards of that weapon are his to play.</summary>
+        private static void Equip(string weapon) => MainHero.EquipWeapon(HeroWeapon.Hand.Right,
+            Object.Instantiate(Resources.Load<GameObject>("Weapons/" + weapon)).GetComponent<HeroWeapon>(), Hero.UnequipPolicy.ReturnToInventory);
+
         [Fact]
         public void ACardDraggedOntoAMonsterPreviewsItsDamageThenDealsItThroughItsModifiers()
         {
@@ -157,13 +161,13 @@ namespace Game.Tests
             Assert.Equal(besideMonster, MainHero.NavigationAnchor.CurrentCell);
             Assert.Contains(blink, cardsManager.GetCardsInDiscardPile());
 
-            // Power Strike aimed at the monster: the card shows what the battle preview computes, (3 + weapon 3) x 2
+            // Power Strike aimed at the monster: the card shows what the battle preview computes, (3 + the sword's 2) x 2 x 2
             int lifeBefore = Life(monster);
             DragCard(powerStrike, Camera.main.WorldToScreenPoint(monster.transform.position));
             Assert.True(cardsManager.HasEnoughTarget(powerStrike));
-            Assert.Equal("Deal <color=red>12</color> damage, doubled from above.", powerStrike.CardDisplay.transform.Find("Summary").GetComponent<TextMeshProUGUI>().text);
+            Assert.Equal("Deal <color=red>20</color> damage, doubled from above.", powerStrike.CardDisplay.transform.Find("Summary").GetComponent<TextMeshProUGUI>().text);
             Release(cardsManager);
-            Assert.Equal(lifeBefore - 12, Life(monster));
+            Assert.Equal(lifeBefore - 20, Life(monster));
             Assert.Contains(powerStrike, cardsManager.GetCardsInDiscardPile());
         }
 
@@ -184,6 +188,8 @@ namespace Game.Tests
             var battleManager = StartBattle();
             var cardsManager = battleManager.CardsManager;
             var monster = GameManagers.GetManager<CharactersManager>().Monsters.First();
+            monster.LifeComponent.AddToBaseValue(20); // the sword's Strike would kill it before it acts
+            monster.LifeComponent.Heal();
             Draw(cardsManager, "Blink");
             var besideMonster = NearestCellBeside(monster);
             var beside = Camera.main.WorldToScreenPoint(besideMonster.GetPosition());
@@ -197,6 +203,46 @@ namespace Game.Tests
             Run("click Scene/SceneCanvas/BattleUI(Clone)/EndTurnButton\nframes 600\n");
             Assert.Equal(TurnPhase.HeroesTurn, battleManager.CurrentTurnPhase);
             Assert.True(Life(MainHero) < heroLife);
+        }
+
+        [Fact]
+        public void CardsPlayedInAWonBattleUseTheHerosWeaponsAndShowInTheCollectionAfterARestart()
+        {
+            UnityEngine.Random.InitState(5); // a salamander on land
+            var battleManager = StartBattle(onLand: true);
+            var hero = MainHero;
+            var monster = GameManagers.GetManager<CharactersManager>().Monsters.First();
+
+            // Block by Aldric takes the shield of his left hand: 3 + 2
+            int armor = Armor(hero);
+            Run($"drag {CardShownAt("Block")} {Screen.width / 2} {Screen.height * 6 / 10}\nframes 60\n");
+            Assert.Equal(armor + 5, Armor(hero));
+
+            // Dash onto the land beside the monster, then Strike with the sword: (2 + 2), doubled, kills it
+            var beside = Enumerable.Range(0, Cell(monster).GetNeighboorsCount()).Select(Cell(monster).GetNeighboor)
+                .Where(n => !n.HasFlag(EVROLIN.Navigation.CellFlags.ShallowWater)).OrderBy(n => Vector3.Distance(n.GetPosition(), hero.transform.position)).First();
+            var point = Camera.main.WorldToScreenPoint(beside.GetPosition());
+            Run($"drag {CardShownAt("Dash")} {point.x:0} {point.y:0}\nframes 120\n");
+            Assert.Equal(beside, Cell(hero));
+            Assert.Matches(@"Name ""Strike""\n\s*Summary ""Deal <color=red>8</color> damage.""", Player.Program.Tree());
+            Run($"drag {CardShownAt("Strike")} {ShownAt("Salamander(Clone)")}\nframes 60\n");
+            Assert.Equal(BattleManager.BattleStatus.Won, battleManager.battleStatus);
+            Run("click Scene/SceneCanvas/LootPopup(Clone)/CancelButton\nframes 2\n");
+
+            // the cards played are listed with the hero cards of the collection, in this run and after a restart
+            void CollectionShowsThePlayedCards()
+            {
+                Run("click Scene/SceneCanvas/GameToolbar/DecksButton\nframes 2\nclick Scene/SceneCanvas/InventoryPopup(Clone)/Tabs/Collection/Header\nframes 5\n");
+                var collection = "Scene/SceneCanvas/InventoryPopup(Clone)/Tabs/Collection/Content/Layout/";
+                Assert.Equal(new[] { "Block", "Dash", "Strike" }, CardNames(Player.Program.Find(collection + "HeroCards").transform));
+                Assert.Equal("Hero cards 3/18", Text(collection + "HeroHeader/Text"));
+            }
+            CollectionShowsThePlayedCards();
+            PlayerLoopRunner.Reset();
+            SaveDataSingleton<RunSaveData>.Load();
+            SaveDataSingleton<GlobalSaveData>.Load();
+            Boot(3);
+            CollectionShowsThePlayedCards();
         }
 
         [Fact]
@@ -249,11 +295,10 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void CardsGenerateUpgradeArmorAndElectrocute()
+        public void CardsGenerateUpgradeAndElectrocute()
         {
             var battleManager = StartBattle();
             var cardsManager = battleManager.CardsManager;
-            var hero = MainHero;
             var monster = GameManagers.GetManager<CharactersManager>().Monsters.First();
 
             // Conjure: a new Strike in the hand
@@ -268,17 +313,12 @@ namespace Game.Tests
             Play(cardsManager, whetstone, AboveHand);
             Assert.Contains(cardsManager.GetCardsInHand(), c => c.CardInstance.GetUpgradeLevel() == 1);
 
-            // Block: armor on its user
-            var block = Draw(cardsManager, "Block");
-            int armor = hero.AttributesComponent.GetCurrentValue(GlobalSettings.GameplayAttributes.armor);
-            Play(cardsManager, block, AboveHand);
-            Assert.Equal(armor + 3, hero.AttributesComponent.GetCurrentValue(GlobalSettings.GameplayAttributes.armor));
-
-            // Lightning on the monster's cell: electrocuted for 2 (no magic damage on the warrior's weapon)
+            // Lightning, a staff's card, on the monster's cell: electrocuted for 2 + the staff's magic damage 2
+            Equip("Staff");
             var lightning = Draw(cardsManager, "Lightning");
             int life = Life(monster);
             Play(cardsManager, lightning, monster.NavigationAnchor.CurrentCell.GetPosition());
-            Assert.Equal(life - 2, Life(monster));
+            Assert.Equal(life - 4, Life(monster));
         }
     
         private static EVROLIN.Navigation.NavigationNode Cell(EVROLIN.Character character) => character.NavigationAnchor.CurrentCell;
@@ -330,16 +370,17 @@ namespace Game.Tests
             }
             var trees = cells.Select(c => c.FindFirstAnchorsWithComponent<FlammableComponent>()).ToList();
 
-            // Firebolt on the monster (2, doubled by its vulnerability): its cell takes fire, which burns it and spreads cell by cell to the hero's.
+            // Firebolt, a staff's card, on the monster (2 + the staff's magic damage 2, doubled): its cell takes fire, which burns it and spreads cell by cell to the hero's.
             // Each Retaliate of the hand gives 1 armor to the hero the fire hits, none to the monster.
             Draw(cardsManager, "Retaliate");
+            Equip("Staff");
             var firebolt = Draw(cardsManager, "Firebolt");
             int retaliates = cardsManager.GetCardsInHand().Count(c => c.CardDescriptor.name == "Retaliate");
             int heroLife = Life(hero), monsterLife = Life(monster), heroArmor = Armor(hero), monsterArmor = Armor(monster);
             Play(cardsManager, firebolt, monster.transform.position);
             Assert.All(trees, tree => Assert.False(tree.IsIdle));
-            Assert.Equal(monsterLife - 4 - 4, Life(monster));
-            Assert.Equal(heroLife - 4, Life(hero));
+            Assert.Equal(monsterLife - 8 - 8, Life(monster));
+            Assert.Equal(heroLife - 8, Life(hero));
             Assert.Equal(heroArmor + retaliates, Armor(hero));
             Assert.Equal(monsterArmor, Armor(monster));
         }
@@ -355,16 +396,18 @@ namespace Game.Tests
             var rage = Draw(cardsManager, "Rage");
             var arrow = Draw(cardsManager, "Arrow");
 
-            // Rage: +1 damage on the weapon the hero attacks with
+            // Rage: +1 damage on the weapon the hero attacks with, which the Strike cards of the hand read: (2 + the sword's 2 + 1) x 2
             var weapon = ((EVROLIN.ICharacter)hero).GetAttackWeapon(HeroWeapon.CategoryFlags.AllAttackWeapons);
             int weaponDamage = weapon.GetDamage();
             Play(cardsManager, rage, AboveHand);
             Assert.Equal(weaponDamage + 1, weapon.GetDamage());
+            Assert.Matches(@"Name ""Strike""\n\s*Summary ""Deal <color=red>10</color> damage.""", Player.Program.Tree());
 
-            // Arrow (the monster is in line with the hero): a projectile flies to it and hits for 2, doubled by the monster's vulnerability
+            // Arrow, a bow's card (the monster is in line with the hero): a projectile flies to it and hits for 2 + the bow's 2, doubled
+            Equip("Bow");
             int life = Life(monster);
             Play(cardsManager, arrow, monster.transform.position);
-            Assert.Equal(life - 4, Life(monster));
+            Assert.Equal(life - 8, Life(monster));
             Assert.Empty(Object.FindObjectsOfType<Projectile>());
             Assert.Contains(arrow, cardsManager.GetCardsInDiscardPile());
         }

@@ -70,21 +70,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void CollectionShowsTheWeaponCardsDiscoveredInEarlierRuns()
-        {
-            // an earlier run showed Shield bash (a shield card): the global save keeps it discovered
-            SaveDataSingleton<GlobalSaveData>.CreateNew().AddToDiscoveredCards(Resources.Load<CardDescriptor>("Cards/ShieldBash"));
-            SaveDataSingleton<GlobalSaveData>.ForceSave();
-            Boot(3);
-            Click(Canvas + "GameToolbar/InventoryButton", 2);
-            Click(Inventory + "Collection/Header", 2);
-            PlayerLoopRunner.RunFrames(3); // the collection adds a few cards a frame
-
-            Assert.Equal(new[] { "Shield bash" }, CardNames(Find(Inventory + "Collection/Content/Layout/HeroCards").transform));
-            Assert.Equal("Hero cards 1/1", Text(Inventory + "Collection/Content/Layout/HeroHeader/Text"));
-        }
-
-        [Fact]
         public void ACardsDetailsShowTheHelpOfItsEffectsAndAttributes()
         {
             Boot(3);
