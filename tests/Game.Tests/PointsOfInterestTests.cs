@@ -351,6 +351,7 @@ namespace Game.Tests
             // the sector streamed in spawned the camp fire and the hero dispatched to it
             var campFire = worldMap.GetComponentsInChildren<CampFire>().Single(c => worldMap.ConvertToTileCoordinates(c.transform.position) == at);
             var wanderer = worldMap.GetComponentsInChildren<Hero>().Single(h => h.GetHeroType() == Hero.HeroType.CampingHero);
+            Assert.DoesNotContain(GameManagers.GetManager<CharactersManager>().Heroes, h => h.name == wanderer.name); // never a hero of the team
             Interact(campFire.gameObject);
             Click(Canvas + "RecruitHeroPopup(Clone)/AcceptButton");
             Assert.Contains(wanderer, GameManagers.GetManager<CharactersManager>().Heroes);
