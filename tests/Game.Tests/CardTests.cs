@@ -93,48 +93,10 @@ namespace Game.Tests
             return cardsManager.GetCardsInHand().Last(c => c.CardDescriptor == descriptor);
         }
 
-        /// <summary>Press on a visible part of the card (cards of the hand overlap) and drag it to a point of the screen, without releasing.</summary>
-        private static void DragCard(CardLogic card, Vector2 to)
-        {
-            Vector2 from = default;
-            var collider = card.GetComponent<Collider>();
-            for (float x = -0.9f; x <= 0.9f; x += 0.1f)
-            {
-                from = Camera.main.WorldToScreenPoint(card.transform.TransformPoint(new Vector3(x, 0, 0)));
-                if (Physics.Raycast(Camera.main.ScreenPointToRay(from), out var hit) && hit.collider == collider)
-                    break;
-            }
-            InputStandIn.SendAction("Select", from);
-            PlayerLoopRunner.RunFrame();
-            InputStandIn.SendAction("Select", Vector2.Lerp(from, to, 0.5f));
-            PlayerLoopRunner.RunFrame();
-            // the card leaves the hand (target mode), then the cursor rests on the target
-            for (int i = 0; i < 2; i++)
-            {
-                InputStandIn.SendAction("Select", to);
-                PlayerLoopRunner.RunFrame();
-            }
-        }
-
-        private static void Release(CardsManager cardsManager)
-        {
-            InputStandIn.SendAction("Select", null);
-            PlayerLoopRunner.RunFrame();
-            RunUntil(() => !cardsManager.IsBusy() && !cardsManager.IsTweening());
-        }
-
         private static void Play(CardsManager cardsManager, CardLogic card, Vector3 worldTarget)
         {
             DragCard(card, Camera.main.WorldToScreenPoint(worldTarget));
             Release(cardsManager);
-        }
-
-        /// <summary>The cell beside the character that is nearest to the main hero.</summary>
-        private static EVROLIN.Navigation.NavigationNode NearestCellBeside(EVROLIN.Character character)
-        {
-            var cell = character.NavigationAnchor.CurrentCell;
-            return Enumerable.Range(0, cell.GetNeighboorsCount()).Select(cell.GetNeighboor)
-                .OrderBy(n => Vector3.Distance(n.GetPosition(), MainHero.transform.position)).First();
         }
 
         private static Vector3 AboveHand => Camera.main.ScreenToWorldPoint(new Vector3(Screen.width / 2f, Screen.height * 0.6f, 10f));

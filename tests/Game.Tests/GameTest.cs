@@ -74,13 +74,54 @@ namespace Game.Tests
         protected static string[] CardNames(Transform root) =>
             root.GetComponentsInChildren<CardDisplay>().Select(d => d.transform.Find("Name").GetComponent<TMP_Text>().text).ToArray();
 
-        /// <summary>Boot, a new run, then the party enters a fresh sector that must hold an encounter (the forced-encounter count of the run
-        /// is reached): the world map's locus update starts the battle there. onLand: on the sector's land cell nearest its center, else at
-        /// its center (in the shore's water). Returns once the deployment is prepared.</summary>
-        protected static BattleManager EnterEncounter(bool onLand)
+        /// <summary>Press on a visible part of the card (cards of the hand overlap) and drag it to a point of the screen, without releasing.</summary>
+        protected static void DragCard(CardLogic card, Vector2 to)
         {
-            Boot(3);
-            Click("Scene/SceneCanvas/NewRunPopup(Clone)/StartButton", 30);
+            Vector2 from = default;
+            var collider = card.GetComponent<Collider>();
+            for (float x = -0.9f; x <= 0.9f; x += 0.1f)
+            {
+                from = Camera.main.WorldToScreenPoint(card.transform.TransformPoint(new Vector3(x, 0, 0)));
+                if (Physics.Raycast(Camera.main.ScreenPointToRay(from), out var hit) && hit.collider == collider)
+                    break;
+            }
+            InputStandIn.SendAction("Select", from);
+            PlayerLoopRunner.RunFrame();
+            InputStandIn.SendAction("Select", Vector2.Lerp(from, to, 0.5f));
+            PlayerLoopRunner.RunFrame();
+            // the card leaves the hand (target mode), then the cursor rests on the target
+            for (int i = 0; i < 2; i++)
+            {
+                InputStandIn.SendAction("Select", to);
+                PlayerLoopRunner.RunFrame();
+            }
+        }
+
+        protected static void Release(CardsManager cardsManager)
+        {
+            InputStandIn.SendAction("Select", null);
+            PlayerLoopRunner.RunFrame();
+            RunUntil(() => !cardsManager.IsBusy() && !cardsManager.IsTweening());
+        }
+
+        /// <summary>The cell beside the character that is nearest to the main hero.</summary>
+        protected static EVROLIN.Navigation.NavigationNode NearestCellBeside(EVROLIN.Character character)
+        {
+            var cell = character.NavigationAnchor.CurrentCell;
+            return Enumerable.Range(0, cell.GetNeighboorsCount()).Select(cell.GetNeighboor)
+                .OrderBy(n => Vector3.Distance(n.GetPosition(), MainHero.transform.position)).First();
+        }
+
+        /// <summary>Boot, a new run (else the run under way), then the party enters a fresh sector that must hold an encounter (the forced-encounter
+        /// count of the run is reached): the world map's locus update starts the battle there. onLand: on the sector's land cell nearest its center,
+        /// else at its center (in the shore's water). Returns once the deployment is prepared.</summary>
+        protected static BattleManager EnterEncounter(bool onLand, bool newRun = true)
+        {
+            if (newRun)
+            {
+                Boot(3);
+                Click("Scene/SceneCanvas/NewRunPopup(Clone)/StartButton", 30);
+            }
             var hero = MainHero;
             Assert.NotNull(hero);
             // The first sector of the island open to battles: a shore whose water holds the monsters.

@@ -219,6 +219,7 @@ namespace Game.Tests
             PlayerLoopRunner.RunFrames(1); // the deck list fills on its start
             var campFire = Popup("CampFirePopup");
             string Name(Component card) => card.transform.Find("Name").GetComponent<TMPro.TMP_Text>().text;
+            string Summary(Component card) => card.transform.Find("Summary").GetComponent<TMPro.TMP_Text>().text;
             CardEngine.CardDisplay Card(string name) => campFire.GetComponentsInChildren<CardEngine.CardDisplay>()
                 .First(d => d.CardDescriptor.name == name && d.CardInstance.GetUpgradeLevel() == 0);
             // the shard is the upgrade material of common cards: the deck list marks them
@@ -240,7 +241,8 @@ namespace Game.Tests
             Upgrade(Card("Strike"), "Display/UpgradeButton");
             Assert.Equal(strikes - 1, decks.AllCards().Count(c => c.CardDescriptor.name == "Strike"));
             Assert.Single(decks.AllCards(), c => c.GetUpgradeLevel() == 1);
-            Assert.Contains("Strike+", campFire.GetComponentsInChildren<CardEngine.CardDisplay>().Select(Name));
+            var strikePlus = campFire.GetComponentsInChildren<CardEngine.CardDisplay>().Single(d => Name(d) == "Strike+");
+            Assert.Equal("Deal 3 + weapon damage.", Summary(strikePlus)); // a Strike's 2, one more
             Assert.Equal("4", campFire.transform.Find("HoursLeft").GetComponent<TMPro.TMP_Text>().text);
 
             // a card without a twin takes the shard instead (the popup hides the twin's button)
@@ -253,6 +255,41 @@ namespace Game.Tests
             Assert.True(InputStandIn.Click(Card("Block").gameObject));
             PlayerLoopRunner.RunFrames(1);
             Assert.False(Popup("CardDetailsPopup").transform.Find("Buttons/GreenButton(Clone)").GetComponent<UnityEngine.UI.Button>().interactable);
+            Click(Canvas + "CardDetailsPopup(Clone)/CloseButton");
+            Click(Canvas + "CampFirePopup(Clone)/LeaveButton");
+
+            // the Decks tab reads Strike+ so too
+            Click(Canvas + "GameToolbar/DecksButton", 2);
+            var decksTab = Player.Program.Find(Canvas + "InventoryPopup(Clone)/Tabs/Decks/Content/Viewport");
+            Assert.Equal("Deal 3 + weapon damage.", Summary(decksTab.GetComponentsInChildren<CardEngine.CardDisplay>().Single(d => Name(d) == "Strike+")));
+            Click(Canvas + "InventoryPopup(Clone)/CloseButton");
+
+            // in a battle, beside a monster: Strikes and Strike+ (drawn by the game's draw) aimed at it deal what they read, Strike+ one more
+            var cardsManager = BeginFirstTurn(EnterEncounter(onLand: false, newRun: false)).CardsManager;
+            var monster = GameManagers.GetManager<CharactersManager>().Monsters.First();
+            monster.LifeComponent.AddToBaseValue(20);
+            monster.LifeComponent.Heal();
+            MainHero.GetComponent<LocomotionComponent>().Teleport(NearestCellBeside(monster).GetPosition());
+            for (int turns = 0; turns < 4 && Camera.main.WorldToScreenPoint(monster.GetComponent<Collider>().bounds.center).y < Screen.height / 2f; turns++)
+            {
+                InputStandIn.SendAction("CameraRotateLeft", null); // the camera turned at the camp fire: turned on until the monster shows above the hand
+                PlayerLoopRunner.RunFrames(60);
+            }
+            int Hit(int upgradeLevel)
+            {
+                bool IsStrike(CardEngine.CardInstance card) => card.CardDescriptor.name == "Strike" && card.GetUpgradeLevel() == upgradeLevel;
+                var draw = cardsManager.DrawCards(1, filter: IsStrike);
+                RunUntil(() => draw.Status != Cysharp.Threading.Tasks.UniTaskStatus.Pending && !cardsManager.IsTweening());
+                var strike = cardsManager.GetCardsInHand().First(c => IsStrike(c.CardInstance));
+                int life = monster.LifeComponent.Life;
+                DragCard(strike, Camera.main.WorldToScreenPoint(monster.GetComponent<Collider>().bounds.center));
+                var text = Summary(strike.CardDisplay);
+                Release(cardsManager);
+                Assert.Equal($"Deal <color=red>{life - monster.LifeComponent.Life}</color> damage.", text);
+                return life - monster.LifeComponent.Life;
+            }
+            Hit(0); // the warrior's first attack of a turn is doubled: a Strike takes it, then a Strike and Strike+ side by side
+            Assert.Equal(Hit(0) + 1, Hit(1));
         }
             [Fact]
         public void LitCrystalsLetTheStatueEndTheGame()

@@ -41,7 +41,7 @@ namespace CardEngine.CardEffect
                 {
                     List<CardInstance> selectedCards = new List<CardInstance>();
 
-                    await cardsSelector.SelectCards(effectContext, null, selectedCards);
+                    await cardsSelector.SelectCards(effectContext, card => card != effectContext.CardInstance, selectedCards);
 
                     foreach (var cardInstance in selectedCards)
                     {
