@@ -63,8 +63,7 @@ namespace Game.Tests
             var miniMap = worldMap.GetComponent<MiniMapGenerator>();
             Assert.Equal(worldMap.MapSizeX * miniMap.PixelPerSector, miniMap.MiniMap.width);
 
-            PlayerLoopRunner.Reset();
-            Boot(10);  // the saved run: its seed again
+            Restart(10);  // the saved run: its seed again
             Assert.Equal(seed.GlobalSeed, GameManagers.WorldMapComponent.Seed.GlobalSeed);
             Assert.Equal(first, Snapshot(GameManagers.WorldMapComponent));
         }

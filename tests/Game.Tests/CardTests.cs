@@ -200,10 +200,7 @@ namespace Game.Tests
                 Assert.Equal("Hero cards 3/18", Text(collection + "HeroHeader/Text"));
             }
             CollectionShowsThePlayedCards();
-            PlayerLoopRunner.Reset();
-            SaveDataSingleton<RunSaveData>.Load();
-            SaveDataSingleton<GlobalSaveData>.Load();
-            Boot(3);
+            Restart();
             CollectionShowsThePlayedCards();
         }
 

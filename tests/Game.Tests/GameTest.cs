@@ -52,6 +52,15 @@ namespace Game.Tests
             PlayerLoopRunner.RunFrames(frames);
         }
 
+        /// <summary>A new program on the same save folder: the engine anew, the saves read again, then the boot.</summary>
+        protected static void Restart(int frames = 3)
+        {
+            PlayerLoopRunner.Reset();
+            RunSaveData.Load();
+            GlobalSaveData.Load();
+            Boot(frames);
+        }
+
         // ---- helpers shared by the test classes ----
 
         protected static Hero MainHero => GameManagers.GetManager<CharactersManager>().GetMainHero();

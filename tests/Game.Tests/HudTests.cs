@@ -18,13 +18,6 @@ namespace Game.Tests
         private const string Canvas = "Scene/SceneCanvas/";
         private const string Inventory = Canvas + "InventoryPopup(Clone)/Tabs/";
 
-        public HudTests()
-        {
-            // the saves are static: read them back from this test's empty save folder
-            SaveDataSingleton<RunSaveData>.Load();
-            SaveDataSingleton<GlobalSaveData>.Load();
-        }
-
         [Fact]
         public void BackpackShowsAPickedUpItemAndItsDetails()
         {

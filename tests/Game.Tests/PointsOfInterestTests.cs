@@ -160,9 +160,7 @@ namespace Game.Tests
             Assert.Equal(new[] { "Sword", taken }.OrderBy(n => n), Names(hero + "BackPack/Weapons").OrderBy(n => n));
 
             // a new program on the same save folder: both chests stay open
-            PlayerLoopRunner.Reset();
-            SaveDataSingleton<RunSaveData>.Load();
-            Boot(3);
+            Restart();
             foreach (var cell in cells)
                 Assert.False(SpawnPoi(cell).GetComponentInChildren<InteractionComponent>().enabled);
         }
@@ -409,9 +407,7 @@ namespace Game.Tests
             GameManagers.GetManager<PlayerMarkersManager>().SetCustomMarker(content.Coordinates);
             SaveDataSingleton<RunSaveData>.ForceSave();
 
-            PlayerLoopRunner.Reset();
-            SaveDataSingleton<RunSaveData>.Load();
-            Boot(3);
+            Restart();
             Assert.Equal(content.Coordinates, Assert.Single(GameManagers.GetManager<IntelsManager>().Intels).intelCoordinates);
             var marker = Assert.Single(GameManagers.GetManager<PlayerMarkersManager>().Markers);
             Assert.True(marker.isCustomMarker);
@@ -444,9 +440,7 @@ namespace Game.Tests
             // the run is saved with the next chest opened; a restart shows the marker again
             Interact(SpawnPoi("Chest"));
             Click(Canvas + "LootPopup(Clone)/CancelButton");
-            PlayerLoopRunner.Reset();
-            SaveDataSingleton<RunSaveData>.Load();
-            Boot(3);
+            Restart();
             Click(Canvas + "GameToolbar/MapButton", 2);
             Assert.NotNull(Player.Program.Find(map + "/Pois/CustomMarker(Clone)"));
         }

@@ -105,8 +105,7 @@ namespace Game.Tests
 
                 // A restart on the same save folder reads the settings that the closed popup saved.
                 QualitySettings.SetQualityLevel(previousQuality);
-                PlayerLoopRunner.Reset();
-                Boot(3);
+                Restart();
                 Assert.Equal(1, GameSettings.ActiveSave.qualityLevel);
 
                 // And the next settings popup shows them.
