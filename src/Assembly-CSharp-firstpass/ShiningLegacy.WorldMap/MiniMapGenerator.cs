@@ -271,6 +271,11 @@ namespace EVROLIN.WorldMap
             {
                 miniMapOverlayRenderTexture.Release();
             }
+
+            if (progressionManager != null)
+            {
+                progressionManager.onCrystalActivated.RemoveListener(DrawMiniMapOverlay);
+            }
         }
 
         private void ApplyMask(TypedCoordinates<SectorCoordinates> sectorCoordinates, RenderTexture renderTexture)
