@@ -544,6 +544,14 @@ public class Hero : Character, ISerializationCallbackReceiver
                     }
                 }
 
+                if (weaponHolder.weapon != null
+                    || (weapon != null && weapon.bothHand && (leftHandWeapon.weapon != null || rightHandWeapon.weapon != null))
+                    || (leftHandWeapon.weapon != null && leftHandWeapon.weapon.bothHand)
+                    || (rightHandWeapon.weapon != null && rightHandWeapon.weapon.bothHand)) {
+                    Debug.LogError($"Cannot equip weapon {weapon}, hand is still occupied");
+                    return false;
+                }
+
                 weaponHolder.weapon = weapon;
                 if (weaponHolder.weapon != null)
                 {
