@@ -354,7 +354,7 @@ namespace CardEngine
 				popup          = null;
 				onAllTargetsSelected = null;
 				this.currentStep   = 0;
-				this.LockedTargets.Clear();
+				this.lockedTargetsPerStep.Clear();
 				
 				cardUserMentalRepresentation = cardLogic.CardInstance.CardCategory == CardCategory.HeroCard ? cardUser.MentalRepresentation : null;
 				this.PrepareCardTarget(this.CurrentCardTarget);
