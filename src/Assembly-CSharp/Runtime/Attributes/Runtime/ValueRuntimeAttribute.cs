@@ -120,6 +120,7 @@ namespace GameplayAttributes
         public float ClampAsFloat(ClampPolicy policy, Modifier.Target target, float value)
         {
             ClampConfig clampInfo = (target == Modifier.Target.CurrentValue) ? currentValueClampInfo : baseValueClampInfo;
+            if (clampInfo == null) return value;
 
             float GetClampValue(ClampConfig.ClampValueProvider valueProvider)
             {
