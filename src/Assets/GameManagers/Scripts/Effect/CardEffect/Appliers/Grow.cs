@@ -131,7 +131,7 @@ namespace CardEngine.CardEffect
                                 .FindPathWithPredicate(target.cell, destinationReachPredicate, CellFlags.Monster);
                         foreach (NavigationNode cell in targetPath)
                         {
-                            if (!cell.HasFlag(CellFlags.Vegetation))
+                            if (!cell.HasFlag(CellFlags.Vegetation) && !spawnTarget.Contains(cell))
                             {
                                 spawnTarget.Add(cell);
                             }
