@@ -335,7 +335,7 @@ namespace EVROLIN
 		private void OnBattleEndInternal ()
 		{
 			if (isInBattle) {
-				lineWorkWrapper.SetSelected (false);
+				if (lineWorkWrapper) lineWorkWrapper.SetSelected (false);
 				OnBattleEnd ();
 				isInBattle = false;
 			}
@@ -472,7 +472,7 @@ namespace EVROLIN
 				if (locomotionComponent.CurrentLocomotionStyle == LocomotionStyle.Teleport) {
 					var closestCell = ((ICharacter) this).FindClosestUnblockedNeighboor (destinationAnchor.CurrentCell);
 
-					var path1 = new List<NavigationNode> { navigationAnchor.CurrentCell, destinationAnchor.CurrentCell };
+					var path1 = new List<NavigationNode> { navigationAnchor.CurrentCell, closestCell };
 					var direction = (destinationAnchor.CurrentCell.GetPosition () - path1[^1].GetPosition ());
 					direction.y = 0;
 					direction.Normalize ();
