@@ -270,6 +270,7 @@ namespace EVROLIN
                                     damage: damageContext.damageValue,
                                     origin: GetElectricityOrigin(target)
                                 );
+                                isShallow = false;
                             }
                         }
                     }
@@ -335,10 +336,9 @@ namespace EVROLIN
                                     var flammables = node.FindAnchorsWithComponent<FlammableComponentBase>();
                                     foreach (var flammable in flammables)
                                     {
-                                        if (flammable != null && flammable.IsIdle)
+                                        if (flammable != null && flammable.IsIdle && sourceNodes.Add(node))
                                         {
                                             queue.Enqueue((node, 0f));
-                                            sourceNodes.Add(node);
                                         }
                                     }
                                 }
