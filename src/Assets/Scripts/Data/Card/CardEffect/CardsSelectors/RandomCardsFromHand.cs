@@ -29,6 +29,7 @@ namespace CardEngine.CardEffect.CardsSelectors
                     }
                 }
                 
+                selectedCards ??= new List<CardInstance>();
                 selectedCards.Clear();
                     
                 if (sourceCards.Count > 0)
