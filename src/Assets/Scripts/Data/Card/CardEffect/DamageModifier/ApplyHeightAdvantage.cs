@@ -13,7 +13,8 @@ namespace CardEngine.CardEffect.DamageModifier
             int heightDiff = Mathf.RoundToInt(effectContext.CardUser.NavigationAnchor.CurrentCell.GetPosition().y -
                                               target.cell.GetPosition().y);
 
-            damage += Math.Max(heightDiff, 0) * effectContext.Weapon.AttributesComponent.GetCurrentValue(GlobalSettings.GameplayAttributes.heightAdvantage);
+            if (effectContext.Weapon != null)
+                damage += Math.Max(heightDiff, 0) * effectContext.Weapon.AttributesComponent.GetCurrentValue(GlobalSettings.GameplayAttributes.heightAdvantage);
 
             return damage;
         }
