@@ -19,6 +19,8 @@ public class StealthyFeedbackController : FeedbackControllerBase
 
     protected void OnEnable()
     {
+        stopRequested = false;
+
         if (GameManagers.TryGetManager<DebugLocomotionManager>() == null) // Auto-test always shows the effect
         {
             battleManager = GameManagers.GetManager<BattleManager>();
@@ -33,8 +35,6 @@ public class StealthyFeedbackController : FeedbackControllerBase
 
         characterAnchor.onNewCellMate.AddListener(OnCellMateChange);
         characterAnchor.onCellMateGone.AddListener(OnCellMateChange);
-
-        stopRequested = false;
     }
 
     protected override void OnDisable()
@@ -55,7 +55,7 @@ public class StealthyFeedbackController : FeedbackControllerBase
     {
         if (characterAnchor.CurrentCell != NavigationNode.invalid && 
             characterAnchor.CurrentCell.HasFlag(CellFlags.Hideout) && 
-            (battleManager == null || battleManager.IsInBattle()))
+            (battleManager == null || battleManager.IsInBattle()) && !stopRequested)
             feedbackParticles.Play();
         else
             feedbackParticles.Stop();
