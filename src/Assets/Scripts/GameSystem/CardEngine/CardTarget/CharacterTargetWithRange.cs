@@ -42,7 +42,7 @@ namespace CardEngine.CardTarget
             return targetRange.GetAllTargetInRange(targetContext, 
                 targetFilter: (targetCell) =>
                 {
-                    foreach (var anchoredCharacter in targetCell.FindAnchorsWithComponent<ICharacter>(character => !character.LifeComponent.IsDead()))
+                    foreach (var anchoredCharacter in targetCell.FindAnchorsWithComponent<ICharacter>())
                     {
                         if (anchoredCharacter==null)
                             continue;
