@@ -38,6 +38,9 @@ namespace GameUI
             if (cardInstance2 != null)
             {
                 card2.Setup(cardInstance2);
+                card2.transform.parent.gameObject.SetActive(true);
+                plusSign.SetActive(true);
+                upgradeButton.gameObject.SetActive(true);
             }
             else
             {
@@ -47,6 +50,7 @@ namespace GameUI
             }
             if(upgradeItem != null)
             {
+                useItemForUpgradeButton.gameObject.SetActive(true);
                 upgradeItemIcon.sprite = upgradeItem.itemPicture;
                 upgradeItemCount.text = GameManagers.GetManager<InventoryManager>().GetItemQuantity(upgradeItem).ToString();
             }
@@ -58,6 +62,8 @@ namespace GameUI
             upgradeResult.Setup(dummyCardInstance);
             if (onUpgrade != null)
             {
+                upgradeButton.onClick.RemoveAllListeners();
+                useItemForUpgradeButton.onClick.RemoveAllListeners();
                 upgradeButton.onClick.AddListener(() => { onUpgrade(false); });
                 useItemForUpgradeButton.onClick.AddListener(() => { onUpgrade(true); });
             }
