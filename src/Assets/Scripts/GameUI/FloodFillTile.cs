@@ -52,7 +52,7 @@ namespace EVROLIN.GameUI
         public void DisplayTile( TileStyle tileStyle = TileStyle.Blue )
         {
             var display = tileStyle == TileStyle.Red ? redTile : blueTile;
-            var hide    = tileStyle == TileStyle.Blue ? redTile : blueTile;
+            var hide    = tileStyle == TileStyle.Red ? blueTile : redTile;
             display.SetActive( tileStyle != TileStyle.Hidden );
             hide.SetActive( false );
 
