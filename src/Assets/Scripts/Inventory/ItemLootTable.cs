@@ -139,14 +139,14 @@ namespace EVROLIN.Inventory
                     {
                         entries.Add(entry);
                         totalProbability += entry.chancesOfLoot.Evaluate(() =>
-                            new ExpressionContext(inventoryManager, null));
+                            new ExpressionContext(inventoryManager, entry.Loot));
                     }
                 }
 
                 var random = (float)randomGenerator.NextDouble() * totalProbability;
                 foreach (var entry in entries)
                 {
-                    var probabilityOfEntry = entry.chancesOfLoot.Evaluate(() => new ExpressionContext(inventoryManager, null));
+                    var probabilityOfEntry = entry.chancesOfLoot.Evaluate(() => new ExpressionContext(inventoryManager, entry.Loot));
                     if (random < probabilityOfEntry)
                     {
                         var quantity = randomGenerator.Next(entry.quantityMin, entry.quantityMax + 1);
