@@ -7,10 +7,12 @@ namespace EVROLIN.Utils.VariableEntryTypes
     {
     }
 
+    [System.Serializable]
     public class Float : VariableEntry<FloatVariable>
     {
     }
     
+    [System.Serializable]
     public class String : VariableEntry<StringVariable>
     {
     }
