@@ -302,6 +302,8 @@ namespace EVROLIN.Navigation
 
         public float GetAnchorHeight(GridNodeID nodeID)
         {
+            float height = 0;
+
             using (UnityEngine.Pool.CollectionPool<List<GridCell>, GridCell>.Get(out var underlyingCells))
             {
                 GetUnderlyingCells(nodeID, underlyingCells);
@@ -314,19 +316,15 @@ namespace EVROLIN.Navigation
 
                     if (anchors != null)
                     {
-                        float height = 0;
-
                         foreach (var anchor in anchors.anchors)
                         {
                             height = Mathf.Max(height, anchor.GetHeight());
                         }
-
-                        return height;
                     }
                 }
             }
 
-            return 0;
+            return height;
         }
 
         public void FindAnchorsWithComponent<T>(GridNodeID nodeID, List<T> components, Predicate<T> filter)
