@@ -417,7 +417,7 @@ namespace EVROLIN.WorldMap
                         actualSector.SetDiscovered(false);
                     }
 
-                    if (aLocus.DiscoveringRadius > 0)
+                    if (actualSector != null && aLocus.DiscoveringRadius > 0)
                     {
                         int radiusAsSectorCount = (sectorSize + aLocus.DiscoveringRadius - 1) / sectorSize;
                         List<Sector> adjacentSectors = new List<Sector>();
