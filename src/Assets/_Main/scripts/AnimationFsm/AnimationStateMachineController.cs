@@ -122,6 +122,12 @@ namespace AnimationFsm
         {
             attributeComponent = null;
 
+            EVROLIN.DodgeComponent dodgeComponent = CharacterGao ? CharacterGao.GetComponent<EVROLIN.DodgeComponent>() : null;
+            if (dodgeComponent)
+            {
+                dodgeComponent.onDodge.RemoveListener(OnDodge);
+            }
+
             if (lifeComponent)
             {
                 lifeComponent.onNonLethalDamage.RemoveListener(OnNonLethalDamage);
