@@ -47,6 +47,7 @@ namespace AnimationFsm.StateFilter
         }
     }
 
+    [Serializable]
     class NotStateId : StateFilter
     {
         [SerializeField]
