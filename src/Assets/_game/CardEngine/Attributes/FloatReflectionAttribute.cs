@@ -8,7 +8,7 @@ namespace GameplayAttributes
     [CreateAssetMenu(fileName = "attribute", menuName = "Shining Legacy/Gameplay Attributes/Float Reflection Attribute")]
     public class FloatReflectionAttribute : FloatAttribute, IReflectionAttribute<float>
     {
-        [SerializeField] private ComponentField<int> componentField;
+        [SerializeField] private ComponentField<float> componentField;
 
         [SerializeField]
         private bool readFromPreviewGameObject = true;
