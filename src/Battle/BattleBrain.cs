@@ -339,7 +339,7 @@ namespace Battle
                         }
                         else
                         {
-                            result.ReturnToPool();
+                            result?.ReturnToPool();
                         }
 
                         mentalImage.Sync(GetPreviewConfig(battleManager));
@@ -397,7 +397,7 @@ namespace Battle
                     }
                     else
                     {
-                        result.ReturnToPool();
+                        result?.ReturnToPool();
                     }
 
                     mentalImage.Sync(GetPreviewConfig(battleManager));
