@@ -396,7 +396,7 @@ namespace Battle
                 if (!deployPrepared)
                 {
                     PrepareDeploy();
-                    analyticsManager.RecordBattleStart(currentEncounter);
+                    analyticsManager?.RecordBattleStart(currentEncounter);
                     deployPrepared = true;
                 }
 
@@ -674,7 +674,7 @@ namespace Battle
                     onBattleLost.Invoke();
                 }
                 onBattleEnd.Invoke();
-                analyticsManager.RecordBattleEnd(battleStatus == BattleStatus.Won, currentEncounter);
+                analyticsManager?.RecordBattleEnd(battleStatus == BattleStatus.Won, currentEncounter);
                 Destroy(cardsManager.gameObject);
                 cardsManager = null;
             }
