@@ -788,7 +788,7 @@ namespace CardEngine
                 TriggerPool.Release(triggerData);
 
                 onDiscardCard.Invoke(card, discardType);
-                hand.Remove(hand.Cards[cardIndex]);
+                hand.Remove(card);
 
                 // Then we add it to the discard pile if it is not fast, in which case we shuffle it into the deck
                 if (card.CardInstance.Fast && discardType == DiscardType.Played)
