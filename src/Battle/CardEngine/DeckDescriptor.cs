@@ -54,7 +54,7 @@ namespace CardEngine
          */
         public bool Contains(CardDescriptorId cardDescriptorId)
         {
-            return cards.Exists(x => x.card.UniqueID == cardDescriptorId);
+            return cards.Exists(x => x.card != null && x.card.UniqueID == cardDescriptorId);
         }
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace CardEngine
             foreach (var cardWithQuantity in cards)
             {
                 int quantity = cardWithQuantity.quantity;
-                if (useRarity)
+                if (useRarity && cardWithQuantity.card != null)
                 {
                     switch (cardWithQuantity.card.Rarity)
                     {
