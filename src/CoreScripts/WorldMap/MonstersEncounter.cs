@@ -268,6 +268,7 @@ namespace EVROLIN.WorldMap
 
             pendingMonsters.Clear();
             spawnedMonsters.Clear();
+            spawnedMonstersPrefab.Clear();
             monstersWithASpawnLimit?.Clear();
 
             deploiementComputed = false;
