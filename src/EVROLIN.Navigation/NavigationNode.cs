@@ -237,7 +237,9 @@ namespace EVROLIN.Navigation
 		}
 		public override readonly int GetHashCode()
 		{
-			return parentGrid.GetHashCode() ^ gridNode.GetHashCode() ^ parentGrid.gridAnchors.GetHashCode();
+			if (!IsValid())
+				return 0;
+			return gridNode.nodeID.GetHashCode();
 		}
 		#endregion
 		#region Helper Methods
