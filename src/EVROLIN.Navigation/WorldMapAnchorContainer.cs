@@ -26,6 +26,8 @@ namespace EVROLIN.Navigation
 
 		public override void GetAllAnchorsFromSector(List<NavigationAnchorComponentBase> anchorsList, int sectorId)
 		{
+			if (gridAnchors[sectorId] == null)
+				return;
 			foreach (var anchors in gridAnchors[sectorId])
 				if (anchors != null)
 					foreach (var anchor in anchors.anchors)
