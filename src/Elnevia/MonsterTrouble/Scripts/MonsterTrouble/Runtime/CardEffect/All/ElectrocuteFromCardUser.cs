@@ -23,7 +23,7 @@ namespace CardEngine.CardEffect
             int range = electrocutionRange.Evaluate(() => new CardEffectExpressionContext(effectContext));
             previewContext?.SetSmartStringArg(rangeToken, range);
 
-            if (applyWeaponDamage == WeaponDamageType.None || effectContext.CardUser != null)
+            if (effectContext.CardUser != null)
             {
                 int baseDamage = ComputeBaseDamage(effectContext);
                 Vector3 startPos = effectContext.CardUser.NavigationAnchor.CurrentCell.GetPosition();
