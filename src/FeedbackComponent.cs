@@ -161,12 +161,12 @@ public class FeedbackComponent : MonoBehaviour, IDrawDebugGUI
 
                 feedbackSet.Add(rtFeedback);
             }
-            foreach (var attributeDescriptor in feedbacksPerAttributes.Keys)
-            {
-                attributesComponent.AddCurrentValueChangedListener(attributeDescriptor, OnGameplayAttributeChanged);
-            }
             // Call initial update, because the attributes might already be set by default
             UpdateAttributeFeedback(rtFeedback);
+        }
+        foreach (var attributeDescriptor in feedbacksPerAttributes.Keys)
+        {
+            attributesComponent.AddCurrentValueChangedListener(attributeDescriptor, OnGameplayAttributeChanged);
         }
 
         foreach (DamageNumberFeedback damageNumberFeedback in damageNumberFeedbacks)
@@ -319,6 +319,7 @@ public class FeedbackComponent : MonoBehaviour, IDrawDebugGUI
 
             if (feedbackRt.attributeFeedback.feedback.freezeAnimator)
             {
+                animatorTween?.Kill();
                 animatorTween = DOTween.To(() =>
                         {
                             if (animancerComponent != null && animancerComponent.Graph != null)
@@ -362,6 +363,7 @@ public class FeedbackComponent : MonoBehaviour, IDrawDebugGUI
             
             if (feedbackRt.attributeFeedback.feedback.freezeAnimator)
             {
+                animatorTween?.Kill();
                 animatorTween = DOTween.To(() =>
                     {
                         if (animancerComponent != null && animancerComponent.Graph != null)
