@@ -25,10 +25,11 @@ namespace CardEngine.CardEffect
 
             if (evaluatedCharacter != null && evaluatedCharacter.TryGetComponent(out LocomotionComponent locomotion))
             {
-                if (locomotion.IsMoving())
+                bool isMoving = locomotion.IsMoving();
+                if (isMoving)
                     locomotion.RequestPauseOnCell(evaluatedNode);
             
-                if (waitForTargetOnNode)
+                if (waitForTargetOnNode && isMoving)
                 {
                     await UniTask.WaitWhile(() => evaluatedCharacter.NavigationAnchor.CurrentCell != evaluatedNode, cancellationToken: cancellationToken);
                 }
