@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Serialization;
@@ -20,6 +21,7 @@ namespace CardEngine.CardEffect
         
         protected override async UniTask OnApplyEffect(CardEffectContext effectContext, PreviewContext previewContext, System.Threading.CancellationToken cancellationToken = default)
         {
+            List<Target> pausedTargets = new List<Target>();
             foreach (Target target in effectContext.targets.targets)
             {
                 if (target.character == null)
@@ -28,13 +30,16 @@ namespace CardEngine.CardEffect
                 if (target.character.TryGetComponent(out EVROLIN.LocomotionComponent locomotion))
                 {
                     if (locomotion.IsMoving())
+                    {
                         locomotion.RequestPauseOnCell(target.cell);
+                        pausedTargets.Add(target);
+                    }
                 }
             }
 
             if (waitForTargetOnNode)
             {
-                foreach (Target target in effectContext.targets.targets)
+                foreach (Target target in pausedTargets)
                 {
                     if (target.character == null)
                         continue;
