@@ -32,7 +32,7 @@ namespace EVROLIN.GameUI
 			if(campFire)
 			{
 				var recruitableCampFire = campFire.CampFireType == CampFireType.CampingHeroes;
-				var recruited = recruitableCampFire && EVROLIN.Save.SaveDataSingleton<Save.RunSaveData>.ActiveSave.recruitedCampFires.Contains(inventoryMapPoi.MarkerData.coordinates);
+				var recruited = recruitableCampFire && EVROLIN.Save.SaveDataSingleton<Save.RunSaveData>.ActiveSave != null && EVROLIN.Save.SaveDataSingleton<Save.RunSaveData>.ActiveSave.recruitedCampFires.Contains(inventoryMapPoi.MarkerData.coordinates);
 				var campFireUsed = EVROLIN.Save.SaveDataSingleton<Save.RunSaveData>.ActiveSave != null && EVROLIN.Save.SaveDataSingleton<Save.RunSaveData>.ActiveSave.usedCampFires.Contains(inventoryMapPoi.MarkerData.coordinates);
 				if(recruitableCampFire && !recruited)
 				{
