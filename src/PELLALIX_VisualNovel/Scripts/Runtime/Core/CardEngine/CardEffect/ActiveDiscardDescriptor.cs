@@ -32,7 +32,8 @@ namespace CardEngine
         {
             var battlePreview = GameManagers.GetManager<Battle.BattleManager>().BattlePreview != null ? GameManagers.GetManager<Battle.BattleManager>().BattlePreview.GetComponent<Battle.BattleManagerBase>() : null;
 
-            cardsManager.BattleManager.BattlePreview.Sync(CardLogic.PreviewConfig);
+            if (cardsManager.BattleManager.BattlePreview != null)
+                cardsManager.BattleManager.BattlePreview.Sync(CardLogic.PreviewConfig);
 
             var target = new TargetList();
             foreach (var hero in cardsManager.CharactersManager.Heroes)
