@@ -78,7 +78,7 @@ namespace CardEngine
             {
                 if (cardToDraw > 0)
                 {
-                    foreach (var card in EnumerateCardInDeck())
+                    foreach (var card in new List<CardInstance>(EnumerateCardInDeck()))
                     {
                         if (card.CardDescriptor == drawSpecificCard)
                         {
@@ -95,7 +95,7 @@ namespace CardEngine
 
                 if (!drawOnlyFromDrawStack && cardToDraw > 0)
                 {
-                    foreach (var card in EnumerateCardInDiscard())
+                    foreach (var card in new List<CardInstance>(EnumerateCardInDiscard()))
                     {
                         if (card.CardDescriptor == drawSpecificCard)
                         {
