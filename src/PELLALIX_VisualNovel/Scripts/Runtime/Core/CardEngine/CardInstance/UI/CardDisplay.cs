@@ -174,6 +174,8 @@ namespace CardEngine
             helpButton.SetActive(false);
             highlightEffect.gameObject.SetActive(false);
             glowEffect.gameObject.SetActive(false);
+            isHighlighted = false;
+            isGlowing = false;
             if (didStart)
             {
                 ApplyCardInstance(cardInstance);
@@ -273,6 +275,7 @@ namespace CardEngine
             else
             {
                 uiEffectRoot.Clear();
+                activePreset = null;
             }
         }
 
@@ -386,6 +389,11 @@ namespace CardEngine
                 if (cardInstance.HasUserRestriction())
                 {
                     var users = cardInstance.GetValidUsers();
+                    foreach (Transform child in heroBadgesLayout.transform)
+                    {
+                        if (child.gameObject == badgesTemplate) continue;
+                        Destroy(child.gameObject);
+                    }
                     foreach (var user in users)
                     {
                         GameObject newBadge = Instantiate(badgesTemplate, heroBadgesLayout.transform);
@@ -441,6 +449,7 @@ namespace CardEngine
             if (cardInstance != null)
             {
                 cardInstance.CardDescriptor.CardName.StringChanged -= UpdateCardName;
+                cardInstance.AttributesComponent.RemoveCurrentValueChangedListener(GlobalSettings.GameplayAttributes.cardCost, OnCardCostChange);
             }
             GlobalSettings.CardEngine.KeywordsChanged -= OnKeywordsChangedRefresh;
         }
