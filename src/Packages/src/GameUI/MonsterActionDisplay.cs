@@ -119,7 +119,7 @@ namespace GameUI
                     this.undodgeable.SetActive(this.actionSummaryArgs["undodgeable"] == "true");
                 }
             }
-            else
+            else if (this.undodgeable)
             {
                 this.undodgeable.SetActive(false);
             }
