@@ -838,7 +838,7 @@ namespace EVROLIN
                     callback?.Invoke();
                     onStopMoving.Invoke(gameObject);
                     onFollowPathComplete.Invoke(gameObject);
-                    if (CurrentLocomotionStyle == LocomotionStyle.Fly && gravity == 0) { gravity = previousGravity; }
+                    if (CurrentLocomotionStyle == LocomotionStyle.Fly && gravity == 0 && previousGravity >= 0) { gravity = previousGravity; }
                 }
                 else
                 {
@@ -863,7 +863,7 @@ namespace EVROLIN
                             }
                         }
                         else
-                        if(currentPath.ShouldFlyDown() && gravity == 0)
+                        if(currentPath.ShouldFlyDown() && gravity == 0 && previousGravity >= 0)
                         {
                             gravity = previousGravity;
                         }
