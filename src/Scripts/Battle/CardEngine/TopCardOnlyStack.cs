@@ -29,6 +29,8 @@ namespace CardEngine
             {
                 for (int i = 0; i < cards.Count - 1; i++)
                     cards[i].gameObject.SetActive(false);
+                if (cards.Count > 0)
+                    cards[cards.Count - 1].gameObject.SetActive(true);
                 if(reverseStack && cards.Count > 0)
                     cards[cards.Count - 1].ShowFront(false);
                 updateFrontVisibility = false;
@@ -39,6 +41,7 @@ namespace CardEngine
         {
             card.gameObject.SetActive(true);
             card.ShowFront(true);
+            updateFrontVisibility = true;
         }
         
         protected override void OnCardAdded(CardLogic card)
