@@ -34,7 +34,7 @@ internal class CameraAutoFramingComponent : MonoBehaviour
         float characterHeight = (modelBounds.center.y - gao.transform.position.y) * 2f;
 
         float minimumDistanceToFrameCharacterHeight = characterHeight * 0.5f / Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad);
-        float minimumDistanceToFrameCharacterWidth = ignoreCharacterWidth ? minimumDistanceToFrameCharacterHeight : characterWidth * 0.5f / Mathf.Tan(camera.fieldOfView * camera.aspect * 0.5f * Mathf.Deg2Rad);
+        float minimumDistanceToFrameCharacterWidth = ignoreCharacterWidth ? minimumDistanceToFrameCharacterHeight : characterWidth * 0.5f / (Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad) * camera.aspect);
         float minimumDistanceToFrameCharacter = Mathf.Max(minimumDistanceToFrameCharacterWidth, minimumDistanceToFrameCharacterHeight);
 
         var cameraLookAtPos = modelBounds.center;
