@@ -25,7 +25,7 @@ namespace CardEngine.CardEffect
         public override void OnPrepareSmartString(CardEffectContext context,
             PreviewContext previewContext, bool effectApplied)
         {
-            previewContext.SetSmartStringArg<string>(effectDescription, "");
+            previewContext?.SetSmartStringArg<string>(effectDescription, "");
 
             var arrowDesc = GetArrowDescriptor(context);
             if (arrowDesc != null)
