@@ -263,8 +263,9 @@ namespace CardEngine.CardEffect
                                                 character,
                                                 damageContext,
                                                 damageReceived);
-                                            await effectContext.BattleManager.ApplyTriggeredEffects(triggerData,
-                                                effectContext, previewEffectRange, cancellationToken);
+                                            if (effectContext.BattleManager != null)
+                                                await effectContext.BattleManager.ApplyTriggeredEffects(triggerData,
+                                                    effectContext, previewEffectRange, cancellationToken);
                                             TriggerPool.Release(triggerData);
                                         }
                                         else
