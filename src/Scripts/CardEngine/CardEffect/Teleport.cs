@@ -33,11 +33,11 @@ namespace CardEngine.CardEffect
 			{
 				if (destinationTarget.character != null && destinationTarget.character.TryGetComponent(out LocomotionComponent characterToSwitch))
 				{
-					characterToSwitch.Teleport(cardEffectContext.CardUser.NavigationAnchor.CurrentCell.GetPosition(), destinationTarget.character.transform.rotation);
+					characterToSwitch.Teleport(sourceCharacter.NavigationAnchor.CurrentCell.GetPosition(), destinationTarget.character.transform.rotation);
 					destinationTarget.character.OnPositionChangedByCard();
 				}
 
-				locomotionComponent.Teleport(destinationTarget.cell.GetPosition(), cardEffectContext.CardUser.transform.rotation);
+				locomotionComponent.Teleport(destinationTarget.cell.GetPosition(), sourceCharacter.transform.rotation);
 				sourceCharacter.OnPositionChangedByCard();
 			}
 		}
