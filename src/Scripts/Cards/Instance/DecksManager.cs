@@ -13,6 +13,7 @@ public class DecksManager : MonoBehaviour, IDrawDebugGUI, ISaveInterface<DecksMa
     private readonly Dictionary<DeckID, List<CardInstance>> decks = new();
 
     private Battle.BattleManager battleManager;
+    private static readonly System.Random upgradeRng = new();
 
     private void Awake() {
         if (SaveDataSingleton<RunSaveData>.ActiveSave != null) {
@@ -394,7 +395,7 @@ public class DecksManager : MonoBehaviour, IDrawDebugGUI, ISaveInterface<DecksMa
                 if (card.Rarity != CardRarity.Common)
                     hasAlreadyProposedNoneCommonCard = true;
                 var newCard = AddTemporaryCard(card);
-                var rng = new System.Random();
+                var rng = upgradeRng;
                 while(!newCard.HasReachMaxUpgradeLevel() && Helpers.Random.Chances(rng, chancesOfUpgradedCards))
                     newCard.UpgradeCard(1, GameplayAttributes.LifeSpan.Permanent);
                 proposedCards.Add(newCard);
