@@ -127,7 +127,7 @@ namespace EVROLIN.GameUI
                     var alpha = Mathf.Lerp(
                         minUnclearedFogAlpha,
                         maxUnclearedFogAlpha,
-                        Mathf.Lerp(sectorChartedForMinAlpha, sectorChartedForMaxAlpha,
+                        Mathf.InverseLerp(sectorChartedForMinAlpha, sectorChartedForMaxAlpha,
                             RunSaveData.ActiveSave.numberOfChartedSector));
                     unclearedFogTargetImage.color = new Color(0, 0, 0, alpha);
                 }
@@ -149,6 +149,7 @@ namespace EVROLIN.GameUI
 
             if (heroTrackingManager)
             {
+                var newIntelsAnimated = false;
                 trackingAreaDisplayed.Clear();
                 var isCurrentTrackedAreaIsTheCampFire =
                     heroTrackingManager.TrackingAreaIntersections.Count == 1;
@@ -174,6 +175,7 @@ namespace EVROLIN.GameUI
                                 mpImage.fillAmount = 0;
                                 tweeners.Add(DOTween.To(x => { mpImage.fillAmount = x; }, 0, 1, 3)
                                     .OnComplete(() => { DrawIntels(false, true); }));
+                                newIntelsAnimated = true;
                             }
                         }
                     }
@@ -183,7 +185,7 @@ namespace EVROLIN.GameUI
                 DrawIntels(true, false);
 
                 // Draw new intels now when they are not drawn after the animation
-                if (!animateCurrentCampFireTrackingArea)
+                if (!newIntelsAnimated)
                 {
                     DrawIntels(false, true);
                 }
