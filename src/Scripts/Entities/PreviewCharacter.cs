@@ -219,8 +219,9 @@ public class PreviewCharacter : MonoBehaviour, ICharacter, IAttributesProvider, 
     {
         if (LocomotionStyle == LocomotionStyle.Teleport)
         {
+            int distance = Mathf.RoundToInt(navigationAnchor.CurrentCell.ComputeManhatanDistanceFromOtherCell(destination));
             TeleportToCell(destination);
-            return Mathf.RoundToInt(navigationAnchor.CurrentCell.ComputeManhatanDistanceFromOtherCell(destination));
+            return distance;
         }
         
         if (path != null && searchSpace != null)
@@ -250,9 +251,10 @@ public class PreviewCharacter : MonoBehaviour, ICharacter, IAttributesProvider, 
             var closestCell = ((ICharacter) this).FindClosestUnblockedNeighboor(destinationAnchor.CurrentCell);
             if (closestCell.IsValid())
             {
+                int distance = Mathf.RoundToInt(navigationAnchor.CurrentCell.ComputeManhatanDistanceFromOtherCell(closestCell));
                 TeleportToCell(closestCell);
                 closestNode = closestCell;
-                return Mathf.RoundToInt(navigationAnchor.CurrentCell.ComputeManhatanDistanceFromOtherCell(closestCell));   
+                return distance;   
             }
         }
         else
