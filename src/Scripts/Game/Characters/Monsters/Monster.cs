@@ -168,6 +168,14 @@ public class Monster : Character
         
         attributesComponent.RemoveCurrentValueChangedListener(movementRangeAttribute, OnMovementRangeChanged);
         battleManager.CardsManager.onExitTargetMode.RemoveListener(OnExitTargetMode);
+        
+        foreach (var hero in charactersManager.Heroes)
+        {
+            if (hero.TryGetComponent(out LocomotionComponent locomotion))
+            {
+                locomotion.onFollowPathComplete.RemoveListener(OnHeroMove);
+            }
+        }
     }
 
     protected override void OnActivateCharacter()
@@ -207,7 +215,7 @@ public class Monster : Character
         } 
         else if (newPathToTarget == null && pathToTarget == null)
         {
-            hasChanges = false;
+            hasChanges = !AreEffecPreviewEquals(effectPreview, this.effectPreview) || !AreSmartArgsEquals(smartStringArgs, nextActionSmartStringArgs);
         } 
         else if (newPathToTarget == null && pathToTarget != null)
         {
@@ -268,6 +276,7 @@ public class Monster : Character
         bool AreSmartArgsEquals(Dictionary<string, string> left, Dictionary<string, string> right)
         {
             if (left == null) return right == null;
+            if (right == null) return false;
             if (left.Count != right.Count) return false;
             
             foreach (var kvp in left)
@@ -284,6 +293,7 @@ public class Monster : Character
         bool AreEffecPreviewEquals(CardEngine.CardEffect.EffectPreview left, CardEngine.CardEffect.EffectPreview right)
         {
             if (left == null) return right == null;
+            if (right == null) return false;
             if (!ListEquals(left.effectRange, right.effectRange)) return false;
             if (!ListEquals(left.pushPreviews, right.pushPreviews)) return false;
             if (!ListEquals(left.firePreviews, right.firePreviews)) return false;
@@ -353,14 +363,14 @@ public class Monster : Character
         
         if (nextAction != null)
         {
-            if (pathToTarget.Count > 1)
+            if (pathToTarget != null && pathToTarget.Count > 1)
             {
                 var lastNode = pathToTarget.Last();
                 battleManager.BattlePreview.AssignToMyGrid(ref lastNode);
                 MentalRepresentation.TeleportToCell(lastNode);
             }
 
-            if (effectPreview.effectRange.Count > 0)
+            if (effectPreview != null && effectPreview.effectRange.Count > 0)
             {
                 subAreas.Add(new AreaFeedback.SubAreaWithStyle
                 {
@@ -446,13 +456,13 @@ public class Monster : Character
         var cancelToken = destroyCancellationToken;
         var cell = navigationAnchor.CurrentCell;
         
-        if (pathToTarget != null)
+        if (pathToTarget != null && pathToTarget.Count > 0)
         {
             playTurnState = MonsterTurnState.Moving;
             
             const float stepSpeed = .25f;
             
-            if (targets.Count > 0)
+            if (targets != null && targets.Count > 0)
             {
                 var target = targets[0].transform.position;
                 var nodeToRotate = pathToTarget[^1];
@@ -483,7 +493,7 @@ public class Monster : Character
             playTurnState = MonsterTurnState.PlayingActionEffect;
 
              var targetList = new CardEngine.TargetList();
-             foreach (var target in targets)
+             foreach (var target in targets ?? new List<Character>())
              {
                  targetList.targets.Add(new CardEngine.Target(target));
              }
