@@ -248,7 +248,7 @@ namespace GameUI
                     currentCharacter = null;
                     
                 }
-                else
+                if (character != null)
                 {
                     currentCharacter = character;
                     characterArmorAndAggro.SetActive(showArmorAndAggro);
@@ -407,8 +407,11 @@ namespace GameUI
         {
             var content = characterStatsPanelContent.GetComponent<RectTransform>();
             UnityEngine.UI.LayoutRebuilder.ForceRebuildLayoutImmediate(content);
-            var parentLayoutElement = characterStatsPanel.GetComponent<LayoutElement>()
-                               ?? characterStatsPanel.AddComponent<LayoutElement>();
+            var parentLayoutElement = characterStatsPanel.GetComponent<LayoutElement>();
+            if (!parentLayoutElement)
+            {
+                parentLayoutElement = characterStatsPanel.AddComponent<LayoutElement>();
+            }
             parentLayoutElement.preferredHeight = content.rect.height;
             UnityEngine.UI.LayoutRebuilder.ForceRebuildLayoutImmediate(characterStatsPanel.transform.parent as RectTransform);
             Canvas.ForceUpdateCanvases();
