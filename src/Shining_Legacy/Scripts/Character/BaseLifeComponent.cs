@@ -134,11 +134,11 @@ namespace EVROLIN
                     int damage = ApplyRawDamage(context);
 
                     // add bleeding after damage
-                    if (context.damageType.HasFlag(DamageType.Bleeding) && context.damageValue > 0 && !this.IsDead())
+                    if (context.damageType.HasFlag(DamageType.Bleeding) && damage > 0 && !this.IsDead())
                     {
                         GameplayAttributes.IntModifier bleedingModifier = new GameplayAttributes.IntModifier(
                             GlobalSettings.GameplayAttributes.bleeding,
-                            context.damageValue,
+                            damage,
                             GameplayAttributes.ValueOperation.Add,
                             GameplayAttributes.Modifier.Target.CurrentValue,
                             GameplayAttributes.LifeSpan.NumberOfTurns, 1,
