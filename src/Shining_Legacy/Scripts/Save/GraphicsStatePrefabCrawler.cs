@@ -178,7 +178,7 @@ namespace EVROLIN
                         {
                             foreach (ParticleSystem ps in particles)
                             {
-                                ps.Simulate(step, true, true);
+                                ps.Simulate(step, true, t == 0f);
                             }
                             yield return null;
                         }
