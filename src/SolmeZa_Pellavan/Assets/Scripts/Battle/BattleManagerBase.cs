@@ -67,22 +67,26 @@ namespace Battle
             }
 
             activeTriggeredEffectsCount++;
-            
-            // Si es un movimiento, aplicamos los triggers en cada nodo para que se puedan producir reacciones intermedias.
-            if (triggerData is OnMonsterMove moveData)
+            try
             {
-                foreach (NavigationNode node in moveData.Path)
+                // Si es un movimiento, aplicamos los triggers en cada nodo para que se puedan producir reacciones intermedias.
+                if (triggerData is OnMonsterMove moveData)
                 {
-                    moveData.CurrentNode = node;
+                    foreach (NavigationNode node in moveData.Path)
+                    {
+                        moveData.CurrentNode = node;
+                        await DoApplyTriggeredEffects(triggerData, immediate, battlePlanEvaluation, cancellationToken, previewContext);
+                    }
+                }
+                else
+                {
                     await DoApplyTriggeredEffects(triggerData, immediate, battlePlanEvaluation, cancellationToken, previewContext);
                 }
             }
-            else
+            finally
             {
-                await DoApplyTriggeredEffects(triggerData, immediate, battlePlanEvaluation, cancellationToken, previewContext);
+                activeTriggeredEffectsCount--;
             }
-            
-            activeTriggeredEffectsCount--;
         }
 
         private async UniTask DoApplyTriggeredEffects(CardEffectTriggerBase triggerData, bool immediate,
