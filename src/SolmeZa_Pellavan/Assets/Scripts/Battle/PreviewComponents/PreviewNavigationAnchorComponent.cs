@@ -36,6 +36,7 @@ namespace Battle
             if (restoreAnchorOnNextSync)
             {
                 currentNode.AddAnchor(this);
+                restoreAnchorOnNextSync = false;
             }
 
             if (!staticAnchor)
