@@ -57,6 +57,7 @@ namespace CardEngine.CardCondition.EffectCondition
                                     return false;
                                 }
                             }
+                            return allTargets;
                         }
                         return false;
                     }
@@ -84,6 +85,7 @@ namespace CardEngine.CardCondition.EffectCondition
                                     return false;
                                 }
                             }
+                            return allTargets;
                         }
                         return false;
                     }
