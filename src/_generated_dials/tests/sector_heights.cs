@@ -258,6 +258,10 @@ namespace EVROLIN.WorldMap
 
         void ReleaseAll()
         {
+            if (activeGenerationCoroutine != null)
+            {
+                CoroutineRunner.StopCoroutine(activeGenerationCoroutine);
+            }
             UnspawnHeroes();
             UnspawnEncounters();
             ReleaseTiles();
@@ -341,6 +345,8 @@ namespace EVROLIN.WorldMap
                 {
                     tileHolder.walkable = true;
                     tileHolder.alreadyDressed = false;
+                    tileHolder.worldMapPos = navigationGrid.transform.InverseTransformPoint(tileHolder.tile.transform.position);
+                    tileHolder.dressing.Clear();
                 }
 
             }
