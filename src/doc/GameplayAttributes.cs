@@ -499,6 +499,8 @@ namespace GameplayAttributes
 				return data.floatValue.ToString();
 			if (type == typeof(bool))
 				return data.boolValue.ToString();
+			if (type != null && type.IsEnum)
+				return Enum.ToObject(type, data.intValue).ToString();
 			return "invalid";
 		}
 
