@@ -701,6 +701,8 @@ public class Hero : Character, ISerializationCallbackReceiver
         base.OnBattleEnd();
         SetMovementMode(MovementMode.None);
 
+        battleManager.RemoveOnPhaseStartListener(TurnPhase.HeroesTurn, OnBeginCharacterPhase);
+        battleManager.RemoveOnPhaseEndListener(TurnPhase.HeroesTurn, OnEndCharacterPhase);
         battleManager.onStartDeploy.RemoveListener(OnStartDeploy);
     }
 
