@@ -413,7 +413,7 @@ public class FeedbackComponent : MonoBehaviour, IDrawDebugGUI
                 if (addedFlags.HasFlag(flag) ||
                     removedFlags.HasFlag(flag))
                 {
-                    string name = bitfieldAttribute.GetValueLocalizer().GetLocalizedValue(flag);
+                    string name = bitfieldAttribute.GetValueLocalizer()?.GetLocalizedValue(flag);
                     if (name != null)
                     {
                         var valueToSpawn = feedback.damageNumber.Spawn (this.Position + Vector3.up * this.YOffset, 1);
