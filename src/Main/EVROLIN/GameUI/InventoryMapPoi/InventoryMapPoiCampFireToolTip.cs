@@ -16,7 +16,7 @@ namespace EVROLIN.GameUI
 		{
 			var worldMap = GameManagers.WorldMap.GetComponent<WorldMap.WorldMapComponent>();
 			var dispatchTarget = inventoryMapPoi.MarkerData.contentRef.GetDispatchTarget();
-			if(dispatchTarget && worldMap.GetDispatchedData<Hero>(dispatchTarget.dispatchConfig, inventoryMapPoi.MarkerData.coordinates) != null && !EVROLIN.Save.SaveDataSingleton<RunSaveData>.ActiveSave.recruitedCampFires.Contains(inventoryMapPoi.MarkerData.coordinates))
+			if(dispatchTarget && worldMap.GetDispatchedData<Hero>(dispatchTarget.dispatchConfig, inventoryMapPoi.MarkerData.coordinates) != null && EVROLIN.Save.SaveDataSingleton<RunSaveData>.ActiveSave?.recruitedCampFires.Contains(inventoryMapPoi.MarkerData.coordinates) != true)
 			{
 				return true;
 			}
