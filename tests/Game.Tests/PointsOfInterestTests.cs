@@ -424,6 +424,8 @@ namespace Game.Tests
             Click(Canvas + "GameToolbar/MapButton", 2);
             Assert.NotNull(Player.Program.Find(map + "/Pois/Hero"));
             Assert.NotNull(Player.Program.Find(map + "/Pois/Pier(Clone)"));
+            // with fewer sectors charted than the fog's first step, the uncleared fog shows at its lightest
+            Assert.Equal(0.4f, Player.Program.Find(map + "/UnclearedFog").GetComponent<UnityEngine.UI.RawImage>().color.a, 3);
 
             // the weapon chest's tooltip shows its weapon; its Mark button closes it
             Click(map + "/Pois/WeaponChest(Clone)", 2);
