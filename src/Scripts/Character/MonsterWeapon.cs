@@ -20,7 +20,7 @@ public class MonsterWeapon : CharacterWeapon
 
 	public override int GetDamage()
 	{
-		return ((IReadOnlyAttributesComponent)attributesComponent).GetCurrentValue(
+		return attributesComponent.GetCurrentValue(
 			GlobalSettings.GameplayAttributes.weaponDamage);
 	}
 }

@@ -16,19 +16,19 @@ public class PreviewWeapon : MonoBehaviour, IWeapon, IAdditionalVariableInfo
 
 	public int GetDamage()
 	{
-		return ((IReadOnlyAttributesComponent)attributesComponent).GetCurrentValue(
+		return attributesComponent.GetCurrentValue(
 			GlobalSettings.GameplayAttributes.weaponDamage);
 	}
 
 	public int GetProtection()
 	{
-		return ((IReadOnlyAttributesComponent)attributesComponent).GetCurrentValue(
+		return attributesComponent.GetCurrentValue(
 			GlobalSettings.GameplayAttributes.weaponProtection);
 	}
 
 	public int GetMagicDamage()
 	{
-		return ((IReadOnlyAttributesComponent)attributesComponent).GetCurrentValue(
+		return attributesComponent.GetCurrentValue(
 			GlobalSettings.GameplayAttributes.weaponMagicDamage);
 	}
 

@@ -559,8 +559,8 @@ namespace EVROLIN.WorldMap
             var sectorCoordinates =
                 new TypedCoordinates<SectorCoordinates>
                 {
-                    x = (int) Mathf.FloorToInt(tileCoordinate.x / sectorSize),
-                    z = (int) Mathf.FloorToInt(tileCoordinate.z / sectorSize)
+                    x = Mathf.FloorToInt(tileCoordinate.x / sectorSize),
+                    z = Mathf.FloorToInt(tileCoordinate.z / sectorSize)
                 };
             return GetSector(sectorCoordinates);
         }

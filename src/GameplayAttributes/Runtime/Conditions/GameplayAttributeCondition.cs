@@ -19,7 +19,7 @@ namespace GameplayAttributes
 
         private void Awake()
         {
-            IAttributesProvider deferrerdAttributeProvider = (object)attributesProvider as IAttributesProvider;
+            IAttributesProvider deferrerdAttributeProvider = attributesProvider as IAttributesProvider;
             if (deferrerdAttributeProvider != null)
             {
                 attributesComponent = deferrerdAttributeProvider.AttributesComponent as AttributesComponent;

@@ -143,7 +143,7 @@ namespace CardEngine.CardEffect
             if (effectContext.Weapon != null && effectContext.Weapon.AttributesComponent != null && (applyWeaponDamage == WeaponDamageType.WeaponDamage ||
                                                                       applyWeaponDamage == WeaponDamageType.MagicDamage))
             {
-                return ((IReadOnlyAttributesComponent)effectContext.Weapon.AttributesComponent).GetCurrentValue(GlobalSettings.GameplayAttributes.weaponDamageType);
+                return effectContext.Weapon.AttributesComponent.GetCurrentValue(GlobalSettings.GameplayAttributes.weaponDamageType);
             }
 
             return DamageType.None;
@@ -174,7 +174,7 @@ namespace CardEngine.CardEffect
                     damageType |= DamageType.Weapon;
                     if( bowDamage)
                     {
-                        var loadedArrow = ((IReadOnlyAttributesComponent)effectContext.Weapon.AttributesComponent).GetCurrentValue(GlobalSettings.GameplayAttributes.loadedArrow);
+                        var loadedArrow = effectContext.Weapon.AttributesComponent.GetCurrentValue(GlobalSettings.GameplayAttributes.loadedArrow);
                         if( loadedArrow != null)
                         {
                             damageType |= loadedArrow.AdditionalDamageType;
@@ -420,7 +420,7 @@ namespace CardEngine.CardEffect
 
             if (effectContext.CardUser != null)
             {
-                int multiplier = ((IReadOnlyAttributesComponent)effectContext.CardUser.AttributesComponent)
+                int multiplier = effectContext.CardUser.AttributesComponent
                     .GetCurrentValue(
                         GlobalSettings.GameplayAttributes.temporaryDamageMultiplier);
                 for (int i = 0; i < multiplier; i++)

@@ -194,37 +194,37 @@ public class HeroWeapon : CharacterWeapon
 
     public override int GetDamage()
     {
-        return ((IReadOnlyAttributesComponent)attributesComponent).GetCurrentValue(
+        return attributesComponent.GetCurrentValue(
             GlobalSettings.GameplayAttributes.weaponDamage);
     }
 
     public override int GetProtection()
     {
-        return ((IReadOnlyAttributesComponent)attributesComponent).GetCurrentValue(
+        return attributesComponent.GetCurrentValue(
             GlobalSettings.GameplayAttributes.weaponProtection);
     }
 
     public override int GetMagicDamage()
     {
-        return ((IReadOnlyAttributesComponent)attributesComponent).GetCurrentValue(
+        return attributesComponent.GetCurrentValue(
             GlobalSettings.GameplayAttributes.weaponMagicDamage);
     }
 
     public int GetBaseDamage()
     {
-        return ((IReadOnlyAttributesComponent)attributesComponent).GetBaseValue(
+        return attributesComponent.GetBaseValue(
             GlobalSettings.GameplayAttributes.weaponDamage);
     }
 
     public int GetBaseProtection()
     {
-        return ((IReadOnlyAttributesComponent)attributesComponent).GetBaseValue(
+        return attributesComponent.GetBaseValue(
             GlobalSettings.GameplayAttributes.weaponProtection);
     }
 
     public int GetBaseMagicDamage()
     {
-        return ((IReadOnlyAttributesComponent)attributesComponent).GetBaseValue(
+        return attributesComponent.GetBaseValue(
             GlobalSettings.GameplayAttributes.weaponMagicDamage);
     }
 

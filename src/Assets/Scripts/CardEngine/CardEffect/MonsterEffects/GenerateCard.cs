@@ -191,7 +191,7 @@ namespace CardEngine.CardEffect
 
                     if (weaponFilterUsage == WeaponFilterUsage.CardUserFilter)
                     {
-                        HeroWeapon.CategoryFlags filter = (HeroWeapon.CategoryFlags?)card.CardUser?.GetWeaponFilter() ?? HeroWeapon.CategoryFlags.None;
+                        HeroWeapon.CategoryFlags filter = card.CardUser?.GetWeaponFilter() ?? HeroWeapon.CategoryFlags.None;
                         if (filter != HeroWeapon.CategoryFlags.None && !effectContext.CardUser.HasAnyWeaponOf(filter))
                         {
                             return false;
@@ -199,7 +199,7 @@ namespace CardEngine.CardEffect
                     }
                     else if (weaponFilterUsage == WeaponFilterUsage.AnyHeroFilter)
                     {
-                        HeroWeapon.CategoryFlags filter = (HeroWeapon.CategoryFlags?)card.CardUser?.GetWeaponFilter() ?? HeroWeapon.CategoryFlags.None;
+                        HeroWeapon.CategoryFlags filter = card.CardUser?.GetWeaponFilter() ?? HeroWeapon.CategoryFlags.None;
                         if (filter != HeroWeapon.CategoryFlags.None)
                         {
                             bool valid = false;

@@ -9,7 +9,7 @@ namespace CardEngine.CardCondition.TargetCondition
         private GameplayAttributes.SerializedCondition condition;
         public bool IsFullfillForTarget(CardEngine.CardTarget.CardTargetContext targetContext, Target target)
         {
-            return target != null && target.character != null && condition.IsTrue(((GameplayAttributes.IAttributesProvider)target.character).AttributesComponent);
+            return target != null && target.character != null && condition.IsTrue(target.character.AttributesComponent);
         }
     }
 }

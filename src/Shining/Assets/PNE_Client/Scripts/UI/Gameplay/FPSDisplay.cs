@@ -36,7 +36,7 @@ namespace GameUI
                         averageFps += fps;
                     }
 
-                    fpsDisplay.text = string.Format("{0} fps - {1}",  (int)(averageFps / fpsStack.Count), EVROLIN.DebugGUI.Helpers.ConvertMemoryUsedToString((long)Profiler.GetTotalAllocatedMemoryLong()));
+                    fpsDisplay.text = string.Format("{0} fps - {1}",  (int)(averageFps / fpsStack.Count), EVROLIN.DebugGUI.Helpers.ConvertMemoryUsedToString(Profiler.GetTotalAllocatedMemoryLong()));
                     fpsStack.Clear();
                 }
                 else

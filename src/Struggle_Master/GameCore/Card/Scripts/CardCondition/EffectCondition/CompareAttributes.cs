@@ -31,7 +31,7 @@ namespace CardEngine.CardCondition.EffectCondition
             {
                 case ComparisonTarget.CardUser:
                     {
-                        return context.CardUser != null && condition.IsTrue(((IAttributesProvider)context.CardUser).AttributesComponent);
+                        return context.CardUser != null && condition.IsTrue(context.CardUser.AttributesComponent);
                     }
 
                 case ComparisonTarget.Targets:
@@ -46,7 +46,7 @@ namespace CardEngine.CardCondition.EffectCondition
                                     Debug.LogError("Compare Attributes works only with character");
                                     continue;
                                 }
-                                var fullfillCondition = condition.IsTrue(((IAttributesProvider)target.character).AttributesComponent);
+                                var fullfillCondition = condition.IsTrue(target.character.AttributesComponent);
                                 if(fullfillCondition && anyTarget)
                                 {
                                     return true;
@@ -74,7 +74,7 @@ namespace CardEngine.CardCondition.EffectCondition
                         {
                             foreach (var damagedCharacter in context.characterDamaged)
                             {
-                                var fullfillCondition = condition.IsTrue(((IAttributesProvider)damagedCharacter).AttributesComponent);
+                                var fullfillCondition = condition.IsTrue(damagedCharacter.AttributesComponent);
                                 if (fullfillCondition && anyTarget)
                                 {
                                     return true;
