@@ -1215,9 +1215,9 @@ namespace EVROLIN.WorldMap
             }
             foreach (var item in biomeCount)
             {
-                biomeUsageRatio[item.Key] = (float)item.Value / (float)totalBiomeCount;
+                biomeUsageRatio[item.Key] = (float)item.Value / totalBiomeCount;
             }
-            waterBiomeUsageRatio = (float)waterBiomeCount / (float)totalBiomeCount;
+            waterBiomeUsageRatio = (float)waterBiomeCount / totalBiomeCount;
         }
 
         void PlaceLandmarks(System.Random randomGenerator)
