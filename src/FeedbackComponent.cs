@@ -552,7 +552,7 @@ public class FeedbackComponent : MonoBehaviour, IDrawDebugGUI
 
     public void SpawnDamageNumber(DamageNumber damageNumber)
     {
-        var valueToSpawn = damageNumber.Spawn (this.Position + Vector3.up * this.YOffset);
+        damageNumber.Spawn (this.Position + Vector3.up * this.YOffset);
     }
 
     #region Debug GUI

@@ -49,7 +49,7 @@ namespace Battle
             battlePreview.previewCardsManager = battlePreviewGO.AddComponent<PreviewCardsManager>();
             battlePreview.previewBattleManager = battlePreviewGO.AddComponent<PreviewBattleManager>();
 
-            var previewDamagePropagationManager = battlePreviewGO.AddComponent<PreviewDamagePropagationManager>();
+            battlePreviewGO.AddComponent<PreviewDamagePropagationManager>();
 
             //Create Battle Previews
             var battlePreviewGaoFactories = battleSector.GetComponentsInChildren<BattlePreviewFactory>();

@@ -294,8 +294,7 @@ namespace EVROLIN.WorldMap {
             private static float ConvertRatioToHeight(float ratio, float minHeight, float maxHeight, int gridStep) {
                 ratio = Mathf.Clamp(ratio, 0, 1);
                 var absoluteHeight = Mathf.RoundToInt((maxHeight - minHeight) * ratio + minHeight);
-                var result =  absoluteHeight - (absoluteHeight % gridStep);
-                return result;
+                return absoluteHeight - (absoluteHeight % gridStep);
             }
 
             public static HeightMap GenerateHeightMap(

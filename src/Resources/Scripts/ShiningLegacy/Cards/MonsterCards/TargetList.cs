@@ -59,14 +59,12 @@ namespace CardEngine
 
         public int FindCharacter(ICharacter character)
         {
-            var nodeIndex = targets.FindIndex(t => t.character == character);
-            return nodeIndex;
+            return targets.FindIndex(t => t.character == character);
         }
 
         public int FindNavigationNode(NavigationNode node)
         {
-            var nodeIndex = targets.FindIndex(t => t.cell == node);
-            return nodeIndex;
+            return targets.FindIndex(t => t.cell == node);
         }
 
         public int FindUnderlyingCell(NavigationNode node)
