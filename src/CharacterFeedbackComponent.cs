@@ -92,7 +92,7 @@ public class CharacterFeedbackComponent : FeedbackComponent
 
         foreach (Renderer renderer in renderers)
         {
-            if ( ! renderer.TryGetComponent (out ParticleSystem particleSystem))
+            if ( ! renderer.TryGetComponent (out ParticleSystem _))
             {
                 combinedBounds.Encapsulate(renderer.bounds);
             }

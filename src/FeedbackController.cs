@@ -43,7 +43,7 @@ public class FeedbackController : FeedbackControllerBase
         {
             stopRequested = true;
             
-            if (feedbackParticles.TryGetComponent(out PoolableFx poolableFx))
+            if (feedbackParticles.TryGetComponent(out PoolableFx _))
             {
                 if (pauseParticlesSystemAfter == 0)
                 {

@@ -34,7 +34,7 @@ namespace UnityEngine
         internal bool Ready(bool endOfFrame) => wait switch
         {
             null => true,
-            WaitForSeconds w => Time.time >= resumeTime,
+            WaitForSeconds => Time.time >= resumeTime,
             WaitForEndOfFrame => endOfFrame,
             Coroutine c => c.finished,
             AsyncOperation op => op.isDone,

@@ -109,7 +109,7 @@ namespace CardEngine.CardEffect
                         previewContext.SetSmartStringArg(
                             armorToken, $"<color=green>{newProtection}</color>");
                     }
-                    catch (CardEffectContext.BlackBoardValueNotFoundException e)
+                    catch (CardEffectContext.BlackBoardValueNotFoundException)
                     {
                         return;
                     }
