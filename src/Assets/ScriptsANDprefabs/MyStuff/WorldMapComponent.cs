@@ -559,8 +559,8 @@ namespace EVROLIN.WorldMap
             var sectorCoordinates =
                 new TypedCoordinates<SectorCoordinates>
                 {
-                    x = (int) Mathf.FloorToInt(tileCoordinate.x / sectorSize),
-                    z = (int) Mathf.FloorToInt(tileCoordinate.z / sectorSize)
+                    x = Mathf.FloorToInt(tileCoordinate.x / sectorSize),
+                    z = Mathf.FloorToInt(tileCoordinate.z / sectorSize)
                 };
             return GetSector(sectorCoordinates);
         }
@@ -1215,9 +1215,9 @@ namespace EVROLIN.WorldMap
             }
             foreach (var item in biomeCount)
             {
-                biomeUsageRatio[item.Key] = (float)item.Value / (float)totalBiomeCount;
+                biomeUsageRatio[item.Key] = (float)item.Value / totalBiomeCount;
             }
-            waterBiomeUsageRatio = (float)waterBiomeCount / (float)totalBiomeCount;
+            waterBiomeUsageRatio = (float)waterBiomeCount / totalBiomeCount;
         }
 
         void PlaceLandmarks(System.Random randomGenerator)
