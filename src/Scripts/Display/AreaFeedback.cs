@@ -94,17 +94,17 @@ public class AreaFeedback
 				allCellInMainArea.Clear();
 
 				// Get all cells in area as cells
-				foreach (var digitalCell in mainArea)
+				foreach (var areaNode in mainArea)
 				{
-					digitalCell.GetUnderlyingCells(allCellInMainArea);
+					areaNode.GetUnderlyingCells(allCellInMainArea);
 				}
 
 				// Display the cells and the walls
-				foreach (var velvetCell in allCellInMainArea)
+				foreach (var underlyingCell in allCellInMainArea)
 				{
-					var actualCell = (GridNode) velvetCell;
+					var actualCell = (GridNode) underlyingCell;
 					
-					var floodFillTile = GetOrCreateTile(velvetCell);
+					var floodFillTile = GetOrCreateTile(underlyingCell);
 
 					if (useWall)
 					{
@@ -112,7 +112,7 @@ public class AreaFeedback
 						{
                             var currentNeighboor = actualCell.neighboors[k];
 							if (!currentNeighboor.IsValid() ||
-							    !allCellInMainArea.Exists(velvetCell2 => velvetCell2.GridNodeID == currentNeighboor))
+							    !allCellInMainArea.Exists(otherCell => otherCell.GridNodeID == currentNeighboor))
 							{
 								floodFillTile.AddWall(k);
 							}
@@ -131,13 +131,13 @@ public class AreaFeedback
 		{
 			foreach (var subAreaCell in subArea)
 			{
-				using (CollectionPool<List<NavigationNode>, NavigationNode>.Get(out var subAreaAsVelvetCells))
+				using (CollectionPool<List<NavigationNode>, NavigationNode>.Get(out var subAreaUnderlyingCells))
 				{
-					subAreaCell.GetUnderlyingCells(subAreaAsVelvetCells);
+					subAreaCell.GetUnderlyingCells(subAreaUnderlyingCells);
 
-					foreach (var velvetCell in subAreaAsVelvetCells)
+					foreach (var underlyingCell in subAreaUnderlyingCells)
 					{
-						var floodFillTile = GetOrCreateTile(velvetCell);
+						var floodFillTile = GetOrCreateTile(underlyingCell);
 						floodFillTile.SetHighlighted(true);
 						floodFillTile.DisplayTile(tileStyle);
 					}
@@ -217,13 +217,13 @@ public class AreaFeedback
 			{
 				foreach (var subAreaCell in subArea)
 				{
-					using (CollectionPool<List<NavigationNode>, NavigationNode>.Get(out var subAreaAsVelvetCells))
+					using (CollectionPool<List<NavigationNode>, NavigationNode>.Get(out var subAreaUnderlyingCells))
 					{
-						subAreaCell.GetUnderlyingCells(subAreaAsVelvetCells);
+						subAreaCell.GetUnderlyingCells(subAreaUnderlyingCells);
 
-						foreach (var velvetCell in subAreaAsVelvetCells)
+						foreach (var underlyingCell in subAreaUnderlyingCells)
 						{
-							var floodFillTile = GetOrCreateTile(velvetCell);
+							var floodFillTile = GetOrCreateTile(underlyingCell);
 							floodFillTile.SetHighlighted(true);
 							floodFillTile.DisplayTile(FloodFillTile.TileStyle.Blue);
 						}

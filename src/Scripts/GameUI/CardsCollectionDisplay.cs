@@ -299,17 +299,17 @@ namespace GameUI
                 displayButton.onClick.RemoveAllListeners();
                 displayButton.onClick.AddListener(()=> OpenCardDetails(cardDisplay));
             }
-            bool filtered = !IsCardFilteredOut(cardDescriptor);
-            if (filtered)
+            bool shown = !IsCardFilteredOut(cardDescriptor);
+            if (shown)
             {
                 totalCount++;
                 if (IsCardDiscovered(cardDescriptor))
                     displayedCount++;
                 else
-                    filtered = false;
+                    shown = false;
             }
-            newCard.SetActive(filtered);
-            return filtered;
+            newCard.SetActive(shown);
+            return shown;
         }
         
         private bool IsCardDiscovered(CardDescriptor cardDescriptor)

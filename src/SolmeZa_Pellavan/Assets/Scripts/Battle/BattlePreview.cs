@@ -162,9 +162,9 @@ namespace Battle
             charactersManager.onCharacterUnRegistered.RemoveListener(OnCharacterUnRegistered);
             
             battleAttributes.ClearPreviewModifiers();
-            foreach (PreviewCharacter personaggettoNelMentalImage in allCharacters)
+            foreach (PreviewCharacter previewCharacter in allCharacters)
             {
-                personaggettoNelMentalImage.ClearPreviewModifiers();
+                previewCharacter.ClearPreviewModifiers();
             }
         }
 

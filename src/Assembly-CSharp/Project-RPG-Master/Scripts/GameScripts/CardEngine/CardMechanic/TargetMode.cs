@@ -140,15 +140,15 @@ namespace CardEngine
                         }
 						else if (selectable.TryGetComponent(out NavigationGridComponentBase grid))
 						{
-							Character cursedCharacter = null;
+							Character hoveredCharacter = null;
 							hoveredCellNode = grid.FindNodeFromPosition(hitPos, null);
 							if (hoveredCellNode.IsValid())
 							{
 								var charactersOnCell = hoveredCellNode.FindAnchorsWithComponent<Character>(character => !character.LifeComponent.IsDead());
-								cursedCharacter = charactersOnCell.Count > 0 ? charactersOnCell.First() : null;
-								if (cursedCharacter != null && targetCandidates.HasTarget(cursedCharacter))
+								hoveredCharacter = charactersOnCell.Count > 0 ? charactersOnCell.First() : null;
+								if (hoveredCharacter != null && targetCandidates.HasTarget(hoveredCharacter))
 								{
-									lastOrUseTarget = new Target(cursedCharacter);
+									lastOrUseTarget = new Target(hoveredCharacter);
 								}
 								else if(targetCandidates.HasTarget(hoveredCellNode))
 								{
@@ -157,8 +157,8 @@ namespace CardEngine
 
 							}
 							
-							if (cursedCharacter != null)
-								this.singleTargetArrow.UpdateArrowEndPosition(cursedCharacter);
+							if (hoveredCharacter != null)
+								this.singleTargetArrow.UpdateArrowEndPosition(hoveredCharacter);
 							else
 								this.singleTargetArrow.UpdateArrowEndPosition(hitPos);
 						}
