@@ -19,10 +19,10 @@ namespace GameplayAttributes
 
         private void Awake()
         {
-            IAttributesProvider deferrerdAttributeProvider = (object)attributesProvider as IAttributesProvider;
-            if (deferrerdAttributeProvider != null)
+            IAttributesProvider provider = (object)attributesProvider as IAttributesProvider;
+            if (provider != null)
             {
-                attributesComponent = deferrerdAttributeProvider.AttributesComponent as AttributesComponent;
+                attributesComponent = provider.AttributesComponent as AttributesComponent;
             }
         }
 

@@ -50,9 +50,9 @@ namespace GameplayAttributes
             }
             else
             {
-                foreach (var recipeMod in appliedModifiers)
+                foreach (var appliedModifier in appliedModifiers)
                 {
-                    attributesComponent.RemoveModifier(recipeMod);
+                    attributesComponent.RemoveModifier(appliedModifier);
                 }
                 appliedModifiers.Clear();
             }

@@ -171,7 +171,7 @@ namespace CardEngine.CardTarget
             }
         }
 
-        private bool HaLos(NavigationGridComponentBase navigationGridComponent, NavigationNode startCell, NavigationNode targetCell)
+        private bool HasLineOfSight(NavigationGridComponentBase navigationGridComponent, NavigationNode startCell, NavigationNode targetCell)
         {
             if (collisionManager == null)
             {
@@ -340,7 +340,7 @@ namespace CardEngine.CardTarget
 
             if (needLineOfSight)
             {
-                if (!HaLos(navigationGridComponent, originCell, targetCell))
+                if (!HasLineOfSight(navigationGridComponent, originCell, targetCell))
                 {
                     return false;
                 }

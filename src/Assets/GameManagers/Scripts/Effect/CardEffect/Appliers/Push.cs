@@ -70,14 +70,14 @@ namespace CardEngine.CardEffect
 
         private async UniTask DoPush(CardEffectContext effectContext, PreviewContext previewContext, CancellationToken cancellationToken)
         {
-            CardTargetExpressionContext ComputeExpressionContext() =>
+            CardTargetExpressionContext ComputeNoTargetExpressionContext() =>
                 new(effectContext, Target.nullTarget);
             
             previewContext?.CreateEmptySmartStringArg(cellAmountToken);
-            float characterPushFactorFactor = 1.0f;
+            float weaponPushFactor = 1.0f;
             if (effectContext.Weapon != null)
             {
-                characterPushFactorFactor =
+                weaponPushFactor =
                     effectContext.Weapon.AttributesComponent.GetCurrentValue(GlobalSettings.GameplayAttributes
                         .pushFactor);
             }
@@ -88,10 +88,10 @@ namespace CardEngine.CardEffect
                 int maxPush = Int32.MinValue;
                 foreach (Target target in effectContext.targets.targets)
                 {
-                    CardTargetExpressionContext ComputeExpressionContext2() => new(effectContext, target);
+                    CardTargetExpressionContext ComputeTargetExpressionContext() => new(effectContext, target);
 
-                    int valuePush = Mathf.RoundToInt(cellAmount.Evaluate(ComputeExpressionContext2) *
-                                                     characterPushFactorFactor);
+                    int valuePush = Mathf.RoundToInt(cellAmount.Evaluate(ComputeTargetExpressionContext) *
+                                                     weaponPushFactor);
                     if (valuePush > maxPush)
                         maxPush = valuePush;
                     if (valuePush < minPush)
@@ -150,7 +150,7 @@ namespace CardEngine.CardEffect
             {
                 try
                 {
-                    previewContext?.SetSmartStringArg(cellAmountToken,  cellAmount.Evaluate(ComputeExpressionContext));
+                    previewContext?.SetSmartStringArg(cellAmountToken,  cellAmount.Evaluate(ComputeNoTargetExpressionContext));
                 }
                 catch (CardEffectContext.BlackBoardValueNotFoundException)
                 {
