@@ -56,7 +56,7 @@ namespace EVROLIN.GameUI
                 yield return null;
             }
 
-            while (progressionManager.IsInOnboardingInProgress)
+            while (progressionManager.IsOnboardingInProgress)
             {
                 yield return null;
             }

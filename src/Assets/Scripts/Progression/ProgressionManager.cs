@@ -41,7 +41,7 @@ namespace EVROLIN.Progression
         public AttributesComponent ExplorationAttributes => explorationAttributes;
         public ItemLootTable BattleLootTable => battleLootTable;
         public DeckDescriptor CardsLootTable => cardsLootTable;
-        public bool IsInOnboardingInProgress => onboardingInProgress;
+        public bool IsOnboardingInProgress => onboardingInProgress;
 
         private void Awake()
         {

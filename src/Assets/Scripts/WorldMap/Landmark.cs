@@ -127,19 +127,19 @@ namespace EVROLIN.WorldMap
                     progressionTierRestriction.HasFlag((Progression.ProgressionTierRestriction)(1 << (int)worldMap.GetProgressionTier(landmarkCell))) &&
                     landmarkCell.IsTotallyEmpty)
                 {
-                    POI ptitePoi = this.GetComponent<POI>();
-                    POI.POIRotation? rotation = ptitePoi.FindValidRandomRotation(worldMap, sector, tileCoordinates, borderOffset, randomGenerator);
+                    POI poi = this.GetComponent<POI>();
+                    POI.POIRotation? rotation = poi.FindValidRandomRotation(worldMap, sector, tileCoordinates, borderOffset, randomGenerator);
 
                     if (rotation != null)
                     {
                         landmarkCell.takenByLandmark = true;
                         landmarkCell.landmark = new HeightMap.Cell.Landmark
                         {
-                            prefab = ptitePoi,
+                            prefab = poi,
                             rotation = (POI.POIRotation)rotation
                         };
 
-                        foreach (POI.TilePattern pattern in ptitePoi.GetRotateTilesPattern((POI.POIRotation)rotation))
+                        foreach (POI.TilePattern pattern in poi.GetRotateTilesPattern((POI.POIRotation)rotation))
                         {
                             worldMap.HeightMap[tileCoordinates.x + pattern.x, tileCoordinates.z + pattern.z].takenByLandmark = true;
                         }

@@ -91,7 +91,7 @@ namespace EVROLIN.WorldMap
         {
             None,
             FreeRotation,
-            NineteenDegreesStepAroundYaxis
+            NinetyDegreesStepAroundYAxis
         }
         [SerializeField]
         private RotationType randomRotation;
@@ -107,7 +107,7 @@ namespace EVROLIN.WorldMap
         public void Randomize(System.Random random)
         {
             var tileSize = GetTileSize();
-            if (randomRotation == RotationType.NineteenDegreesStepAroundYaxis)
+            if (randomRotation == RotationType.NinetyDegreesStepAroundYAxis)
             {
                 transform.localEulerAngles = new Vector3(0, 90 * random.Next(0, 4), 0);
             }

@@ -730,12 +730,12 @@ namespace EVROLIN.WorldMap
                     return ProgressionTier.Tier1;
                 }
                 var distance = sector.GetDistanceFromShore();
-                float crit3Distance = maxDistanceFromShore * 0.75f;
-                if (distance > crit3Distance)
+                float tier3MinDistance = maxDistanceFromShore * 0.75f;
+                if (distance > tier3MinDistance)
                 {
                     return ProgressionTier.Tier3;
                 }
-                if (distance > crit3Distance / 2.0f)
+                if (distance > tier3MinDistance / 2.0f)
                 {
                     return ProgressionTier.Tier2;
                 }

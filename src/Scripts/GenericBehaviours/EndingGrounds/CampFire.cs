@@ -34,7 +34,7 @@ namespace EVROLIN.GPE
         private Progression.ProgressionManager progressionManager;
         private CampFirePopup campFirePopupInstance;
         private bool showRecruitHeroPopup = false;
-        private bool hasUseSomeHours = false;
+        private bool hasUsedSomeHours = false;
 
         private void Awake()
         {
@@ -100,7 +100,7 @@ namespace EVROLIN.GPE
             {
                 this.interactionComponent.CancelInteraction(null);
             }
-            if (hasUseSomeHours == true)
+            if (hasUsedSomeHours == true)
             {
                 Use();
             }
@@ -147,7 +147,7 @@ namespace EVROLIN.GPE
         {
             if (HoursLeft >= hours)
             {
-                hasUseSomeHours = true;
+                hasUsedSomeHours = true;
                 this.progressionManager.ExplorationAttributes.AddModifier(
                     new GameplayAttributes.IntModifier(GlobalSettings.GameplayAttributes.campRestDuration, -hours,
                     GameplayAttributes.ValueOperation.Add,
@@ -269,7 +269,7 @@ namespace EVROLIN.GPE
 
         public void Relight()
         {
-            hasUseSomeHours = false;
+            hasUsedSomeHours = false;
             ActivateFx(true);
             SaveDataSingleton<RunSaveData>.ActiveSave.usedCampFires.Remove(this.campCoordinates);
         }
