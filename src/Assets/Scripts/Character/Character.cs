@@ -423,7 +423,7 @@ namespace EVROLIN
 			DeactivateCharacter ();
 		}
 
-		#region UGH
+		#region Card reactions, movement and turn phases
 
 		public virtual void OnTargetedByCard (CardLogic card) { }
 		public virtual void OnPositionChangedByCard () { }
