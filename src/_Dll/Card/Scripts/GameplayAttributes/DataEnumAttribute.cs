@@ -38,7 +38,7 @@ namespace GameplayAttributes
 
         bool ValidateValueList(string[] valueList, ref string errorMessage)
         {
-            var dupplicates = "";
+            var duplicates = "";
 
             bool foundEmpty = false;
             HashSet<string> hashset = new HashSet<string>();
@@ -47,13 +47,13 @@ namespace GameplayAttributes
                 if (s == "") foundEmpty = true;
                 else if (hashset.Add(s) == false)
                 {
-                    if(dupplicates == "")
+                    if(duplicates == "")
                     {
-                        dupplicates += s;
+                        duplicates += s;
                     }
                     else
                     {
-                        dupplicates += "," + s;
+                        duplicates += "," + s;
                     }
 
                 }
@@ -65,9 +65,9 @@ namespace GameplayAttributes
                 return false;
             }
 
-            if (dupplicates != "")
+            if (duplicates != "")
             {
-                errorMessage = "Duplicates found: " + dupplicates;
+                errorMessage = "Duplicates found: " + duplicates;
                 return false;
             }
 

@@ -440,7 +440,7 @@ namespace GameplayAttributes
                         {
                             if (!modifierId.RtModifier.previewModifier)
                             {
-                                UpdateBaseValue(changeReasonOverride == ChangeReason.Default ? ChangeReason.ModidierRemoved : changeReasonOverride);
+                                UpdateBaseValue(changeReasonOverride == ChangeReason.Default ? ChangeReason.ModifierRemoved : changeReasonOverride);
                             }
                             else
                             {
@@ -456,7 +456,7 @@ namespace GameplayAttributes
                         {
                             if (!modifierId.RtModifier.previewModifier)
                             {
-                                UpdateCurrentValue(changeReasonOverride == ChangeReason.Default ? ChangeReason.ModidierRemoved : changeReasonOverride);
+                                UpdateCurrentValue(changeReasonOverride == ChangeReason.Default ? ChangeReason.ModifierRemoved : changeReasonOverride);
                             }
                             else
                             {

@@ -70,11 +70,11 @@ namespace GameplayAttributes
         /// </summary>
         [SerializeField] private ModifierID modifierID;
 
-        private RuntimeModifier rtMmodifier;
+        private RuntimeModifier rtModifier;
 
-        public ModifierReference(RuntimeModifier rtMmodifier)
+        public ModifierReference(RuntimeModifier rtModifier)
         {
-            this.rtMmodifier = rtMmodifier;
+            this.rtModifier = rtModifier;
             modifierID = GameplayAttributes.ModifierID.Generate();
         }
 
@@ -116,7 +116,7 @@ namespace GameplayAttributes
 
         public Modifier Modifier
         {
-            get { return rtMmodifier.modifier; }
+            get { return rtModifier.modifier; }
         }
 
         public ModifierID ModifierID
@@ -124,14 +124,14 @@ namespace GameplayAttributes
             get { return modifierID; }
         }
 
-        public void SetRuntimeModifier(RuntimeModifier rtMmodifier)
+        public void SetRuntimeModifier(RuntimeModifier rtModifier)
         {
-            this.rtMmodifier = rtMmodifier;
+            this.rtModifier = rtModifier;
         }
 
         public RuntimeModifier RtModifier
         {
-            get { return rtMmodifier; }
+            get { return rtModifier; }
         }
 
         public override string ToString()

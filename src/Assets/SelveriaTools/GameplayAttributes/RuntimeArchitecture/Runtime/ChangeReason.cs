@@ -6,7 +6,7 @@ namespace GameplayAttributes
         Invalid = 0,
         Default = Invalid,
         ModifierAdded = 1,
-        ModidierRemoved = 2,
+        ModifierRemoved = 2,
         NewBattle = 3,
         NewTurn = 4,
         ModifierCleared = 5,
