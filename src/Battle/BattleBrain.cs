@@ -626,7 +626,7 @@ namespace Battle
                             startCell: monster.NavigationAnchor.CurrentCell,
                                 destinationReachPredicate: IsNextToAnyHero,
                                 allowedCellFlags: monster.NavigationContext.WalkableFlags, 
-                                heurisiticDestination:null,
+                                heuristicDestination:null,
                                 maxDist: -1,
                                 anchorsToIgnore: null,
                                 searchSpace: null,

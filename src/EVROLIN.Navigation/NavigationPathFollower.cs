@@ -37,7 +37,7 @@ namespace EVROLIN.Navigation
 			this.destinationReachedCallback = destinationReachedCallback;
 		}
 
-		public void AddMantatoryNode(NavigationNode node)
+		public void AddMandatoryNode(NavigationNode node)
 		{
 			// Check if the node is in the path
 			for (int i = 0; i < path.Count; ++i)

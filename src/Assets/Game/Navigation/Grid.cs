@@ -128,7 +128,7 @@ namespace EVROLIN.Navigation
             return res;
         }
         
-        public float GetBigestExtend(ushort sectorID)
+        public float GetBiggestExtent(ushort sectorID)
         {
             var sector = gridPerSector[sectorID];
             if (sector == null)
@@ -553,7 +553,7 @@ namespace EVROLIN.Navigation
             [SerializeField] private Vector3[]          boundaries;
             [SerializeField] private Vector3            center;
             
-            private bool ValideCoordinates(int x, int z)
+            private bool AreValidCoordinates(int x, int z)
             {
                 bool valid = true;
                 if (x < 0 || x >= sectorSize)
@@ -567,7 +567,7 @@ namespace EVROLIN.Navigation
 
             public void SetCell(int x, int z, GridCell cell)
             {
-                if (ValideCoordinates(x, z))
+                if (AreValidCoordinates(x, z))
                     this.sectorGrid[z + x * sectorSize] = cell;
             }
             
@@ -584,14 +584,14 @@ namespace EVROLIN.Navigation
 
             public GridWaypoint GetWaypoint(int x, int z)
             {
-                if (ValideCoordinates(x, z))
+                if (AreValidCoordinates(x, z))
                     return this.sectorGridWaypoints[z + x * sectorSize];
                 return null;
             }
 
             public GridCell GetCell(int x, int z)
             {
-                if (ValideCoordinates(x, z))
+                if (AreValidCoordinates(x, z))
                     return this.sectorGrid[z + x * sectorSize];
                 return null;
             }

@@ -413,19 +413,19 @@ namespace EVROLIN
             }
         }
 
-        void SetAnimatorTrigger(int paramterId)
+        void SetAnimatorTrigger(int parameterId)
         {
-            if (animator != null && paramterId != 0)
+            if (animator != null && parameterId != 0)
             {
-                animator.SetTrigger(paramterId);
+                animator.SetTrigger(parameterId);
             }
         }
 
-        void SetAnimatorBool(int paramterId, bool value)
+        void SetAnimatorBool(int parameterId, bool value)
         {
-            if (animator != null && paramterId != 0)
+            if (animator != null && parameterId != 0)
             {
-                animator.SetBool(paramterId, value);
+                animator.SetBool(parameterId, value);
             }
         }
 
@@ -1044,7 +1044,7 @@ namespace EVROLIN
             if (slomoComponent != null)
             {
                 nodesToPauseOn.Add(navigationNode);
-                currentPath?.AddMantatoryNode(navigationNode);
+                currentPath?.AddMandatoryNode(navigationNode);
             }
             else
             {

@@ -246,7 +246,7 @@ namespace EVROLIN.Navigation
         public List<NavigationNode> FindPathWithPredicate(NavigationNode startCell, 
             Predicate<NavigationNode> destinationReachPredicate, // lambda version
             CellFlags allowedCellFlags,
-            GridNode heurisiticDestination = null,
+            GridNode heuristicDestination = null,
             int maxDist = -1,
             List<NavigationAnchorComponentBase> anchorsToIgnore = null,
             List<NavigationNode> searchSpace = null,
@@ -259,7 +259,7 @@ namespace EVROLIN.Navigation
             
             if (aStar.IsPartOfTheSearchSpace(startCell))
             {
-                var res = aStar.Compute(startCell, heurisiticDestination, maxDist);
+                var res = aStar.Compute(startCell, heuristicDestination, maxDist);
                 if (res != null)
                 {
                     return aStar.BuildPath(res);
@@ -275,7 +275,7 @@ namespace EVROLIN.Navigation
         public List<NavigationNode> FindPathWithPredicate(NavigationNode startCell,
             Helpers.IPredicate<NavigationNode> destinationReachPredicate, // interface version
             CellFlags allowedCellFlags,
-            GridNode heurisiticDestination = null,
+            GridNode heuristicDestination = null,
             int maxDist = -1,
             List<NavigationAnchorComponentBase> anchorsToIgnore = null,
             List<NavigationNode> searchSpace = null,
@@ -288,7 +288,7 @@ namespace EVROLIN.Navigation
 
             if (aStar.IsPartOfTheSearchSpace(startCell))
             {
-                var res = aStar.Compute(startCell, heurisiticDestination, maxDist);
+                var res = aStar.Compute(startCell, heuristicDestination, maxDist);
                 if (res != null)
                 {
                     return aStar.BuildPath(res);
@@ -404,7 +404,7 @@ namespace EVROLIN.Navigation
             return GridNodeID.invalid;
         }
 
-        private GridNode CollectIntersectingNode(GridNode node, AStar.ICanCrossPredicate canCrossNode, List<GridNodeID> interesectingCells, Vector2 localStartPos, Vector2 localTargetPos)
+        private GridNode CollectIntersectingNode(GridNode node, AStar.ICanCrossPredicate canCrossNode, List<GridNodeID> intersectingCells, Vector2 localStartPos, Vector2 localTargetPos)
         {
             bool CanCrossAllNodes(List<GridNodeID> intersecting)
             {
@@ -412,10 +412,10 @@ namespace EVROLIN.Navigation
                     return true;
                 for (int i = 0; i < intersecting.Count; i++)
                 {
-                    var intersectingnode = intersecting[i];
-                    if (allIntersectingNodes.Contains(intersectingnode))
+                    var intersectingNode = intersecting[i];
+                    if (allIntersectingNodes.Contains(intersectingNode))
                         continue;
-                    if (!canCrossNode.Invoke(node.nodeID, intersectingnode))
+                    if (!canCrossNode.Invoke(node.nodeID, intersectingNode))
                         return false;
                 }
                 return true;
@@ -443,7 +443,7 @@ namespace EVROLIN.Navigation
                         if (neighboor == null)
                             return node;
 
-                        var intersectingNodeID = CollectIntersectingNode(neighboor, canCrossNode, interesectingCells, localStartPos, localTargetPos);
+                        var intersectingNodeID = CollectIntersectingNode(neighboor, canCrossNode, intersectingCells, localStartPos, localTargetPos);
                         if (intersectingNodeID != null)
                             return intersectingNodeID;
                     }
@@ -560,9 +560,9 @@ namespace EVROLIN.Navigation
             return transform.TransformPoint(navigationGrid.GetLowerBound(sectorID));
         }
 
-        public float GetBigestExtend(ushort sectorID)
+        public float GetBiggestExtent(ushort sectorID)
         {
-            return navigationGrid.GetBigestExtend(sectorID);
+            return navigationGrid.GetBiggestExtent(sectorID);
         }
 
         public NavigationNode GetNavigationNode(GridNodeID cellID)
@@ -601,7 +601,7 @@ namespace EVROLIN.Navigation
 
                     (var boundA2, var boundB2) = Expand(boundA, boundB, 0.00001f);
 
-                    if (LineUtil.IntersectLineSegments2D(start, end, boundA2, boundB2, out Vector2 intersec))
+                    if (LineUtil.IntersectLineSegments2D(start, end, boundA2, boundB2, out Vector2 intersection))
                     {
                         intersectingNeighboors.Add(node.neighboors[i]);
                     }
