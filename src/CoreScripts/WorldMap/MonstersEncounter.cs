@@ -189,10 +189,10 @@ namespace EVROLIN.WorldMap
                 
                 for (int i = 0; i < cell.GetNeighboorsCount(); ++i)
                 {
-                    var neigboor = cell.GetNeighboor(i);
-                    if (!neigboor.IsValid() || !sector.IsInNavigationSector(neigboor.GridNodeID))
+                    var neighbor = cell.GetNeighboor(i);
+                    if (!neighbor.IsValid() || !sector.IsInNavigationSector(neighbor.GridNodeID))
                         continue;
-                    RecursiveDistanceMapping(neigboor, distance + 1);
+                    RecursiveDistanceMapping(neighbor, distance + 1);
                 }
             }
             
@@ -357,7 +357,7 @@ namespace EVROLIN.WorldMap
                         minChallenge, maxChallenge,
                         canOvershot: pendingMonsters.Count == 0,
                         excludeDontSpawnAloneMonster: excludeDontSpawnAloneMonster,
-                        randomGenerator: randomGenerator, excludedMonsterPrefab: GetAllMontersPrefabsReachingSpawnLimit());
+                        randomGenerator: randomGenerator, excludedMonsterPrefab: GetAllMonsterPrefabsReachingSpawnLimit());
                 excludedCells.Add(cell);
             } while (monsterPrefab == null);
 
@@ -481,7 +481,7 @@ namespace EVROLIN.WorldMap
             return NavigationNode.invalid;
         }
         
-        private int ComputeBiomeConstraintsMultuplier(Monster monster)
+        private int ComputeBiomeConstraintsMultiplier(Monster monster)
         {
             float result = 0;
             if (monster.SpawnGround.HasFlag(SpawnGround.Water))
@@ -540,9 +540,9 @@ namespace EVROLIN.WorldMap
                         
                         if (monster.Challenge <= maxChallenge && monster.Challenge >= minChallenge)
                         {
-                            var monsterDisponibilty = ComputeBiomeConstraintsMultuplier(monster);
+                            var monsterAvailability = ComputeBiomeConstraintsMultiplier(monster);
                             var spawnDistanceCount  = 3 - monster.SpawnRangeCount;
-                            var count               = monsterDisponibilty + spawnDistanceCount;
+                            var count               = monsterAvailability + spawnDistanceCount;
                             for (var i = 0; i < count; ++i)
                             {
                                 possibleMonsters.Add(monster);
@@ -630,7 +630,7 @@ namespace EVROLIN.WorldMap
             return false;
         }
 
-        private List<Monster> GetAllMontersPrefabsReachingSpawnLimit()
+        private List<Monster> GetAllMonsterPrefabsReachingSpawnLimit()
         {
             List<Monster> result = null;
             if (monstersWithASpawnLimit != null)

@@ -412,9 +412,9 @@ namespace EVROLIN.WorldMap
             }));
         }
 
-        private static bool CellConnected(Navigation.GridNode currentCell, Navigation.GridNode destiationCell)
+        private static bool CellConnected(Navigation.GridNode currentCell, Navigation.GridNode destinationCell)
         {
-            return Mathf.Abs(currentCell.pos.y - destiationCell.pos.y) <= 1.0f;
+            return Mathf.Abs(currentCell.pos.y - destinationCell.pos.y) <= 1.0f;
         }
         
         private bool WarmUpBiomes()

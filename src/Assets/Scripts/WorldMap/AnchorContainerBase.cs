@@ -17,7 +17,7 @@ namespace EVROLIN.Navigation
         {
             public CellFlags flags;
 
-            public HashSet<CellFlagsContainer> additonalFlags;
+            public HashSet<CellFlagsContainer> additionalFlags;
             public HashSet<NavigationAnchorComponentBase> anchors = new HashSet<NavigationAnchorComponentBase>();
 
             public void ComputeFlags()
@@ -34,9 +34,9 @@ namespace EVROLIN.Navigation
                     }
                 }
 
-                if (additonalFlags != null)
+                if (additionalFlags != null)
                 {
-                    foreach (var container in additonalFlags)
+                    foreach (var container in additionalFlags)
                     {
                         flags |= container.Flags;
                     }
@@ -134,9 +134,9 @@ namespace EVROLIN.Navigation
 
                     var anchors = GetOrCreateAnchorsOnCell(node.nodeID);
 
-                    anchors.additonalFlags ??= new HashSet<CellFlagsContainer>();
+                    anchors.additionalFlags ??= new HashSet<CellFlagsContainer>();
 
-                    anchors.additonalFlags.Add(flagsContainer);
+                    anchors.additionalFlags.Add(flagsContainer);
                     anchors.ComputeFlags();
                 }
             }
@@ -201,9 +201,9 @@ namespace EVROLIN.Navigation
 
                         var anchors = TryGetAnchorsOnCell(underlyingCell.nodeID);
 
-                        if (anchors is {additonalFlags: { }})
+                        if (anchors is {additionalFlags: { }})
                         {
-                            anchors.additonalFlags.Remove(flagsContainer);
+                            anchors.additionalFlags.Remove(flagsContainer);
                             anchors.ComputeFlags();
                         }
                     }

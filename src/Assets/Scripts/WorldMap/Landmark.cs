@@ -59,8 +59,8 @@ namespace EVROLIN.WorldMap
 
         public LandmarkChancesOfSpawn ComputeChancesOfSpawn(Dictionary<LandmarkType, LandmarkChancesOfSpawn> landmarkTypeChances)
         {
-            float heighestChanceOfSpawn = 0;
-            LandmarkType heighestChanceLandmark = null;
+            float highestChanceOfSpawn = 0;
+            LandmarkType highestChanceLandmark = null;
             Progression.ProgressionTierRestriction progressionTierRestriction = Progression.ProgressionTierRestriction.All;
 
             for (int i = 0; i < landmarkTypes.Count; i++)
@@ -77,20 +77,20 @@ namespace EVROLIN.WorldMap
                     };
                 }
 
-                if (heighestChanceLandmark == null || landmarkTypeChances[landmarkTypes[i]].chancesOfLandmark > heighestChanceOfSpawn)
+                if (highestChanceLandmark == null || landmarkTypeChances[landmarkTypes[i]].chancesOfLandmark > highestChanceOfSpawn)
                 {
-                    heighestChanceOfSpawn = landmarkTypeChances[landmarkTypes[i]].chancesOfLandmark;
-                    heighestChanceLandmark = landmarkTypes[i];
+                    highestChanceOfSpawn = landmarkTypeChances[landmarkTypes[i]].chancesOfLandmark;
+                    highestChanceLandmark = landmarkTypes[i];
                 }
             }
 
-            if (heighestChanceLandmark)
+            if (highestChanceLandmark)
             {
                 return new LandmarkChancesOfSpawn
                 {
-                    chancesOfLandmark = landmarkTypeChances[heighestChanceLandmark].chancesOfLandmark,
-                    shouldSpawn = landmarkTypeChances[heighestChanceLandmark].shouldSpawn,
-                    hasReachMinimumCount = landmarkTypeChances[heighestChanceLandmark].hasReachMinimumCount,
+                    chancesOfLandmark = landmarkTypeChances[highestChanceLandmark].chancesOfLandmark,
+                    shouldSpawn = landmarkTypeChances[highestChanceLandmark].shouldSpawn,
+                    hasReachMinimumCount = landmarkTypeChances[highestChanceLandmark].hasReachMinimumCount,
                     blockSpawn = false,
                     progressionTierRestriction = progressionTierRestriction
                 };

@@ -490,11 +490,11 @@ namespace EVROLIN.WorldMap
 
             if (sectorGenerating == null)
             {
-                foreach (Sector candiate in activeCandidates)
+                foreach (Sector candidate in activeCandidates)
                 {
-                    if (!activeSectors.Contains(candiate))
+                    if (!activeSectors.Contains(candidate))
                     {
-                        sectorGenerating = candiate;
+                        sectorGenerating = candidate;
                         break;
                     }
                 }

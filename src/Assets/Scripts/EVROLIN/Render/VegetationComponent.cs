@@ -16,7 +16,7 @@ namespace EVROLIN
         private Tween increaseIntensityTween;
         private Tween decreaseIntensityTween;
 
-        private const float windIntentisy = 0.7f;
+        private const float windIntensity = 0.7f;
         private const float windIncreaseBlendTime = 1f;
         private const float windDecreaseBlendTime = 5f;
 
@@ -40,7 +40,7 @@ namespace EVROLIN
             meshRenderer.GetPropertyBlock(propertyBlock);
             
             if (anchor.CurrentCell.IsValid() && CharacterOnMyCell())
-                SetWindIntensity(windIntentisy);
+                SetWindIntensity(windIntensity);
             
             else
                 SetWindIntensity(0f);
@@ -101,9 +101,9 @@ namespace EVROLIN
                 decreaseIntensityTween?.Kill();
                 decreaseIntensityTween = null;
 
-                if (increaseIntensityTween == null && currentWindIntensity < windIntentisy)
+                if (increaseIntensityTween == null && currentWindIntensity < windIntensity)
                 {
-                    increaseIntensityTween = DOTween.To(GetWindIntensity, SetWindIntensity, windIntentisy, windIncreaseBlendTime)
+                    increaseIntensityTween = DOTween.To(GetWindIntensity, SetWindIntensity, windIntensity, windIncreaseBlendTime)
                         .OnComplete(OnWindReachMaxIntensity);
                 }
             }
@@ -136,7 +136,7 @@ namespace EVROLIN
         void OnEnterCell(NavigationAnchorComponent anchor, GridNodeID nodeID)
         {
             if (anchor.NavigationGridComponent.GetNavigationNode(nodeID).HasAnchorsWithComponent<LocomotionComponent>(AliveCharacterFilter))
-                SetWindIntensity(windIntentisy);
+                SetWindIntensity(windIntensity);
             else
                 SetWindIntensity(0f);
         }

@@ -22,8 +22,8 @@ namespace EVROLIN.WorldMap
 
         public override IEnumerable<UnityEngine.Object> EnumerateContentToDispatch()
         {
-            foreach (var desciptor in itemsList)
-                yield return desciptor;
+            foreach (var descriptor in itemsList)
+                yield return descriptor;
         }
     }
     

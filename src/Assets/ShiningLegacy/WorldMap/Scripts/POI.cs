@@ -102,7 +102,7 @@ namespace EVROLIN.WorldMap
 
         [SerializeField] private bool hasInteractionAnchor;
 
-        private void UpdateMustBeRechable()
+        private void UpdateMustBeReachable()
         {
             foreach (TilePattern tile in tilesPattern)
             {
@@ -129,7 +129,7 @@ namespace EVROLIN.WorldMap
 
         private void OnValidate()
         {
-            UpdateMustBeRechable();
+            UpdateMustBeReachable();
         }
 
         public Vector3 ComputePoiGaoPosition(HeightMap.Cell poiCell, GameObject gao)
@@ -267,7 +267,7 @@ namespace EVROLIN.WorldMap
                     else
                     {
                         HeightMap.Cell cell = worldMap.GetHeightMapCell(tileCoords);
-                        var relativWaterLevel = Mathf.RoundToInt(Mathf.Max(0.0f, RelativeWaterLevel - pattern.y));
+                        var waterLevelAbovePattern = Mathf.RoundToInt(Mathf.Max(0.0f, RelativeWaterLevel - pattern.y));
                         int waterLevel = Mathf.RoundToInt(cell.waterLevel - cell.height);
 
                         if (cell.takenByLandmark)
@@ -276,11 +276,11 @@ namespace EVROLIN.WorldMap
                         }
                         else
                         {
-                            if (relativWaterLevel == 0 && cell.IsFlooded)
+                            if (waterLevelAbovePattern == 0 && cell.IsFlooded)
                             {
                                 clearTiles = false;
                             }
-                            else if (relativWaterLevel > 0 && waterLevel != relativWaterLevel)
+                            else if (waterLevelAbovePattern > 0 && waterLevel != waterLevelAbovePattern)
                             {
                                 clearTiles = false;
                             }
