@@ -401,8 +401,8 @@ namespace Battle
                 }
 
                 currentEncounter.DoMonsterSpawn();
-                var deployemenetIsValid = CheckIfDeployementIsValid();
-                if (deployementValid != deployemenetIsValid)
+                var isDeploymentValid = CheckIfDeployementIsValid();
+                if (deployementValid != isDeploymentValid)
                 {
                     deployementValid = !deployementValid;
                     if (deployementValid)

@@ -518,15 +518,15 @@ namespace CardEngine
             foreach (var triggeredEffect in CardDescriptor.TriggeredEffects)
             {
                 var triggerData = triggeredEffect.CreateEmptyTriggerData();
-                var preparContext =
+                var prepareContext =
                     CardEffectContext.CreateCardTriggeredEffectContext(this, triggerData, null, battleManager, true, false);
-                preparContext.SetDebugContext(context.DebugContext);
+                prepareContext.SetDebugContext(context.DebugContext);
                 foreach (var playEffect in triggeredEffect.effects)
                 {
-                    playEffect.ApplyEffectImmediate(preparContext, effectPreviewContext);
+                    playEffect.ApplyEffectImmediate(prepareContext, effectPreviewContext);
                 }
 
-                CardEffectContext.ReleaseContext(preparContext);
+                CardEffectContext.ReleaseContext(prepareContext);
             }
 
             context.CleanForMetadataProvider();

@@ -46,7 +46,7 @@ namespace CardEngine
 
         List<CardInstance> startingDeck;
 
-        private List<CardLogic> instanciatedCards = new();
+        private List<CardLogic> instantiatedCards = new();
 
         private readonly HashSet<CardLogic> cardsToDestroyNextUpdate = new();
 
@@ -276,7 +276,7 @@ namespace CardEngine
 
         private void OnDestroy()
         {
-            foreach (var card in instanciatedCards)
+            foreach (var card in instantiatedCards)
             {
                 if (card != null)
                     Destroy(card.gameObject);
@@ -320,7 +320,7 @@ namespace CardEngine
             var cardObject = Instantiate(cardPrefab, cardPosition, Camera.main.transform.rotation);
 
 
-            instanciatedCards.Add(cardObject);
+            instantiatedCards.Add(cardObject);
 
             cardObject.gameObject.layer = cardsLayer;
             // Set the properties of the card

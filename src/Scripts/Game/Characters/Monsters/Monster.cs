@@ -215,7 +215,7 @@ public class Monster : Character
         } 
         else if (newPathToTarget == null && pathToTarget == null)
         {
-            hasChanges = !AreEffecPreviewEquals(effectPreview, this.effectPreview) || !AreSmartArgsEquals(smartStringArgs, nextActionSmartStringArgs);
+            hasChanges = !AreEffectPreviewsEqual(effectPreview, this.effectPreview) || !AreSmartArgsEquals(smartStringArgs, nextActionSmartStringArgs);
         } 
         else if (newPathToTarget == null && pathToTarget != null)
         {
@@ -225,7 +225,7 @@ public class Monster : Character
         {
             hasChanges = true;
         }
-        else if (!AreEffecPreviewEquals(effectPreview, this.effectPreview))
+        else if (!AreEffectPreviewsEqual(effectPreview, this.effectPreview))
         {
             hasChanges = true;
         }
@@ -290,7 +290,7 @@ public class Monster : Character
             return true;
         }
 
-        bool AreEffecPreviewEquals(CardEngine.CardEffect.EffectPreview left, CardEngine.CardEffect.EffectPreview right)
+        bool AreEffectPreviewsEqual(CardEngine.CardEffect.EffectPreview left, CardEngine.CardEffect.EffectPreview right)
         {
             if (left == null) return right == null;
             if (right == null) return false;

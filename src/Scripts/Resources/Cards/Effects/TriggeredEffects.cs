@@ -45,7 +45,7 @@ namespace CardEngine.CardEffect
 		[SerializeField] private bool ignoreInBattlePlanEvaluation = false;
 		[SerializeField] private ExpressionEngine.BoolExpression<MyExpressionContext> condition;
 
-		private bool IsForbiden()
+		private bool IsForbidden()
 		{
 			return false;
 		}

@@ -116,11 +116,11 @@ namespace Battle
             // Snapshot: triggers may add/remove characters (summons/deaths/etc),
             // which mutates the underlying battle characters collection.
             List<ICharacter> heroesSnapshot = new List<ICharacter>(BattleHeroes);
-            foreach (ICharacter battleHeroe in heroesSnapshot)
+            foreach (ICharacter battleHero in heroesSnapshot)
             {
-                if (!battleHeroe.LifeComponent.IsDead())
+                if (!battleHero.LifeComponent.IsDead())
                 {
-                    await battleHeroe.ApplyTriggeredEffects(triggerData, this, immediate, battlePlanEvaluation, cancellationToken, previewContext);
+                    await battleHero.ApplyTriggeredEffects(triggerData, this, immediate, battlePlanEvaluation, cancellationToken, previewContext);
                 }
             }
             

@@ -26,7 +26,7 @@ namespace CardEngine.CardTarget
             AllBoard,
         }
 
-        private enum MiniumRangeType
+        private enum MinimumRangeType
         {
             NoMinimumRange,
             ExactRange,
@@ -116,7 +116,7 @@ namespace CardEngine.CardTarget
 
         [SerializeField] private RangeType rangeType = default;
         [SerializeField] private DistanceAlgorithm distanceAlgorithm = default;
-        [SerializeField] private MiniumRangeType minimumRangeType = default;
+        [SerializeField] private MinimumRangeType minimumRangeType = default;
         [SerializeField] private IntExpression<CardTargetExpressionContext> rangeExpression = default;
         [SerializeField] private IntExpression<CardTargetExpressionContext> minimumRangeExpression = default;
         [SerializeField] private bool needLineOfSight;
@@ -378,9 +378,9 @@ namespace CardEngine.CardTarget
         {
             switch (minimumRangeType)
             {
-                case MiniumRangeType.ExactRange: return range;
-                case MiniumRangeType.NoMinimumRange: return 0;
-                case MiniumRangeType.Expression:
+                case MinimumRangeType.ExactRange: return range;
+                case MinimumRangeType.NoMinimumRange: return 0;
+                case MinimumRangeType.Expression:
                 {
                     expressionContextAllocator.context = targetContext;
                     expressionContextAllocator.target = null;

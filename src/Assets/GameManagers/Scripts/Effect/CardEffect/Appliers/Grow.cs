@@ -141,7 +141,7 @@ namespace CardEngine.CardEffect
             }
         }
 
-        private class DestinatinReachPredicate : IPredicate<NavigationNode>
+        private class DestinationReachPredicate : IPredicate<NavigationNode>
         {
             public bool Invoke(NavigationNode navigationNode)
             {
@@ -158,7 +158,7 @@ namespace CardEngine.CardEffect
             }
         }
 
-        private static readonly DestinatinReachPredicate destinationReachPredicate = new();
+        private static readonly DestinationReachPredicate destinationReachPredicate = new();
     }
 
 }
