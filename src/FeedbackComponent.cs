@@ -13,7 +13,7 @@ using UnityEngine.Rendering;
 /// </summary>
 public class FeedbackComponent : MonoBehaviour, IDrawDebugGUI
 {
-    private const string conditonalGroup = "Conditional Feedbacks";
+    private const string conditionalGroup = "Conditional Feedbacks";
 
     [System.Serializable]
     private class AttributeFeedback
@@ -565,7 +565,7 @@ public class FeedbackComponent : MonoBehaviour, IDrawDebugGUI
         return "Feedback Component";
     }
 
-    private static string[] tabNames = { conditonalGroup, damageNumbersGroup };    
+    private static string[] tabNames = { conditionalGroup, damageNumbersGroup };    
     private int selectedTab = 0;
 
     public void DrawDebugGUI()

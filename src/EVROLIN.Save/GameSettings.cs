@@ -54,9 +54,9 @@ namespace EVROLIN.Save
 		{
 			return fullScreenMode == FullScreenMode.Windowed ? windowedResolution : fullScreenResolution;
 		}
-		public Vector2Int GetSavedResolution(bool fullSccreen)
+		public Vector2Int GetSavedResolution(bool fullScreen)
 		{
-			return !fullSccreen ? windowedResolution : fullScreenResolution; 
+			return !fullScreen ? windowedResolution : fullScreenResolution; 
 		}
 		protected override void OnBeforeSave()
 		{

@@ -13,7 +13,7 @@ namespace EVROLIN.GPE
         [SerializeField] private GameObject chestCup;
         [SerializeField] public GameObject contentSlots;
             
-        float contentSlotsInitalYPosition;
+        float contentSlotsInitialYPosition;
         private bool isOpen;
 
         public GameObject ContentSlots => contentSlots;
@@ -22,7 +22,7 @@ namespace EVROLIN.GPE
 
         private void Awake()
         {
-            contentSlotsInitalYPosition = contentSlots.transform.localPosition.y;
+            contentSlotsInitialYPosition = contentSlots.transform.localPosition.y;
         }
 
         public void OpenChest(bool state = true, bool immediate = false, bool force = false, Action onComplete = null, float overrideYOffsetOpen = float.NaN, float overrideYOffsetClose = float.NaN)
@@ -33,12 +33,12 @@ namespace EVROLIN.GPE
                 Vector3 targetPos = contentSlots.transform.localPosition;
                 if (state)
                 {
-                    targetPos.y = contentSlotsInitalYPosition + (float.IsNaN(overrideYOffsetOpen) ? yOffsetOpen : overrideYOffsetOpen);
+                    targetPos.y = contentSlotsInitialYPosition + (float.IsNaN(overrideYOffsetOpen) ? yOffsetOpen : overrideYOffsetOpen);
                     targetRot = new Vector3(openAngle, 0, 0);
                 }
                 else
                 {
-                    targetPos.y = contentSlotsInitalYPosition + (float.IsNaN(overrideYOffsetClose) ? yOffsetClose : overrideYOffsetClose);
+                    targetPos.y = contentSlotsInitialYPosition + (float.IsNaN(overrideYOffsetClose) ? yOffsetClose : overrideYOffsetClose);
                      targetRot = Vector3.zero;
                 }
 

@@ -118,7 +118,7 @@ namespace EVROLIN.GameUI
         {
             SetActiveDiscardPosition(ratio, false);
         }
-        private void SetActiveDiscardPosition(float showRatio, bool hightlight)
+        private void SetActiveDiscardPosition(float showRatio, bool highlight)
         {
             if (currentActiveDiscardRatio != showRatio)
             {
@@ -129,13 +129,13 @@ namespace EVROLIN.GameUI
                 rt.anchoredPosition = new Vector2(rt.anchoredPosition.x, newY);
             }
 
-            if (hightlight && highlightTween == null)
+            if (highlight && highlightTween == null)
             {
                 var color = activeDiscardHighlight.color;
                 color.a = 1f;
                 highlightTween = activeDiscardHighlight.DOColor(color, 0.5f).SetLoops(-1, LoopType.Yoyo).OnStepComplete(() =>
                 {
-                    if (hightlight)
+                    if (highlight)
                     {
                         if (activeDiscardHighlight.color.a <= 0.1f)
                         {
