@@ -59,8 +59,8 @@ namespace EVROLIN.WorldMap
 
         public LandmarkChancesOfSpawn ComputeChancesOfSpawn(Dictionary<LandmarkType, LandmarkChancesOfSpawn> landmarkTypeChances)
         {
-            float heighestChanceOfSpawn = 0;
-            LandmarkType heighestChanceLandmark = null;
+            float highestChanceOfSpawn = 0;
+            LandmarkType highestChanceLandmark = null;
             Progression.ProgressionTierRestriction progressionTierRestriction = Progression.ProgressionTierRestriction.All;
 
             for (int i = 0; i < landmarkTypes.Count; i++)
@@ -77,20 +77,20 @@ namespace EVROLIN.WorldMap
                     };
                 }
 
-                if (heighestChanceLandmark == null || landmarkTypeChances[landmarkTypes[i]].chancesOfLandmark > heighestChanceOfSpawn)
+                if (highestChanceLandmark == null || landmarkTypeChances[landmarkTypes[i]].chancesOfLandmark > highestChanceOfSpawn)
                 {
-                    heighestChanceOfSpawn = landmarkTypeChances[landmarkTypes[i]].chancesOfLandmark;
-                    heighestChanceLandmark = landmarkTypes[i];
+                    highestChanceOfSpawn = landmarkTypeChances[landmarkTypes[i]].chancesOfLandmark;
+                    highestChanceLandmark = landmarkTypes[i];
                 }
             }
 
-            if (heighestChanceLandmark)
+            if (highestChanceLandmark)
             {
                 return new LandmarkChancesOfSpawn
                 {
-                    chancesOfLandmark = landmarkTypeChances[heighestChanceLandmark].chancesOfLandmark,
-                    shouldSpawn = landmarkTypeChances[heighestChanceLandmark].shouldSpawn,
-                    hasReachMinimumCount = landmarkTypeChances[heighestChanceLandmark].hasReachMinimumCount,
+                    chancesOfLandmark = landmarkTypeChances[highestChanceLandmark].chancesOfLandmark,
+                    shouldSpawn = landmarkTypeChances[highestChanceLandmark].shouldSpawn,
+                    hasReachMinimumCount = landmarkTypeChances[highestChanceLandmark].hasReachMinimumCount,
                     blockSpawn = false,
                     progressionTierRestriction = progressionTierRestriction
                 };
@@ -127,19 +127,19 @@ namespace EVROLIN.WorldMap
                     progressionTierRestriction.HasFlag((Progression.ProgressionTierRestriction)(1 << (int)worldMap.GetProgressionTier(landmarkCell))) &&
                     landmarkCell.IsTotallyEmpty)
                 {
-                    POI ptitePoi = this.GetComponent<POI>();
-                    POI.POIRotation? rotation = ptitePoi.FindValidRandomRotation(worldMap, sector, tileCoordinates, borderOffset, randomGenerator);
+                    POI poi = this.GetComponent<POI>();
+                    POI.POIRotation? rotation = poi.FindValidRandomRotation(worldMap, sector, tileCoordinates, borderOffset, randomGenerator);
 
                     if (rotation != null)
                     {
                         landmarkCell.takenByLandmark = true;
                         landmarkCell.landmark = new HeightMap.Cell.Landmark
                         {
-                            prefab = ptitePoi,
+                            prefab = poi,
                             rotation = (POI.POIRotation)rotation
                         };
 
-                        foreach (POI.TilePattern pattern in ptitePoi.GetRotateTilesPattern((POI.POIRotation)rotation))
+                        foreach (POI.TilePattern pattern in poi.GetRotateTilesPattern((POI.POIRotation)rotation))
                         {
                             worldMap.HeightMap[tileCoordinates.x + pattern.x, tileCoordinates.z + pattern.z].takenByLandmark = true;
                         }
