@@ -395,8 +395,7 @@ public class DecksManager : MonoBehaviour, IDrawDebugGUI, ISaveInterface<DecksMa
                 if (card.Rarity != CardRarity.Common)
                     hasAlreadyProposedNoneCommonCard = true;
                 var newCard = AddTemporaryCard(card);
-                var rng = upgradeRng;
-                while(!newCard.HasReachMaxUpgradeLevel() && Helpers.Random.Chances(rng, chancesOfUpgradedCards))
+                while(!newCard.HasReachMaxUpgradeLevel() && Helpers.Random.Chances(upgradeRng, chancesOfUpgradedCards))
                     newCard.UpgradeCard(1, GameplayAttributes.LifeSpan.Permanent);
                 proposedCards.Add(newCard);
             }
