@@ -26,6 +26,7 @@ namespace EVROLIN.Save
         {
             ContractResolver = new FieldsContractResolver(),
             TypeNameHandling = TypeNameHandling.Auto,
+            SerializationBinder = new GameTypesBinder(),
             Converters = { new ComplexKeyDictionaryConverter() },
         });
 
@@ -114,6 +115,21 @@ namespace EVROLIN.Save
                     contract.DefaultCreatorNonPublic = false;
                 }
                 return contract;
+            }
+        }
+
+        /// <summary>Type names in the file bind only to the game's own types: a save file can't choose any other type to create.</summary>
+        private class GameTypesBinder : DefaultSerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var gameAssembly = typeof(SaveSystemManager).Assembly;
+                var type = assemblyName == gameAssembly.GetName().Name ? base.BindToType(assemblyName, typeName) : null;
+                if (type == null || type.Assembly != gameAssembly || type.IsGenericType)
+                {
+                    throw new JsonSerializationException($"{typeName}, {assemblyName} is not a type of the game's save data.");
+                }
+                return type;
             }
         }
 
